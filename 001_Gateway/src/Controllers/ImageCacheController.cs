@@ -1,0 +1,199 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Web.Mvc;
+using Gateway.Filters;
+using Gateway.Hubs;
+using log4net;
+using Maw.Domain.Core.Common.MonitorKey;
+using Maw.Domain.Core.RealtimeInteraction.ReceivedDataModels;
+using Maw.Services;
+using Maw.Services.Helpers;
+using Maw.Services.Interfaces;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
+using AldeLix.Services.Singletones.SettingsService;
+
+namespace Gateway.Controllers
+{
+    /// <summary>
+    /// Every action, including image fetches by viewers, goes through the custom authorization
+    /// filter.
+    /// </summary>
+    [CustomAuthorize]
+    public class ImageCacheController : Controller
+    {
+        #region Fields
+
+        /// <summary>
+        /// Serializes all image reads and JPEG encodes across requests, since the cached bitmap is
+        /// shared and GDI+ images are not safe for concurrent use.
+        /// </summary>
+        private static readonly object LockObject = new object();
+        private readonly IHubContext<GatewayFrameworkHub> _GatewayFrameworkHubContext;
+        private readonly ILog _log;
+        private readonly IMonitorCache _monitorCache;
+
+        #endregion
+
+        #region ctor
+
+        /// <summary>
+        /// Only the hub context is injected; the logger and monitor cache are pulled from the Web
+        /// API resolver, so they must be registered there.
+        /// </summary>
+        public ImageCacheController(IHubContext<GatewayFrameworkHub> gatewayFrameworkHubContext)
+        {
+            var dependencyScope = System.Web.Http.GlobalConfiguration.Configuration.DependencyResolver;
+            _log = (ILog)dependencyScope.GetService(typeof(ILog));
+            _GatewayFrameworkHubContext = gatewayFrameworkHubContext;
+            _monitorCache = (IMonitorCache)dependencyScope.GetService(typeof(IMonitorCache));
+        }
+
+        #endregion
+
+        #region Commands
+
+        [HttpPost]
+        public ActionResult Post(ScreenFramesContainer data)
+        {
+            try
+            {
+
+                // A snapshot post with no screens is acknowledged with 200 and leaves the monitor
+                // cache untouched.
+                if (data.Screens == null)
+                {
+                    return new HttpStatusCodeResult(200);
+                }
+
+                // The cache is updated with the whole batch before any image is decoded, so a bad
+                // image later in the loop leaves the cache already updated.
+                _monitorCache.SetAll(data.Screens, data.MachinePhysicalAddress);
+
+                foreach (var screen in data.Screens)
+                {
+                    Bitmap bitmap = null;
+                    // The stream is disposed right after the constructor; GDI+ may need it alive
+                    // for the bitmap's lifetime, so any later issue shows up on save in Get.
+                    using (var ms = new MemoryStream(Convert.FromBase64String(screen.Image)))
+                    {
+                        bitmap = new Bitmap(ms);
+                    }
+
+                    var imageKey = ImageCacheService.Instance.SetImage(data.MachinePhysicalAddress,
+                        screen.ScreenId, screen.ScreenIndex, bitmap);
+
+                    // The tick value makes each URL unique so browsers refetch the image instead
+                    // of reusing a cached copy under the same key.
+                    var imageUrl = $"/ImageCache/Get?key={imageKey}&v={DateTime.Now.Ticks}";
+
+                    // A screen flagged to decrease snapshots gets an interval of 1; otherwise the
+                    // configured interval is used.
+                    var screenFrame = new ScreenFrame
+                    {
+                        SnapshotInterval = !screen.ToDecreaseSnapshot
+                    ? SettingsService.Instance.Config.SnapshotInterval
+                    : 1,
+                        ImageUrl = imageUrl,
+                        ScreenContentMode = screen.ScreenContentMode,
+                        ScreenContentStatus = screen.ScreenContentStatus,
+                        IsPrimary = screen.IsPrimary,
+                        IsSplashEnabled = screen.IsSplashEnabled,
+                        MachinePhysicalAddress = data.MachinePhysicalAddress,
+                        MachineName = data.MachineName,
+                        PlaylistId = screen.PlaylistId,
+                        PlaylistTitle = screen.PlaylistTitle,
+                        ApplicationTitle = screen.ApplicationTitle,
+                        ApplicationId = screen.ApplicationId,
+                        AppPercentProgress = screen.AppPercentProgress,
+                        AppTimeLeft = screen.AppTimeLeft,
+                        MonitorHandler = screen.ScreenId
+                    };
+
+                    var monitorKey = MonitorKey.CreateFormattedString(data.MachinePhysicalAddress, screen.ScreenId);
+
+                    // Only viewers joined to this machine-and-screen group receive the frame; the
+                    // send is not awaited, so delivery failures are not observed here.
+                    _GatewayFrameworkHubContext.Clients.Group(monitorKey).SendAsync("GetServerUpdate", screenFrame);
+                }
+            }
+            catch (Exception)
+            {
+
+            }
+
+            // Decoding or broadcast errors are swallowed, so the client always gets 200 and one
+            // failing screen stops the remaining screens in the batch.
+            return new HttpStatusCodeResult(200);
+        }
+
+        /// <summary>
+        /// Returns null, which MVC turns into an empty response, when the key is unknown or
+        /// encoding fails.
+        /// </summary>
+        public ActionResult Get(string key)
+        {
+            try
+            {
+                lock (LockObject)
+                {
+                    var image = ImageCacheService.Instance.GetImage(key);
+                    if (image != null)
+                    {
+                        FileContentResult result;
+                        using (var memoryStream = new MemoryStream())
+                        {
+                            ImageCodecInfo jpgEncoder = ImageCompressHelper.GetEncoder(ImageFormat.Jpeg);
+                            Encoder quality = Encoder.Quality;
+                            using (EncoderParameters encoderParameters = new EncoderParameters(1))
+                            {
+                                long encoderParameter = 0L;
+                                // Zoomed views are encoded at full quality 100, others at 60 to
+                                // keep snapshots small.
+                                if (ImageCompressHelper.HasZoomed)
+                                {
+                                    encoderParameter = 100L;
+                                }
+                                else
+                                {
+                                    encoderParameter = 60L;
+                                }
+                                EncoderParameter encoderParameter1 = new EncoderParameter(quality, encoderParameter);
+                                encoderParameters.Param[0] = encoderParameter1;
+                                image.Save(memoryStream, jpgEncoder, encoderParameters);
+                                // The bytes are copied out before the stream is disposed, so the
+                                // result does not depend on the stream.
+                                result = File(memoryStream.ToArray(), "image/jpg");
+                            }
+                        }
+                        return result;
+                    }
+                    else return null;
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        [HttpPost]
+        public ActionResult ChangeCachePolicy(int interval)
+        {
+            try
+            {
+                // Errors are logged but the caller still gets an empty success response.
+                _monitorCache.ChangeCachePolicy(interval);
+            }
+            catch (Exception ex)
+            {
+                _log.Error("ChangeCachePolicy exception", ex);
+            }
+
+            return null;
+        }
+        #endregion
+    }
+}

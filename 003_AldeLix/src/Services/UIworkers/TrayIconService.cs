@@ -1,0 +1,140 @@
+using System;
+using System.Windows.Forms;
+using Maw.Domain.Core.Constants.Desktop;
+using AldeLix.Forms.Forms;
+using AldeLix.Helpers;
+using AldeLix.Properties;
+using AldeLix.DraroLio.Util;
+using AldeLix.Services.ClientControl;
+using AldeLix.Services.Singletones;
+
+namespace AldeLix.Services.UIworkers
+{
+    /// <summary>
+    /// Process-wide tray icon holding the version tooltip, the context menu and balloon
+    /// notifications.
+    /// </summary>
+    internal class TrayIconService : IDisposable
+    {
+        private static TrayIconService instance;
+        private bool isSettingLoaded;
+        private readonly NotifyIcon notifyIcon;
+        private static readonly object padlock = new object();
+        readonly ContextMenus contextMenu = new ContextMenus();
+        private DateTime m_showUntil = DateTime.MinValue;
+               
+        private TrayIconService()
+        {
+            notifyIcon = new NotifyIcon();
+            // The menu's events are forwarded to this service's own events, so subscribers only
+            // need this class.
+            contextMenu.LogOutClicked += (s, e) => LogOutClicked(s, e);
+            contextMenu.ExitClicked += (s, e) => ExitClicked(s, e);
+            notifyIcon.MouseClick += ni_MouseClick;
+            notifyIcon.Icon = Resources.favicon;
+            notifyIcon.Text = string.Format(DesktopConstants.DesktopClientNameWithVersion, ClientService.GetClientVersion());
+            notifyIcon.Visible = true;
+            notifyIcon.BalloonTipShown += ni_BalloonTipShown;
+            notifyIcon.BalloonTipClosed += ni_BalloonTipClosed;
+            notifyIcon.ContextMenuStrip = contextMenu.Create();
+        }
+        
+        public static TrayIconService Instance
+        {
+            get
+            {
+                lock(padlock)
+                {
+                    // Creation happens under the lock, so concurrent first calls still produce a
+                    // single icon.
+                    return instance ?? (instance = new TrayIconService());
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            notifyIcon.Dispose();
+        }
+
+        public event EventHandler LogOutClicked;
+        public event EventHandler ExitClicked;
+
+        /// <summary>
+        /// Unlike Instance, this does not take the lock. It should be called before other threads
+        /// use the service.
+        /// </summary>
+        public static void Init()
+        {
+            if (instance == null)
+            {
+                instance = new TrayIconService();
+            }
+        }
+
+        private void ni_BalloonTipShown(object sender, EventArgs e)
+        {
+            
+        }
+
+        private void ni_BalloonTipClosed(object sender, EventArgs e)
+        {
+            // Windows may close a balloon before the requested time. It is shown again while the
+            // requested window is still open, and HideNotification stops the repeat by clearing
+            // the deadline.
+            if (m_showUntil > DateTime.Now)
+            {
+                notifyIcon.ShowBalloonTip(60000);
+            }
+        }
+
+        public void ShowNotification(string title, string text, int seconds = 1, 
+            ToolTipIcon icon = ToolTipIcon.Info)
+        {
+            notifyIcon.BalloonTipTitle = title;
+            notifyIcon.BalloonTipText = text;
+            notifyIcon.BalloonTipIcon = icon;
+            notifyIcon.ShowBalloonTip(seconds * 1000);
+            // The deadline is set after showing, and ShowBalloonTip takes milliseconds. For
+            // example, seconds = 5 gives a 5000 ms tip and a deadline five seconds from now.
+            m_showUntil = DateTime.Now.AddSeconds(seconds);
+        }
+
+        public void HideNotification()
+        {
+            m_showUntil = DateTime.MinValue;
+        }
+
+        private void ni_MouseClick(object sender, MouseEventArgs e)
+        {
+            // Only a left click while the server is unavailable opens the reconnect dialog. It
+            // closes every other form first.
+            if (e.Button == MouseButtons.Left && !SetupService.IsServerEnable)
+            {
+                // Hide is called before Close so the window disappears from view right away,
+                // before closing finishes.
+                foreach (Form openForm in Application.OpenForms)
+                {
+                    openForm.Hide();
+                    openForm.Close();
+                }
+                var dialogResult = ReconnectionTimerForm.Show(ReconnectionTimerHelper.CurrentTime);
+                // A null result means the dialog gave no decision, so nothing happens. OK reloads
+                // the client, No keeps the current state, and anything else ends the process.
+                if (!dialogResult.HasValue) return;
+                if (dialogResult == DialogResult.OK)
+                {
+                    ReconnectionTimerHelper.StopTimerAndReloadClient();
+                }
+                else if (dialogResult == DialogResult.No)
+                {
+                    return;
+                }
+                else
+                {
+                    Environment.Exit(DesktopConstants.ExitCode1);
+                }
+            }
+        }
+    }
+}
