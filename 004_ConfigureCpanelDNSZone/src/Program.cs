@@ -15,6 +15,7 @@ namespace ConfigureCpanelDNSZone
             string userName = ConfigurationManager.AppSettings["UserName"];
             string apiToken = ConfigurationManager.AppSettings["Token"];
             string hostName = ConfigurationManager.AppSettings["HostName"];
+            string cpanelUrl = ConfigurationManager.AppSettings["CpanelUrl"] ?? "https://panel-host.example:2083";
 
             // GetLocalIPAddress throws rather than returning null, so this branch is always taken
             // when it returns.
@@ -23,7 +24,7 @@ namespace ConfigureCpanelDNSZone
                 string dnsAddress = string.Format("{0}.{1}.", currentIp.Replace('.', '-'), hostName);
                 using HttpClient client = new HttpClient();
 
-                string fetchZoneUrl = string.Format("https://panel-host.example:2083/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=get_zone_record&domain={1}&name={2}", userName, hostName, dnsAddress);
+                string fetchZoneUrl = string.Format(cpanelUrl + "/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=get_zone_record&domain={1}&name={2}", userName, hostName, dnsAddress);
 
                 using HttpRequestMessage requestFetchLogin = new HttpRequestMessage(new HttpMethod("GET"), fetchZoneUrl);
                 // Every call authenticates with the "cpanel user:token" header; no session or
@@ -39,7 +40,7 @@ namespace ConfigureCpanelDNSZone
                     return;
                 else 
                 {
-                    string setupUrl = string.Format("https://panel-host.example:2083/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=add_zone_record&domain={1}&name={2}&type=A&address={3}",userName, hostName, dnsAddress, currentIp);
+                    string setupUrl = string.Format(cpanelUrl + "/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=add_zone_record&domain={1}&name={2}&type=A&address={3}",userName, hostName, dnsAddress, currentIp);
 
                     using HttpRequestMessage requestSetupLogin = new HttpRequestMessage(new HttpMethod("GET"), setupUrl);
                     requestSetupLogin.Headers.TryAddWithoutValidation("Authorization", "cpanel " + userName + ":" + apiToken);
