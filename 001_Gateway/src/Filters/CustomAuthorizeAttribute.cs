@@ -1,5 +1,5 @@
-using Zenlelin.Domain.Core.Constants.Web;
-using Zenlelin.Services.Interfaces;
+using Maw.Domain.Core.Constants.Web;
+using Maw.Services.Interfaces;
 using Microsoft.AspNet.Identity;
 using System;
 using System.Linq;
@@ -46,7 +46,7 @@ namespace Gateway.Filters
             }
             else
             {
-                throw new Zenlelin.Domain.Core.Exceptions.AccessForbiddenException(ExceptionMessagesWebConstants.YouHaveNotPermissionToPerformAction);
+                throw new Maw.Domain.Core.Exceptions.AccessForbiddenException(ExceptionMessagesWebConstants.YouHaveNotPermissionToPerformAction);
             }
         }
     }

@@ -1,4 +1,4 @@
-using Zenlelin.Domain.Core.Exceptions;
+using Maw.Domain.Core.Exceptions;
 using System;
 using System.IO;
 using System.Net;

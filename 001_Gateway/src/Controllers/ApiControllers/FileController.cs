@@ -53,7 +53,7 @@ namespace Gateway.Controllers.ApiControllers
             await Request.Content.ReadAsMultipartAsync(provider);
 
             var data = provider.FileData.FirstOrDefault();
-            var item = new Maw.Domain.Core.Entities.File
+            var item = new Maw.Domain.Core.Entities.MediaFile
             {
                 Id = Guid.NewGuid().ToString(),
                 IsActive = false,

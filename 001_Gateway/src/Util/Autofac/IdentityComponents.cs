@@ -1,7 +1,7 @@
 using Autofac;
-using Zenlelin.Domain.Core.Entities;
-using Zenlelin.Services;
-using Zenlelin.Web.Data;
+using Maw.Domain.Core.Entities;
+using Maw.Services;
+using Maw.Web.Data;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
 using Microsoft.AspNet.Identity.Owin;

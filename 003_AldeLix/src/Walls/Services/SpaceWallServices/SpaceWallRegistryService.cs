@@ -1,5 +1,5 @@
 using log4net;
-using Zenlelin.Common.Domain.Models.WallsModels;
+using Maw.Common.Domain.Models.WallsModels;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,9 @@
+namespace Maw.Common.Domain.Enums
+{
+    public enum ClientInstallerSources
+    {
+        Gateway,
+        Store,
+        InternetLink
+    }
+}

@@ -1,0 +1,7 @@
+namespace Maw.Common.Domain.Enums.Licensing
+{
+    public enum SoftwareTypes
+    {
+        Maw
+    }
+}

@@ -1,0 +1,9 @@
+namespace Maw.Common.Domain.Enums.Walls
+{
+    public enum FunctionType
+    {
+        Extended,
+        Mirror,
+        Wall
+    }
+}

@@ -1,0 +1,9 @@
+namespace Maw.Common.Domain.Models.RemoteDesktopModels
+{
+    public enum ClickType
+    {
+        Left,
+        Right,
+        Double
+    }
+}

@@ -1,0 +1,10 @@
+namespace Maw.Domain.Core.ViewModels.LicenseViewModels
+{
+    public class LicenseStatusViewModel
+    {
+    }
+
+    public class CreateLicenseRequestViewModel
+    {
+    }
+}

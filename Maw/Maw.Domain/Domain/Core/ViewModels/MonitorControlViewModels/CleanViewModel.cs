@@ -1,0 +1,6 @@
+namespace Maw.Domain.Core.ViewModels.MonitorControlViewModels
+{
+    public class CleanViewModel
+    {
+    }
+}

@@ -1,0 +1,14 @@
+namespace Maw.Domain.Core.ViewModels.MonitorTagViewModels
+{
+    public class CreateMonitorTagViewModel
+    {
+    }
+
+    public class UpdateMonitorTagViewModel
+    {
+    }
+
+    public class AssignMonitorTagViewModel
+    {
+    }
+}

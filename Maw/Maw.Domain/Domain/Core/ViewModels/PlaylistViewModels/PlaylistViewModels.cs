@@ -1,0 +1,14 @@
+namespace Maw.Domain.Core.ViewModels.PlaylistViewModels
+{
+    public class StartPlaylistViewModel
+    {
+    }
+
+    public class CreatePlaylistViewModel
+    {
+    }
+
+    public class UpdatePlaylistViewModel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Maw.Services.Constants
+{
+    public static class StringConstants
+    {
+        public const string AldeLixProcessName = "AldeLix";
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Maw.Services.Interfaces
+{
+    public interface ICompanyService
+    {
+        Task<object> GetAllCompanies();
+    }
+}
