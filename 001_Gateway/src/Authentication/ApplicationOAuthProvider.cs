@@ -15,7 +15,6 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using static Gateway.MappingProfiles.EntityToViewModelMappingProfile;
-using Microsoft.AspNetCore.SignalR;
 using Maw.Services.Interfaces.Walls;
 using System.Linq.Expressions;
 using Maw.Services.Interfaces.Security;

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace Gateway.Util.Autofac
 {
-    public partial class LoggingModule : Module
+    public partial class LoggingModule : global::Autofac.Module
     {
         /// <summary>
 		/// Attaches event handlers to automatically inject loggers into log4net that require one.
