@@ -83,24 +83,51 @@ namespace Microsoft.Owin.Host.SystemWeb
             return null;
         }
 
+        /// <summary>System.Web goes on when the callback runs: at once, on this thread, for a pipeline that ended at once;
+        /// else on a pool thread, with HttpContext.Current set again (this System.Web does not restore it).</summary>
         private IAsyncResult BeginRequest(object sender, EventArgs e, AsyncCallback callback, object state)
         {
             var application = (HttpApplication)sender;
+            HttpContext context = application.Context;
             Task task = RunAsync(application);
-            var completion = new TaskCompletionSource<object>(state);
+            if (task.IsCompleted)
+            {
+                var done = new RequestResult(task, state, true);
+                callback?.Invoke(done);
+                return done;
+            }
+            var result = new RequestResult(task, state, false);
             task.ContinueWith(t =>
             {
-                if (t.IsFaulted) completion.SetException(t.Exception.InnerExceptions);
-                else if (t.IsCanceled) completion.SetCanceled();
-                else completion.SetResult(null);
-                callback?.Invoke(completion.Task);
+                HttpContext.Current = context;
+                callback?.Invoke(result);
             }, TaskScheduler.Default);
-            return completion.Task;
+            return result;
         }
 
         private void EndRequest(IAsyncResult result)
         {
-            ((Task)result).GetAwaiter().GetResult();
+            ((RequestResult)result).Task.GetAwaiter().GetResult();
+        }
+
+        private sealed class RequestResult : IAsyncResult
+        {
+            public RequestResult(Task task, object state, bool completedSynchronously)
+            {
+                Task = task;
+                AsyncState = state;
+                CompletedSynchronously = completedSynchronously;
+            }
+
+            public Task Task { get; }
+
+            public object AsyncState { get; }
+
+            public bool CompletedSynchronously { get; }
+
+            public bool IsCompleted => Task.IsCompleted;
+
+            public WaitHandle AsyncWaitHandle => ((IAsyncResult)Task).AsyncWaitHandle;
         }
 
         private static async Task RunAsync(HttpApplication application)

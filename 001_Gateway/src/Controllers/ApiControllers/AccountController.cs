@@ -12,7 +12,6 @@ namespace Gateway.Controllers.ApiControllers
     /// Every action is anonymous unless it carries CustomAuthorize, so password and email flows
     /// stay reachable without signing in.
     /// </summary>
-    [AllowAnonymous]
     [RoutePrefix("api/Account")]
     public class AccountController : ApiController
     {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Gateway.WebApiApplication" Language="C#" %>

@@ -1,0 +1,90 @@
+using System;
+using System.Threading.Tasks;
+using System.Web.Http;
+using Autofac;
+using Autofac.Integration.Mvc;
+using Autofac.Integration.SignalR;
+using Autofac.Integration.WebApi;
+using AutoMapper;
+using Gateway.Authentication;
+using Gateway.MappingProfiles;
+using Gateway.Util.Autofac;
+using log4net;
+using Maw.Infrastructure.Interfaces.Repositories;
+using Maw.Infrastructure.Repositories;
+using Maw.Services;
+using Maw.Services.Interfaces;
+using Maw.Services.Interfaces.Security;
+using Microsoft.AspNet.SignalR;
+using Microsoft.Owin;
+using Microsoft.Owin.Security.OAuth;
+using Owin;
+
+[assembly: OwinStartup(typeof(Gateway.Startup))]
+
+namespace Gateway
+{
+    /// <summary>
+    /// The OWIN start: the container, the two token endpoints (/token for the web client, /desktopToken for the
+    /// desktop agent, where only administrators may log in), bearer authentication (the Authorization header, or the
+    /// access_token query value that the desktop's SignalR link sends) and classic SignalR at /signalr.
+    /// </summary>
+    public class Startup
+    {
+        public static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromDays(1);
+
+        public void Configuration(IAppBuilder app)
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new LoggingModule());
+            builder.Register(c => LogManager.GetLogger(typeof(Startup))).As<ILog>();
+            IdentityComponents.RegisterAuthComponents(builder, app);
+            builder.RegisterApiControllers(typeof(Startup).Assembly);
+            builder.RegisterControllers(typeof(Startup).Assembly);
+            builder.RegisterHubs(typeof(Startup).Assembly);
+            RegisterServices(builder);
+            builder.Register(c => new ApplicationOAuthProvider(LogManager.GetLogger(typeof(ApplicationOAuthProvider)), false))
+                .As<IAuthAuthorizationServerProviderCommonEdition>().SingleInstance();
+            builder.Register(c => new ApplicationOAuthProvider(LogManager.GetLogger(typeof(ApplicationOAuthProvider)), true))
+                .As<IAuthAuthorizationServerProviderdDesktopEdition>().SingleInstance();
+            IContainer container = builder.Build();
+
+            GlobalConfiguration.Configuration.DependencyResolver = new AutofacWebApiDependencyResolver(container);
+            System.Web.Mvc.DependencyResolver.SetResolver(new Autofac.Integration.Mvc.AutofacDependencyResolver(container));
+            GlobalHost.DependencyResolver = new Autofac.Integration.SignalR.AutofacDependencyResolver(container);
+
+            app.UseOAuthAuthorizationServer(TokenEndpoint("/token", (ApplicationOAuthProvider)container.Resolve<IAuthAuthorizationServerProviderCommonEdition>()));
+            app.UseOAuthAuthorizationServer(TokenEndpoint("/desktopToken", (ApplicationOAuthProvider)container.Resolve<IAuthAuthorizationServerProviderdDesktopEdition>()));
+            app.UseOAuthBearerAuthentication(new OAuthBearerAuthenticationOptions
+            {
+                Provider = new OAuthBearerAuthenticationProvider
+                {
+                    OnRequestToken = context =>
+                    {
+                        if (string.IsNullOrEmpty(context.Token)) context.Token = context.Request.Query.Get("access_token");
+                        return Task.FromResult(0);
+                    }
+                }
+            });
+            app.MapSignalR();
+        }
+
+        private static OAuthAuthorizationServerOptions TokenEndpoint(string path, IOAuthAuthorizationServerProvider provider) => new OAuthAuthorizationServerOptions
+        {
+            TokenEndpointPath = new PathString(path),
+            Provider = provider,
+            AllowInsecureHttp = true,
+            AccessTokenExpireTimeSpan = AccessTokenLifetime,
+        };
+
+        /// <summary>The Maw services and repositories. Those that the filters and hubs take from the root resolver are not per request.</summary>
+        private static void RegisterServices(ContainerBuilder builder)
+        {
+            builder.Register(c => new MapperConfiguration(cfg => cfg.AddProfile<EntityToViewModelMappingProfile>()).CreateMapper()).As<IMapper>().SingleInstance();
+            builder.RegisterType<CurrentUserDataService>().As<ICurrentUserDataService>().InstancePerRequest();
+            builder.RegisterType<AccountService>().As<IAccountService>().InstancePerRequest();
+            builder.RegisterType<UserDapperService>().As<IUserDapperService>();
+            builder.RegisterType<UserRepository>().As<IUserRepository>();
+        }
+    }
+}
