@@ -27,7 +27,7 @@ namespace Maw.Services
                 }
                 else
                 {
-                    string folder = settings["MailFolder"] ?? HostingEnvironment.MapPath("~/App_Data/Mail") ?? Path.Combine(Path.GetTempPath(), "maw-mail");
+                    string folder = settings["MailFolder"] ?? Path.Combine(HostingEnvironment.ApplicationPhysicalPath ?? Path.GetTempPath(), "App_Data", "Mail");
                     Directory.CreateDirectory(folder);
                     client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
                     client.PickupDirectoryLocation = folder;
