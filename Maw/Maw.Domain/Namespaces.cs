@@ -1,8 +1,9 @@
-// Namespaces that the parts import but that hold no type of their own.
-namespace Maw.Common.Entities { }
-namespace Maw.Domain.Core.Entities.Base { }
-namespace Maw.Domain.Core.Helpers { }
-namespace Maw.Domain.DesktopApp { }
-namespace Maw.Services.Services.Implementation { }
-namespace Maw.Domain.Core.ViewModels.UserViewModels { }
-namespace Maw.Domain.Core.ViewModels.AccountViewModels.UserModels { }
+// Namespaces that the parts import but that hold no public type: a namespace reaches other
+// assemblies only through a type, so each holds an empty internal one.
+namespace Maw.Common.Entities { internal static class NamespaceMarker { } }
+namespace Maw.Domain.Core.Entities.Base { internal static class NamespaceMarker { } }
+namespace Maw.Domain.Core.Helpers { internal static class NamespaceMarker { } }
+namespace Maw.Domain.DesktopApp { internal static class NamespaceMarker { } }
+namespace Maw.Services.Services.Implementation { internal static class NamespaceMarker { } }
+namespace Maw.Domain.Core.ViewModels.UserViewModels { internal static class NamespaceMarker { } }
+namespace Maw.Domain.Core.ViewModels.AccountViewModels.UserModels { internal static class NamespaceMarker { } }
