@@ -5,5 +5,4 @@ namespace Maw.Domain.Core.Entities.Base { internal static class NamespaceMarker 
 namespace Maw.Domain.Core.Helpers { internal static class NamespaceMarker { } }
 namespace Maw.Domain.DesktopApp { internal static class NamespaceMarker { } }
 namespace Maw.Services.Services.Implementation { internal static class NamespaceMarker { } }
-namespace Maw.Domain.Core.ViewModels.UserViewModels { internal static class NamespaceMarker { } }
 namespace Maw.Domain.Core.ViewModels.AccountViewModels.UserModels { internal static class NamespaceMarker { } }

@@ -1,10 +1,11 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Maw.Domain.Core.ViewModels.AccountViewModels;
+using Maw.Domain.Core.ViewModels.UserViewModels;
 
 namespace Maw.Services.Interfaces
 {
-    // Results typed object are only returned to the web client as JSON. GetAllRoles (roles of
-    // ASP.NET Identity) is declared with the server's Identity types, beside their stand-in.
+    // Results typed object are only returned to the web client as JSON.
     public interface IAccountService
     {
         Task<object> GetUserDisplayModelByIdAsync(string id);
@@ -20,5 +21,7 @@ namespace Maw.Services.Interfaces
         Task ForgotPasswordAsync(ForgotPasswordViewModel model);
         Task ResetPasswordAsync(ResetPasswordViewModel model);
         Task<object> GetCalendarTypeAsync();
+        /// <summary>The roles users can have.</summary>
+        IEnumerable<RoleViewModel> GetAllRoles();
     }
 }
