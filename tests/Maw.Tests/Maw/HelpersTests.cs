@@ -39,6 +39,10 @@ namespace Maw.Tests.MawLayer
 
             WindowConsoleExtension.CaptureConsoleAppOutput("sleep", "5", 200, out exitCode, out errorText);
             Assert.Equal(-1, exitCode);
+
+            Assert.Equal("", WindowConsoleExtension.CaptureConsoleAppOutput("no-such-program-here", "", 1000, out exitCode, out errorText));
+            Assert.Equal(-1, exitCode);
+            Assert.NotEmpty(errorText);
         }
     }
 }

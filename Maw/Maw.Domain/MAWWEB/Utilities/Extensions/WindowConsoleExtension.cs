@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 
@@ -8,7 +9,8 @@ namespace MAWWEB.Utilities.Extensions
     {
         /// <summary>
         /// Runs a console program without a window and returns what it wrote to standard output.
-        /// A program still running after timeoutMilliseconds is killed and gives exit code -1.
+        /// A program still running after timeoutMilliseconds is killed and gives exit code -1; so
+        /// does a program that cannot be started, with the reason in errorText.
         /// </summary>
         public static string CaptureConsoleAppOutput(string exeName, string arguments, int timeoutMilliseconds, out int exitCode, out string errorText)
         {
@@ -25,7 +27,16 @@ namespace MAWWEB.Utilities.Extensions
                 };
                 process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.AppendLine(e.Data); };
                 process.ErrorDataReceived += (sender, e) => { if (e.Data != null) error.AppendLine(e.Data); };
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception ex)
+                {
+                    exitCode = -1;
+                    errorText = ex.Message;
+                    return string.Empty;
+                }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 if (process.WaitForExit(timeoutMilliseconds))
