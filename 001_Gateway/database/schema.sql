@@ -44,3 +44,47 @@ CREATE TABLE IF NOT EXISTS "AspNetUserRoles" (
 -- The roles the code names; their ids are the UserRole values.
 INSERT INTO "AspNetRoles" ("Id", "Name") VALUES ('1', 'Administrator'), ('2', 'Editor'), ('3', 'PDF Assigner')
 ON CONFLICT DO NOTHING;
+
+-- Desktop machines (keyed by physical address, 12 hex digits) and their monitors, as the agent registers them.
+-- A machine's owner is the user its agent logged in as.
+CREATE TABLE IF NOT EXISTS "Machines" (
+    "PhysicalAddress" varchar(12) PRIMARY KEY,
+    "UserId" varchar(128) REFERENCES "AspNetUsers" ("Id") ON DELETE SET NULL,
+    "Title" text,
+    "Version" text,
+    "LocationName" text,
+    "IsActive" boolean NOT NULL DEFAULT true,
+    "LastConnected" timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS "Monitors" (
+    "MachinePhysicalAddress" varchar(12) NOT NULL REFERENCES "Machines" ("PhysicalAddress") ON DELETE CASCADE,
+    "MonitorHandler" varchar(64) NOT NULL,
+    "MonitorTitle" text,
+    "DesktopVersion" text,
+    "IsPrimary" boolean NOT NULL DEFAULT false,
+    "StartOptions" integer NOT NULL DEFAULT 0,
+    "IdAssignedPlaylist" integer,
+    "ScreenUniqueId" text,
+    "DuplicatedDeviceId" text,
+    "IsActive" boolean NOT NULL DEFAULT true,
+    PRIMARY KEY ("MachinePhysicalAddress", "MonitorHandler")
+);
+
+-- The schedule (on/off times) a machine was last given, as JSON.
+CREATE TABLE IF NOT EXISTS "MachineSchedules" (
+    "PhysicalAddress" varchar(12) PRIMARY KEY REFERENCES "Machines" ("PhysicalAddress") ON DELETE CASCADE,
+    "Schedule" text NOT NULL,
+    "Updated" timestamp NOT NULL DEFAULT now()
+);
+
+-- Errors that the agents report.
+CREATE TABLE IF NOT EXISTS "Errors" (
+    "Id" serial PRIMARY KEY,
+    "PhysicalAddress" varchar(12) NOT NULL,
+    "MonitorHandler" varchar(64),
+    "ErrorType" integer NOT NULL,
+    "Message" text,
+    "Details" text,
+    "Date" timestamp NOT NULL DEFAULT now()
+);

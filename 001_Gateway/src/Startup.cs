@@ -7,9 +7,13 @@ using Autofac.Integration.SignalR;
 using Autofac.Integration.WebApi;
 using AutoMapper;
 using Gateway.Authentication;
+using Gateway.Hubs.Realtime;
 using Gateway.MappingProfiles;
 using Gateway.Util.Autofac;
 using log4net;
+using Maw.Infrastructure;
+using Maw.Infrastructure.Interfaces;
+using Maw.Infrastructure.Interfaces.RealTimeInteraction;
 using Maw.Infrastructure.Interfaces.Repositories;
 using Maw.Infrastructure.Repositories;
 using Maw.Services;
@@ -85,6 +89,14 @@ namespace Gateway
             builder.RegisterType<AccountService>().As<IAccountService>().InstancePerRequest();
             builder.RegisterType<UserDapperService>().As<IUserDapperService>();
             builder.RegisterType<UserRepository>().As<IUserRepository>();
+
+            // The desktop agent's link: the hub's repositories and monitor cache, the realtime sender, machines, monitors, clients.
+            builder.RegisterType<MachineRepository>().As<IMachineRepository>();
+            builder.RegisterType<MonitorRepository>().As<IMonitorRepository>();
+            builder.RegisterType<UnitOfWork>().As<IUnitOfWork>();
+            builder.RegisterType<MonitorCache>().As<IMonitorCache>().SingleInstance();
+            builder.RegisterType<RealTimeSender>().As<IRealTimeSender>().SingleInstance();
+            builder.RegisterType<MachineService>().As<IMachineService>().InstancePerRequest();
         }
     }
 }
