@@ -7,6 +7,7 @@ using Autofac.Integration.SignalR;
 using Autofac.Integration.WebApi;
 using AutoMapper;
 using Gateway.Authentication;
+using Gateway.Hubs;
 using Gateway.Hubs.Realtime;
 using Gateway.MappingProfiles;
 using Gateway.Util.Autofac;
@@ -97,6 +98,11 @@ namespace Gateway
             builder.RegisterType<MonitorCache>().As<IMonitorCache>().SingleInstance();
             builder.RegisterType<RealTimeSender>().As<IRealTimeSender>().SingleInstance();
             builder.RegisterType<MachineService>().As<IMachineService>().InstancePerRequest();
+            builder.Register(c => GlobalHost.ConnectionManager.GetHubContext<GatewayHub>()).As<IHubContext>();
+            builder.RegisterType<MonitorService>().As<IMonitorService>().InstancePerRequest();
+            builder.RegisterType<ClientService>().As<IClientService>().InstancePerRequest();
+            builder.RegisterType<ApplicationService>().As<IApplicationService>().InstancePerRequest();
+            builder.RegisterType<RemoteControlService>().As<IRemoteControlService>().InstancePerRequest();
         }
     }
 }

@@ -11,8 +11,7 @@ using Maw.Domain.Core.RealtimeInteraction.ReceivedDataModels;
 using Maw.Services;
 using Maw.Services.Helpers;
 using Maw.Services.Interfaces;
-using Microsoft.AspNetCore.SignalR;
-using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNet.SignalR;
 using AldeLix.Services.Singletones.SettingsService;
 
 namespace Gateway.Controllers
@@ -31,7 +30,7 @@ namespace Gateway.Controllers
         /// shared and GDI+ images are not safe for concurrent use.
         /// </summary>
         private static readonly object LockObject = new object();
-        private readonly IHubContext<GatewayFrameworkHub> _GatewayFrameworkHubContext;
+        private readonly IHubContext _GatewayFrameworkHubContext;
         private readonly ILog _log;
         private readonly IMonitorCache _monitorCache;
 
@@ -43,7 +42,7 @@ namespace Gateway.Controllers
         /// Only the hub context is injected; the logger and monitor cache are pulled from the Web
         /// API resolver, so they must be registered there.
         /// </summary>
-        public ImageCacheController(IHubContext<GatewayFrameworkHub> gatewayFrameworkHubContext)
+        public ImageCacheController(IHubContext gatewayFrameworkHubContext)
         {
             var dependencyScope = System.Web.Http.GlobalConfiguration.Configuration.DependencyResolver;
             _log = (ILog)dependencyScope.GetService(typeof(ILog));
@@ -116,7 +115,7 @@ namespace Gateway.Controllers
 
                     // Only viewers joined to this machine-and-screen group receive the frame; the
                     // send is not awaited, so delivery failures are not observed here.
-                    _GatewayFrameworkHubContext.Clients.Group(monitorKey).SendAsync("GetServerUpdate", screenFrame);
+                    _GatewayFrameworkHubContext.Clients.Group(monitorKey).GetServerUpdate(screenFrame);
                 }
             }
             catch (Exception)

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -72,6 +75,106 @@ namespace Maw.Tests.Gateway
                 Assert.True(await Task.WhenAny(fetchLocalData.Task, Task.Delay(Wait)) == fetchLocalData.Task, "FetchLocalData not received");
                 Assert.Equal(web.ConnectionId, fetchLocalData.Task.Result);
             }
+        }
+        /// <summary>Connects an agent of the administrator and registers its machine; returns it with a queue of the server calls it listens to.</summary>
+        private async Task<(HubConnection Connection, IHubProxy Proxy)> RegisterDesktopAsync(string address, string token)
+        {
+            var desktop = await ConnectAsync(token);
+            await desktop.Proxy.Invoke("RegisterToDesktopMachineGroup", NewMachine(address));
+            return desktop;
+        }
+
+        private static async Task<T> Received<T>(TaskCompletionSource<T> call, string name)
+        {
+            Assert.True(await Task.WhenAny(call.Task, Task.Delay(Wait)) == call.Task, name + " not received");
+            return call.Task.Result;
+        }
+
+        [Fact]
+        public async Task ClientServiceCommandsReachTheAgentAndItsDataReachesTheAskingViewer()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, desktopHub) = await RegisterDesktopAsync("1a2b3c4d5e6f", token);
+            var (web, webHub) = await ConnectAsync(token);
+            using (desktop)
+            using (web)
+            {
+                var restart = new TaskCompletionSource<bool>();
+                desktopHub.On("Restart", () => restart.TrySetResult(true));
+                var rename = new TaskCompletionSource<string>();
+                desktopHub.On<string>("RenameLocation", name => rename.TrySetResult(name));
+                var machineData = new TaskCompletionSource<JObject>();
+                webHub.On<JObject>("MachineDataFetched", data => machineData.TrySetResult(data));
+
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/restart", token, new[] { "1a2b3c4d5e6f" })).Status);
+                await Received(restart, "Restart");
+                var renamed = await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/rename-location?machineAddress=1a2b3c4d5e6f&newLocationName=Hall", token);
+                Assert.Equal(200, renamed.Status);
+                Assert.Equal("Hall", await Received(rename, "RenameLocation"));
+
+                // The agent answers a viewer's request on the route it uses, with the viewer's connection id.
+                var posted = await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/GetMachineData/" + web.ConnectionId, token, new { MachineName = "LOBBY-PC", ProcessorCount = 4 });
+                Assert.Equal(200, posted.Status);
+                Assert.Equal("LOBBY-PC", (string)(await Received(machineData, "MachineDataFetched"))["MachineName"]);
+
+                var all = await _gateway.SendAsync(HttpMethod.Get, "api/Client/ClientService/GetData", token);
+                Assert.Equal("Hall", (string)all.Body.Single(m => (string)m["PhysicalAddress"] == "1a2b3c4d5e6f")["LocationName"]);
+            }
+        }
+
+        [Fact]
+        public async Task InstallerUploadedIsDownloadedByTheAgent()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            Assert.Equal(410, (await _gateway.SendAsync(HttpMethod.Get, "api/Client/ClientService/Download-client", token)).Status);
+            var upload = new HttpRequestMessage(HttpMethod.Post, "api/Client/ClientService/Upload-client")
+            {
+                Content = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2, 3, 4 }), "file", "AldeLixSetup.msi" } },
+            };
+            upload.Headers.Add("Authorization", "Bearer " + token);
+            Assert.Equal(200, (int)(await _gateway.Client.SendAsync(upload)).StatusCode);
+            var download = new HttpRequestMessage(HttpMethod.Get, "api/Client/ClientService/Download-client");
+            download.Headers.Add("Authorization", "Bearer " + token);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, await (await _gateway.Client.SendAsync(download)).Content.ReadAsByteArrayAsync());
+        }
+
+        [Fact]
+        public async Task RemoteControlCommandsGoToTheDesktopAndItsFramesToTheController()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, desktopHub) = await RegisterDesktopAsync("2a2b3c4d5e6f", token);
+            var (web, webHub) = await ConnectAsync(token);
+            using (desktop)
+            using (web)
+            {
+                var connect = new TaskCompletionSource<string>();
+                desktopHub.On<string, int, int, bool>("ConnectToDesktopForRemoteControl", (handler, height, width, isConnect) => connect.TrySetResult($"{handler} {height}x{width} {isConnect}"));
+                var click = new TaskCompletionSource<string>();
+                desktopHub.On<int, int, int>("SetClickEvent", (type, x, y) => click.TrySetResult($"{type} {x} {y}"));
+                var frame = new TaskCompletionSource<string>();
+                webHub.On<string>("ReceiveRemoteControlStream", f => frame.TrySetResult(f));
+
+                var connected = await _gateway.SendAsync(HttpMethod.Post, "api/RemoteControl/connect-to-machine", token,
+                    new { PhysicalAddress = "2a2b3c4d5e6f", MonitorHandler = "65537", ShowAreaHeight = 600, ShowAreaWidth = 800 });
+                Assert.Equal(200, connected.Status);
+                Assert.Equal("65537 600x800 True", await Received(connect, "ConnectToDesktopForRemoteControl"));
+                await _gateway.SendAsync(HttpMethod.Post, "api/RemoteControl/click-remote-desktop", token, new { ClickType = 1, X = 10, Y = 20 });
+                Assert.Equal("1 10 20", await Received(click, "SetClickEvent"));
+
+                await webHub.Invoke("AddRemoteControlGroup", "2a2b3c4d5e6f");
+                await desktopHub.Invoke("RemoteControlStreaming", "frame-1", "2a2b3c4d5e6f");
+                Assert.Equal("frame-1", await Received(frame, "ReceiveRemoteControlStream"));
+            }
+
+            // A user of another company may not reach the machine.
+            _gateway.CreateUser("other@rival.test", "Administrator");
+            _gateway.Execute("UPDATE \"AspNetUsers\" SET \"CompanyId\" = NULL WHERE \"Email\" = 'other@rival.test'", null);
+            string other = await _gateway.AccessTokenAsync("other@rival.test");
+            var refused = await _gateway.SendAsync(HttpMethod.Post, "api/RemoteControl/connect-to-machine", other, new { PhysicalAddress = "2a2b3c4d5e6f", MonitorHandler = "65537" });
+            Assert.Equal(400, refused.Status);
+            var (stranger, strangerHub) = await ConnectAsync(other);
+            using (stranger)
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("AddRemoteControlGroup", "2a2b3c4d5e6f"));
         }
     }
 }
