@@ -96,7 +96,11 @@ namespace AldeLix
                     _logger.Info("Login form closing without being logined");
                     // A fresh TokenManager re-reads the token, since the login form may have
                     // stored one even without returning OK.
-                    if (new TokenManager().Token == null) Application.Exit();
+                    if (new TokenManager().Token == null)
+                    {
+                        Application.Exit();
+                        return;
+                    }
                 }
             }
 

@@ -88,7 +88,7 @@ namespace AldeLix.DraroLio.Content_manager
             {
                 log.Error(ex);
                 TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, TrayIconNotificationConstants.CannotInitializeScheduler + ex.Message, 5, ToolTipIcon.Error);
-                ServerInteractionProvider.ReportErrorAsync(string.Format(ReportErrorMessages.CannotInitializeScheduler, ex.Message), screen, type: ErrorType.Desktop);
+                ServerInteractionProvider.ReportErrorAsync(string.Format(ReportErrorMessages.CannotInitializeScheduler, ex.Message), screen, errorType: ErrorType.Desktop);
             }
             SynchSchedulesWithLocalData();
             // The timer fires every second on a thread-pool thread and checks schedule triggers.
@@ -915,7 +915,7 @@ namespace AldeLix.DraroLio.Content_manager
 
                     if (bring_to_front)
                     {
-                        ScreenManager.ScreenManager.SetForegroundWindow(myapp.proc.Handle);
+                        ScreenManager.ScreenManager.SetForegroundWindow(myapp.proc.MainWindowHandle);
                     }
 
                     if (isChrome)
@@ -1314,7 +1314,7 @@ namespace AldeLix.DraroLio.Content_manager
                         if (Applications.Count == 0)
                         {
                             TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, TrayIconNotificationConstants.NotAutomaticSchedulerMustHaveAtLeastOneRunningApp, 3, ToolTipIcon.Error);
-                            ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.NotAutomaticSchedulerMustHaveAtLeastOneRunningApp, screen, type: ErrorType.Desktop);
+                            ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.NotAutomaticSchedulerMustHaveAtLeastOneRunningApp, screen, errorType: ErrorType.Desktop);
                             return false;
                         }
                     }
@@ -1574,7 +1574,7 @@ namespace AldeLix.DraroLio.Content_manager
             {
                 procrastinatedDeleting.Add(appID);
                 TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Warning, TrayIconNotificationConstants.AttemptDeleteAppOnScreen, 3, ToolTipIcon.Warning);
-                ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.AttemptDeleteAppOnScreen, screen, type: ErrorType.Desktop);
+                ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.AttemptDeleteAppOnScreen, screen, errorType: ErrorType.Desktop);
             }
             else
             {

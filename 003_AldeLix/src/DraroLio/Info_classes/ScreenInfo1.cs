@@ -257,8 +257,8 @@ namespace AldeLix.DraroLio.Info_classes
             // exist.
             if (Splash.Handle == IntPtr.Zero) throw new ArgumentException();
 
-            ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle.ToInt32());
-            ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle.ToInt32());
+            ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle);
+            ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle);
         }
 
         /// <summary>

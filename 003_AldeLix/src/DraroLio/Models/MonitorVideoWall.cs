@@ -15,7 +15,7 @@ namespace AldeLix.DraroLio.Models
         public int Angle { get; set; }
         public int TopPosition { get; set; }
         public int LeftPosition { get; set; }
-        public Enums.FunctionType FunctionType { get; set; }
+        public Util.Enums.FunctionType FunctionType { get; set; }
         public bool IsRotated { get; set; }
         public int GroupId { get; set; }
         public string ScreenName { get; set; }

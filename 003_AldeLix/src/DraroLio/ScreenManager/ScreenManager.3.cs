@@ -431,13 +431,6 @@ namespace AldeLix.DraroLio.ScreenManager
             }
         }
 
-        public static string GetDisplayName(string deviceName)
-        {
-            // Returns the last backslash-separated segment in upper case, for example
-            // "a\\b\\disp2" becomes "DISP2". A name without a backslash is returned whole,
-            // upper-cased.
-            return deviceName.Remove(0, deviceName.LastIndexOf('\\') + 1).ToUpper();
-        }
 
         /// <summary>
         /// A screen counts as changed if any of its unique ID, Windows name, bounds, working area

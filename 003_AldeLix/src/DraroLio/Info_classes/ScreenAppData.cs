@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace AldeLix.DraroLio.Info_classes
+{
+    /// <summary>One screen and the rows of its applications.</summary>
+    public class ScreenAppData
+    {
+        public List<ApplicationInfo> ApplicationsData = new List<ApplicationInfo>();
+
+        public ScreenInfo1 ScreenInfo { get; set; }
+
+        public ScreenAppData(ScreenInfo1 screenInfo)
+        {
+            ScreenInfo = screenInfo;
+        }
+    }
+}
