@@ -40,6 +40,8 @@ namespace AldeLix.Services.Singletones
         private System.Threading.Timer snapshotTimer;
         private int snapshotRunning;
         private bool handlersAttached;
+        private bool screensLoaded;
+        private bool isForcedRestart;
 
         public static SetupService Instance
         {
@@ -58,29 +60,59 @@ namespace AldeLix.Services.Singletones
         /// <summary>Runs on the UI thread, before the message loop starts.</summary>
         public void Init(bool withAdmin)
         {
+            isForcedRestart = withAdmin;
             uiInvoker = new Control();
             uiInvoker.CreateControl();
             var handle = uiInvoker.Handle;
 
             TrayIconService.Init();
             AttachHandlers();
+            Start();
+        }
 
-            try
+        /// <summary>
+        /// Loads the screens and their content (once it has worked) and connects to the gateway.
+        /// While the screens cannot be loaded for want of the gateway, the reconnect countdown runs.
+        /// </summary>
+        private void Start()
+        {
+            if (!screensLoaded)
             {
-                ScreenManagerClass.Init(withAdmin);
-            }
-            catch (UnauthorizedResponseException ex)
-            {
-                _logger.Error("The gateway refused the stored token while the screens were loaded", ex);
-                ReLogin(true);
-                return;
-            }
-            catch (Exception ex)
-            {
-                _logger.Error("Loading the screens failed", ex);
+                try
+                {
+                    ScreenManagerClass.Init(isForcedRestart);
+                    screensLoaded = true;
+                }
+                catch (Exception ex) when (Unwrap(ex) is UnauthorizedResponseException)
+                {
+                    _logger.Error("The gateway refused the stored token while the screens were loaded", ex);
+                    ReLogin(true);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error("Loading the screens failed", ex);
+                    screensLoaded = ScreenManagerClass.ScreenInfoList != null;
+                }
+                if (!screensLoaded)
+                {
+                    IsServerEnable = false;
+                    ReconnectionTimerHelper.StartTimer();
+                    return;
+                }
             }
 
             Connect();
+        }
+
+        /// <summary>
+        /// Shows a tray notice in place of the one shown. The running notice's deadline is cleared
+        /// first: closing its balloon would otherwise show it again.
+        /// </summary>
+        public static void Notify(string title, string text, int seconds = 1, ToolTipIcon icon = ToolTipIcon.Info)
+        {
+            TrayIconService.Instance.HideNotification();
+            TrayIconService.Instance.ShowNotification(title, text, seconds, icon);
         }
 
         private void AttachHandlers()
@@ -91,8 +123,7 @@ namespace AldeLix.Services.Singletones
             TrayIconService.Instance.LogOutClicked += (s, e) => ReLogin(true);
             TrayIconService.Instance.ExitClicked += (s, e) => Exit();
 
-            SignalRService.Connection.OnCommandStarted += args =>
-                TrayIconService.Instance.ShowNotification(args.Title, args.Message, args.Delay, args.ToolTipIcon);
+            SignalRService.Connection.OnCommandStarted += args => Notify(args.Title, args.Message, args.Delay, args.ToolTipIcon);
 
             SignalRService.Connection.OnConnectionFalls += (isForceRestart, reLogin) =>
             {
@@ -120,11 +151,11 @@ namespace AldeLix.Services.Singletones
                         SignalRService.Connection.RegisterMachine();
                         IsServerEnable = true;
                         ReconnectionTimerHelper.StopTimer();
-                        TrayIconService.Instance.HideNotification();
-                        TrayIconService.Instance.ShowNotification(DesktopConstants.ConnectedToGateway, SettingsService.SettingsService.Instance.Config.LocationName, 3);
+                        Notify(DesktopConstants.ConnectedToGateway, SettingsService.SettingsService.Instance.Config.LocationName, 3);
                         ChangeSnapshotInterval(SettingsService.SettingsService.Instance.Config.SnapshotInterval, true);
                         return;
                     }
+                    _logger.Info("The gateway's hub did not answer; waiting to reconnect");
                 }
                 catch (Exception ex) when (Unwrap(ex) is UnauthorizedResponseException)
                 {
@@ -143,14 +174,14 @@ namespace AldeLix.Services.Singletones
             }
         }
 
-        /// <summary>Drops the current link, if any, and connects again.</summary>
+        /// <summary>Drops the current link, if any, and starts again on the UI thread.</summary>
         public void Reconnect()
         {
             if (SignalRService.Connection.ConnectionExists)
             {
                 SignalRService.Connection.Disconnect();
             }
-            Connect();
+            RunOnUiThread(Start);
         }
 
         private static Exception Unwrap(Exception ex)
@@ -209,7 +240,7 @@ namespace AldeLix.Services.Singletones
                 var result = LoginBox.Show();
                 if (result == DialogResult.OK || new TokenManager().Token != null)
                 {
-                    Task.Run(() => setup.Connect());
+                    setup.Start();
                 }
                 else
                 {

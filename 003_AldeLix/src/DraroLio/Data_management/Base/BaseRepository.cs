@@ -4,6 +4,7 @@ using AldeLix.DraroLio.Info_classes;
 using AldeLix.DraroLio.Util;
 using Maw.Domain.Core.Entities;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace AldeLix.DraroLio.Data_management.Base
 {
@@ -29,8 +30,22 @@ namespace AldeLix.DraroLio.Data_management.Base
         {
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             ObjectCreationHandling = ObjectCreationHandling.Replace,
-            Error = (sender, args) => args.ErrorContext.Handled = args.CurrentObject != null && args.ErrorContext.Member != null
+            ContractResolver = new StoredMembersResolver()
         };
+
+        /// <summary>Only what can be read back is stored: members without a setter (values worked out from the live screens) stay out.</summary>
+        private class StoredMembersResolver : DefaultContractResolver
+        {
+            protected override JsonProperty CreateProperty(System.Reflection.MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var property = base.CreateProperty(member, memberSerialization);
+                if (!property.Writable)
+                {
+                    property.ShouldSerialize = _ => false;
+                }
+                return property;
+            }
+        }
 
         /// <summary>The store's file; a test may point it elsewhere.</summary>
         public static string FilePath { get; set; } = Path.Combine(DirectoryHelper.GetAppDataPath(), "data.json");

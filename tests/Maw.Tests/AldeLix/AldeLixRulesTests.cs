@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using AldeLix.DraroLio.Content_manager.ScheduleFactory;
+using AldeLix.DraroLio.Data_management;
+using AldeLix.DraroLio.Data_management.Base;
+using AldeLix.DraroLio.Info_classes;
+using AldeLix.Helpers;
+using AldeLix.Services.Auth;
+using AldeLix.Services.Singletones.SettingsService;
+using Maw.Domain.Core.Entities;
+using Maw.Domain.Core.Enumerations;
+using Xunit;
+
+namespace Maw.Tests.AldeLix
+{
+    /// <summary>The agent's rules that its jobs rest on: token expiry, settings, the local store, the gateway's address, schedule triggers.</summary>
+    public class AldeLixRulesTests
+    {
+        [Fact]
+        public void Token_is_given_while_unexpired_and_an_expired_one_is_deleted()
+        {
+            var folder = TestSupport.NewTempFolder();
+            var previous = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                var tokens = new TokenManager();
+                Assert.Null(tokens.Token);
+                Assert.Throws<global::AldeLix.DraroLio.Util.Exceptions.UnauthorizedResponseException>(() => TokenManager.GetTokenOrThrowIfNull());
+
+                tokens.RefreshToken(new TokenModel { AccessToken = "abc", ExpiresAt = DateTime.Now.AddMinutes(5) });
+                Assert.Equal("abc", new TokenManager().Token);
+                Assert.Equal("abc", TokenManager.GetTokenOrThrowIfNull());
+
+                tokens.RefreshToken(new TokenModel { AccessToken = "old", ExpiresAt = DateTime.Now.AddSeconds(-1) });
+                Assert.Null(new TokenManager().Token);
+                Assert.False(File.Exists(Path.Combine(folder, "auth.json")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
+
+        private static string PointSettingsAt(string folder)
+        {
+            var file = Path.Combine(folder, "configs.json");
+            var type = typeof(SettingsService);
+            type.GetField("AppFolderPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+            type.GetField("ConfigFilename", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, file);
+            type.GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SettingsService.Instance, null);
+            return file;
+        }
+
+        [Fact]
+        public void Settings_fall_back_to_defaults_which_are_saved_and_a_saved_file_is_read_on_each_access()
+        {
+            var file = PointSettingsAt(TestSupport.NewTempFolder());
+
+            var config = SettingsService.Instance.Config;
+            Assert.Equal(1, config.SnapshotInterval);
+            Assert.Equal(60, config.ReconnectInterval);
+            Assert.Equal(5, config.SplashTimeoutInSeconds);
+            Assert.Equal(0, config.GatewayPort);
+            Assert.False(config.UseHttpsConnection);
+            Assert.True(File.Exists(file));
+
+            File.WriteAllText(file, "{\"GatewayIp\":\"127.0.0.1\",\"GatewayPort\":8080,\"LocationName\":\"Lobby\",\"SnapshotInterval\":7}");
+            Assert.Equal(8080, SettingsService.Instance.Config.GatewayPort);
+            Assert.Equal(7, SettingsService.Instance.Config.SnapshotInterval);
+
+            File.WriteAllText(file, "not json");
+            Assert.Equal(60, SettingsService.Instance.Config.ReconnectInterval);
+        }
+
+        [Fact]
+        public void Settings_validation_names_each_bad_value()
+        {
+            var bad = new AppSettings { GatewayIp = " ", GatewayPort = 65536, LocationName = "" };
+            Assert.Equal(3, bad.Validate(new ValidationContext(bad)).Count());
+
+            var good = new AppSettings { GatewayIp = "127.0.0.1", GatewayPort = 65535, LocationName = "Lobby" };
+            Assert.Empty(good.Validate(new ValidationContext(good)));
+        }
+
+        [Fact]
+        public void Gateway_address_follows_scheme_host_and_port_without_trailing_slash()
+        {
+            Assert.Equal("http://127.0.0.1:8080", BaseGatewayUriBuilder.Build(new AppSettings { GatewayIp = "127.0.0.1", GatewayPort = 8080 }));
+            Assert.Equal("https://gw.example.test:8443", BaseGatewayUriBuilder.Build(new AppSettings { GatewayIp = "gw.example.test", GatewayPort = 8443, UseHttpsConnection = true }));
+            Assert.Equal("http://127.0.0.1", BaseGatewayUriBuilder.Build(new AppSettings { GatewayIp = "127.0.0.1", GatewayPort = 0 }));
+        }
+
+        [Fact]
+        public void Local_store_keeps_screens_and_schedules_across_repositories_and_survives_a_damaged_file()
+        {
+            BaseRepository.FilePath = Path.Combine(TestSupport.NewTempFolder(), "data.json");
+            var store = new UnitOfWork();
+
+            var screens = new List<ScreenInfo1>
+            {
+                new ScreenInfo1 { ScreenID = "s1", Name = "Left", ScreenUniqueID = "UID1\\m1", StartOptions = StartOptions.ContinueLast },
+                new ScreenInfo1 { ScreenID = "s2", Name = "Right", ScreenUniqueID = "UID2\\m2" }
+            };
+            store.ScreensRepository.InsertAllScreensAtOnce(ref screens);
+            store.SchedulesRepository.Update(new Schedule { Id = 1, MonitorHandler = "s1" });
+            store.SchedulesRepository.Update(new Schedule { Id = 1, MonitorHandler = "s2" });
+
+            var again = new UnitOfWork();
+            var stored = again.ScreensRepository.GetAllScreensFromDB();
+            Assert.Equal(new[] { "Left", "Right" }, stored.Select(s => s.Name));
+            Assert.Equal(StartOptions.ContinueLast, stored[0].StartOptions);
+            Assert.Equal(60000, stored[0].TimePeriod);
+            Assert.Equal("UID2\\m2", again.ScreensRepository.GetScreenUniqueIDByID("s2"));
+            Assert.Single(again.SchedulesRepository.GetAll());
+            Assert.Single(again.SchedulesRepository.GetByScreen("s2"));
+
+            again.SchedulesRepository.Remove(new Schedule { Id = 1 });
+            Assert.Empty(new UnitOfWork().SchedulesRepository.GetByScreen("s2"));
+
+            File.WriteAllText(BaseRepository.FilePath, "{ broken");
+            Assert.Empty(new UnitOfWork().ScreensRepository.GetAllScreensFromDB());
+        }
+
+        [Fact]
+        public void Schedule_triggers_start_and_stop_an_occurrence_until_it_is_over()
+        {
+            var schedule = new Schedule { Id = 3 };
+            var now = new DateTime(2026, 1, 1, 12, 0, 0);
+
+            var ahead = ScheduleFactory.CreateTriggers(schedule, now.AddHours(1), now.AddHours(2), now);
+            Assert.Equal(TokenEvent.Start, ahead.Item1.TokenEvent);
+            Assert.Equal(now.AddHours(1), ahead.Item1.TriggerTime);
+            Assert.Equal(now.AddHours(2), ahead.Item2.TriggerTime);
+
+            var running = ScheduleFactory.CreateTriggers(schedule, now.AddHours(-1), now.AddHours(1), now);
+            Assert.True(running.Item1.TriggerTime <= now);
+
+            Assert.Null(ScheduleFactory.CreateTriggers(schedule, now.AddHours(-2), now.AddHours(-1), now));
+        }
+    }
+}
