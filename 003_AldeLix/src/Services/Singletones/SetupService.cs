@@ -342,7 +342,8 @@ namespace AldeLix.Services.Singletones
             {
                 MachinePhysicalAddress = PhysicalAddressHelper.GetLocalPhysicalAddress(),
                 MachineName = SettingsService.SettingsService.Instance.Config.LocationName,
-                Screens = screens.ToList().Select(screen =>
+                // The list is kept in IndexByUID order, so a screen's place in it is its number.
+                Screens = screens.ToList().Select((screen, index) =>
                 {
                     var content = screen.ContentManager;
                     var playlist = content?.Playlist;
@@ -350,7 +351,7 @@ namespace AldeLix.Services.Singletones
                     {
                         Image = Capture(screen.ScreenBounds, screen.ImageResolutionWidth, screen.ImageResolutionHeight),
                         ScreenId = screen.ScreenID,
-                        ScreenIndex = screen.IndexByUID,
+                        ScreenIndex = index + 1,
                         ToDecreaseSnapshot = screen.ImageResolutionWidth < 220,
                         ScreenContentMode = content?.ContentMode ?? default(Maw.Domain.Core.Enumerations.ScreenContentMode),
                         ScreenContentStatus = content != null && content.IsContentRunning ? "Running" : "Stopped",
