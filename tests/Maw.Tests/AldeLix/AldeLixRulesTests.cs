@@ -127,20 +127,44 @@ namespace Maw.Tests.AldeLix
         }
 
         [Fact]
-        public void Schedule_triggers_start_and_stop_an_occurrence_until_it_is_over()
+        public void Schedule_triggers_give_the_next_occurrence_not_over_and_none_after_the_recurrence_ends()
         {
-            var schedule = new Schedule { Id = 3 };
-            var now = new DateTime(2026, 1, 1, 12, 0, 0);
+            var now = new DateTime(2026, 1, 7, 12, 0, 0);
+            Tuple<ScheduleTrigger, ScheduleTrigger> Next(ScheduleRecurrence recurrence, int startHours, int endHours, DateTime? until = null)
+            {
+                var schedule = new Schedule { Id = 3, Recurrence = recurrence, Start = now.AddHours(startHours), End = now.AddHours(endHours), RecurrenceEnd = until };
+                return ((ScheduleFactory.RecurringTriggerFactory)ScheduleFactory.Create(schedule)).CreateNextTriggers(schedule, now);
+            }
 
-            var ahead = ScheduleFactory.CreateTriggers(schedule, now.AddHours(1), now.AddHours(2), now);
+            var ahead = Next(ScheduleRecurrence.Once, 1, 2);
             Assert.Equal(TokenEvent.Start, ahead.Item1.TokenEvent);
             Assert.Equal(now.AddHours(1), ahead.Item1.TriggerTime);
             Assert.Equal(now.AddHours(2), ahead.Item2.TriggerTime);
+            Assert.True(Next(ScheduleRecurrence.Once, -1, 1).Item1.TriggerTime <= now);
+            Assert.Null(Next(ScheduleRecurrence.Once, -2, -1));
 
-            var running = ScheduleFactory.CreateTriggers(schedule, now.AddHours(-1), now.AddHours(1), now);
-            Assert.True(running.Item1.TriggerTime <= now);
+            Assert.Equal(now.AddHours(-2).AddDays(1), Next(ScheduleRecurrence.Daily, -2, -1).Item1.TriggerTime);
+            Assert.Equal(now.AddHours(-50).AddDays(7), Next(ScheduleRecurrence.Weekly, -50, -49).Item1.TriggerTime);
+            Assert.Null(Next(ScheduleRecurrence.Daily, -2, -1, now));
+        }
 
-            Assert.Null(ScheduleFactory.CreateTriggers(schedule, now.AddHours(-2), now.AddHours(-1), now));
+        [Fact]
+        public void Playlist_item_becomes_its_program_or_the_player_with_its_media_file()
+        {
+            var file = PointSettingsAt(TestSupport.NewTempFolder());
+            File.WriteAllText(file, "{\"GatewayIp\":\"127.0.0.1\",\"LocationName\":\"Lobby\",\"PotPlayerPath\":\"/usr/bin/player\"}");
+            var screen = new ScreenInfo1 { ScreenID = "s1" };
+
+            var video = global::AldeLix.DraroLio.Util.NativizeApp.Nativize(new PlaylistItem { Id = 4, File = new MediaFile { FileName = "a.mp4", Duration = TimeSpan.FromSeconds(30) } }, screen);
+            Assert.Equal("/usr/bin/player", video.FullPath);
+            Assert.EndsWith("a.mp4\"", video.Parameters);
+            Assert.Equal(TimeSpan.FromSeconds(30), video.TimeDuration);
+            Assert.Equal("s1", video.ScreenID);
+
+            var web = global::AldeLix.DraroLio.Util.NativizeApp.Nativize(new PlaylistItem { Id = 5, FullPath = "/opt/SelraRen.exe", Parameters = "http://x", TimeDuration = TimeSpan.FromMinutes(1), PositionInPlaylist = 2 }, screen);
+            Assert.Equal(new object[] { 5, "http://x", 2 }, new object[] { web.ID, web.Parameters, web.PositionInPlaylist });
+
+            Assert.Null(global::AldeLix.DraroLio.Util.NativizeApp.Nativize(new PlaylistItem { Id = 6 }, screen));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Maw.Domain.Core.Entities;
+using Maw.Domain.Core.Enumerations;
 
 namespace AldeLix.DraroLio.Content_manager.ScheduleFactory
 {
@@ -25,37 +26,58 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory
         Tuple<ScheduleTrigger, ScheduleTrigger> CreateNextTriggers(Schedule schedule);
     }
 
-    /// <summary>
-    /// The trigger factory for a schedule. A schedule runs from its start to its end; the shared
-    /// layer's Schedule carries no start or end yet, so such a schedule has no occurrence and
-    /// the screen drops it.
-    /// </summary>
+    /// <summary>The trigger factory of a schedule's recurrence: once, each day or each week.</summary>
     public static class ScheduleFactory
     {
         public static IScheduleTriggerFactory Create(Schedule schedule)
         {
-            return new OneTimeScheduleTriggerFactory();
-        }
-
-        private class OneTimeScheduleTriggerFactory : IScheduleTriggerFactory
-        {
-            public Tuple<ScheduleTrigger, ScheduleTrigger> CreateNextTriggers(Schedule schedule)
+            switch (schedule.Recurrence)
             {
-                return CreateTriggers(schedule, null, null, DateTime.Now);
+                case ScheduleRecurrence.Daily:
+                    return new RecurringTriggerFactory(TimeSpan.FromDays(1));
+                case ScheduleRecurrence.Weekly:
+                    return new RecurringTriggerFactory(TimeSpan.FromDays(7));
+                default:
+                    return new RecurringTriggerFactory(TimeSpan.Zero);
             }
         }
 
-        /// <summary>
-        /// The triggers of one occurrence from <paramref name="start"/> to <paramref name="end"/>
-        /// seen at <paramref name="now"/>: a start already passed fires at the next tick, so a
-        /// running occurrence starts at once; none once it is over or when it has no times.
-        /// </summary>
-        public static Tuple<ScheduleTrigger, ScheduleTrigger> CreateTriggers(Schedule schedule, DateTime? start, DateTime? end, DateTime now)
+        /// <summary>Occurrences from Start to End, repeated every period (none when zero) until RecurrenceEnd.</summary>
+        public class RecurringTriggerFactory : IScheduleTriggerFactory
         {
-            if (start == null || end == null || end <= start || end <= now) return null;
-            var stop = new ScheduleTrigger { TriggerTime = end.Value, TokenEvent = TokenEvent.Stop, Schedule = schedule };
-            var begin = new ScheduleTrigger { TriggerTime = start.Value, TokenEvent = TokenEvent.Start, Schedule = schedule };
-            return Tuple.Create(begin, stop);
+            private readonly TimeSpan period;
+
+            public RecurringTriggerFactory(TimeSpan period)
+            {
+                this.period = period;
+            }
+
+            public Tuple<ScheduleTrigger, ScheduleTrigger> CreateNextTriggers(Schedule schedule)
+            {
+                return CreateNextTriggers(schedule, DateTime.Now);
+            }
+
+            /// <summary>
+            /// The first occurrence not over at <paramref name="now"/>. A start already passed fires
+            /// at the next tick, so an occurrence under way starts at once.
+            /// </summary>
+            public Tuple<ScheduleTrigger, ScheduleTrigger> CreateNextTriggers(Schedule schedule, DateTime now)
+            {
+                var start = schedule.Start;
+                var end = schedule.End;
+                if (end <= start) return null;
+                if (end <= now && period > TimeSpan.Zero)
+                {
+                    var skipped = (long)Math.Ceiling((now - end).Ticks / (double)period.Ticks);
+                    if (end + TimeSpan.FromTicks(skipped * period.Ticks) <= now) skipped++;
+                    start += TimeSpan.FromTicks(skipped * period.Ticks);
+                    end += TimeSpan.FromTicks(skipped * period.Ticks);
+                }
+                if (end <= now || (schedule.RecurrenceEnd.HasValue && start > schedule.RecurrenceEnd.Value)) return null;
+                return Tuple.Create(
+                    new ScheduleTrigger { TriggerTime = start, TokenEvent = TokenEvent.Start, Schedule = schedule },
+                    new ScheduleTrigger { TriggerTime = end, TokenEvent = TokenEvent.Stop, Schedule = schedule });
+            }
         }
     }
 }
