@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
+using HttpListener = System.Net.HttpListener;
+using HttpListenerContext = System.Net.HttpListenerContext;
+using System.Text;
+using System.Threading.Tasks;
 using System.Reflection;
 using AldeLix.DraroLio.Content_manager.ScheduleFactory;
 using AldeLix.DraroLio.Data_management;
@@ -165,6 +169,69 @@ namespace Maw.Tests.AldeLix
             Assert.Equal(new object[] { 5, "http://x", 2 }, new object[] { web.ID, web.Parameters, web.PositionInPlaylist });
 
             Assert.Null(global::AldeLix.DraroLio.Util.NativizeApp.Nativize(new PlaylistItem { Id = 6 }, screen));
+        }
+
+        /// <summary>A gateway's login and token check on 127.0.0.1: "secret" is the only password, "tok" the only token.</summary>
+        private static HttpListener FakeGateway(int port)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    var body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+                    var path = context.Request.Url.AbsolutePath;
+                    var (code, answer) = path == "/desktopToken"
+                        ? (body.Contains("password=secret") ? (200, "{\"access_token\":\"tok\",\"expires_in\":600}") : (400, "{\"error\":\"unknown_user\"}"))
+                        : context.Request.Headers["Authorization"] == "Bearer tok" ? (200, "true") : (401, "");
+                    var bytes = Encoding.UTF8.GetBytes(answer);
+                    context.Response.StatusCode = code;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public void Login_stores_a_token_the_gateway_accepts_and_reports_refusals_and_an_absent_gateway()
+        {
+            var port = TestSupport.FreePort();
+            var file = PointSettingsAt(TestSupport.NewTempFolder());
+            File.WriteAllText(file, $"{{\"GatewayIp\":\"127.0.0.1\",\"GatewayPort\":{port},\"LocationName\":\"Lobby\"}}");
+            var folder = TestSupport.NewTempFolder();
+            var previous = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            var gateway = FakeGateway(port);
+            try
+            {
+                var refused = AuthenticationManager.Login("admin@example.test", "wrong").Result;
+                Assert.False(refused.Success);
+                Assert.Equal(global::AldeLix.Constants.AuthenticationConstants.ErrorMessages.InvalidUsernameOrPassword, refused.Error);
+                Assert.False(global::AldeLix.Services.Singletones.SetupService.Instance.IsTokenValid());
+
+                var result = AuthenticationManager.Login("admin@example.test", "secret").Result;
+                Assert.True(result.Success);
+                Assert.InRange(result.Token.ExpiresAt, DateTime.Now.AddSeconds(590), DateTime.Now.AddSeconds(610));
+                new TokenManager().RefreshToken(result.Token);
+                Assert.True(global::AldeLix.Services.Singletones.SetupService.Instance.IsTokenValid());
+
+                new TokenManager().RefreshToken(new TokenModel { AccessToken = "revoked", ExpiresAt = DateTime.Now.AddMinutes(5) });
+                Assert.False(global::AldeLix.Services.Singletones.SetupService.Instance.IsTokenValid());
+
+                gateway.Stop();
+                var absent = AuthenticationManager.Login("admin@example.test", "secret").Result;
+                Assert.Equal(global::AldeLix.Constants.AuthenticationConstants.ErrorMessages.ServerIsNotAvailable, absent.Error);
+            }
+            finally
+            {
+                gateway.Close();
+                Directory.SetCurrentDirectory(previous);
+            }
         }
     }
 }
