@@ -2,6 +2,14 @@
 # Builds every part and runs all tests under Mono. Usage: bash test.sh [xunit.console options]
 set -euo pipefail
 cd "$(dirname "$0")"
+# WinForms tests need a display: start a virtual one when there is none, and stop it at the end.
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:99
+  if [ ! -e /tmp/.X99-lock ]; then
+    Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+    trap "kill $!" EXIT
+  fi
+fi
 dotnet build Maw.sln -nologo -v:q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

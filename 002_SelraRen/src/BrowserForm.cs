@@ -24,6 +24,7 @@ namespace SelraRen
         private Screen currentScreen;
         private TableLayoutPanel panel;
         private List<ChromiumWebBrowser> browsersList = new List<ChromiumWebBrowser>();
+        private bool closing;
 
         /// <summary>
         /// Builds one browser pane per comma-separated entry and fills the working area of the
@@ -93,6 +94,9 @@ namespace SelraRen
         /// <param name="e"></param>
         private void Browser_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // Mono's Application.Exit closes this form again; the guard stops the recursion.
+            if (closing) return;
+            closing = true;
             //Closing Application (So that the Chromium Web Browser will be closed)
             Application.Exit();
         }
@@ -113,7 +117,7 @@ namespace SelraRen
                     if (prevLastFileWrite < lastFileWrite)
                     {
                         prevLastFileWrite = lastFileWrite;
-                        var splittedUrls = File.ReadAllText(filePath).Split(',');
+                        var splittedUrls = File.ReadAllText(filePath).TrimEnd().Split(',');
                         RefreshBrowser(splittedUrls);
                         this.Text = $"{string.Join(",", splittedUrls)} {file} {" - ZENLELIN Chrome Launcher"}";
                     }
