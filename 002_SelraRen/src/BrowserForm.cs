@@ -46,6 +46,7 @@ namespace SelraRen
                 //FormBorder removed
                 FormBorderStyle = FormBorderStyle.None;
                 //Change it according to Multiple Screen Setting
+                StartPosition = FormStartPosition.Manual;
                 Size = currentScreen.WorkingArea.Size;
                 Location = currentScreen.WorkingArea.Location;
 

@@ -18,7 +18,7 @@ namespace CefSharp
         public string CachePath { get; set; }
     }
 
-    /// <summary>Process-wide start: creates the cache folder, once.</summary>
+    /// <summary>Process-wide start, once: makes the cache folder.</summary>
     public static class Cef
     {
         public static bool IsInitialized { get; private set; }
@@ -27,8 +27,15 @@ namespace CefSharp
         {
             if (IsInitialized)
                 throw new InvalidOperationException("Cef can only be initialized once per process.");
-            if (!string.IsNullOrEmpty(settings.CachePath))
-                Directory.CreateDirectory(settings.CachePath);
+            try
+            {
+                if (!string.IsNullOrEmpty(settings.CachePath))
+                    Directory.CreateDirectory(settings.CachePath);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // As the engine does, a cache folder that cannot be made leaves the cache in memory.
+            }
             return IsInitialized = true;
         }
     }
