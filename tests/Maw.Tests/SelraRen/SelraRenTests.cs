@@ -111,7 +111,7 @@ namespace Maw.Tests.SelraRen
                     for (int i = 0; i < 200 && !(File.Exists(log) && File.ReadAllText(log).Contains("ERROR")); i++)
                         Thread.Sleep(50);
                     Assert.Contains("ERROR SelraRen.Program - Web site URL parameter is missing.", File.ReadAllText(log));
-                    // The message box waits for the user; no browser form follows it.
+                    // The message box waits for the user.
                     Assert.False(process.WaitForExit(1000));
                 }
                 finally { process.Kill(); }
