@@ -52,11 +52,7 @@ namespace CefSharp
         void SetZoomLevel(double zoomLevel);
     }
 
-    public interface IWebBrowser
-    {
-        string Address { get; }
-        void Load(string url);
-    }
+    public interface IWebBrowser { }
 
     public interface IKeyboardHandler
     {
@@ -68,8 +64,7 @@ namespace CefSharp
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IBrowser browser, string url) { Browser = browser; Url = url; }
+        public FrameLoadEndEventArgs(IBrowser browser) { Browser = browser; }
         public IBrowser Browser { get; }
-        public string Url { get; }
     }
 }

@@ -35,7 +35,7 @@ namespace CefSharp.WinForms
 
         public void ExecuteScriptAsync(string script) { }
 
-        void Loaded() => FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(browser, Address));
+        void Loaded() => FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(browser));
 
         protected override void OnHandleCreated(EventArgs e)
         {
