@@ -76,6 +76,53 @@ namespace Maw.Tests.Gateway
                 Assert.Equal(web.ConnectionId, fetchLocalData.Task.Result);
             }
         }
+        [Fact]
+        public async Task SnapshotPostedReachesTheScreensViewersAndIsServedAsJpeg()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, desktopHub) = await ConnectAsync(token);
+            var (web, webHub) = await ConnectAsync(token);
+            using (desktop)
+            using (web)
+            {
+                await desktopHub.Invoke("RegisterToDesktopMachineGroup", NewMachine("0a0b0c0d0e0f"));
+                var frame = new TaskCompletionSource<JObject>();
+                webHub.On<JObject>("GetServerUpdate", f => frame.TrySetResult(f));
+                var fetchMachineData = new TaskCompletionSource<string>();
+                desktopHub.On<string>("FetchMachineData", id => fetchMachineData.TrySetResult(id));
+                await webHub.Invoke("RegisterToWebMonitorGroup", "65539", "0a0b0c0d0e0f");
+
+                string image;
+                using (var bitmap = new Bitmap(4, 3))
+                using (var stream = new MemoryStream())
+                {
+                    bitmap.Save(stream, ImageFormat.Png);
+                    image = Convert.ToBase64String(stream.ToArray());
+                }
+                var posted = await _gateway.SendAsync(HttpMethod.Post, "ImageCache/Post", token, new
+                {
+                    MachinePhysicalAddress = "0a0b0c0d0e0f", MachineName = "Lobby",
+                    Screens = new[] { new { Image = image, ScreenId = "65539", ScreenIndex = 1, IsPrimary = true } },
+                });
+                Assert.Equal(200, posted.Status);
+                Assert.True(await Task.WhenAny(frame.Task, Task.Delay(Wait)) == frame.Task, "GetServerUpdate not received");
+                Assert.Equal("65539", (string)frame.Task.Result["MonitorHandler"]);
+                string url = (string)frame.Task.Result["ImageUrl"];
+                Assert.StartsWith("/ImageCache/Get?key=0a0b0c0d0e0f_65539&v=", url);
+
+                var response = await _gateway.Client.GetAsync(url.TrimStart('/'));
+                Assert.Equal("image/jpg", response.Content.Headers.ContentType.MediaType);
+                using (var served = new Bitmap(await response.Content.ReadAsStreamAsync()))
+                    Assert.Equal(new Size(4, 3), served.Size);
+                Assert.Empty(await _gateway.Client.GetByteArrayAsync("ImageCache/Get?key=unknown"));
+
+                // The machine has posted lately, so it counts as active: the web trigger reaches it.
+                await webHub.Invoke("TriggerFetchingMachineData");
+                Assert.True(await Task.WhenAny(fetchMachineData.Task, Task.Delay(Wait)) == fetchMachineData.Task, "FetchMachineData not received");
+                Assert.Equal(web.ConnectionId, fetchMachineData.Task.Result);
+            }
+        }
+
         /// <summary>Connects an agent of the administrator and registers its machine; returns it with a queue of the server calls it listens to.</summary>
         private async Task<(HubConnection Connection, IHubProxy Proxy)> RegisterDesktopAsync(string address, string token)
         {
