@@ -54,6 +54,7 @@ CREATE TABLE IF NOT EXISTS "Machines" (
     "Version" text,
     "LocationName" text,
     "IsActive" boolean NOT NULL DEFAULT true,
+    "ShowPrimary" boolean NOT NULL DEFAULT true,
     "LastConnected" timestamp NOT NULL DEFAULT now()
 );
 
@@ -76,6 +77,12 @@ CREATE TABLE IF NOT EXISTS "MachineSchedules" (
     "PhysicalAddress" varchar(12) PRIMARY KEY REFERENCES "Machines" ("PhysicalAddress") ON DELETE CASCADE,
     "Schedule" text NOT NULL,
     "Updated" timestamp NOT NULL DEFAULT now()
+);
+
+-- The location (a machine's location name) each user works at.
+CREATE TABLE IF NOT EXISTS "UserLocations" (
+    "UserId" varchar(128) PRIMARY KEY REFERENCES "AspNetUsers" ("Id") ON DELETE CASCADE,
+    "LocationName" text NOT NULL
 );
 
 -- Errors that the agents report.

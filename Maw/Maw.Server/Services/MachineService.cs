@@ -74,11 +74,26 @@ namespace Maw.Services
                     "SELECT COALESCE(\"LocationName\", \"Title\") FROM \"Machines\" WHERE \"PhysicalAddress\" = @physicalAddress", new { physicalAddress });
         }
 
-        public Task UpdateMachineShowPrimaryFlagAsync(MachineShowPrimaryFlagViewModel model) => throw new System.NotImplementedException();
+        public async Task UpdateMachineShowPrimaryFlagAsync(MachineShowPrimaryFlagViewModel model)
+        {
+            using (var db = new ApplicationDbContext())
+                await db.Database.Connection.ExecuteAsync("UPDATE \"Machines\" SET \"ShowPrimary\" = @ShowPrimary WHERE \"PhysicalAddress\" = @PhysicalAddress", model);
+        }
 
-        public Task SetUserLocationAsync(UpdateUserLocationViewModel model) => throw new System.NotImplementedException();
+        public async Task SetUserLocationAsync(UpdateUserLocationViewModel model)
+        {
+            using (var db = new ApplicationDbContext())
+                await db.Database.Connection.ExecuteAsync(
+                    "INSERT INTO \"UserLocations\" (\"UserId\", \"LocationName\") VALUES (@userId, @LocationName) " +
+                    "ON CONFLICT (\"UserId\") DO UPDATE SET \"LocationName\" = EXCLUDED.\"LocationName\"",
+                    new { userId = string.IsNullOrEmpty(model.UserId) ? _currentUser.UserId.Value : model.UserId, model.LocationName });
+        }
 
-        public Task<object> GetUserLocationAsync(string userId) => throw new System.NotImplementedException();
+        public async Task<object> GetUserLocationAsync(string userId)
+        {
+            using (var db = new ApplicationDbContext())
+                return await db.Database.Connection.QueryFirstOrDefaultAsync<string>("SELECT \"LocationName\" FROM \"UserLocations\" WHERE \"UserId\" = @userId", new { userId });
+        }
 
         public Task StopAllPlaylists(string physicalAddress) => _sender.SendToGroupsAsync(new[] { physicalAddress }, SignalRApiConstants.StopAllContent);
 

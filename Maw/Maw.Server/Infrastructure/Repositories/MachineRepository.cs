@@ -11,7 +11,7 @@ namespace Maw.Infrastructure.Repositories
     /// <summary>The machines table with each machine's monitors. A user may reach a machine of a user of their company.</summary>
     public class MachineRepository : IMachineRepository
     {
-        private const string MachineColumns = "m.\"PhysicalAddress\", m.\"UserId\", m.\"Version\", m.\"Title\"";
+        private const string MachineColumns = "m.\"PhysicalAddress\", m.\"UserId\", m.\"Version\", m.\"Title\", m.\"ShowPrimary\"";
 
         public async Task<Machine> GetOneAsync(string physicalAddress)
         {

@@ -15,6 +15,9 @@ namespace Maw.Domain.Core.Entities
 
         public string Title { get; set; }
 
+        /// <summary>Whether the primary screen is shown among the machine's screens.</summary>
+        public bool ShowPrimary { get; set; }
+
         public List<Monitor> Monitors { get; set; }
     }
 }

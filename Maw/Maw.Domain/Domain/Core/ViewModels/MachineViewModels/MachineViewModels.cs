@@ -5,12 +5,20 @@ namespace Maw.Domain.Core.ViewModels.MachineViewModels
 {
     // Request bodies read by the machine and client services.
 
+    /// <summary>Whether the machine's primary screen is shown among its screens.</summary>
     public class MachineShowPrimaryFlagViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public bool ShowPrimary { get; set; }
     }
 
+    /// <summary>The location (a machine's location name) a user works at; the caller when UserId is empty.</summary>
     public class UpdateUserLocationViewModel
     {
+        public string UserId { get; set; }
+
+        public string LocationName { get; set; }
     }
 
     /// <summary>What an agent reports about its machine (the web caller asked for it through the hub).</summary>
