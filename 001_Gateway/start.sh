@@ -1,17 +1,18 @@
 #!/usr/bin/env bash
 # Starts the Gateway on 127.0.0.1: PostgreSQL (Debian's cluster), the database and its schema, then
 # fastcgi-mono-server4 behind nginx. Build first (dotnet build Maw.sln).
-#   bash 001_Gateway/start.sh [--port 8080] [--database maw]      start; prints the URL
+#   bash 001_Gateway/start.sh [--port 8080] [--database maw] [--fcgi-port <port+1000>]   start; prints the URL
 #   bash 001_Gateway/start.sh stop [--port 8080]                   stop
 # Run as root on a bare machine (it starts the PostgreSQL cluster); the run folder is /tmp/maw-gateway-<port>.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-action=start; port=8080; database=maw
+action=start; port=8080; database=maw; fcgi_port=
 while [ $# -gt 0 ]; do
   case "$1" in
     stop) action=stop ;;
     --port) port=$2; shift ;;
     --database) database=$2; shift ;;
+    --fcgi-port) fcgi_port=$2; shift ;;
     *) echo "unknown argument $1" >&2; exit 2 ;;
   esac
   shift
@@ -37,7 +38,7 @@ PGPASSWORD=maw PGOPTIONS="--client-min-messages=warning" psql -h 127.0.0.1 -U ma
 mkdir -p "$run/root" "$run/tmp"
 for item in bin Views Global.asax; do ln -sfn "$here/src/$item" "$run/root/$item"; done
 sed "s|Database=maw;|Database=$database;|" "$here/src/Web.config" > "$run/root/Web.config"
-fcgi_port=$((port + 1000))
+fcgi_port=${fcgi_port:-$((port + 1000))}
 sed -e "s|@RUN@|$run|g" -e "s|@ROOT@|$run/root|g" -e "s|@PORT@|$port|g" -e "s|@FCGI_PORT@|$fcgi_port|g" \
   "$here/nginx/gateway.conf" > "$run/nginx.conf"
 

@@ -34,7 +34,7 @@ namespace Maw.Tests.Gateway
             Database = "maw_test_" + Guid.NewGuid().ToString("N").Substring(0, 12);
             ConnectionString = $"Host=127.0.0.1;Port=5432;Database={Database};Username=maw;Password=maw";
             RunFolder = "/tmp/maw-gateway-" + Port;
-            var (exitCode, output) = TestSupport.Run("bash", $"{_script} --port {Port} --database {Database}", 180000);
+            var (exitCode, output) = TestSupport.Run("bash", $"{_script} --port {Port} --database {Database} --fcgi-port {TestSupport.FreePort()}", 180000);
             if (exitCode != 0) throw new InvalidOperationException("start.sh failed: " + output);
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(120) };
             using (var db = new ApplicationDbContext(ConnectionString))
