@@ -20,7 +20,8 @@ namespace Maw.Services
     /// <summary>
     /// Accounts through ASP.NET Identity: the caller's own profile and password, and the administrator's management of
     /// the users of the company. A change that ends earlier logins (e-mail, role, status, deletion) stamps
-    /// LastReloginAffectingUpdate; deletion only deactivates the user. Refusals surface as ArgumentException (400).
+    /// LastReloginAffectingUpdate; deletion only deactivates the user. A registered user gets the code that confirms
+    /// the e-mail address by e-mail. Refusals surface as ArgumentException (400).
     /// </summary>
     public class AccountService : IAccountService
     {
@@ -45,7 +46,6 @@ namespace Maw.Services
             {
                 UserName = model.Email,
                 Email = model.Email,
-                EmailConfirmed = true,
                 FirstName = model.FirstName,
                 LastName = model.LastName,
                 CompanyId = _currentUser.CompanyId,
@@ -57,6 +57,8 @@ namespace Maw.Services
             };
             Check(await _userManager.CreateAsync(user, model.Password));
             Check(await _userManager.AddToRoleAsync(user.Id, role.Name));
+            string code = await _userManager.GenerateEmailConfirmationTokenAsync(user.Id);
+            await _userManager.SendEmailAsync(user.Id, "Confirm your e-mail address", $"Your user id: {user.Id}\nThe code to confirm your e-mail address: {code}");
             return await DisplayAsync(user);
         }
 

@@ -91,6 +91,10 @@ namespace Maw.Tests.Gateway
             Assert.Equal(200, registered.Status);
             string id = (string)registered.Body["Id"];
             Assert.Equal(_gateway.CompanyId, (int)registered.Body["CompanyId"]);
+            string code = Regex.Match(_gateway.LastMailBody(), @"address: (\S+)").Groups[1].Value;
+            Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Post, "api/Account/ConfirmEmail", null, new { UserId = id, Code = code + "x" })).Status);
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Account/ConfirmEmail", null, new { UserId = id, Code = code })).Status);
+            Assert.True(_gateway.Scalar<bool>("SELECT \"EmailConfirmed\" FROM \"AspNetUsers\" WHERE \"Id\" = @id", new { id }));
 
             var updated = await _gateway.SendAsync(HttpMethod.Put, "api/Admin/AccountManagement/UpdateUser", admin,
                 new { Id = id, Email = "jane@acme.test", FirstName = "Jane", LastName = "Doe", RoleId = ((int)UserRole.PdfAssigner).ToString() });

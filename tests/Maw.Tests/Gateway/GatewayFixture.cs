@@ -81,6 +81,12 @@ namespace Maw.Tests.Gateway
                 db.Database.Connection.Execute(sql, parameters);
         }
 
+        public T Scalar<T>(string sql, object parameters)
+        {
+            using (var db = new ApplicationDbContext(ConnectionString))
+                return db.Database.Connection.ExecuteScalar<T>(sql, parameters);
+        }
+
         /// <summary>Posts the password grant to a token endpoint; returns the status and the JSON answer.</summary>
         public async Task<(int Status, JObject Body)> TokenAsync(string endpoint, string email, string password)
         {
