@@ -2,20 +2,20 @@
 # Builds every part and runs all tests under Mono. Usage: bash test.sh [xunit.console options]
 set -euo pipefail
 cd "$(dirname "$0")"
-# WinForms tests need a display: start a virtual one when there is none, and stop it at the end.
+# WinForms tests need a display: start a private virtual one when there is none, and stop it at the end.
 if [ -z "${DISPLAY:-}" ]; then
-  export DISPLAY=:99
-  if [ ! -e /tmp/.X99-lock ]; then
-    Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
-    trap "kill $!" EXIT
-  fi
+  displayfile=$(mktemp)
+  Xvfb -displayfd 1 -screen 0 1280x1024x24 -nolisten tcp >"$displayfile" 2>/dev/null &
+  trap "kill $!" EXIT
+  for _ in $(seq 100); do [ -s "$displayfile" ] && break; sleep 0.1; done
+  export DISPLAY=:$(head -1 "$displayfile")
 fi
 dotnet build Maw.sln -nologo -v:q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
 set +e
-mono "$runner" tests/Maw.Tests/bin/Debug/net48/Maw.Tests.dll -noappdomain -parallel none "$@" | tee "$log"
+timeout 2400 mono "$runner" tests/Maw.Tests/bin/Debug/net48/Maw.Tests.dll -noappdomain -parallel none "$@" | tee "$log"
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed.
