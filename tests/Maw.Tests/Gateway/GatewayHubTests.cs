@@ -164,6 +164,13 @@ namespace Maw.Tests.Gateway
                 Assert.Equal(200, posted.Status);
                 Assert.Equal("LOBBY-PC", (string)(await Received(machineData, "MachineDataFetched"))["MachineName"]);
 
+                // The agent's update progress reaches the users who see the machine.
+                var progress = new TaskCompletionSource<string>();
+                webHub.On<string, int>("ClientUpdatePercentage", (mac, percentage) => progress.TrySetResult(mac + " " + percentage));
+                await webHub.Invoke("RegisterToWebUserGroup");
+                await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/notify-web-client-with-update-percentage?macAddress=1a2b3c4d5e6f&percentage=40", token);
+                Assert.Equal("1a2b3c4d5e6f 40", await Received(progress, "ClientUpdatePercentage"));
+
                 var all = await _gateway.SendAsync(HttpMethod.Get, "api/Client/ClientService/GetData", token);
                 Assert.Equal("Hall", (string)all.Body.Single(m => (string)m["PhysicalAddress"] == "1a2b3c4d5e6f")["LocationName"]);
             }
