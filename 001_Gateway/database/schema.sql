@@ -44,3 +44,21 @@ CREATE TABLE IF NOT EXISTS "AspNetUserRoles" (
 -- The roles the code names; their ids are the UserRole values.
 INSERT INTO "AspNetRoles" ("Id", "Name") VALUES ('1', 'Administrator'), ('2', 'Editor'), ('3', 'PDF Assigner')
 ON CONFLICT DO NOTHING;
+
+-- Launchers of a company: generic (no machine) or local to one machine; their settings per playlist item.
+CREATE TABLE IF NOT EXISTS "Launchers" (
+    "Id" serial PRIMARY KEY,
+    "CompanyId" integer NOT NULL REFERENCES "Companies" ("Id") ON DELETE CASCADE,
+    "LauncherTitle" text NOT NULL,
+    "LauncherPath" text,
+    "ImageFileName" text,
+    "MachinePhysicalAddress" varchar(12)
+);
+
+CREATE TABLE IF NOT EXISTS "LauncherFeatures" (
+    "LauncherId" integer NOT NULL REFERENCES "Launchers" ("Id") ON DELETE CASCADE,
+    "PlaylistItemId" integer NOT NULL,
+    "Name" text NOT NULL,
+    "Value" text,
+    PRIMARY KEY ("LauncherId", "PlaylistItemId", "Name")
+);

@@ -85,6 +85,12 @@ namespace Gateway
             builder.RegisterType<AccountService>().As<IAccountService>().InstancePerRequest();
             builder.RegisterType<UserDapperService>().As<IUserDapperService>();
             builder.RegisterType<UserRepository>().As<IUserRepository>();
+
+            // backups, launchers, companies, licences, walls, ADB (issue 9)
+            builder.RegisterType<Gateway.Hubs.Realtime.RealTimeSender>().As<Maw.Infrastructure.Interfaces.RealTimeInteraction.IRealTimeSender>();
+            builder.RegisterType<BackupService>().As<IBackupService>().InstancePerRequest();
+            builder.RegisterType<LauncherService>().As<ILauncherService>().InstancePerRequest();
+            builder.RegisterType<CompanyService>().As<ICompanyService>().InstancePerRequest();
         }
     }
 }

@@ -9,11 +9,9 @@ using Maw.Services.Interfaces.Walls;
 using Maw.Services.Interfaces.Security;
 using static Gateway.MappingProfiles.EntityToViewModelMappingProfile;
 using Maw.Domain.Core;
-using Microsoft.AspNetCore.SignalR;
 using System;
 using Gateway.Hubs;
 using Maw.Domain.Core.Entities;
-using Maw.Domain.Core.ViewModels.UserViewModels;
 using Gateway.Hubs.Realtime;
 
 namespace Gateway.Controllers.ApiControllers

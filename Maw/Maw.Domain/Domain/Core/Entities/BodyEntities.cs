@@ -7,10 +7,28 @@ namespace Maw.Domain.Core.Entities
         public int Id { get; set; }
 
         public string LauncherTitle { get; set; }
+
+        /// <summary>The program the desktop starts.</summary>
+        public string LauncherPath { get; set; }
+
+        public string ImageFileName { get; set; }
+
+        /// <summary>Set for a machine's local launcher; empty for a generic one.</summary>
+        public string MachinePhysicalAddress { get; set; }
+
+        public int CompanyId { get; set; }
     }
 
+    /// <summary>A named setting of a launcher for one playlist item.</summary>
     public class LauncherFeature
     {
+        public int LauncherId { get; set; }
+
+        public int PlaylistItemId { get; set; }
+
+        public string Name { get; set; }
+
+        public string Value { get; set; }
     }
 
     public class UserPlaylistRelation

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using Ionic.Zip;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Maw.Tests.Gateway
+{
+    /// <summary>Backups, launchers, licences and utilities, through HTTP against the running Gateway.</summary>
+    public class GatewayAdminTests : IClassFixture<GatewayFixture>
+    {
+        private readonly GatewayFixture _gateway;
+
+        public GatewayAdminTests(GatewayFixture gateway)
+        {
+            _gateway = gateway;
+        }
+
+        private async Task<(int Status, byte[] Body, HttpResponseMessage Response)> SendFileAsync(
+            HttpMethod method, string path, string token, byte[] file = null, string fileName = null, string launcherId = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            request.Headers.Add("Authorization", "Bearer " + token);
+            if (file != null)
+            {
+                var form = new MultipartFormDataContent();
+                form.Add(new ByteArrayContent(file), "file", fileName);
+                if (launcherId != null) form.Add(new StringContent(launcherId), "launcherId");
+                request.Content = form;
+            }
+            var response = await _gateway.Client.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadAsByteArrayAsync(), response);
+        }
+
+        private async Task<JArray> LaunchersAsync(string token, string which = "GetAll") =>
+            (JArray)(await _gateway.SendAsync(HttpMethod.Get, "api/Utils/Launchers/" + which, token)).Body;
+
+        [Fact]
+        public async Task AdministratorKeepsLaunchersWithImagesAndFeatures()
+        {
+            string admin = await _gateway.AccessTokenAsync("admin@acme.test");
+            var generic = await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherTitle = "Browser", LauncherPath = "chrome.exe" });
+            Assert.Equal(200, generic.Status);
+            int id = (int)generic.Body["Id"];
+            var local = await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherTitle = "Player", MachinePhysicalAddress = "0A1B2C3D4E5F" });
+            Assert.Equal("Browser 2", (string)(await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { Id = id, LauncherTitle = "Browser 2" })).Body["LauncherTitle"]);
+            Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherPath = "x.exe" })).Status);
+            Assert.Equal(410, (await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { Id = 99999, LauncherTitle = "Nobody's" })).Status);
+
+            Assert.Contains(await LaunchersAsync(admin, "GetAllGeneric"), l => (int)l["Id"] == id);
+            Assert.DoesNotContain(await LaunchersAsync(admin, "GetAllLocal"), l => (int)l["Id"] == id);
+            Assert.Equal(new[] { "Player" }, (await LaunchersAsync(admin, "GetLocalByMachine/0A1B2C3D4E5F")).Select(l => (string)l["LauncherTitle"]).ToArray());
+
+            var image = await SendFileAsync(HttpMethod.Post, "api/Admin/Launchers/UploadLauncherImage", admin, new byte[] { 1, 2, 3 }, "logo.PNG", id.ToString());
+            Assert.Equal(200, image.Status);
+            string fileName = JToken.Parse(System.Text.Encoding.UTF8.GetString(image.Body)).ToString();
+            Assert.EndsWith(".png", fileName);
+            Assert.Equal(new byte[] { 1, 2, 3 }, await _gateway.Client.GetByteArrayAsync("Images/Launchers/" + fileName));
+            Assert.Equal(fileName, (string)(await LaunchersAsync(admin)).Single(l => (int)l["Id"] == id)["ImageFileName"]);
+            Assert.Equal("default.png", (string)(await _gateway.SendAsync(HttpMethod.Post, $"api/Admin/Launchers/SetDefaultLauncherImage/{id}", admin)).Body);
+            Assert.Equal(404, (int)(await _gateway.Client.GetAsync("Images/Launchers/" + fileName)).StatusCode);
+
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Utils/Launchers/set-features-to-launcher", admin, new { LauncherId = id, PlaylistItemId = 7, Name = "Url", Value = "a" })).Status);
+            await _gateway.SendAsync(HttpMethod.Post, "api/Utils/Launchers/set-features-to-launcher", admin, new { LauncherId = id, PlaylistItemId = 7, Name = "Url", Value = "b" });
+            var features = (await _gateway.SendAsync(HttpMethod.Get, $"api/Utils/Launchers/get-launcher-features/{id}/7", admin)).Body;
+            Assert.Equal("b", (string)features.Single()["Value"]);
+
+            string editor = _gateway.CreateUser("launch-editor@acme.test", "Editor");
+            Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Delete, $"api/Admin/Launchers/DeleteLauncher/{id}", await _gateway.AccessTokenAsync("launch-editor@acme.test"))).Status);
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Delete, $"api/Admin/Launchers/DeleteLauncher/{id}", admin)).Status);
+            Assert.DoesNotContain(await LaunchersAsync(admin), l => (int)l["Id"] == id);
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Delete, $"api/Admin/Launchers/DeleteLauncher/{(int)local.Body["Id"]}", admin)).Status);
+        }
+
+        [Fact]
+        public async Task BackupWithMediaComesBackOnImportAndNeedsItsPassword()
+        {
+            string admin = await _gateway.AccessTokenAsync("admin@acme.test");
+            int kept = (int)(await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherTitle = "Kept" })).Body["Id"];
+            var upload = await SendFileAsync(HttpMethod.Post, "api/Admin/Launchers/UploadLauncherImage", admin, new byte[] { 9, 8, 7 }, "kept.png", kept.ToString());
+            string image = JToken.Parse(System.Text.Encoding.UTF8.GetString(upload.Body)).ToString();
+
+            var export = await SendFileAsync(HttpMethod.Get, "api/Admin/backups?isMediaIncluded=true&password=S3cret", admin);
+            Assert.Equal(200, export.Status);
+            Assert.Equal("attachment", export.Response.Content.Headers.ContentDisposition.DispositionType);
+            using (var zip = ZipFile.Read(new MemoryStream(export.Body)))
+            {
+                Assert.Contains(zip, e => e.FileName == "data/Launchers.csv" && e.Encryption == EncryptionAlgorithm.WinZipAes256);
+                Assert.Contains(zip, e => e.FileName == "media/Images/Launchers/" + image);
+                Assert.Throws<BadPasswordException>(() => zip["data/Launchers.csv"].ExtractWithPassword(new MemoryStream(), "wrong"));
+            }
+
+            // the data changes after the export
+            await _gateway.SendAsync(HttpMethod.Delete, $"api/Admin/Launchers/DeleteLauncher/{kept}", admin);
+            await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherTitle = "Later" });
+
+            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup?password=wrong", admin, export.Body, "b.zip")).Status);
+            Assert.Contains(await LaunchersAsync(admin), l => (string)l["LauncherTitle"] == "Later");
+            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup?password=S3cret", admin)).Status);
+
+            Assert.Equal(200, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup?password=S3cret", admin, export.Body, "b.zip")).Status);
+            var launchers = await LaunchersAsync(admin);
+            Assert.Contains(launchers, l => (int)l["Id"] == kept && (string)l["ImageFileName"] == image);
+            Assert.DoesNotContain(launchers, l => (string)l["LauncherTitle"] == "Later");
+            Assert.Equal(new byte[] { 9, 8, 7 }, await _gateway.Client.GetByteArrayAsync("Images/Launchers/" + image));
+            // the sequences moved past the restored rows, and the caller's token still holds
+            Assert.NotEqual(kept, (int)(await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherTitle = "New" })).Body["Id"]);
+
+            string folder = Path.Combine(_gateway.RunFolder, "root", "App_Data", "Backups");
+            Assert.NotEmpty(Directory.GetFiles(folder));
+            Assert.Equal(200, (await SendFileAsync(HttpMethod.Delete, "api/Admin/backups", admin)).Status);
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+    }
+}
