@@ -91,6 +91,8 @@ namespace Gateway
             builder.RegisterType<BackupService>().As<IBackupService>().InstancePerRequest();
             builder.RegisterType<LauncherService>().As<ILauncherService>().InstancePerRequest();
             builder.RegisterType<CompanyService>().As<ICompanyService>().InstancePerRequest();
+            builder.RegisterType<LicenseService>().As<ILicenseService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.OSBaseLicenseService>().As<Maw.Services.Interfaces.Walls.IOSBaseLicenseService>().InstancePerRequest();
         }
     }
 }

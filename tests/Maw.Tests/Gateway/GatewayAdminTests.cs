@@ -24,7 +24,7 @@ namespace Maw.Tests.Gateway
             HttpMethod method, string path, string token, byte[] file = null, string fileName = null, string launcherId = null)
         {
             var request = new HttpRequestMessage(method, path);
-            request.Headers.Add("Authorization", "Bearer " + token);
+            if (token != null) request.Headers.Add("Authorization", "Bearer " + token);
             if (file != null)
             {
                 var form = new MultipartFormDataContent();
@@ -115,5 +115,54 @@ namespace Maw.Tests.Gateway
             Assert.Equal(200, (await SendFileAsync(HttpMethod.Delete, "api/Admin/backups", admin)).Status);
             Assert.Empty(Directory.GetFiles(folder));
         }
-    }
+    
+        [Fact]
+        public async Task LicenceStaysWithTheTrialAndEveryActivationIsRefused()
+        {
+            string admin = await _gateway.AccessTokenAsync("admin@acme.test");
+            // the trial start that the installer records on this machine decides; no activation is ever granted
+            DateTime? start = Maw.Common.Licensing.LicenseManager.GetStartDate(Maw.Common.Domain.Enums.Licensing.SoftwareTypes.Maw);
+            bool restricted = start == null || DateTime.UtcNow >= start.Value.AddDays(30);
+            var status = (await _gateway.SendAsync(HttpMethod.Get, "api/licenses/status", admin)).Body;
+            Assert.False((bool)status["IsLicensed"]);
+            Assert.Equal(restricted, (bool)status["IsEvaluationRestricted"]);
+            Assert.Equal(restricted, !(await _gateway.SendAsync(HttpMethod.Get, "api/licenses/allowed-features", admin)).Body.Any());
+            Assert.False((bool)(await _gateway.SendAsync(HttpMethod.Get, "api/licenses/info", admin)).Body["IsLicensed"]);
+            Assert.Equal(401, (await _gateway.SendAsync(HttpMethod.Get, "api/licenses/status", null)).Status);
+
+            Assert.False((bool)(await _gateway.SendAsync(HttpMethod.Post, "api/licenses/activate?licenseKey=AAAA-BBBB-CCCC", admin)).Body);
+            Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Post, "api/licenses/activate?licenseKey=", admin)).Status);
+            var anonymous = await SendFileAsync(HttpMethod.Post, "api/licenses/activate-file", null, new byte[] { 60, 76, 62 }, "licence.xml");
+            Assert.Equal("false", System.Text.Encoding.UTF8.GetString(anonymous.Body));
+            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/licenses/activate-file", null)).Status);
+            Assert.False((bool)(await _gateway.SendAsync(HttpMethod.Get, "api/licenses/status", admin)).Body["IsLicensed"]);
+
+            var request = await _gateway.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "api/licenses/request")
+            {
+                Headers = { { "Authorization", "Bearer " + admin } },
+                Content = new StringContent("{\"CompanyName\":\"Acme\",\"Email\":\"admin@acme.test\"}", System.Text.Encoding.UTF8, "application/json"),
+            });
+            Assert.Equal("LicenseRequest.xml", request.Content.Headers.ContentDisposition.FileName);
+            var xml = System.Xml.Linq.XDocument.Parse(await request.Content.ReadAsStringAsync());
+            Assert.Equal("Acme", (string)xml.Root.Element("CompanyName"));
+            Assert.False(string.IsNullOrEmpty((string)xml.Root.Element("ServerId")));
+        }
+
+        [Fact]
+        public async Task DesktopsOSBaseKeysComeBackAsTheFileItActivates()
+        {
+            string desktop = (string)(await _gateway.TokenAsync("desktopToken", "admin@acme.test", GatewayFixture.Password)).Body["access_token"];
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Get, "api/licenses/generate-osbase-license-keys/0A1B2C3D4E5F", desktop)).Status);
+            Assert.Equal(410, (await _gateway.SendAsync(HttpMethod.Post, "api/licenses/activate-osbase-license/0A1B2C3D4E5F", desktop)).Status);
+            var posted = await _gateway.SendAsync(HttpMethod.Post, "api/licenses/generate-osbase-license-keys-file", desktop,
+                new { Keys = new[] { "KEY-ONE", "KEY-TWO" }, FileName = "OSBaseLicense_0A1B2C3D4E5F.reg" });
+            Assert.Equal(200, posted.Status);
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/licenses/activate-osbase-license/0A1B2C3D4E5F", desktop)).Status);
+
+            var file = await SendFileAsync(HttpMethod.Get, "api/licenses/download-osbase-file?fileName=OSBaseLicense_0A1B2C3D4E5F.reg", desktop);
+            var lines = System.Text.Encoding.UTF8.GetString(file.Body).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[] { "[HKEY_LOCAL_MACHINE\\SOFTWARE\\OSBASE\\DeviceKeys]", "\"Key1\"=\"KEY-ONE\"", "\"Key2\"=\"KEY-TWO\"" }, lines.Skip(1).ToArray());
+            Assert.Equal(410, (await SendFileAsync(HttpMethod.Get, "api/licenses/download-osbase-file?fileName=../Web.config", desktop)).Status);
+        }
+}
 }
