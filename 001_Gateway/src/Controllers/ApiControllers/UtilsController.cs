@@ -12,6 +12,7 @@ using Maw.Domain.Core;
 using System;
 using Gateway.Hubs;
 using Maw.Domain.Core.Entities;
+using Maw.Domain.Core.ViewModels.UserViewModels;
 using Gateway.Hubs.Realtime;
 
 namespace Gateway.Controllers.ApiControllers
