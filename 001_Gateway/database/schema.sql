@@ -106,3 +106,17 @@ CREATE TABLE IF NOT EXISTS "LauncherFeatures" (
     "Value" text,
     PRIMARY KEY ("LauncherId", "PlaylistItemId", "Name")
 );
+
+-- Walls presets kept per machine; the preset itself as JSON.
+CREATE TABLE IF NOT EXISTS "Presets" (
+    "Id" serial PRIMARY KEY,
+    "MachinePhysicalAddress" varchar(12) NOT NULL,
+    "Title" varchar(50) NOT NULL,
+    "Preset" text NOT NULL
+);
+
+-- Android devices' keys (spacedesk) by address.
+CREATE TABLE IF NOT EXISTS "AdbDevices" (
+    "DeviceKey" varchar(36) PRIMARY KEY,
+    "IpAddress" varchar(64) NOT NULL
+);

@@ -104,6 +104,11 @@ namespace Gateway
             builder.RegisterType<CompanyService>().As<ICompanyService>().InstancePerRequest();
             builder.RegisterType<LicenseService>().As<ILicenseService>().InstancePerRequest();
             builder.RegisterType<Maw.Services.Walls.OSBaseLicenseService>().As<Maw.Services.Interfaces.Walls.IOSBaseLicenseService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.WallManagementService>().As<Maw.Services.Interfaces.Walls.IWallManagementService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.WallDriversService>().As<Maw.Services.Interfaces.Walls.IWallDriversService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.SpaceWallManagementService>().As<Maw.Services.Interfaces.Walls.ISpaceWallManagementService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.PresetService>().As<Maw.Services.Interfaces.Walls.IPresetService>().InstancePerRequest();
+            builder.RegisterType<AdbService>().As<IAdbService>().InstancePerRequest();
         }
     }
 }

@@ -7,7 +7,13 @@ namespace Maw.Domain.Core.ViewModels.WallsViewModels.PresetViewModels
     {
     }
 
+    /// <summary>A preset to keep for a machine, under a title.</summary>
     public class CreatePresetViewModel
     {
+        public string Title { get; set; }
+
+        public string MachinePhysicalAddress { get; set; }
+
+        public PresetViewModel Preset { get; set; }
     }
 }
