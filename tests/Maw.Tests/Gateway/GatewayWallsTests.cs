@@ -129,6 +129,23 @@ namespace Maw.Tests.Gateway
         }
 
         [Fact]
+        public async Task StatusCheckPastTheTrialTellsTheWebOfTheEvaluationRestriction()
+        {
+            var (desktop, _, web, webHub, _, admin) = await ConnectAsync();
+            using (desktop)
+            using (web)
+            {
+                var restriction = new TaskCompletionSource<bool>();
+                webHub.On("TriggerEvaluationRestriction", () => restriction.TrySetResult(true));
+                var status = (await _gateway.SendAsync(HttpMethod.Get, "api/licenses/status", admin)).Body;
+                if ((bool)status["IsEvaluationRestricted"])
+                    Assert.True(await Received(restriction, "TriggerEvaluationRestriction"));
+                else
+                    Assert.True((bool)status["IsTrial"]);
+            }
+        }
+
+        [Fact]
         public async Task UtilitiesGiveRolesAndRefuseWhatIsNoYoutubeVideo()
         {
             string admin = await _gateway.AccessTokenAsync("admin@acme.test");
