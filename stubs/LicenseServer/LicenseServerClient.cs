@@ -1,3 +1,4 @@
+// Stand-in for the maker's licence server (see README): it refuses every activation.
 using System.Threading.Tasks;
 
 namespace LicenseServer
