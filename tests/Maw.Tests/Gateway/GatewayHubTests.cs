@@ -171,8 +171,23 @@ namespace Maw.Tests.Gateway
                 await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/notify-web-client-with-update-percentage?macAddress=1a2b3c4d5e6f&percentage=40", token);
                 Assert.Equal("1a2b3c4d5e6f 40", await Received(progress, "ClientUpdatePercentage"));
 
+                // The schedule round trip: the viewer asks through the hub, the agent answers on GetScheduleData.
+                var fetchSchedule = new TaskCompletionSource<string>();
+                desktopHub.On<string>("FetchScheduleData", id => fetchSchedule.TrySetResult(id));
+                var scheduleData = new TaskCompletionSource<bool>();
+                webHub.On<JObject>("ScheduleDataFetched", data => scheduleData.TrySetResult(true));
+                await webHub.Invoke("TriggerScheduleData", "1a2b3c4d5e6f");
+                string viewer = await Received(fetchSchedule, "FetchScheduleData");
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/GetScheduleData/" + viewer, token, new { })).Status);
+                await Received(scheduleData, "ScheduleDataFetched");
+
                 var all = await _gateway.SendAsync(HttpMethod.Get, "api/Client/ClientService/GetData", token);
                 Assert.Equal("Hall", (string)all.Body.Single(m => (string)m["PhysicalAddress"] == "1a2b3c4d5e6f")["LocationName"]);
+
+                // A machine that has posted no snapshot lately counts as inactive and may be deleted.
+                await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/delete-inactive", token, new[] { "1a2b3c4d5e6f" });
+                all = await _gateway.SendAsync(HttpMethod.Get, "api/Client/ClientService/GetData", token);
+                Assert.DoesNotContain(all.Body, m => (string)m["PhysicalAddress"] == "1a2b3c4d5e6f");
             }
         }
 
