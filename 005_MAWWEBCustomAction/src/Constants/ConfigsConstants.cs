@@ -60,8 +60,8 @@ namespace MAWWEB.CustomAction.Constants
         /// is shared by all users.
         /// </summary>
         public static readonly string ClientConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies", "maw-client", "configs.json");
-        public static readonly string ClientXmlConfigPath = Path.Combine(ProgramFilesPath, @"Monitors AnyWhere\Desktop.Client\AldeLix.exe.config");
-        public static readonly string WebConfigPath = Path.Combine(ProgramFilesPath, @"Monitors AnyWhere\WEB.Server\web.config");
-        public static readonly string MawWebDataConfigPath = Path.Combine(ProgramFilesPath, @"Monitors AnyWhere\WEB.Server\bin\Maw.Web.Data.dll.config");
+        public static readonly string ClientXmlConfigPath = Path.Combine(ProgramFilesPath, "Monitors AnyWhere", "Desktop.Client", "AldeLix.exe.config");
+        public static readonly string WebConfigPath = Path.Combine(ProgramFilesPath, "Monitors AnyWhere", "WEB.Server", "web.config");
+        public static readonly string MawWebDataConfigPath = Path.Combine(ProgramFilesPath, "Monitors AnyWhere", "WEB.Server", "bin", "Maw.Web.Data.dll.config");
     }
 }

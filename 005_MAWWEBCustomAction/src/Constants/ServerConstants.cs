@@ -9,7 +9,7 @@ namespace MAWWEB.CustomAction.Constants
         /// <summary>
         /// Built from the x86 Program Files folder, where IIS Express is expected.
         /// </summary>
-        public static readonly string IisExpressFullPath = GetFolderPath(SpecialFolder.ProgramFilesX86) + "\\IIS Express\\" + IisExpressInstanceName;
+        public static readonly string IisExpressFullPath = System.IO.Path.Combine(GetFolderPath(SpecialFolder.ProgramFilesX86), "IIS Express", IisExpressInstanceName);
         public static readonly string RenmemexServerName = "MawWeb.Server";
         public static readonly string WmiServiceName = "winmgmt";
         /// <summary>

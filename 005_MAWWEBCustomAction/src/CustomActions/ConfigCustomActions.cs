@@ -38,7 +38,7 @@ namespace MAWWEB.CustomAction.CustomActions
             session.Log("installFolderPath ==> " + session.CustomActionData["InstallFolderPath"]);
 
             // Change api endpoint:
-            var locationFilePath = session.CustomActionData["InstallFolderPath"] + @"WEB.Client\assets\config\development.json";
+            var locationFilePath = Path.Combine(session.CustomActionData["InstallFolderPath"], "WEB.Client", "assets", "config", "development.json");
 
             string clientPort = session.CustomActionData["ServerPort"];
             string clientPortNumberSSL = session.CustomActionData["ServerSSLPort"];
@@ -218,7 +218,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
-                process.StartInfo.FileName = @"C:\Windows\System32\cmd.exe";
+                process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "cmd.exe");
                 // The output is the user name, then "_delimeter", then the password. Line breaks
                 // are stripped before the split.
                 process.StartInfo.Arguments = "/C powershell -command \"$userCreds =  Get-CimInstance -Namespace root/MicrosoftIISv2 -ClassName IIsApplicationPoolSetting -Property Name, WAMUserName, WAMUserPass | Where Name -eq W3SVC/APPPOOLS/MawWeb.Server | Select WAMUserName, WAMUserPass; $userCreds.WAMUserName; Write _delimeter $userCreds.WAMUserPass\"";
@@ -306,7 +306,7 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             try
             {
-                File.AppendAllText(@"C:\ProgramData\MellaRo\log.txt", UserName);
+                File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaRo", "log.txt"), UserName);
 
                 // An empty name means no credentials were read, so the pool identity is left as it
                 // is.
@@ -511,14 +511,14 @@ namespace MAWWEB.CustomAction.CustomActions
 
             string serviceName = "MAWWEB.SERVER";
 
-            if (File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.Personal) +
-                            @"\IISExpress\config\applicationHost.config"))
+            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                            "IISExpress", "config", "applicationHost.config")))
             {
                 var applicationHostConfigPath =
-                    Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\IISExpress\config";
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "IISExpress", "config");
 
                 var applicationHostConfig =
-                    File.ReadAllText(applicationHostConfigPath + @"\applicationHost.config");
+                    File.ReadAllText(Path.Combine(applicationHostConfigPath, "applicationHost.config"));
 
                 // If an https binding for this SSL port and host name already exists, the file is
                 // left untouched, so running this step again changes nothing.
@@ -556,7 +556,7 @@ namespace MAWWEB.CustomAction.CustomActions
                     counter++;
                 }
 
-                var locationURL = @"Monitors AnyWhere\WEB.Server";
+                var locationURL = Path.Combine("Monitors AnyWhere", "WEB.Server");
                 var hostName = System.Net.Dns.GetHostName();
                 session.Log("Environment.Is64BitOperatingSystem ==> " + Environment.Is64BitOperatingSystem.ToString());
                 session.Log(@"Environment.SpecialFolder.ProgramFiles ==> " + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
@@ -592,7 +592,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 if (applicationHostConfig.Contains(httpLoggingModuleNodeTraceLessParameters))
                     applicationHostConfig = applicationHostConfig.Replace(httpLoggingModuleNodeTraceLessParameters, "");
 
-                File.WriteAllText(applicationHostConfigPath + @"\applicationHost.config", applicationHostConfig);
+                File.WriteAllText(Path.Combine(applicationHostConfigPath, "applicationHost.config"), applicationHostConfig);
 
             }
 
@@ -663,7 +663,7 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             // True only when the desktop client executable is absent and the https server flag is
             // set.
-            if (!File.Exists(GetApplicationPath() + @"\Desktop.Client\AldeLix.exe") && bool.Parse(isHttpsServerConnection.ToLower()))
+            if (!File.Exists(Path.Combine(GetApplicationPath(), "Desktop.Client", "AldeLix.exe")) && bool.Parse(isHttpsServerConnection.ToLower()))
                 return true;
 
             return false;
@@ -673,10 +673,10 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             if (!Environment.Is64BitOperatingSystem)
             {
-                return @"C:\Program Files\Monitors AnyWhere";
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Monitors AnyWhere");
             }
 
-            return @"C:\Program Files (x86)\Monitors AnyWhere";
+            return Path.Combine(ConfigsConstants.ProgramFilesPath, "Monitors AnyWhere");
         }
     }
 }

@@ -46,7 +46,7 @@ namespace MAWWEB.CustomAction.CustomActions
             // any connection failure.
             try
             {
-                RunSqlScript(windows_autentication_connection_string, CreateDatabase + @"\DatabaseFiles\CreateLogin.sql");
+                RunSqlScript(windows_autentication_connection_string, Path.Combine(CreateDatabase, "DatabaseFiles", "CreateLogin.sql"));
 
             }
             catch (Exception ex)
@@ -94,9 +94,7 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             try
             {
-                // The CreateDatabase value is concatenated with no separator here, so it must end
-                // with a backslash. Other callers add "\" themselves.
-                var dacpac = DacPackage.Load(session.CustomActionData[DatabaseConstants.CreateDatabaseVariable] + @"DatabaseFiles\Maw.Infrastructure.Database.dacpac");
+                var dacpac = DacPackage.Load(Path.Combine(session.CustomActionData[DatabaseConstants.CreateDatabaseVariable], "DatabaseFiles", "Maw.Infrastructure.Database.dacpac"));
 
                 var dacserivce = new DacServices(databaseConnectionString);
 
@@ -128,7 +126,7 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             try
             {
-                var text = File.ReadAllText(session.CustomActionData["CreateDatabase"] + @"\DatabaseFiles\DropDatabase.sql");
+                var text = File.ReadAllText(Path.Combine(session.CustomActionData["CreateDatabase"], "DatabaseFiles", "DropDatabase.sql"));
                 var connection_string = session.CustomActionData["ConnectionString"];
               
                 // If finding the instance fails, the connection string passed in is used
@@ -226,11 +224,11 @@ namespace MAWWEB.CustomAction.CustomActions
                     connection_string = remoteconnectionstring;
                 }
                 const string serviceName = "MAWWEB.SERVER";
-                var iisExpressAppHostConfigFullPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\IISExpress\config\applicationHost.config";
+                var iisExpressAppHostConfigFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "IISExpress", "config", "applicationHost.config");
                 if (File.Exists(iisExpressAppHostConfigFullPath))
                 {
-                    var iisExpressConfigFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\IISExpress\config";
-                    var appHostConfigContent = File.ReadAllText(iisExpressConfigFolderPath + @"\applicationHost.config");
+                    var iisExpressConfigFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "IISExpress", "config");
+                    var appHostConfigContent = File.ReadAllText(Path.Combine(iisExpressConfigFolderPath, "applicationHost.config"));
                     var siteEndTag = "</site>";
                     var siteTag = @"<site ";
                     //check if site already exists, remove it first
@@ -248,7 +246,7 @@ namespace MAWWEB.CustomAction.CustomActions
                     var id = 1;
                     while (appHostConfigContent.Contains(string.Format("id=\"{0}\"", id))) id++;
                     
-                    var serviceDependencyProjectName = @"Monitors AnyWhere\WEB.Server";
+                    var serviceDependencyProjectName = Path.Combine("Monitors AnyWhere", "WEB.Server");
                     
                     var hostName = Dns.GetHostName();
 
@@ -293,7 +291,7 @@ namespace MAWWEB.CustomAction.CustomActions
                     if (appHostConfigContent.Contains(newHttpLoggingModule))
                         appHostConfigContent = appHostConfigContent.Replace(newHttpLoggingModule, "");
 
-                    File.WriteAllText(iisExpressConfigFolderPath + @"\applicationHost.config", appHostConfigContent);
+                    File.WriteAllText(Path.Combine(iisExpressConfigFolderPath, "applicationHost.config"), appHostConfigContent);
                 }
                 
                 session.Log("<===> After File.Exists()\n " + HidePassword(connection_string));
@@ -307,7 +305,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 ChangeSqlServerAuthenticationMode(windows_autentication_connection_string,session);
                 try
                 {
-                    RunSqlScript(windows_autentication_connection_string, createDatabase + @"\DatabaseFiles\CreateLogin.sql");
+                    RunSqlScript(windows_autentication_connection_string, Path.Combine(createDatabase, "DatabaseFiles", "CreateLogin.sql"));
                 }
                 catch (Exception ex)
                 {
@@ -319,7 +317,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 {
                     // Dropping an existing database makes the publish below create a new one
                     // instead of upgrading it.
-                    RunSqlScript(windows_autentication_connection_string, createDatabase + @"\DatabaseFiles\DropDatabase.sql");
+                    RunSqlScript(windows_autentication_connection_string, Path.Combine(createDatabase, "DatabaseFiles", "DropDatabase.sql"));
                 }
                 catch (Exception ex)
                 {
@@ -341,7 +339,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 //Insert initial data
                 try
                 {
-                    RunSqlScript(databaseConnectionString, createDatabase + @"\DatabaseFiles\DatabaseData.sql");
+                    RunSqlScript(databaseConnectionString, Path.Combine(createDatabase, "DatabaseFiles", "DatabaseData.sql"));
                 }
                 catch (Exception ex)
                 {

@@ -1,0 +1,186 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Maw.Tests.Installer
+{
+    /// <summary>
+    /// Runs each custom action the way the installer does, through the example host (005 example/run.sh) on a sample
+    /// machine laid out in a temporary folder. The shared application data folders are /usr/share/... under Mono;
+    /// what the tests find there is put back afterwards.
+    /// </summary>
+    public class CustomActionTests : IDisposable
+    {
+        static readonly string Bravavan = "/usr/share/Bravavan Technologies/maw-client";
+        static readonly string MellaRo = "/usr/share/MellaRo";
+        readonly string machine = TestSupport.NewTempFolder();
+        readonly string saved = TestSupport.NewTempFolder();
+
+        public CustomActionTests()
+        {
+            Keep(Bravavan, "bravavan");
+            Keep(MellaRo, "mellaro");
+        }
+
+        public void Dispose()
+        {
+            Restore(Bravavan, "bravavan");
+            Restore(MellaRo, "mellaro");
+        }
+
+        void Keep(string folder, string name)
+        {
+            if (Directory.Exists(folder))
+                TestSupport.CopyFolder(folder, Path.Combine(saved, name));
+        }
+
+        void Restore(string folder, string name)
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            if (Directory.Exists(Path.Combine(saved, name)))
+                TestSupport.CopyFolder(Path.Combine(saved, name), folder);
+        }
+
+        string MachinePath(params string[] parts) => Path.Combine(machine, Path.Combine(parts));
+
+        string Install => MachinePath("Program Files (x86)", "Monitors AnyWhere");
+
+        string IisConfig => File.ReadAllText(MachinePath("inetsrv", "config", "applicationHost.config"));
+
+        /// <summary>Runs the actions with this CustomActionData; returns the example's output (results and log).</summary>
+        string Run(bool succeeds, params string[] arguments)
+        {
+            string script = TestSupport.PathOf("005_MAWWEBCustomAction", "example", "run.sh");
+            string quoted = string.Join(" ", new[] { script, machine }.Concat(arguments).Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+            var (exitCode, output) = TestSupport.Run("bash", quoted);
+            Assert.True(succeeds == (exitCode == 0), output);
+            return output;
+        }
+
+        static readonly string[] ClientData =
+        {
+            "ServerPort=8080", "ServerSSLPort=8443", "UpdateServerHost=", "ApiUrl=api.local", "DomainName=.example.test",
+            "SubDomain=screens", "IsHttpsConnection=false", "IsHttpsServerConnection=true", "ServerApiUrl="
+        };
+
+        [Fact]
+        public void EditClientConfigPointsTheWebClientAtTheServer()
+        {
+            Run(true, new[] { "EditClientConfig", "InstallFolderPath=" + Install }.Concat(ClientData).ToArray());
+            string json = File.ReadAllText(Path.Combine(Install, "WEB.Client", "assets", "config", "development.json"));
+            // No desktop client is installed and the server is https only, so the SSL port is taken.
+            Assert.Equal("{\"production\":false,\"host\":\"https://screens.example.test:8443/\",\"api\":\"https://screens.example.test:8443/api/\",\"serverPort\":\"8443\"}", json);
+        }
+
+        [Fact]
+        public void AMissingCustomActionDataKeyFailsTheAction()
+        {
+            string output = Run(false, new[] { "EditClientConfig" }.Concat(ClientData).ToArray());
+            Assert.Contains("EditClientConfig: Failure", output);
+            Assert.Contains("KeyNotFoundException: The given key 'InstallFolderPath'", output);
+        }
+
+        [Fact]
+        public void EditDesktopClientConfigWritesTheAgentsSettings()
+        {
+            File.Delete(Path.Combine(Bravavan, "configs.json"));
+            Run(true, "EditDesktopClientConfig", "DesktopPort=8090", "DesktopDomain=10.0.0.5", "LocationName=Lobby", "GatewaySSLPort=8443",
+                "DomainName=.example.test", "IsHttpsConnection=true", "IsInstallOSBaseChecked=false");
+            string json = File.ReadAllText(Path.Combine(Bravavan, "configs.json"));
+            Assert.Equal("{\"GatewayIp\":\"10-0-0-5.example.test\",\"GatewayPort\":\"8443\",\"SignalRPath\":\"/signalr\",\"HubName\":\"MachineHub\"," +
+                         "\"SnapshotInterval\":\"60\",\"ReconnectInterval\":\"10\",\"SplashTimeoutInSeconds\":\"10\",\"UseHttpsConnection\":\"true\"," +
+                         "\"StartPlayingDelay\":\"0\",\"LocationName\":\"Lobby\"}", json);
+        }
+
+        [Fact]
+        public void AppPoolIdentityIsSetThenReadBackAndSetAgainOnUpdate()
+        {
+            Run(true, "SetAppPoolIdentityCurrentUser", "UserName=MACHINE\\installer", "Password=p&ss;1");
+            Assert.Contains("<processModel identityType=\"SpecificUser\" userName=\"MACHINE\\installer\" password=\"p&amp;ss;1\" />", IisConfig);
+
+            File.Delete(Path.Combine(MellaRo, "log.txt"));
+            // The credentials are handed from one action to the next in the same process, as on an upgrade.
+            Run(true, "GetUserCredentialsUpdate", "SetAppPoolIdentityCurrentUserUpdate");
+            Assert.Equal("MACHINE\\installer", File.ReadAllText(Path.Combine(MellaRo, "log.txt")));
+            Assert.Contains("userName=\"MACHINE\\installer\" password=\"p&amp;ss;1\"", IisConfig);
+        }
+
+        [Fact]
+        public void DesktopClientDataIsParkedAndBroughtBack()
+        {
+            string common = Path.Combine(MellaRo, "maw-client");
+            Directory.CreateDirectory(common);
+            Directory.CreateDirectory(Bravavan);
+            foreach (string name in new[] { "configs", "data", "synch" })
+                File.WriteAllText(Path.Combine(common, name + ".json"), "{\"" + name + "\":1}");
+            File.WriteAllText(Path.Combine(Bravavan, "configs.json"), "{\"LocationName\":\"Lobby\"}");
+
+            Run(true, "SaveDesktopClientData");
+            Assert.Empty(Directory.GetFiles(common));
+            Assert.Equal("{\"data\":1}", File.ReadAllText(MachinePath("home", "AppData", "Local", "data.json")));
+            // A config without a start delay gets one first.
+            Assert.Equal("{\"LocationName\":\"Lobby\",\"StartPlayingDelay\":\"0\"}", File.ReadAllText(Path.Combine(Bravavan, "configs.json")));
+
+            Run(true, "RewriteDesktopClientData");
+            Assert.Equal("{\"synch\":1}", File.ReadAllText(Path.Combine(common, "synch.json")));
+            Assert.Empty(Directory.GetFiles(MachinePath("home", "AppData", "Local")));
+        }
+
+        [Fact]
+        public void DeleteActionsRemoveTheScheduleAndTheDataFolder()
+        {
+            Run(true, "DeleteMellaRoFolder");
+            File.WriteAllText(MachinePath("MachineSchedules.xml"), "<schedules />");
+            Directory.CreateDirectory(Path.Combine(MellaRo, "maw-client"));
+
+            Run(true, "DeleteScheduleConfig", "DeleteMellaRoFolder");
+            Assert.False(File.Exists(MachinePath("MachineSchedules.xml")));
+            Assert.False(Directory.Exists(MellaRo));
+        }
+
+        [Fact]
+        public void IisSiteBindingsSurviveAnUpgrade()
+        {
+            Run(true, "CopyIISSite");
+            string copied = IisConfig;
+            Assert.Contains("<site name=\"MawWeb.ClientCopy\" id=\"3\">", copied);
+            Assert.Contains("<binding protocol=\"https\" bindingInformation=\"*:443:\" certificateHash=\"0A1B2C3D4E5F60718293A4B5C6D7E8F901234567\" certificateStoreName=\"My\" />",
+                copied.Substring(copied.IndexOf("MawWeb.ClientCopy")));
+
+            // The upgrade puts the sites back with no bindings.
+            string path = MachinePath("inetsrv", "config", "applicationHost.config");
+            XDocument upgraded = XDocument.Load(path);
+            upgraded.Descendants("site").Where(site => !((string)site.Attribute("name")).EndsWith("Copy")).Descendants("binding").Remove();
+            upgraded.Save(path);
+
+            Run(true, "RestoreBindings");
+            string restored = IisConfig;
+            Assert.DoesNotContain("Copy", restored);
+            string server = restored.Substring(restored.IndexOf("<site name=\"MawWeb.Server\""));
+            Assert.Contains("<binding protocol=\"http\" bindingInformation=\"*:8080:\" />", server);
+            Assert.Contains("<binding protocol=\"https\" bindingInformation=\"*:443:\" certificateHash=\"0A1B2C3D4E5F60718293A4B5C6D7E8F901234567\" certificateStoreName=\"My\" />",
+                restored.Substring(0, restored.Length - server.Length));
+        }
+
+        [Fact]
+        public void IisExpressGetsTheServerSite()
+        {
+            Run(true, "CreateApplicationHostConfig");
+            string config = MachinePath("home", "IISExpress", "config", "applicationHost.config");
+            for (int i = 0; i < 100 && !File.Exists(config); i++)
+                Thread.Sleep(100);
+
+            Run(true, "UpdateIISExpressBindings", "IsHttpsServerConnection=true", "SubDomain=screens", "ServerSSLPort=8443",
+                "DomainName=.example.test", "ServerPort=8080", "AppPoolDomain=server.local");
+            string text = File.ReadAllText(config);
+            Assert.Contains("<site name=\"MAWWEB.SERVER\" id=\"2\" serverAutoStart=\"true\">", text);
+            Assert.Contains("physicalPath=\"" + Path.Combine(Install, "WEB.Server") + "\"", text);
+            Assert.Contains("<binding protocol=\"https\" bindingInformation=\"*:8443:screens.example.test\" />", text);
+            Assert.DoesNotContain("HttpLoggingModule", text);
+        }
+    }
+}
