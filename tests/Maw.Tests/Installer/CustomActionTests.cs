@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using Maw.Common.Domain.Enums.Licensing;
+using Maw.Common.Licensing;
 using Xunit;
 
 namespace Maw.Tests.Installer
@@ -16,6 +18,7 @@ namespace Maw.Tests.Installer
     {
         static readonly string Bravavan = "/usr/share/Bravavan Technologies/maw-client";
         static readonly string MellaRo = "/usr/share/MellaRo";
+        static readonly string Licensing = "/usr/share/Bravavan Technologies/Licensing";
         readonly string machine = TestSupport.NewTempFolder();
         readonly string saved = TestSupport.NewTempFolder();
 
@@ -23,12 +26,14 @@ namespace Maw.Tests.Installer
         {
             Keep(Bravavan, "bravavan");
             Keep(MellaRo, "mellaro");
+            Keep(Licensing, "licensing");
         }
 
         public void Dispose()
         {
             Restore(Bravavan, "bravavan");
             Restore(MellaRo, "mellaro");
+            Restore(Licensing, "licensing");
         }
 
         void Keep(string folder, string name)
@@ -181,6 +186,36 @@ namespace Maw.Tests.Installer
             Assert.Contains("physicalPath=\"" + Path.Combine(Install, "WEB.Server") + "\"", text);
             Assert.Contains("<binding protocol=\"https\" bindingInformation=\"*:8443:screens.example.test\" />", text);
             Assert.DoesNotContain("HttpLoggingModule", text);
+        }
+    
+        [Fact]
+        public void PrepareInstallServerFreesTheServersUrlReservations()
+        {
+            string state = MachinePath("home", "netsh-http.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(state));
+            File.WriteAllLines(state, new[]
+            {
+                "urlacl url=http://api.local:8080/", "urlacl url=https://api-local.example.test:8443/", "sslcert ipport=api.local:8443",
+                "urlacl url=http://" + System.Net.Dns.GetHostName() + ":4200/", "urlacl url=http://other.local:8080/"
+            });
+            Run(true, "PrepareInstallServer", "ServerPort=8080", "ClientPort=4200", "ServerSSLPort=8443", "ClientSSLPort=4443",
+                "ApiUrl=api.local", "DomainName=.example.test");
+            Assert.Equal(new[] { "urlacl url=http://other.local:8080/" }, File.ReadAllLines(state));
+        }
+
+        [Fact]
+        public void TrialStartIsStoredOnceAndReadBack()
+        {
+            if (Directory.Exists(Licensing))
+                Directory.Delete(Licensing, true);
+            DateTime before = DateTime.UtcNow.AddSeconds(-1);
+            Run(true, "SetTrialPeriodStartDate");
+            DateTime? start = LicenseManager.GetStartDate(SoftwareTypes.Maw);
+            Assert.InRange(start.Value, before, DateTime.UtcNow);
+
+            // Installing again does not restart the trial.
+            Run(true, "SetTrialPeriodStartDate");
+            Assert.Equal(start, LicenseManager.GetStartDate(SoftwareTypes.Maw));
         }
     }
 }
