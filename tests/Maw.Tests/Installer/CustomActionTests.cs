@@ -34,6 +34,8 @@ namespace Maw.Tests.Installer
             Restore(Bravavan, "bravavan");
             Restore(MellaRo, "mellaro");
             Restore(Licensing, "licensing");
+            Directory.Delete(machine, true);
+            Directory.Delete(saved, true);
         }
 
         void Keep(string folder, string name)
