@@ -167,13 +167,10 @@ int MsiProcessMessage(UINT install, int type, UINT handle)
     const WCHAR *logPath = property("MsiLogFileLocation");
     FILE *out = stderr;
     if (wlen(logPath)) {
-        char path[4096];
-        size_t n = 0;
-        FILE *mem = fmemopen(path, sizeof path - 1, "w");
-        put(mem, logPath);
-        n = ftell(mem);
-        fclose(mem);
-        path[n] = 0;
+        char path[4096] = { 0 };
+        FILE *name = fmemopen(path, sizeof path - 1, "w"); /* the path in UTF-8 */
+        put(name, logPath);
+        fclose(name);
         out = fopen(path, "a");
         if (!out) out = stderr;
     }
