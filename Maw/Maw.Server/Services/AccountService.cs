@@ -9,6 +9,7 @@ using Maw.Domain.Core.Enumerations;
 using Maw.Domain.Core.Exceptions;
 using Maw.Domain.Core.ViewModels.AccountViewModels;
 using Maw.Domain.Core.ViewModels.AccountViewModels.UserModels;
+using Maw.Domain.Core.ViewModels.UserViewModels;
 using Maw.Services.Interfaces;
 using Maw.Web.Data;
 using Microsoft.AspNet.Identity;
@@ -145,7 +146,7 @@ namespace Maw.Services
         /// <summary>The calendar the web client shows, from the appSetting "CalendarType".</summary>
         public Task<object> GetCalendarTypeAsync() => Task.FromResult<object>(ConfigurationManager.AppSettings["CalendarType"] ?? "Gregorian");
 
-        public IEnumerable<IdentityRole> GetAllRoles() => _roleManager.Roles.ToList();
+        public IEnumerable<RoleViewModel> GetAllRoles() => _roleManager.Roles.Select(r => new RoleViewModel { Id = r.Id, Name = r.Name }).ToList();
 
         private async Task<ApplicationUser> FindUserAsync(string id) =>
             await _userManager.FindByIdAsync(id ?? "") ?? throw new RecordNotFoundException("No user has the id " + id + ".");
@@ -177,16 +178,5 @@ namespace Maw.Services
         {
             if (!result.Succeeded) throw new ArgumentException(string.Join(" ", result.Errors));
         }
-    }
-}
-
-namespace Maw.Services.Interfaces
-{
-    using Microsoft.AspNet.Identity.EntityFramework;
-
-    public static class AccountServiceRoles
-    {
-        /// <summary>The Identity roles, for the callers of IAccountService that list them.</summary>
-        public static IEnumerable<IdentityRole> GetAllRoles(this IAccountService accountService) => ((AccountService)accountService).GetAllRoles();
     }
 }
