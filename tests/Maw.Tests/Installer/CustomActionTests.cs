@@ -219,5 +219,31 @@ namespace Maw.Tests.Installer
             Run(true, "SetTrialPeriodStartDate");
             Assert.Equal(start, LicenseManager.GetStartDate(SoftwareTypes.Maw));
         }
+
+        [Fact(Skip = "Waits for the Gateway's schema: RegisterUser gives the user CompanyId 0 when its SQL Server company step cannot run, and \"AspNetUsers\".\"CompanyId\" references \"Companies\"")]
+        public void RegisterUserMakesTheFirstAdministratorInTheGatewaysDatabase()
+        {
+            using (var database = new GatewayDatabase(machine))
+            {
+                // SQL Server is not here: its steps fail and are logged; the last one goes to the Gateway's database.
+                string connectionString = "Server=" + database.Socket + ";Database=maw;User Id=postgres;Password=unused;Timeout=2";
+                Run(true, "CreateApplicationHostConfig");
+                string config = MachinePath("home", "IISExpress", "config", "applicationHost.config");
+                for (int i = 0; i < 100 && !File.Exists(config); i++)
+                    Thread.Sleep(100);
+
+                Run(true, "RegisterUser", "UserFirstName=Ada", "UserLastName=Admin", "UserEmail=ada@example.test", "UserCompany=Acme",
+                    "UserPassword=Secret1!", "CreateDatabase=" + TestSupport.PathOf("005_MAWWEBCustomAction"), "ConnectionString=" + connectionString,
+                    "AppPoolDomain=server.local", "ServerPort=8080", "ServerSSLPort=8443", "SqlInstanceName=", "RemoteConnectionString=",
+                    "DomainName=.example.test", "IsHttpsServerConnection=false");
+
+                Assert.Equal("ada@example.test|Ada|Admin|1|Administrator", database.Query(
+                    "SELECT u.\"UserName\", u.\"FirstName\", u.\"LastName\", u.\"AccountStatus\", r.\"Name\" FROM \"AspNetUsers\" u " +
+                    "JOIN \"AspNetUserRoles\" ur ON ur.\"UserId\" = u.\"Id\" JOIN \"AspNetRoles\" r ON r.\"Id\" = ur.\"RoleId\""));
+                Assert.Contains("<binding protocol=\"http\" bindingInformation=\"*:8080:server.local\" />", File.ReadAllText(config));
+                Assert.Contains("connectionString=\"" + connectionString.Replace(";", ";;") + "\"",
+                    File.ReadAllText(Path.Combine(Install, "WEB.Server", "bin", "Maw.Web.Data.dll.config")));
+            }
+        }
     }
 }
