@@ -253,11 +253,11 @@ namespace MAWWEB.CustomAction.CustomActions
 
                 // The three files are parked in local app data during the upgrade and moved back
                 // by RewriteDesktopClientData.
-                CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaRo",
+                CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies",
                     "maw-client", @"configs.json"), Path.Combine(localAppPath, @"configs.json"));
-                CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaRo",
+                CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies",
                     "maw-client", @"data.json"), Path.Combine(localAppPath, @"data.json"));
-                CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaRo",
+                CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies",
                     "maw-client", @"synch.json"), Path.Combine(localAppPath, @"synch.json"));
             }
             catch (IOException e)
@@ -281,7 +281,7 @@ namespace MAWWEB.CustomAction.CustomActions
 
             try
             {
-                string destPathCommonFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaRo",
+                string destPathCommonFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies",
                     "maw-client");
 
                 CustomActionsHelper.MoveFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"configs.json"), Path.Combine(destPathCommonFolder, @"configs.json"));

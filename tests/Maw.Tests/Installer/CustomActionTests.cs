@@ -119,21 +119,19 @@ namespace Maw.Tests.Installer
         [Fact]
         public void DesktopClientDataIsParkedAndBroughtBack()
         {
-            string common = Path.Combine(MellaRo, "maw-client");
-            Directory.CreateDirectory(common);
             Directory.CreateDirectory(Bravavan);
-            foreach (string name in new[] { "configs", "data", "synch" })
-                File.WriteAllText(Path.Combine(common, name + ".json"), "{\"" + name + "\":1}");
+            foreach (string name in new[] { "data", "synch" })
+                File.WriteAllText(Path.Combine(Bravavan, name + ".json"), "{\"" + name + "\":1}");
             File.WriteAllText(Path.Combine(Bravavan, "configs.json"), "{\"LocationName\":\"Lobby\"}");
 
             Run(true, "SaveDesktopClientData");
-            Assert.Empty(Directory.GetFiles(common));
+            Assert.False(File.Exists(Path.Combine(Bravavan, "data.json")));
             Assert.Equal("{\"data\":1}", File.ReadAllText(MachinePath("home", "AppData", "Local", "data.json")));
-            // A config without a start delay gets one first.
-            Assert.Equal("{\"LocationName\":\"Lobby\",\"StartPlayingDelay\":\"0\"}", File.ReadAllText(Path.Combine(Bravavan, "configs.json")));
+            // A config without a start delay gets one before it is moved away.
+            Assert.Equal("{\"LocationName\":\"Lobby\",\"StartPlayingDelay\":\"0\"}", File.ReadAllText(MachinePath("home", "AppData", "Local", "configs.json")));
 
             Run(true, "RewriteDesktopClientData");
-            Assert.Equal("{\"synch\":1}", File.ReadAllText(Path.Combine(common, "synch.json")));
+            Assert.Equal("{\"synch\":1}", File.ReadAllText(Path.Combine(Bravavan, "synch.json")));
             Assert.Empty(Directory.GetFiles(MachinePath("home", "AppData", "Local")));
         }
 
