@@ -218,6 +218,16 @@ namespace Maw.Tests.Installer
             Assert.Equal(start, LicenseManager.GetStartDate(SoftwareTypes.Maw));
         }
 
+        [Fact]
+        public void DropDatabaseReadsItsScriptAndLogsThatSqlServerIsAbsent()
+        {
+            // With no SQL Server the batches cannot run: that is logged and the uninstall goes on.
+            string output = Run(true, "DropDatabase", "CreateDatabase=" + TestSupport.PathOf("005_MAWWEBCustomAction"),
+                "ConnectionString=Server=" + MachinePath("no-server") + ";Database=MAWWEB;Integrated Security=True;Timeout=1");
+            Assert.Contains("DropDatabase: Success", output);
+            Assert.Contains("Snix_Connect", output);
+        }
+
         [Fact(Skip = "Waits for the Gateway's schema: RegisterUser gives the user CompanyId 0 when its SQL Server company step cannot run, and \"AspNetUsers\".\"CompanyId\" references \"Companies\"")]
         public void RegisterUserMakesTheFirstAdministratorInTheGatewaysDatabase()
         {
