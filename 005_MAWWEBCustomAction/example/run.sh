@@ -12,7 +12,7 @@ if [ ! -d "$machine/home" ]; then
   mkdir -p "$machine/home/AppData/Local" "$machine/IIS Express"
   cp -r "$here/layout/." "$machine/"
   cp -r "$stubs/iisexpress.exe" "$stubs/config" "$machine/IIS Express/"
-  mkdir -p "/usr/share/Bravavan Technologies/maw-client" "/usr/share/MellaRo/maw-client"
+  mkdir -p "/usr/share/Bravavan Technologies/maw-client" /usr/share/MellaRo
 fi
 machine=$(cd "$machine" && pwd)
 # On Mono the Program Files and System folders are "", so the current folder stands for them; Personal is $HOME.
