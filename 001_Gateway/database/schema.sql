@@ -44,3 +44,86 @@ CREATE TABLE IF NOT EXISTS "AspNetUserRoles" (
 -- The roles the code names; their ids are the UserRole values.
 INSERT INTO "AspNetRoles" ("Id", "Name") VALUES ('1', 'Administrator'), ('2', 'Editor'), ('3', 'PDF Assigner')
 ON CONFLICT DO NOTHING;
+
+-- Desktop machines (keyed by physical address, 12 hex digits) and their monitors, as the agent registers them.
+-- A machine's owner is the user its agent logged in as.
+CREATE TABLE IF NOT EXISTS "Machines" (
+    "PhysicalAddress" varchar(12) PRIMARY KEY,
+    "UserId" varchar(128) REFERENCES "AspNetUsers" ("Id") ON DELETE SET NULL,
+    "Title" text,
+    "Version" text,
+    "LocationName" text,
+    "IsActive" boolean NOT NULL DEFAULT true,
+    "ShowPrimary" boolean NOT NULL DEFAULT true,
+    "LastConnected" timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS "Monitors" (
+    "MachinePhysicalAddress" varchar(12) NOT NULL REFERENCES "Machines" ("PhysicalAddress") ON DELETE CASCADE,
+    "MonitorHandler" varchar(64) NOT NULL,
+    "MonitorTitle" text,
+    "DesktopVersion" text,
+    "IsPrimary" boolean NOT NULL DEFAULT false,
+    "StartOptions" integer NOT NULL DEFAULT 0,
+    "IdAssignedPlaylist" integer,
+    "ScreenUniqueId" text,
+    "DuplicatedDeviceId" text,
+    "IsActive" boolean NOT NULL DEFAULT true,
+    PRIMARY KEY ("MachinePhysicalAddress", "MonitorHandler")
+);
+
+-- The schedule (on/off times) a machine was last given, as JSON.
+CREATE TABLE IF NOT EXISTS "MachineSchedules" (
+    "PhysicalAddress" varchar(12) PRIMARY KEY REFERENCES "Machines" ("PhysicalAddress") ON DELETE CASCADE,
+    "Schedule" text NOT NULL,
+    "Updated" timestamp NOT NULL DEFAULT now()
+);
+
+-- The location (a machine's location name) each user works at.
+CREATE TABLE IF NOT EXISTS "UserLocations" (
+    "UserId" varchar(128) PRIMARY KEY REFERENCES "AspNetUsers" ("Id") ON DELETE CASCADE,
+    "LocationName" text NOT NULL
+);
+
+-- Errors that the agents report.
+CREATE TABLE IF NOT EXISTS "Errors" (
+    "Id" serial PRIMARY KEY,
+    "PhysicalAddress" varchar(12) NOT NULL,
+    "MonitorHandler" varchar(64),
+    "ErrorType" integer NOT NULL,
+    "Message" text,
+    "Details" text,
+    "Date" timestamp NOT NULL DEFAULT now()
+);
+
+-- Launchers of a company: generic (no machine) or local to one machine; their settings per playlist item.
+CREATE TABLE IF NOT EXISTS "Launchers" (
+    "Id" serial PRIMARY KEY,
+    "CompanyId" integer NOT NULL REFERENCES "Companies" ("Id") ON DELETE CASCADE,
+    "LauncherTitle" text NOT NULL,
+    "LauncherPath" text,
+    "ImageFileName" text,
+    "MachinePhysicalAddress" varchar(12)
+);
+
+CREATE TABLE IF NOT EXISTS "LauncherFeatures" (
+    "LauncherId" integer NOT NULL REFERENCES "Launchers" ("Id") ON DELETE CASCADE,
+    "PlaylistItemId" integer NOT NULL,
+    "Name" text NOT NULL,
+    "Value" text,
+    PRIMARY KEY ("LauncherId", "PlaylistItemId", "Name")
+);
+
+-- Walls presets kept per machine; the preset itself as JSON.
+CREATE TABLE IF NOT EXISTS "Presets" (
+    "Id" serial PRIMARY KEY,
+    "MachinePhysicalAddress" varchar(12) NOT NULL,
+    "Title" varchar(50) NOT NULL,
+    "Preset" text NOT NULL
+);
+
+-- Android devices' keys (spacedesk) by address.
+CREATE TABLE IF NOT EXISTS "AdbDevices" (
+    "DeviceKey" varchar(36) PRIMARY KEY,
+    "IpAddress" varchar(64) NOT NULL
+);

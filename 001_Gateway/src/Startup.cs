@@ -7,9 +7,14 @@ using Autofac.Integration.SignalR;
 using Autofac.Integration.WebApi;
 using AutoMapper;
 using Gateway.Authentication;
+using Gateway.Hubs;
+using Gateway.Hubs.Realtime;
 using Gateway.MappingProfiles;
 using Gateway.Util.Autofac;
 using log4net;
+using Maw.Infrastructure;
+using Maw.Infrastructure.Interfaces;
+using Maw.Infrastructure.Interfaces.RealTimeInteraction;
 using Maw.Infrastructure.Interfaces.Repositories;
 using Maw.Infrastructure.Repositories;
 using Maw.Services;
@@ -85,6 +90,31 @@ namespace Gateway
             builder.RegisterType<AccountService>().As<IAccountService>().InstancePerRequest();
             builder.RegisterType<UserDapperService>().As<IUserDapperService>();
             builder.RegisterType<UserRepository>().As<IUserRepository>();
+
+            // The desktop agent's link: the hub's repositories and monitor cache, the realtime sender, machines, monitors, clients.
+            builder.RegisterType<MachineRepository>().As<IMachineRepository>();
+            builder.RegisterType<MonitorRepository>().As<IMonitorRepository>();
+            builder.RegisterType<UnitOfWork>().As<IUnitOfWork>();
+            builder.RegisterType<MonitorCache>().As<IMonitorCache>().SingleInstance();
+            builder.RegisterType<RealTimeSender>().As<IRealTimeSender>().SingleInstance();
+            builder.RegisterType<MachineService>().As<IMachineService>().InstancePerRequest();
+            builder.Register(c => GlobalHost.ConnectionManager.GetHubContext<GatewayHub>()).As<IHubContext>();
+            builder.RegisterType<MonitorService>().As<IMonitorService>().InstancePerRequest();
+            builder.RegisterType<ClientService>().As<IClientService>().InstancePerRequest();
+            builder.RegisterType<ApplicationService>().As<IApplicationService>().InstancePerRequest();
+            builder.RegisterType<RemoteControlService>().As<IRemoteControlService>().InstancePerRequest();
+
+            // backups, launchers, companies, licences, walls, ADB (issue 9)
+            builder.RegisterType<BackupService>().As<IBackupService>().InstancePerRequest();
+            builder.RegisterType<LauncherService>().As<ILauncherService>().InstancePerRequest();
+            builder.RegisterType<CompanyService>().As<ICompanyService>().InstancePerRequest();
+            builder.RegisterType<LicenseService>().As<ILicenseService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.OSBaseLicenseService>().As<Maw.Services.Interfaces.Walls.IOSBaseLicenseService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.WallManagementService>().As<Maw.Services.Interfaces.Walls.IWallManagementService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.WallDriversService>().As<Maw.Services.Interfaces.Walls.IWallDriversService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.SpaceWallManagementService>().As<Maw.Services.Interfaces.Walls.ISpaceWallManagementService>().InstancePerRequest();
+            builder.RegisterType<Maw.Services.Walls.PresetService>().As<Maw.Services.Interfaces.Walls.IPresetService>().InstancePerRequest();
+            builder.RegisterType<AdbService>().As<IAdbService>().InstancePerRequest();
         }
     }
 }
