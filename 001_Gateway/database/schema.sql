@@ -42,6 +42,9 @@ CREATE TABLE IF NOT EXISTS "AspNetUserRoles" (
 );
 
 -- The roles the code names; their ids are the UserRole values.
+-- The installation's own company: the installer's RegisterUser makes the first administrator with CompanyId 0
+-- when its SQL Server company step cannot run.
+INSERT INTO "Companies" ("Id", "Name") VALUES (0, 'Default') ON CONFLICT ("Id") DO NOTHING;
 INSERT INTO "AspNetRoles" ("Id", "Name") VALUES ('1', 'Administrator'), ('2', 'Editor'), ('3', 'PDF Assigner')
 ON CONFLICT DO NOTHING;
 

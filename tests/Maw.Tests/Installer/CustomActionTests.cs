@@ -228,7 +228,7 @@ namespace Maw.Tests.Installer
             Assert.Contains("Snix_Connect", output);
         }
 
-        [Fact(Skip = "Waits for the Gateway's schema: RegisterUser gives the user CompanyId 0 when its SQL Server company step cannot run, and \"AspNetUsers\".\"CompanyId\" references \"Companies\"")]
+        [Fact]
         public void RegisterUserMakesTheFirstAdministratorInTheGatewaysDatabase()
         {
             using (var database = new GatewayDatabase(machine))
