@@ -102,14 +102,14 @@ namespace Maw.Tests.Gateway
                 var keysAsked = new TaskCompletionSource<(string, string)>();
                 desktopHub.On<string, string>("GenerateOSBaseLicenseFile", (address, userId) => keysAsked.TrySetResult((address, userId)));
 
-                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Get, $"api/ADB/ConnectDevice?physicalAddress={Address}&ipadress=10.0.0.7", admin)).Status);
-                Assert.Equal((_gateway.AdminId, "10.0.0.7"), await Received(devicesAsked, "AdbConnectDevice"));
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Get, $"api/ADB/ConnectDevice?physicalAddress={Address}&ipadress=127.0.0.7", admin)).Status);
+                Assert.Equal((_gateway.AdminId, "127.0.0.7"), await Received(devicesAsked, "AdbConnectDevice"));
                 await _gateway.SendAsync(HttpMethod.Post, "api/ADB/notify-user-adb", desktopToken,
                     new { UserId = _gateway.AdminId, Sender = "AdbConnectDevice", Message = "Connected", PhysicalAddress = Address });
                 Assert.Equal("Connected", (string)(await Received(answer, "NotifyUserAdb"))["Message"]);
 
-                Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Post, "api/ADB/RegisterDeviceKey?deviceKey=not-a-key&ipadress=10.0.0.7", admin)).Status);
-                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, $"api/ADB/RegisterDeviceKey?deviceKey={Guid.NewGuid()}&ipadress=10.0.0.7", admin)).Status);
+                Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Post, "api/ADB/RegisterDeviceKey?deviceKey=not-a-key&ipadress=127.0.0.7", admin)).Status);
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, $"api/ADB/RegisterDeviceKey?deviceKey={Guid.NewGuid()}&ipadress=127.0.0.7", admin)).Status);
 
                 Assert.Equal(410, (await _gateway.SendAsync(HttpMethod.Get, "api/ADB/download-spacedesk-file?isLatestVersion=true", desktopToken)).Status);
                 var upload = new HttpRequestMessage(HttpMethod.Post, "api/ADB/UploadSpacedeskFile") { Content = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 5, 6 }), "file", "spacedesk.apk" } } };

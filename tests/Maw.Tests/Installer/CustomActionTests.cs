@@ -95,10 +95,10 @@ namespace Maw.Tests.Installer
         public void EditDesktopClientConfigWritesTheAgentsSettings()
         {
             File.Delete(Path.Combine(Bravavan, "configs.json"));
-            Run(true, "EditDesktopClientConfig", "DesktopPort=8090", "DesktopDomain=10.0.0.5", "LocationName=Lobby", "GatewaySSLPort=8443",
+            Run(true, "EditDesktopClientConfig", "DesktopPort=8090", "DesktopDomain=127.0.0.5", "LocationName=Lobby", "GatewaySSLPort=8443",
                 "DomainName=.example.test", "IsHttpsConnection=true", "IsInstallOSBaseChecked=false");
             string json = File.ReadAllText(Path.Combine(Bravavan, "configs.json"));
-            Assert.Equal("{\"GatewayIp\":\"10-0-0-5.example.test\",\"GatewayPort\":\"8443\",\"SignalRPath\":\"/signalr\",\"HubName\":\"MachineHub\"," +
+            Assert.Equal("{\"GatewayIp\":\"127-0-0-5.example.test\",\"GatewayPort\":\"8443\",\"SignalRPath\":\"/signalr\",\"HubName\":\"MachineHub\"," +
                          "\"SnapshotInterval\":\"60\",\"ReconnectInterval\":\"10\",\"SplashTimeoutInSeconds\":\"10\",\"UseHttpsConnection\":\"true\"," +
                          "\"StartPlayingDelay\":\"0\",\"LocationName\":\"Lobby\"}", json);
         }
