@@ -60,6 +60,7 @@ namespace Maw.Tests.SelraRen
                 catch (Exception e) { error = error ?? e; }
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
             Assert.True(thread.Join(30000), "closing the form did not end the program");
             if (error != null)
