@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AldeLix.CommandPackageEntities;
+using AldeLix.DraroLio.Data_management;
+using AldeLix.DraroLio.ScreenManager;
+using Maw.Domain.Core.Entities;
+using Maw.Domain.Core.Enumerations;
+using Maw.Domain.Core.RealtimeInteraction.Enumerations;
+using Xunit;
+
+namespace Maw.Tests.AldeLix
+{
+    /// <summary>Playback on a screen as the agent's start and its player commands run it.</summary>
+    public class PlaybackTests
+    {
+        private static readonly string SelraRen = TestSupport.PathOf("002_SelraRen", "bin", "Debug", "net48", "SelraRen.exe");
+
+        private static Playlist TwoPages() => new Playlist
+        {
+            Id = 7,
+            IsRepeated = true,
+            PlaylistItems = new List<PlaylistItem>
+            {
+                new PlaylistItem { Id = 71, FullPath = SelraRen, Parameters = "\"https://example.org,https://example.net\"", TimeDuration = TimeSpan.FromMinutes(1), PositionInPlaylist = 1 },
+                new PlaylistItem { Id = 72, FullPath = SelraRen, Parameters = "\"https://example.com\"", TimeDuration = TimeSpan.FromMinutes(1), PositionInPlaylist = 2 },
+            }
+        };
+
+        [Fact]
+        public void Start_option_plays_the_assigned_playlist_through_SelraRen_and_next_stop_and_clean_act_on_it()
+        {
+            AgentSandbox.Enter();
+            ScreenManager.Init();
+            var screens = ScreenManager.ScreenInfoList;
+            screens[0].StartOptions = StartOptions.ContinueLast;
+            screens[0].AssignedPlaylist = TwoPages();
+            new UnitOfWork().ScreensRepository.InsertAllScreensAtOnce(ref screens);
+
+            ScreenManager.Init();
+            var screen = ScreenManager.ScreenInfoList[0];
+            Assert.True(AgentSandbox.WaitFor(() => screen.ContentManager.CurrentApp?.PID != null));
+            var pid = screen.ContentManager.CurrentApp.PID.Value;
+            var commandLine = AgentSandbox.CommandLine(pid);
+            Assert.Contains("SelraRen.exe https://example.org,https://example.net /file:" + screen.ScreenID, commandLine);
+
+            Assert.InRange(screen.ContentManager.TimeLeft.TotalSeconds, 30, 60);
+            screen.ContentManager.MoveNext();
+            Assert.Equal(TimeSpan.Zero, screen.ContentManager.TimeLeft);
+
+            new PlayerActionsCommandPackage { ScreenId = screen.ScreenID, PlayerHandlingType = PlayerHandlingType.Stop }.Action();
+            Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(pid)));
+            Assert.False(screen.IsSchedulerRunning());
+
+            new PlayerActionsCommandPackage { ScreenId = screen.ScreenID, PlayerHandlingType = PlayerHandlingType.Start, Playlist = TwoPages() }.Action();
+            Assert.True(AgentSandbox.WaitFor(() => screen.ContentManager.CurrentApp?.PID != null));
+            pid = screen.ContentManager.CurrentApp.PID.Value;
+            Assert.True(AgentSandbox.Running(pid));
+            ScreenManager.StopAllAppsOnScreen(screen.ScreenID);
+            Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(pid)));
+        }
+    }
+}
