@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -22,6 +26,34 @@ namespace Maw.Tests.AldeLix
             BaseRepository.FilePath = Path.Combine(folder, "data.json");
             Directory.SetCurrentDirectory(folder);
             return folder;
+        }
+
+        /// <summary>
+        /// The agent in a sandbox with a gateway on 127.0.0.1 that records each request ("METHOD path body")
+        /// and answers 200 "true", and a token the agent sends with its calls.
+        /// </summary>
+        public static HttpListener EnterWithGateway(BlockingCollection<string> requests)
+        {
+            var port = TestSupport.FreePort();
+            Enter($"{{\"GatewayIp\":\"127.0.0.1\",\"GatewayPort\":{port},\"LocationName\":\"Lobby\"}}");
+            new global::AldeLix.Services.Auth.TokenManager().RefreshToken(new global::AldeLix.Services.Auth.TokenModel { AccessToken = "tok", ExpiresAt = DateTime.Now.AddMinutes(10) });
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    requests.Add($"{context.Request.HttpMethod} {context.Request.Url.PathAndQuery} {body}");
+                    var answer = Encoding.UTF8.GetBytes("true");
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
         }
 
         /// <summary>Waits up to the timeout for the condition; true when it came.</summary>
