@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using AldeLix.Walls.Managers;
 using Xunit;
@@ -18,10 +19,10 @@ namespace Maw.Tests.AldeLix
             Directory.CreateDirectory(Path.Combine(devices, "10.0.0.7:5555"));
             Environment.SetEnvironmentVariable("ADB_STANDIN_HOME", devices);
             Environment.SetEnvironmentVariable("PATH", TestSupport.PathOf("stubs", "Adb") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            string Answer()
+            string Answer(string route = "POST /api/ADB/notify-user-adb ")
             {
                 Assert.True(requests.TryTake(out var request, 20000));
-                Assert.StartsWith("POST /api/ADB/notify-user-adb ", request);
+                Assert.StartsWith(route, request);
                 return request;
             }
             try
@@ -49,6 +50,11 @@ namespace Maw.Tests.AldeLix
                 Answer();
                 AdbSignalRInteractionManager.AdbGetSpacedeskStatus("u1", "10.0.0.7").Wait();
                 Assert.Contains("\"IsRunning\":true", Answer());
+
+                AdbSignalRInteractionManager.AdbUpdateSpacedesk("u1", new List<string> { "10.0.0.7" }, true).Wait();
+                Answer("GET /api/ADB/download-spacedesk-file?isLatestVersion=False ");
+                Assert.Contains("\"Message\":\"10.0.0.7\"", Answer());
+                Assert.True(File.Exists(Path.Combine(devices, "10.0.0.7:5555", "apps", "spacedesk.apk")));
             }
             finally
             {

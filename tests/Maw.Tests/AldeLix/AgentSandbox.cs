@@ -17,6 +17,11 @@ namespace Maw.Tests.AldeLix
     {
         public static string Enter(string settingsJson = "{\"LocationName\":\"Lobby\"}")
         {
+            // The tray icon is made on this thread, as the agent makes it on its UI thread before anything runs;
+            // made later on a pool thread, its window would leave that thread a context whose queue nobody
+            // pumps, and the agent's awaits there would never go on. This thread keeps no such context.
+            typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService").GetMethod("Init").Invoke(null, null);
+            SynchronizationContext.SetSynchronizationContext(null);
             var folder = TestSupport.NewTempFolder();
             var type = typeof(SettingsService);
             type.GetField("AppFolderPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
@@ -54,6 +59,15 @@ namespace Maw.Tests.AldeLix
                 }
             });
             return listener;
+        }
+
+        /// <summary>HKEY_LOCAL_MACHINE of Mono's registry kept in a fresh folder from here on, for this process.</summary>
+        public static void PrivateMachineRegistry()
+        {
+            var handler = typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            handler.GetField("machine_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, TestSupport.NewTempFolder());
+            foreach (var table in new[] { "key_to_handler", "dir_to_handler" })
+                ((System.Collections.Hashtable)handler.GetField(table, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
         /// <summary>Waits up to the timeout for the condition; true when it came.</summary>

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using AldeLix.DraroLio.SystemManagement;
+using AldeLix.Services.Singletones.SettingsService;
+using AldeLix.Walls.Managers;
+using Maw.Common.Domain.Enums;
+using Maw.Domain.Core.Constants.Desktop;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Maw.Tests.AldeLix
+{
+    /// <summary>The machine operations the gateway sends: rename, update, the OSBASE licence keys.</summary>
+    public class MachineTests
+    {
+        private static string Next(BlockingCollection<string> requests)
+        {
+            Assert.True(requests.TryTake(out var request, 20000));
+            return request;
+        }
+
+        [Fact]
+        public void Rename_saves_the_location_and_tells_the_gateway()
+        {
+            var requests = new BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            var file = Path.Combine(Directory.GetCurrentDirectory(), "configs.json");
+            typeof(SystemManager).GetField("ClientConfigFile", BindingFlags.Public | BindingFlags.Static).SetValue(null, file);
+            try
+            {
+                SystemManager.RenameLocationAsync("Hall B").Wait();
+                Assert.Contains("\"LocationName\":\"Hall B\"", File.ReadAllText(file));
+                Assert.Equal("Hall B", SettingsService.Instance.Config.LocationName);
+                Assert.StartsWith("POST /api/Machine/UpdateMachineTitle", Next(requests));
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
+
+        [Fact]
+        public void Update_is_refused_for_an_older_version_and_a_newer_one_is_downloaded_from_the_gateway_and_installed()
+        {
+            var requests = new BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            // The installer program of this host's stand-in: records how it was started.
+            var bin = TestSupport.NewTempFolder();
+            var record = Path.Combine(bin, "started");
+            File.WriteAllText(Path.Combine(bin, "msiexec"), $"#!/bin/sh\necho \"$@\" > '{record}'\n");
+            TestSupport.Run("chmod", "+x " + Path.Combine(bin, "msiexec"));
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            File.Delete(DesktopConstants.UpdateClientInstallerPath);
+            try
+            {
+                SystemManager.UpdateClientAsync("0.9", ClientInstallerSources.Gateway, null).Wait();
+                Assert.Contains("notify-user-with-message?message=Agent%20version%20should%20be%20less", Next(requests));
+
+                SystemManager.UpdateClientAsync("99.0", ClientInstallerSources.Gateway, null).Wait();
+                var seen = Enumerable.Range(0, 4).Select(_ => Next(requests)).ToList();
+                Assert.Contains(seen, r => r.StartsWith("GET /api/Client/ClientService/Download-client"));
+                Assert.Contains(seen, r => r.Contains("message=Client%20successfully%20downloaded%20installer."));
+                Assert.True(AgentSandbox.WaitFor(() => File.Exists(record)));
+                Assert.Equal($"/i {DesktopConstants.UpdateClientInstallerPath} /qn", File.ReadAllText(record).Trim());
+                Assert.Equal("true", File.ReadAllText(DesktopConstants.UpdateClientInstallerPath));
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
+
+        [Fact]
+        public void OSBASE_licence_keys_are_collected_only_while_the_driver_runs()
+        {
+            var requests = new BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            AgentSandbox.PrivateMachineRegistry();
+            using (var entry = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\osbase"))
+            {
+                entry.SetValue("DisplayName", "OSBASE");
+                entry.SetValue("DisplayVersion", "3.5.0");
+            }
+            try
+            {
+                WallsSignalRInteractionManager.GenerateOSBaseLicenseValues("AA-BB", "u1");
+                Assert.StartsWith("GET /api/walls/wall-drivers/notify-user-osbase-state/u1?isRunning=False", Next(requests));
+                Assert.False(requests.TryTake(out _, 2000));
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
+    }
+}

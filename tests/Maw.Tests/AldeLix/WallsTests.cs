@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reflection;
+using AldeLix.Walls.Helpers;
+using AldeLix.Walls.Managers;
+using AldeLix.Walls.Services.SpaceWallServices;
+using Maw.Common.Domain.Models.WallsModels;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Maw.Tests.AldeLix
+{
+    /// <summary>A spacedesk wall's presets on Mono's registry, through the handlers of the gateway's wall commands.</summary>
+    public class WallsTests
+    {
+        private const string Settings = @"SOFTWARE\datronicsoft\spacedesk\";
+
+        [Fact]
+        public void Spacedesk_preset_is_read_applied_and_adjusted_in_the_registry_and_answered_to_the_gateway()
+        {
+            var requests = new BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            AgentSandbox.PrivateMachineRegistry();
+            var machine = Registry.LocalMachine;
+            foreach (var (name, connector, ip) in new[] { ("monitor1", 1, "10.0.0.7"), ("monitor2", 2, "10.0.0.8") })
+            {
+                using (var monitor = machine.CreateSubKey(Settings + name))
+                using (var state = monitor.CreateSubKey("Volatile"))
+                using (var adapter = machine.CreateSubKey(@"SOFTWARE\datronicsoft\spcdsk\ConnectorsAdapter0"))
+                {
+                    monitor.SetValue("ClientDescription", "Tab " + ip);
+                    state.SetValue("ClientConnected", 1);
+                    adapter.SetValue($"Connector{connector}_ClientDeviceID", name);
+                }
+            }
+            // The services WallsSettingsManager.SetupWallSettings builds when spacedesk runs.
+            PresetReaderWriter.SetPresetFilePath(TestSupport.NewTempFolder());
+            var registry = new SpaceWallRegistryService();
+            void Use(string field, object service) => typeof(WallsSettingsManager).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, service);
+            Use("_registryService", registry);
+            Use("_presetService", new SpaceWallPresetService(registry));
+            Use("_monitorAdjustmentService", new MonitorAdjustmentService(registry));
+            string Next()
+            {
+                Assert.True(requests.TryTake(out var request, 20000));
+                return request;
+            }
+            object Value(string monitor, string name)
+            {
+                using (var key = machine.OpenSubKey(Settings + monitor)) return key.GetValue(name);
+            }
+            try
+            {
+                WallsSignalRInteractionManager.StartPresetPackageCreationAsync("u1").Wait();
+                var sent = Next();
+                Assert.StartsWith("POST /api/walls/presets/notify-user-with-preset/u1 ", sent);
+                var preset = JsonConvert.DeserializeObject<Preset>(sent.Substring(sent.IndexOf('{')));
+                Assert.Equal(new[] { "monitor1", "monitor2" }, preset.ExtendedGroup.Monitors.Select(m => m.MonitorHandler).OrderBy(m => m));
+                Assert.Equal(15, preset.GetMonitorByMonitorHandler("monitor1").MonitorIndex);
+                Assert.Equal("10.0.0.8", preset.GetMonitorByMonitorHandler("monitor2").ClientIP);
+                Assert.True(preset.GetMonitorByMonitorHandler("monitor2").IsActive);
+
+                preset.Walls.Add(new Wall { WallIndex = 16, IsAligned = true, IsCalibrated = true, Width = 3840, Height = 1080, ResolutionWidth = 3840, ResolutionHeight = 1080, Monitors = preset.ExtendedGroup.Monitors.ToList() });
+                preset.ExtendedGroup.Monitors.Clear();
+                WallsSignalRInteractionManager.ApplyPresetAsync(JsonConvert.SerializeObject(preset), "u1", 0).Wait();
+                Assert.StartsWith("POST /api/Machine/notify-user-with-info ", Next());
+                Assert.Equal(16, Value("monitor1", "WallIndex"));
+                Assert.Equal(3840, Value("monitor2", "Width"));
+
+                WallsSignalRInteractionManager.ApplyMonitorAdjustmentAsync(new MonitorAdjustment { MonitorHandler = "monitor2", Brightness = 40, Contrast = 10, CompressionSubSampling = 2, CompressionQuality = 80 }).Wait();
+                Assert.Equal(40, Value("monitor2", "Brightness"));
+                Assert.Equal(40, PresetReaderWriter.ReadLastPreset().GetMonitorByMonitorHandler("monitor2").Brightness);
+
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
+    }
+}
