@@ -15,7 +15,7 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
 set +e
-timeout 2400 mono "$runner" tests/Maw.Tests/bin/Debug/net48/Maw.Tests.dll -noappdomain -parallel none "$@" 2>&1 | head -c 50000000 | tee "$log"
+timeout 2400 mono --debug "$runner" tests/Maw.Tests/bin/Debug/net48/Maw.Tests.dll -noappdomain -parallel none "$@" 2>&1 | head -c 50000000 | tee "$log"
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed.

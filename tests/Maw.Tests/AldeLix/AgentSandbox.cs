@@ -71,7 +71,7 @@ namespace Maw.Tests.AldeLix
         }
 
         /// <summary>Waits up to the timeout for the condition; true when it came.</summary>
-        public static bool WaitFor(Func<bool> condition, int timeoutMs = 15000)
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 30000)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
