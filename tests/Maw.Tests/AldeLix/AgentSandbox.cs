@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using AldeLix.DraroLio.Data_management.Base;
+using AldeLix.Services.Singletones.SettingsService;
+
+namespace Maw.Tests.AldeLix
+{
+    /// <summary>Points the agent's settings, local store and working directory at a fresh folder.</summary>
+    public static class AgentSandbox
+    {
+        public static string Enter(string settingsJson = "{\"LocationName\":\"Lobby\"}")
+        {
+            // The tray icon is made on this thread, as the agent makes it on its UI thread before anything runs;
+            // made later on a pool thread, its window would leave that thread a context whose queue nobody
+            // pumps, and the agent's awaits there would never go on. This thread keeps no such context.
+            typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService").GetMethod("Init").Invoke(null, null);
+            SynchronizationContext.SetSynchronizationContext(null);
+            var folder = TestSupport.NewTempFolder();
+            var type = typeof(SettingsService);
+            type.GetField("AppFolderPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+            type.GetField("ConfigFilename", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.Combine(folder, "configs.json"));
+            type.GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SettingsService.Instance, null);
+            File.WriteAllText(Path.Combine(folder, "configs.json"), settingsJson);
+            BaseRepository.FilePath = Path.Combine(folder, "data.json");
+            Directory.SetCurrentDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// The agent in a sandbox with a gateway on 127.0.0.1 that records each request ("METHOD path body")
+        /// and answers 200 "true", and a token the agent sends with its calls.
+        /// </summary>
+        public static HttpListener EnterWithGateway(BlockingCollection<string> requests)
+        {
+            var port = TestSupport.FreePort();
+            Enter($"{{\"GatewayIp\":\"127.0.0.1\",\"GatewayPort\":{port},\"LocationName\":\"Lobby\"}}");
+            new global::AldeLix.Services.Auth.TokenManager().RefreshToken(new global::AldeLix.Services.Auth.TokenModel { AccessToken = "tok", ExpiresAt = DateTime.Now.AddMinutes(10) });
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    requests.Add($"{context.Request.HttpMethod} {context.Request.Url.PathAndQuery} {body}");
+                    var answer = Encoding.UTF8.GetBytes("true");
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        /// <summary>HKEY_LOCAL_MACHINE of Mono's registry kept in a fresh folder from here on, for this process.</summary>
+        public static void PrivateMachineRegistry()
+        {
+            var handler = typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            handler.GetField("machine_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, TestSupport.NewTempFolder());
+            foreach (var table in new[] { "key_to_handler", "dir_to_handler" })
+                ((System.Collections.Hashtable)handler.GetField(table, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        }
+
+        /// <summary>Waits up to the timeout for the condition; true when it came.</summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 30000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs) return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        /// <summary>The command line of a running process (Linux /proc), empty when it is gone.</summary>
+        public static string CommandLine(int pid)
+        {
+            try { return File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' '); }
+            catch (IOException) { return string.Empty; }
+        }
+
+        public static bool Running(int pid)
+        {
+            try { return !Process.GetProcessById(pid).HasExited; }
+            catch (ArgumentException) { return false; }
+        }
+    }
+}
