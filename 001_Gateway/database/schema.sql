@@ -44,3 +44,72 @@ CREATE TABLE IF NOT EXISTS "AspNetUserRoles" (
 -- The roles the code names; their ids are the UserRole values.
 INSERT INTO "AspNetRoles" ("Id", "Name") VALUES ('1', 'Administrator'), ('2', 'Editor'), ('3', 'PDF Assigner')
 ON CONFLICT DO NOTHING;
+
+-- Media files, playlists and their sharing, schedules, monitor tags, the PDF assigner (issue 8). A screen is named by
+-- its machine's physical address and its monitor handler, as MonitorKey names it.
+CREATE TABLE IF NOT EXISTS "Files" (
+    "Id" varchar(36) PRIMARY KEY,
+    "IsActive" boolean NOT NULL DEFAULT false,
+    "UserId" varchar(128) NOT NULL REFERENCES "AspNetUsers" ("Id"),
+    "Duration" interval,
+    "Title" text NOT NULL,
+    "FileName" text NOT NULL,
+    "Size" double precision NOT NULL,
+    "DateCreated" timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS "Playlists" (
+    "Id" serial PRIMARY KEY,
+    "Title" text NOT NULL,
+    "IsRepeated" boolean NOT NULL DEFAULT false,
+    "UserId" varchar(128) NOT NULL REFERENCES "AspNetUsers" ("Id")
+);
+
+CREATE TABLE IF NOT EXISTS "PlaylistItems" (
+    "Id" serial PRIMARY KEY,
+    "PlaylistId" integer NOT NULL REFERENCES "Playlists" ("Id") ON DELETE CASCADE,
+    "PlaylistItemType" integer NOT NULL,
+    "FileId" varchar(36) REFERENCES "Files" ("Id"),
+    "Title" text,
+    "FullPath" text,
+    "Parameters" text,
+    "TimeDuration" interval NOT NULL DEFAULT '0',
+    "PositionInPlaylist" integer NOT NULL DEFAULT 0,
+    "WindowStateMaximized" boolean NOT NULL DEFAULT false,
+    "IsAppWatchdogEnabled" boolean NOT NULL DEFAULT false,
+    "HideIconInTaskbar" boolean NOT NULL DEFAULT false,
+    "SkipIfNoInternet" boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE IF NOT EXISTS "UserPlaylistRelations" (
+    "UserId" varchar(128) NOT NULL REFERENCES "AspNetUsers" ("Id") ON DELETE CASCADE,
+    "PlaylistId" integer NOT NULL REFERENCES "Playlists" ("Id") ON DELETE CASCADE,
+    PRIMARY KEY ("UserId", "PlaylistId")
+);
+
+CREATE TABLE IF NOT EXISTS "Schedules" (
+    "Id" serial PRIMARY KEY,
+    "Title" text,
+    "MachinePhysicalAddress" varchar(12) NOT NULL,
+    "MonitorHandler" text NOT NULL,
+    "PlaylistId" integer NOT NULL REFERENCES "Playlists" ("Id") ON DELETE CASCADE,
+    "UserId" varchar(128) NOT NULL REFERENCES "AspNetUsers" ("Id"),
+    "IsActive" boolean NOT NULL DEFAULT true,
+    "Start" timestamp NOT NULL,
+    "End" timestamp NOT NULL,
+    "Recurrence" integer NOT NULL DEFAULT 0,
+    "RecurrenceEnd" timestamp
+);
+
+CREATE TABLE IF NOT EXISTS "MonitorTags" (
+    "Id" serial PRIMARY KEY,
+    "Title" text NOT NULL,
+    "UserId" varchar(128) NOT NULL REFERENCES "AspNetUsers" ("Id") ON DELETE CASCADE
+);
+
+CREATE TABLE IF NOT EXISTS "MonitorTagAssignments" (
+    "MonitorTagId" integer NOT NULL REFERENCES "MonitorTags" ("Id") ON DELETE CASCADE,
+    "MachinePhysicalAddress" varchar(12) NOT NULL,
+    "MonitorHandler" text NOT NULL,
+    PRIMARY KEY ("MonitorTagId", "MachinePhysicalAddress", "MonitorHandler")
+);

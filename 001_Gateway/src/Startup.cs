@@ -85,6 +85,13 @@ namespace Gateway
             builder.RegisterType<AccountService>().As<IAccountService>().InstancePerRequest();
             builder.RegisterType<UserDapperService>().As<IUserDapperService>();
             builder.RegisterType<UserRepository>().As<IUserRepository>();
+
+            // files, playlists, schedules, playback, monitor tags, PDF assigner
+            builder.RegisterType<FileRepository>().As<IFileRepository>();
+            builder.RegisterType<Maw.Infrastructure.UnitOfWork>().As<Maw.Infrastructure.Interfaces.IUnitOfWork>();
+            builder.RegisterType<PlaylistService>().As<IPlaylistService>().InstancePerRequest();
+            builder.RegisterType<ScheduleService>().As<IScheduleService>().AsSelf().InstancePerRequest();
+            builder.RegisterType<PlayerService>().As<IPlayerService>().InstancePerRequest();
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Gateway.Controllers.ApiControllers
 
 
                 item.Size = Math.Round(new FileInfo(data.LocalFileName).Length / 1024.0, 2);
-                var fullPath = _root + "\\" + item.FileName;
+                var fullPath = Path.Combine(_root, item.FileName);
 
                 File.Move(data.LocalFileName, fullPath);
 
@@ -101,7 +101,7 @@ namespace Gateway.Controllers.ApiControllers
                 HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK);
 
                 var item = await _unitOfWork.FilesRepository.GetOneAsync(id);
-                if (item.FileName == null)
+                if (item?.FileName == null)
                 {
                     return Request.CreateErrorResponse(HttpStatusCode.NotFound, new ArgumentException("Object not found"));
                 }

@@ -13,8 +13,12 @@ namespace Maw.Domain.Core.Entities
     {
     }
 
+    /// <summary>A playlist shared with a user who does not own it.</summary>
     public class UserPlaylistRelation
     {
+        public string UserId { get; set; }
+
+        public int PlaylistId { get; set; }
     }
 
     public class MachineSchedule

@@ -6,6 +6,8 @@ namespace Maw.Domain.Core.Entities
     {
         public int Id { get; set; }
 
+        public string Title { get; set; }
+
         public bool IsRepeated { get; set; }
 
         public List<PlaylistItem> PlaylistItems { get; set; }

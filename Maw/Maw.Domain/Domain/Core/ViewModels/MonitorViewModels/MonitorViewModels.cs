@@ -1,26 +1,36 @@
+using Maw.Common.Domain.Models.MonitorModels;
 using Maw.Domain.Core.Common.MonitorKey;
+using Maw.Domain.Core.Enumerations;
 
 namespace Maw.Domain.Core.ViewModels.MonitorViewModels
 {
     // Request bodies read by the monitor, player and PDF assigner services.
 
+    /// <summary>A playlist for several screens.</summary>
     public class PluralAssignment
     {
+        public int PlaylistId { get; set; }
+
+        public MonitorKey[] Keys { get; set; }
     }
 
-    public class UpdateMonitorTitleViewModel
+    public class UpdateMonitorTitleViewModel : MonitorKey
     {
+        public string MonitorTitle { get; set; }
     }
 
-    public class UpdateMonitorStartOptionsViewModel
+    public class UpdateMonitorStartOptionsViewModel : MonitorKey
     {
+        public StartOptions StartOptions { get; set; }
     }
 
-    public class UpdateMonitorImageResolutionViewModel
+    /// <summary>The agent's UpdateMonitorImageResolution (ScreenId = monitor handler) for a machine.</summary>
+    public class UpdateMonitorImageResolutionViewModel : UpdateMonitorImageResolution
     {
+        public string MachinePhysicalAddress { get; set; }
     }
 
-    public class ResetMonitorImageResolutionViewModel
+    public class ResetMonitorImageResolutionViewModel : MonitorKey
     {
     }
 

@@ -1,0 +1,9 @@
+namespace Maw.Domain.Core.Enumerations
+{
+    public enum ScheduleRecurrence
+    {
+        Once,
+        Daily,
+        Weekly
+    }
+}
