@@ -92,6 +92,7 @@ namespace Gateway
             builder.RegisterType<PlaylistService>().As<IPlaylistService>().InstancePerRequest();
             builder.RegisterType<ScheduleService>().As<IScheduleService>().AsSelf().InstancePerRequest();
             builder.RegisterType<PlayerService>().As<IPlayerService>().InstancePerRequest();
+            builder.RegisterType<MonitorTagService>().As<IMonitorTagService>().InstancePerRequest();
         }
     }
 }
