@@ -7,9 +7,13 @@ using Autofac.Integration.SignalR;
 using Autofac.Integration.WebApi;
 using AutoMapper;
 using Gateway.Authentication;
+using Gateway.Hubs.Realtime;
 using Gateway.MappingProfiles;
 using Gateway.Util.Autofac;
 using log4net;
+using Maw.Infrastructure;
+using Maw.Infrastructure.Interfaces;
+using Maw.Infrastructure.Interfaces.RealTimeInteraction;
 using Maw.Infrastructure.Interfaces.Repositories;
 using Maw.Infrastructure.Repositories;
 using Maw.Services;
@@ -86,11 +90,18 @@ namespace Gateway
             builder.RegisterType<UserDapperService>().As<IUserDapperService>();
             builder.RegisterType<UserRepository>().As<IUserRepository>();
 
+            // The desktop agent's link: the hub's repositories and monitor cache, the realtime sender, machines, monitors, clients.
+            builder.RegisterType<MachineRepository>().As<IMachineRepository>();
+            builder.RegisterType<MonitorRepository>().As<IMonitorRepository>();
+            builder.RegisterType<UnitOfWork>().As<IUnitOfWork>();
+            builder.RegisterType<MonitorCache>().As<IMonitorCache>().SingleInstance();
+            builder.RegisterType<RealTimeSender>().As<IRealTimeSender>().SingleInstance();
+            builder.RegisterType<MachineService>().As<IMachineService>().InstancePerRequest();
+
             // files, playlists, schedules, playback, monitor tags, PDF assigner
             builder.RegisterType<FileRepository>().As<IFileRepository>();
-            builder.RegisterType<Maw.Infrastructure.UnitOfWork>().As<Maw.Infrastructure.Interfaces.IUnitOfWork>();
             builder.RegisterType<PlaylistService>().As<IPlaylistService>().InstancePerRequest();
-            builder.RegisterType<ScheduleService>().As<IScheduleService>().AsSelf().InstancePerRequest();
+            builder.RegisterType<ScheduleService>().As<IScheduleService>().InstancePerRequest();
             builder.RegisterType<PlayerService>().As<IPlayerService>().InstancePerRequest();
             builder.RegisterType<MonitorTagService>().As<IMonitorTagService>().InstancePerRequest();
         }

@@ -3,14 +3,14 @@ using Maw.Infrastructure.Interfaces.Repositories;
 
 namespace Maw.Infrastructure
 {
-    /// <summary>The server's repositories, as the container hands them in; one not registered stays null.</summary>
+    /// <summary>The repositories, as the container builds them (the files repository where one is registered).</summary>
     public class UnitOfWork : IUnitOfWork
     {
-        public UnitOfWork(IFileRepository filesRepository, IMachineRepository machinesRepository = null, IMonitorRepository monitorsRepository = null)
+        public UnitOfWork(IMachineRepository machinesRepository, IMonitorRepository monitorsRepository, IFileRepository filesRepository = null)
         {
-            FilesRepository = filesRepository;
             MachinesRepository = machinesRepository;
             MonitorsRepository = monitorsRepository;
+            FilesRepository = filesRepository;
         }
 
         public IMachineRepository MachinesRepository { get; }

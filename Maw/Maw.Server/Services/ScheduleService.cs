@@ -61,16 +61,17 @@ namespace Maw.Services
             return false;
         }
 
-        /// <summary>What the machine's agent runs offline: its active schedules and its screens, with their playlists and files.</summary>
-        public async Task<MachineSynchPackage> GetSynchDataAsync(string physicalAddress)
+        /// <summary>
+        /// What the machine's agent runs offline: its active schedules and its screens (those given), each with its
+        /// playlist, the items in order and their files.
+        /// </summary>
+        public static async Task<MachineSynchPackage> BuildSynchPackageAsync(string physicalAddress, List<Monitor> monitors)
         {
             var now = DateTime.Now;
             using (var db = new ApplicationDbContext())
             {
                 var connection = db.Database.Connection;
                 var schedules = await QueryAsync(connection, "WHERE s.\"MachinePhysicalAddress\" = @physicalAddress AND s.\"IsActive\"", new { physicalAddress });
-                var monitors = (await connection.QueryAsync<Monitor>(
-                    "SELECT * FROM \"Monitors\" WHERE \"MachinePhysicalAddress\" = @physicalAddress ORDER BY \"MonitorHandler\"", new { physicalAddress })).ToList();
                 var assigned = await PlaylistRepository.LoadAsync(connection, monitors.Where(m => m.IdAssignedPlaylist != null).Select(m => m.IdAssignedPlaylist.Value));
                 foreach (var monitor in monitors)
                     monitor.AssignedPlaylist = assigned.FirstOrDefault(p => p.Id == monitor.IdAssignedPlaylist);

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using Maw.Domain.Core.Entities;
+using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -18,6 +21,44 @@ namespace Maw.Tests.Gateway
         {
             _gateway = gateway;
         }
+
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+
+        /// <summary>Connects as the agent does and registers its machine with one monitor, "65537".</summary>
+        private async Task<(HubConnection Connection, IHubProxy Proxy)> ConnectDesktopAsync(string address)
+        {
+            string token = (string)(await _gateway.TokenAsync("desktopToken", "admin@acme.test", GatewayFixture.Password)).Body["access_token"];
+            var connection = new HubConnection($"http://127.0.0.1:{_gateway.Port}/", new Dictionary<string, string> { ["access_token"] = token });
+            var proxy = connection.CreateHubProxy("GatewayHub");
+            await connection.Start();
+            await proxy.Invoke("RegisterToDesktopMachineGroup", new Machine
+            {
+                PhysicalAddress = address, Version = "1.0.0.0", Title = "Lobby",
+                Monitors = new List<Monitor> { new Monitor { MachinePhysicalAddress = address, MonitorHandler = "65537", MonitorTitle = "Left", IsPrimary = true } },
+            });
+            return (connection, proxy);
+        }
+
+        private static async Task<JToken> ReceivedAsync(TaskCompletionSource<JToken> call)
+        {
+            Assert.True(await Task.WhenAny(call.Task, Task.Delay(Wait)) == call.Task, "the agent got no command");
+            return call.Task.Result;
+        }
+
+        private async Task<int> CreatePlaylistAsync(string token, string title, string fileId = null)
+        {
+            var items = new[] { new { PlaylistItemType = 1, FileId = fileId, Title = "clip", TimeDuration = "00:00:10" } };
+            var created = await _gateway.SendAsync(HttpMethod.Post, "api/Playlist", token, new { Title = title, IsRepeated = true, PlaylistItems = fileId == null ? null : items });
+            Assert.True(200 == created.Status, created.Body?.ToString());
+            return (int)created.Body["Id"];
+        }
+
+        private Task<(int Status, JToken Body)> ScheduleAsync(string token, string address, int playlistId, DateTime start, DateTime end, int recurrence = 0, DateTime? recurrenceEnd = null) =>
+            _gateway.SendAsync(HttpMethod.Post, "api/Schedule", token, new
+            {
+                Title = "morning", MachinePhysicalAddress = address, MonitorHandler = "65537", PlaylistId = playlistId,
+                Start = start, End = end, Recurrence = recurrence, RecurrenceEnd = recurrenceEnd,
+            });
 
         private async Task<JObject> UploadAsync(string token, string name, string text)
         {
@@ -51,6 +92,130 @@ namespace Maw.Tests.Gateway
             Assert.Equal($"clip___{id}.mp4", download.Content.Headers.ContentDisposition.FileName.Trim('"'));
             Assert.Equal("not really a video", await download.Content.ReadAsStringAsync());
             Assert.Equal(404, (int)(await _gateway.Client.GetAsync("api/File/GetFile/" + Guid.NewGuid())).StatusCode);
+        }
+    
+
+        /// <summary>Tried as a new user would: upload, a playlist with the file, a schedule on a screen sent to the agent, its download, a start command.</summary>
+        [Fact]
+        public async Task AScheduledPlaylistReachesTheAgentWithItsFile()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, hub) = await ConnectDesktopAsync("0a0b0c0d0e0f");
+            using (desktop)
+            {
+                var scheduleUpdated = new TaskCompletionSource<JToken>();
+                hub.On<JToken>("ScheduleUpdated", p => scheduleUpdated.TrySetResult(p));
+                var handlePlaylist = new TaskCompletionSource<JToken>();
+                hub.On<JToken>("HandlePlaylist", p => handlePlaylist.TrySetResult(p));
+
+                string fileId = (string)(await UploadAsync(token, "intro.mp4", "frames"))["Id"];
+                int playlistId = await CreatePlaylistAsync(token, "Lobby loop", fileId);
+                var playlist = await _gateway.SendAsync(HttpMethod.Get, "api/Playlist/" + playlistId, token);
+                Assert.Equal($"intro___{fileId}.mp4", (string)playlist.Body["PlaylistItems"][0]["File"]["FileName"]);
+
+                var scheduled = await ScheduleAsync(token, "0a0b0c0d0e0f", playlistId, DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1));
+                Assert.True(200 == scheduled.Status, scheduled.Body?.ToString());
+                var created = await ReceivedAsync(scheduleUpdated);
+                Assert.Equal("65537", (string)created["ScreenId"]);
+                Assert.Equal(0, (int)created["ScheduleActionType"]);
+                Assert.Equal(playlistId, (int)created["Schedule"]["Playlist"]["Id"]);
+
+                // the agent fetches the files that the schedule's items name
+                var item = created["Schedule"]["Playlist"]["PlaylistItems"].Single();
+                Assert.Equal(1, (int)item["PlaylistItemType"]);
+                var download = await _gateway.Client.GetAsync("api/File/GetFile/" + (string)item["FileId"]);
+                Assert.Equal("frames", await download.Content.ReadAsStringAsync());
+
+                var start = await _gateway.SendAsync(HttpMethod.Post, "api/Player/StartPlaylistOnMonitor", token,
+                    new { MachinePhysicalAddress = "0a0b0c0d0e0f", MonitorHandler = "65537", PlaylistId = playlistId });
+                Assert.True(200 == start.Status, start.Body?.ToString());
+                var command = await ReceivedAsync(handlePlaylist);
+                Assert.Equal(0, (int)command["PlayerHandlingType"]);
+                Assert.Equal(fileId, (string)command["Playlist"]["PlaylistItems"][0]["FileId"]);
+            }
+        }
+
+        [Fact]
+        public async Task OnlyTheOwnerChangesAPlaylistAndSharingShowsItToAnotherUser()
+        {
+            string admin = await _gateway.AccessTokenAsync("admin@acme.test");
+            string editorId = _gateway.CreateUser("owner-rules@acme.test", "Editor");
+            string editor = await _gateway.AccessTokenAsync("owner-rules@acme.test");
+            int playlistId = await CreatePlaylistAsync(admin, "Shared loop");
+            bool Lists(JToken list) => list.Any(p => (int)p["Id"] == playlistId);
+
+            Assert.False(Lists((await _gateway.SendAsync(HttpMethod.Get, "api/Playlist", editor)).Body));
+            var relation = new { UserId = editorId, PlaylistId = playlistId };
+            Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Post, "api/Admin/PlaylistManagement/SharePlaylistWithUser", editor, relation)).Status);
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Admin/PlaylistManagement/SharePlaylistWithUser", admin, relation)).Status);
+            Assert.True(Lists((await _gateway.SendAsync(HttpMethod.Get, "api/Playlist", editor)).Body));
+            var byUser = (await _gateway.SendAsync(HttpMethod.Get, "api/Admin/PlaylistManagement/UserPlaylistsByCompany", admin)).Body;
+            Assert.True((bool)byUser.Single(u => (string)u["UserId"] == editorId)["Playlists"].Single()["IsShared"]);
+
+            var update = new { Id = playlistId, Title = "Renamed", IsRepeated = false };
+            Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Put, "api/Playlist", editor, update)).Status);
+            Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Delete, "api/Playlist/" + playlistId, editor)).Status);
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Put, "api/Playlist", admin, update)).Status);
+
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Admin/PlaylistManagement/DiscardPlaylistFromUser", admin, relation)).Status);
+            Assert.False(Lists((await _gateway.SendAsync(HttpMethod.Get, "api/Playlist", editor)).Body));
+            Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Delete, "api/Playlist/" + playlistId, admin)).Status);
+            Assert.Equal(410, (await _gateway.SendAsync(HttpMethod.Delete, "api/Playlist/" + playlistId, admin)).Status);
+        }
+
+        [Fact]
+        public async Task OnlyActiveSchedulesGoToTheMachine()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, _) = await ConnectDesktopAsync("1a1b1c1d1e1f");
+            using (desktop)
+            {
+                int playlistId = await CreatePlaylistAsync(token, "Activity");
+                var now = DateTime.Now;
+                Assert.Equal(400, (await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now, now.AddHours(-1))).Status);
+                Assert.Equal(403, (await ScheduleAsync(token, "ffffffffffff", playlistId, now, now.AddHours(1))).Status);
+                await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now.AddDays(-2), now.AddDays(-2).AddHours(1));          // over
+                await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now.AddDays(-2), now.AddDays(-2).AddHours(1), 1, now.AddDays(5)); // daily, still on
+                await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now.AddHours(1), now.AddHours(2));                    // to come
+
+                async Task<int[]> ActiveAsync() => (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/GetByMachine?physicalAddress=1a1b1c1d1e1f", token))
+                    .Body.Select(s => (int)s["Recurrence"] * 10 + ((DateTime)s["Start"] > now ? 1 : 0)).ToArray();
+                Assert.Equal(new[] { 10, 1 }, await ActiveAsync());
+
+                var all = (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/GetByMachine?physicalAddress=1a1b1c1d1e1f&onlyActive=false", token)).Body;
+                int coming = (int)all.Last()["Id"];
+                Assert.Equal(3, all.Count());
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Schedule/TurnOffSchedule/" + coming, token)).Status);
+                Assert.Equal(new[] { 10 }, await ActiveAsync());
+                await _gateway.SendAsync(HttpMethod.Post, "api/Schedule/TurnOnSchedule/" + coming, token);
+                Assert.Equal(new[] { 10, 1 }, await ActiveAsync());
+
+                // a daily showing counts on each day until it ends
+                var tomorrow = (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/GetAllByDate?date=" + now.AddDays(1).ToString("yyyy-MM-dd"), token)).Body;
+                Assert.Equal(1, (int)tomorrow.Single()["Recurrence"]);
+            }
+        }
+
+        [Fact]
+        public async Task MonitorTagsAreTheirOwnersAndMarkScreens()
+        {
+            string admin = await _gateway.AccessTokenAsync("admin@acme.test");
+            _gateway.CreateUser("tagger@acme.test", "Editor");
+            string editor = await _gateway.AccessTokenAsync("tagger@acme.test");
+            var (desktop, _) = await ConnectDesktopAsync("2a2b2c2d2e2f");
+            using (desktop)
+            {
+                var tag = (await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags", editor, new { Title = "Entrance" })).Body;
+                var key = new { MonitorTagId = (int)tag["Id"], MachinePhysicalAddress = "2a2b2c2d2e2f", MonitorHandler = "65537" };
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags/assign-to-monitor", editor, key)).Status);
+                var onScreen = (await _gateway.SendAsync(HttpMethod.Get, "api/MonitorTags/2a2b2c2d2e2f/65537", editor)).Body;
+                Assert.Equal("Entrance", (string)onScreen.Single()["Title"]);
+                Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Put, "api/MonitorTags", admin, new { Id = (int)tag["Id"], Title = "Mine" })).Status);
+                var byUsers = (await _gateway.SendAsync(HttpMethod.Get, "api/Admin/monitor-tag-management/monitor-tags-by-users", admin)).Body;
+                Assert.Equal("2a2b2c2d2e2f", (string)byUsers.Single(u => (string)u["Email"] == "tagger@acme.test")["MonitorTags"][0]["Monitors"][0]["MachinePhysicalAddress"]);
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags/unassign-from-monitor", editor, key)).Status);
+                Assert.Empty((await _gateway.SendAsync(HttpMethod.Get, "api/MonitorTags/2a2b2c2d2e2f/65537", editor)).Body);
+            }
         }
     }
 }
