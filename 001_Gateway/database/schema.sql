@@ -157,3 +157,14 @@ CREATE TABLE IF NOT EXISTS "MonitorTagAssignments" (
     "MonitorHandler" text NOT NULL,
     PRIMARY KEY ("MonitorTagId", "MachinePhysicalAddress", "MonitorHandler")
 );
+
+-- PDF playlists are playlists that show one PDF; the SAP credentials are the company's.
+CREATE TABLE IF NOT EXISTS "PdfPlaylists" (
+    "PlaylistId" integer PRIMARY KEY REFERENCES "Playlists" ("Id") ON DELETE CASCADE
+);
+
+CREATE TABLE IF NOT EXISTS "PdfAssignerSettings" (
+    "CompanyId" integer PRIMARY KEY REFERENCES "Companies" ("Id") ON DELETE CASCADE,
+    "Username" text,
+    "Password" text
+);

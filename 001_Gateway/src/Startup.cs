@@ -104,6 +104,7 @@ namespace Gateway
             builder.RegisterType<ScheduleService>().As<IScheduleService>().InstancePerRequest();
             builder.RegisterType<PlayerService>().As<IPlayerService>().InstancePerRequest();
             builder.RegisterType<MonitorTagService>().As<IMonitorTagService>().InstancePerRequest();
+            builder.RegisterType<PdfAssignerService>().As<IPdfAssignerService>().InstancePerRequest();
         }
     }
 }

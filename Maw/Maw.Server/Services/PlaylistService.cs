@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
+using Maw.Domain.Core.Common.MonitorKey;
 using Maw.Domain.Core.Constants.Desktop;
 using Maw.Domain.Core.Entities;
 using Maw.Domain.Core.Exceptions;
@@ -17,7 +18,7 @@ namespace Maw.Services
     /// <summary>
     /// Playlists: a user lists the playlists he owns and those shared with him, and only the owner changes or deletes one
     /// (403 otherwise). An administrator shares the playlists of his company with its users. A changed playlist is sent
-    /// to the machines whose screens have it scheduled or assigned (PlaylistChanged).
+    /// to the screens that have it scheduled or assigned (PlaylistChanged).
     /// </summary>
     public class PlaylistService : IPlaylistService
     {
@@ -80,11 +81,13 @@ namespace Maw.Services
                     new { model.Title, model.IsRepeated, model.Id });
                 await PlaylistRepository.SaveItemsAsync(connection, model.Id, model.PlaylistItems);
                 playlist = await PlaylistRepository.LoadOneAsync(connection, model.Id);
-                var machines = (await connection.QueryAsync<string>(
-                    "SELECT \"MachinePhysicalAddress\" FROM \"Schedules\" WHERE \"PlaylistId\" = @Id UNION " +
-                    "SELECT \"MachinePhysicalAddress\" FROM \"Monitors\" WHERE \"IdAssignedPlaylist\" = @Id", new { model.Id })).ToList();
-                if (machines.Any())
-                    await _sender.SendToGroupsAsync(machines, SignalRApiConstants.PlaylistChanged, new { Playlist = playlist });
+                // the agent takes a command only for a screen of its own
+                var screens = await connection.QueryAsync<MonitorKey>(
+                    "SELECT \"MachinePhysicalAddress\", \"MonitorHandler\" FROM \"Schedules\" WHERE \"PlaylistId\" = @Id UNION " +
+                    "SELECT \"MachinePhysicalAddress\", \"MonitorHandler\" FROM \"Monitors\" WHERE \"IdAssignedPlaylist\" = @Id", new { model.Id });
+                foreach (var screen in screens)
+                    await _sender.SendToGroupsAsync(new[] { screen.MachinePhysicalAddress }, SignalRApiConstants.PlaylistChanged,
+                        new { ScreenId = screen.MonitorHandler, Playlist = playlist });
             }
             return playlist;
         }

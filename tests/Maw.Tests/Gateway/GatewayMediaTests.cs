@@ -60,13 +60,13 @@ namespace Maw.Tests.Gateway
                 Start = start, End = end, Recurrence = recurrence, RecurrenceEnd = recurrenceEnd,
             });
 
-        private async Task<JObject> UploadAsync(string token, string name, string text)
+        private async Task<JObject> UploadAsync(string token, string name, string text, string path = "api/File/UploadFile")
         {
             var form = new MultipartFormDataContent { { new StringContent("00:00:07"), "AudioFileDuration" } };
             var file = new ByteArrayContent(Encoding.UTF8.GetBytes(text));
             file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"file\"", FileName = "\"" + name + "\"" };
             form.Add(file);
-            var request = new HttpRequestMessage(HttpMethod.Post, "api/File/UploadFile") { Content = form };
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = form };
             request.Headers.Add("Authorization", "Bearer " + token);
             var response = await _gateway.Client.SendAsync(request);
             Assert.Equal(200, (int)response.StatusCode);
@@ -132,6 +132,17 @@ namespace Maw.Tests.Gateway
                 var command = await ReceivedAsync(handlePlaylist);
                 Assert.Equal(0, (int)command["PlayerHandlingType"]);
                 Assert.Equal(fileId, (string)command["Playlist"]["PlaylistItems"][0]["FileId"]);
+
+                // an edited playlist goes to the screens that run it; kept items keep their ids
+                var playlistChanged = new TaskCompletionSource<JToken>();
+                hub.On<JToken>("PlaylistChanged", p => playlistChanged.TrySetResult(p));
+                var items = (JArray)playlist.Body["PlaylistItems"];
+                items.Add(new JObject { ["PlaylistItemType"] = 2, ["Title"] = "clock", ["FullPath"] = "clock.exe" });
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Put, "api/Playlist", token, new { Id = playlistId, Title = "Lobby loop", PlaylistItems = items })).Status);
+                var changed = await ReceivedAsync(playlistChanged);
+                Assert.Equal("65537", (string)changed["ScreenId"]);
+                Assert.Equal((int)items[0]["Id"], (int)changed["Playlist"]["PlaylistItems"][0]["Id"]);
+                Assert.Equal("clock", (string)changed["Playlist"]["PlaylistItems"][1]["Title"]);
             }
         }
 
@@ -215,6 +226,47 @@ namespace Maw.Tests.Gateway
                 Assert.Equal("2a2b2c2d2e2f", (string)byUsers.Single(u => (string)u["Email"] == "tagger@acme.test")["MonitorTags"][0]["Monitors"][0]["MachinePhysicalAddress"]);
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags/unassign-from-monitor", editor, key)).Status);
                 Assert.Empty((await _gateway.SendAsync(HttpMethod.Get, "api/MonitorTags/2a2b2c2d2e2f/65537", editor)).Body);
+            }
+        }
+    
+
+        [Fact]
+        public async Task PdfAssignerPutsAPdfFromSapOnTheTaggedScreens()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, hub) = await ConnectDesktopAsync("3a3b3c3d3e3f");
+            using (desktop)
+            {
+                var handlePlaylist = new TaskCompletionSource<JToken>();
+                hub.On<JToken>("HandlePlaylist", p => handlePlaylist.TrySetResult(p));
+                var uploaded = await UploadAsync(token, "manual.pdf", "%PDF-1.4 manual", "api/pdf-assigner/upload-file");
+                Assert.Equal("manual.pdf", (string)(await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/file-title/" + (string)uploaded["Id"], token)).Body);
+
+                string sapFolder = System.IO.Path.Combine(_gateway.RunFolder, "root", "App_Data", "Sap");
+                System.IO.Directory.CreateDirectory(sapFolder);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(sapFolder, "M100.pdf"), "%PDF-1.4 M100");
+                Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Post, "api/pdf-assigner/update-settings", token, new { Username = "sap", Password = "wrong" })).Status);
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/pdf-assigner/update-settings", token, new { Username = "sap", Password = "sap" })).Status);
+                var fetched = await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/call-sap-api?material=M100&cell=C1&physicalAddress=3a3b3c3d3e3f", token);
+                Assert.True(fetched.Status == 200, fetched.Body.ToString());
+                Assert.Equal("%PDF-1.4 M100", System.IO.File.ReadAllText((string)fetched.Body));
+                Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/call-sap-api?material=M404&cell=C1&physicalAddress=3a3b3c3d3e3f", token)).Status);
+                var recent = (await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/recent-pdf", token)).Body;
+                Assert.Equal(new[] { "M100.pdf", "manual.pdf" }, recent.Select(f => (string)f["Title"]).ToArray());
+
+                var playlist = (await _gateway.SendAsync(HttpMethod.Post, "api/pdf-assigner/create-pdf-playlist", token, new { Title = "Line 1", FileId = (string)recent[0]["Id"] })).Body;
+                var tag = (await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags", token, new { Title = "Line 1 screens" })).Body;
+                await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags/assign-to-monitor", token, new { MonitorTagId = (int)tag["Id"], MachinePhysicalAddress = "3a3b3c3d3e3f", MonitorHandler = "65537" });
+                await _gateway.SendAsync(HttpMethod.Post, "api/MonitorTags/assign-to-monitor", token, new { MonitorTagId = (int)tag["Id"], MachinePhysicalAddress = "3a3b3c3d3e3f", MonitorHandler = "99999" });
+                var missed = (await _gateway.SendAsync(HttpMethod.Put, "api/pdf-assigner/recreate-playlists", token, new { PdfPlaylistId = (int)playlist["Id"], MonitorTagIds = new[] { (int)tag["Id"] } })).Body;
+                Assert.Equal("99999", (string)missed.Single()["MonitorHandler"]);
+                var command = await ReceivedAsync(handlePlaylist);
+                Assert.Equal("65537", (string)command["ScreenId"]);
+                Assert.Equal((string)recent[0]["Id"], (string)command["Playlist"]["PlaylistItems"].Single()["FileId"]);
+                Assert.Equal((int)playlist["Id"], (int)(await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/pdf-playlists-by-current-user", token)).Body.Single()["Id"]);
+
+                _gateway.CreateUser("no-pdf@acme.test", "Editor");
+                Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/recent-pdf", await _gateway.AccessTokenAsync("no-pdf@acme.test"))).Status);
             }
         }
     }

@@ -34,8 +34,12 @@ namespace Maw.Domain.Core.ViewModels.MonitorViewModels
     {
     }
 
+    /// <summary>A PDF playlist for the screens that carry the tags.</summary>
     public class UpdateMonitorsPlaylistViewModel
     {
+        public int PdfPlaylistId { get; set; }
+
+        public int[] MonitorTagIds { get; set; }
     }
 
     public class MonitorKeysWithStartingDelay

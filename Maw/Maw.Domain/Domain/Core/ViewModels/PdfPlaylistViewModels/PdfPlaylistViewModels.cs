@@ -1,10 +1,14 @@
 namespace Maw.Domain.Core.ViewModels.PdfPlaylistViewModels
 {
+    /// <summary>A playlist that shows one PDF file.</summary>
     public class CreatePdfPlaylistViewModel
     {
+        public string Title { get; set; }
+
+        public string FileId { get; set; }
     }
 
-    public class UpdatePdfPlaylistViewModel
+    public class UpdatePdfPlaylistViewModel : CreatePdfPlaylistViewModel
     {
     }
 
