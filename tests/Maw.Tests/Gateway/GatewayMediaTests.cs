@@ -162,6 +162,8 @@ namespace Maw.Tests.Gateway
             Assert.True(Lists((await _gateway.SendAsync(HttpMethod.Get, "api/Playlist", editor)).Body));
             var byUser = (await _gateway.SendAsync(HttpMethod.Get, "api/Admin/PlaylistManagement/UserPlaylistsByCompany", admin)).Body;
             Assert.True((bool)byUser.Single(u => (string)u["UserId"] == editorId)["Playlists"].Single()["IsShared"]);
+            var byCompany = (await _gateway.SendAsync(HttpMethod.Get, "api/Admin/PlaylistManagement/PlaylistsByCompany", admin)).Body;
+            Assert.Equal("admin@acme.test", (string)byCompany.Single(p => (int)p["Id"] == playlistId)["OwnerEmail"]);
 
             var update = new { Id = playlistId, Title = "Renamed", IsRepeated = false };
             Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Put, "api/Playlist", editor, update)).Status);
@@ -200,6 +202,15 @@ namespace Maw.Tests.Gateway
                 Assert.Equal(new[] { 10 }, await ActiveAsync());
                 await _gateway.SendAsync(HttpMethod.Post, "api/Schedule/TurnOnSchedule/" + coming, token);
                 Assert.Equal(new[] { 10, 1 }, await ActiveAsync());
+
+                // edited, found in a timeline window, removed
+                var edited = new { Id = coming, Title = "later", MachinePhysicalAddress = "1a1b1c1d1e1f", MonitorHandler = "65537", PlaylistId = playlistId, Start = now.AddDays(3), End = now.AddDays(3).AddHours(1) };
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Put, "api/Schedule/UpdateSchedule", token, edited)).Status);
+                var window = new { From = now.AddDays(3).AddMinutes(-1), To = now.AddDays(3).AddMinutes(1), PhysicalAddresses = new[] { "1a1b1c1d1e1f" } };
+                Assert.Equal(new[] { "later" }, (await _gateway.SendAsync(HttpMethod.Post, "api/Schedule/GetByTimelineRequest", token, window)).Body
+                    .Where(x => (int)x["Recurrence"] == 0).Select(x => (string)x["Title"]));
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Delete, "api/Schedule/RemoveSchedule/" + coming, token)).Status);
+                Assert.Equal(410, (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/" + coming, token)).Status);
 
                 // a daily showing counts on each day until it ends
                 var tomorrow = (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/GetAllByDate?date=" + now.AddDays(1).ToString("yyyy-MM-dd"), token)).Body;
