@@ -280,5 +280,34 @@ namespace Maw.Tests.Gateway
                 Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/recent-pdf", await _gateway.AccessTokenAsync("no-pdf@acme.test"))).Status);
             }
         }
+    
+
+        [Fact]
+        public async Task PlaybackCommandsReachTheScreen()
+        {
+            string token = await _gateway.AccessTokenAsync("admin@acme.test");
+            var (desktop, hub) = await ConnectDesktopAsync("4a4b4c4d4e4f");
+            using (desktop)
+            {
+                var commands = new System.Collections.Concurrent.BlockingCollection<JToken>();
+                hub.On<JToken>("HandlePlaylist", p => commands.Add(p));
+                var cleaned = new TaskCompletionSource<JToken>();
+                hub.On<JToken>("CleanMonitors", p => cleaned.TrySetResult(p));
+                int playlistId = await CreatePlaylistAsync(token, "Assigned");
+                var key = new { MachinePhysicalAddress = "4a4b4c4d4e4f", MonitorHandler = "65537" };
+
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Monitor/AssignAndPlay", token, new { PlaylistId = playlistId, Keys = new[] { key } })).Status);
+                foreach (var (route, type) in new[] { ("ForwardOnMonitor", 2), ("BackwardOnMonitor", 3), ("RefreshContentOnMonitor", 4), ("StopPlaylistOnMonitor", 1) })
+                    Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Player/" + route, token, key)).Status);
+                var received = Enumerable.Range(0, 5).Select(_ => { Assert.True(commands.TryTake(out var c, Wait), "the agent got no command"); return c; }).ToList();
+                Assert.Equal(new[] { 0, 2, 3, 4, 1 }, received.Select(c => (int)c["PlayerHandlingType"]).ToArray());
+                Assert.All(received, c => Assert.Equal("65537", (string)c["ScreenId"]));
+                Assert.Equal(playlistId, (int)received.Single(c => (int)c["PlayerHandlingType"] == 0)["Playlist"]["Id"]);
+
+                await _gateway.SendAsync(HttpMethod.Post, "api/Player/CleanMonitor", token, new { MachinePhysicalAddress = "4a4b4c4d4e4f", MonitorHandlers = new[] { "65537" } });
+                Assert.Equal("65537", (string)(await ReceivedAsync(cleaned))[0]);
+                Assert.Equal(403, (await _gateway.SendAsync(HttpMethod.Post, "api/Player/StopPlaylistOnMonitor", token, new { MachinePhysicalAddress = "ffffffffffff", MonitorHandler = "1" })).Status);
+            }
+        }
     }
 }
