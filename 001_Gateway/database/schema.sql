@@ -42,6 +42,9 @@ CREATE TABLE IF NOT EXISTS "AspNetUserRoles" (
 );
 
 -- The roles the code names; their ids are the UserRole values.
+-- The installation's own company: the installer's RegisterUser makes the first administrator with CompanyId 0
+-- when its SQL Server company step cannot run.
+INSERT INTO "Companies" ("Id", "Name") VALUES (0, 'Default') ON CONFLICT ("Id") DO NOTHING;
 INSERT INTO "AspNetRoles" ("Id", "Name") VALUES ('1', 'Administrator'), ('2', 'Editor'), ('3', 'PDF Assigner')
 ON CONFLICT DO NOTHING;
 
@@ -174,4 +177,36 @@ CREATE TABLE IF NOT EXISTS "PdfAssignerSettings" (
     "CompanyId" integer PRIMARY KEY REFERENCES "Companies" ("Id") ON DELETE CASCADE,
     "Username" text,
     "Password" text
+);
+
+-- Launchers of a company: generic (no machine) or local to one machine; their settings per playlist item.
+CREATE TABLE IF NOT EXISTS "Launchers" (
+    "Id" serial PRIMARY KEY,
+    "CompanyId" integer NOT NULL REFERENCES "Companies" ("Id") ON DELETE CASCADE,
+    "LauncherTitle" text NOT NULL,
+    "LauncherPath" text,
+    "ImageFileName" text,
+    "MachinePhysicalAddress" varchar(12)
+);
+
+CREATE TABLE IF NOT EXISTS "LauncherFeatures" (
+    "LauncherId" integer NOT NULL REFERENCES "Launchers" ("Id") ON DELETE CASCADE,
+    "PlaylistItemId" integer NOT NULL,
+    "Name" text NOT NULL,
+    "Value" text,
+    PRIMARY KEY ("LauncherId", "PlaylistItemId", "Name")
+);
+
+-- Walls presets kept per machine; the preset itself as JSON.
+CREATE TABLE IF NOT EXISTS "Presets" (
+    "Id" serial PRIMARY KEY,
+    "MachinePhysicalAddress" varchar(12) NOT NULL,
+    "Title" varchar(50) NOT NULL,
+    "Preset" text NOT NULL
+);
+
+-- Android devices' keys (spacedesk) by address.
+CREATE TABLE IF NOT EXISTS "AdbDevices" (
+    "DeviceKey" varchar(36) PRIMARY KEY,
+    "IpAddress" varchar(64) NOT NULL
 );

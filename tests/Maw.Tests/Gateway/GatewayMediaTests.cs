@@ -95,7 +95,7 @@ namespace Maw.Tests.Gateway
         }
     
 
-        /// <summary>Tried as a new user would: upload, a playlist with the file, a schedule on a screen sent to the agent, its download, a start command.</summary>
+        /// <summary>Tried as a new user would: upload, a playlist with the file, a schedule on a screen sent to the agent and in its sync package, the download, a start command.</summary>
         [Fact]
         public async Task AScheduledPlaylistReachesTheAgentWithItsFile()
         {
@@ -120,8 +120,13 @@ namespace Maw.Tests.Gateway
                 Assert.Equal(0, (int)created["ScheduleActionType"]);
                 Assert.Equal(playlistId, (int)created["Schedule"]["Playlist"]["Id"]);
 
-                // the agent fetches the files that the schedule's items name
-                var item = created["Schedule"]["Playlist"]["PlaylistItems"].Single();
+                // the agent's sync package carries the active schedule; it fetches the files that its items name
+                string desktopToken = (string)(await _gateway.TokenAsync("desktopToken", "admin@acme.test", GatewayFixture.Password)).Body["access_token"];
+                var package = await _gateway.SendAsync(HttpMethod.Get, "api/Machine/GetSynchDataAsync/0a0b0c0d0e0f", desktopToken);
+                Assert.True(200 == package.Status, package.Body?.ToString());
+                Assert.Equal("65537", (string)package.Body["MonitorProfiles"].Single()["MonitorHandler"]);
+                var item = package.Body["ActiveSchedules"].Single()["Playlist"]["PlaylistItems"].Single();
+                Assert.Equal($"intro___{fileId}.mp4", (string)item["File"]["FileName"]);
                 Assert.Equal(1, (int)item["PlaylistItemType"]);
                 var download = await _gateway.Client.GetAsync("api/File/GetFile/" + (string)item["FileId"]);
                 Assert.Equal("frames", await download.Content.ReadAsStringAsync());
