@@ -104,6 +104,14 @@ namespace Gateway
             builder.RegisterType<ApplicationService>().As<IApplicationService>().InstancePerRequest();
             builder.RegisterType<RemoteControlService>().As<IRemoteControlService>().InstancePerRequest();
 
+            // files, playlists, schedules, playback, monitor tags, PDF assigner
+            builder.RegisterType<FileRepository>().As<IFileRepository>();
+            builder.RegisterType<PlaylistService>().As<IPlaylistService>().InstancePerRequest();
+            builder.RegisterType<ScheduleService>().As<IScheduleService>().InstancePerRequest();
+            builder.RegisterType<PlayerService>().As<IPlayerService>().InstancePerRequest();
+            builder.RegisterType<MonitorTagService>().As<IMonitorTagService>().InstancePerRequest();
+            builder.RegisterType<PdfAssignerService>().As<IPdfAssignerService>().InstancePerRequest();
+
             // backups, launchers, companies, licences, walls, ADB (issue 9)
             builder.RegisterType<BackupService>().As<IBackupService>().InstancePerRequest();
             builder.RegisterType<LauncherService>().As<ILauncherService>().InstancePerRequest();

@@ -13,6 +13,8 @@ namespace Maw.Domain.Core.Entities
 
         public string Title { get; set; }
 
+        public string MachinePhysicalAddress { get; set; }
+
         public string MonitorHandler { get; set; }
 
         public Playlist Playlist { get; set; }
