@@ -57,8 +57,7 @@ namespace Maw.Services
         public async Task<MachineSynchPackage> GetSynchDataAsync(string physicalAddress)
         {
             var machine = await _machines.GetOneAsync(physicalAddress);
-            // Schedules are kept by the schedule service; a machine gets none here.
-            return new MachineSynchPackage { ActiveSchedules = new List<Schedule>(), MonitorProfiles = machine?.Monitors ?? new List<Monitor>() };
+            return await ScheduleService.BuildSynchPackageAsync(physicalAddress, machine?.Monitors ?? new List<Monitor>());
         }
 
         public async Task UpdateMachineTitleAsync(MachineTitleReportViewModel model)

@@ -31,8 +31,12 @@ namespace Maw.Domain.Core.Entities
         public string Value { get; set; }
     }
 
+    /// <summary>A playlist shared with a user who does not own it.</summary>
     public class UserPlaylistRelation
     {
+        public string UserId { get; set; }
+
+        public int PlaylistId { get; set; }
     }
 
     public class MachineSchedule
