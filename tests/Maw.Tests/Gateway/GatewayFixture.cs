@@ -13,7 +13,9 @@ using Maw.Domain.Core.Enumerations;
 using Maw.Web.Data;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
+using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Maw.Tests.Gateway
 {
@@ -41,6 +43,22 @@ namespace Maw.Tests.Gateway
                 CompanyId = db.Database.Connection.QuerySingle<int>("INSERT INTO \"Companies\" (\"Name\") VALUES ('Acme') RETURNING \"Id\"");
             AdminId = CreateUser("admin@acme.test", "Administrator");
             WaitUntilAnswering();
+        }
+
+        /// <summary>Links a desktop (or web) client to the hub with its token, as the agent does.</summary>
+        public async Task<(HubConnection Connection, IHubProxy Proxy)> ConnectAsync(string token)
+        {
+            var connection = new HubConnection($"http://127.0.0.1:{Port}/", new Dictionary<string, string> { ["access_token"] = token });
+            var proxy = connection.CreateHubProxy("GatewayHub");
+            await connection.Start();
+            return (connection, proxy);
+        }
+
+        /// <summary>The arguments of a server call, once it has come (30 s at most).</summary>
+        public static async Task<T> Received<T>(TaskCompletionSource<T> call, string name)
+        {
+            Assert.True(await Task.WhenAny(call.Task, Task.Delay(TimeSpan.FromSeconds(30))) == call.Task, name + " not received");
+            return call.Task.Result;
         }
 
         public int Port { get; }

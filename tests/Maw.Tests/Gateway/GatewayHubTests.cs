@@ -26,15 +26,6 @@ namespace Maw.Tests.Gateway
             _gateway = gateway;
         }
 
-        /// <summary>Connects to GatewayHub as the agent does: the token in the access_token query value.</summary>
-        private async Task<(HubConnection Connection, IHubProxy Proxy)> ConnectAsync(string token)
-        {
-            var connection = new HubConnection($"http://127.0.0.1:{_gateway.Port}/", new Dictionary<string, string> { ["access_token"] = token });
-            var proxy = connection.CreateHubProxy("GatewayHub");
-            await connection.Start();
-            return (connection, proxy);
-        }
-
         private static Machine NewMachine(string address) => new Machine
         {
             PhysicalAddress = address, Version = "1.0.0.0", Title = "Lobby",
@@ -50,8 +41,8 @@ namespace Maw.Tests.Gateway
         {
             string desktopToken = (string)(await _gateway.TokenAsync("desktopToken", "admin@acme.test", GatewayFixture.Password)).Body["access_token"];
             string webToken = await _gateway.AccessTokenAsync("admin@acme.test");
-            var (web, webHub) = await ConnectAsync(webToken);
-            var (desktop, desktopHub) = await ConnectAsync(desktopToken);
+            var (web, webHub) = await _gateway.ConnectAsync(webToken);
+            var (desktop, desktopHub) = await _gateway.ConnectAsync(desktopToken);
             using (web)
             using (desktop)
             {
@@ -80,8 +71,8 @@ namespace Maw.Tests.Gateway
         public async Task SnapshotPostedReachesTheScreensViewersAndIsServedAsJpeg()
         {
             string token = await _gateway.AccessTokenAsync("admin@acme.test");
-            var (desktop, desktopHub) = await ConnectAsync(token);
-            var (web, webHub) = await ConnectAsync(token);
+            var (desktop, desktopHub) = await _gateway.ConnectAsync(token);
+            var (web, webHub) = await _gateway.ConnectAsync(token);
             using (desktop)
             using (web)
             {
@@ -126,15 +117,9 @@ namespace Maw.Tests.Gateway
         /// <summary>Connects an agent of the administrator and registers its machine; returns it with a queue of the server calls it listens to.</summary>
         private async Task<(HubConnection Connection, IHubProxy Proxy)> RegisterDesktopAsync(string address, string token)
         {
-            var desktop = await ConnectAsync(token);
+            var desktop = await _gateway.ConnectAsync(token);
             await desktop.Proxy.Invoke("RegisterToDesktopMachineGroup", NewMachine(address));
             return desktop;
-        }
-
-        private static async Task<T> Received<T>(TaskCompletionSource<T> call, string name)
-        {
-            Assert.True(await Task.WhenAny(call.Task, Task.Delay(Wait)) == call.Task, name + " not received");
-            return call.Task.Result;
         }
 
         [Fact]
@@ -142,7 +127,7 @@ namespace Maw.Tests.Gateway
         {
             string token = await _gateway.AccessTokenAsync("admin@acme.test");
             var (desktop, desktopHub) = await RegisterDesktopAsync("1a2b3c4d5e6f", token);
-            var (web, webHub) = await ConnectAsync(token);
+            var (web, webHub) = await _gateway.ConnectAsync(token);
             using (desktop)
             using (web)
             {
@@ -154,22 +139,22 @@ namespace Maw.Tests.Gateway
                 webHub.On<JObject>("MachineDataFetched", data => machineData.TrySetResult(data));
 
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/restart", token, new[] { "1a2b3c4d5e6f" })).Status);
-                await Received(restart, "Restart");
+                await GatewayFixture.Received(restart, "Restart");
                 var renamed = await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/rename-location?machineAddress=1a2b3c4d5e6f&newLocationName=Hall", token);
                 Assert.Equal(200, renamed.Status);
-                Assert.Equal("Hall", await Received(rename, "RenameLocation"));
+                Assert.Equal("Hall", await GatewayFixture.Received(rename, "RenameLocation"));
 
                 // The agent answers a viewer's request on the route it uses, with the viewer's connection id.
                 var posted = await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/GetMachineData/" + web.ConnectionId, token, new { MachineName = "LOBBY-PC", ProcessorCount = 4 });
                 Assert.Equal(200, posted.Status);
-                Assert.Equal("LOBBY-PC", (string)(await Received(machineData, "MachineDataFetched"))["MachineName"]);
+                Assert.Equal("LOBBY-PC", (string)(await GatewayFixture.Received(machineData, "MachineDataFetched"))["MachineName"]);
 
                 // The agent's update progress reaches the users who see the machine.
                 var progress = new TaskCompletionSource<string>();
                 webHub.On<string, int>("ClientUpdatePercentage", (mac, percentage) => progress.TrySetResult(mac + " " + percentage));
                 await webHub.Invoke("RegisterToWebUserGroup");
                 await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/notify-web-client-with-update-percentage?macAddress=1a2b3c4d5e6f&percentage=40", token);
-                Assert.Equal("1a2b3c4d5e6f 40", await Received(progress, "ClientUpdatePercentage"));
+                Assert.Equal("1a2b3c4d5e6f 40", await GatewayFixture.Received(progress, "ClientUpdatePercentage"));
 
                 // The schedule round trip: the viewer asks through the hub, the agent answers on GetScheduleData.
                 var fetchSchedule = new TaskCompletionSource<string>();
@@ -177,9 +162,9 @@ namespace Maw.Tests.Gateway
                 var scheduleData = new TaskCompletionSource<bool>();
                 webHub.On<JObject>("ScheduleDataFetched", data => scheduleData.TrySetResult(true));
                 await webHub.Invoke("TriggerScheduleData", "1a2b3c4d5e6f");
-                string viewer = await Received(fetchSchedule, "FetchScheduleData");
+                string viewer = await GatewayFixture.Received(fetchSchedule, "FetchScheduleData");
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/GetScheduleData/" + viewer, token, new { })).Status);
-                await Received(scheduleData, "ScheduleDataFetched");
+                await GatewayFixture.Received(scheduleData, "ScheduleDataFetched");
 
                 var all = await _gateway.SendAsync(HttpMethod.Get, "api/Client/ClientService/GetData", token);
                 Assert.Equal("Hall", (string)all.Body.Single(m => (string)m["PhysicalAddress"] == "1a2b3c4d5e6f")["LocationName"]);
@@ -212,7 +197,7 @@ namespace Maw.Tests.Gateway
         {
             string token = await _gateway.AccessTokenAsync("admin@acme.test");
             var (desktop, desktopHub) = await RegisterDesktopAsync("2a2b3c4d5e6f", token);
-            var (web, webHub) = await ConnectAsync(token);
+            var (web, webHub) = await _gateway.ConnectAsync(token);
             using (desktop)
             using (web)
             {
@@ -226,13 +211,13 @@ namespace Maw.Tests.Gateway
                 var connected = await _gateway.SendAsync(HttpMethod.Post, "api/RemoteControl/connect-to-machine", token,
                     new { PhysicalAddress = "2a2b3c4d5e6f", MonitorHandler = "65537", ShowAreaHeight = 600, ShowAreaWidth = 800 });
                 Assert.Equal(200, connected.Status);
-                Assert.Equal("65537 600x800 True", await Received(connect, "ConnectToDesktopForRemoteControl"));
+                Assert.Equal("65537 600x800 True", await GatewayFixture.Received(connect, "ConnectToDesktopForRemoteControl"));
                 await _gateway.SendAsync(HttpMethod.Post, "api/RemoteControl/click-remote-desktop", token, new { ClickType = 1, X = 10, Y = 20 });
-                Assert.Equal("1 10 20", await Received(click, "SetClickEvent"));
+                Assert.Equal("1 10 20", await GatewayFixture.Received(click, "SetClickEvent"));
 
                 await webHub.Invoke("AddRemoteControlGroup", "2a2b3c4d5e6f");
                 await desktopHub.Invoke("RemoteControlStreaming", "frame-1", "2a2b3c4d5e6f");
-                Assert.Equal("frame-1", await Received(frame, "ReceiveRemoteControlStream"));
+                Assert.Equal("frame-1", await GatewayFixture.Received(frame, "ReceiveRemoteControlStream"));
             }
 
             // A user of another company may not reach the machine.
@@ -241,7 +226,7 @@ namespace Maw.Tests.Gateway
             string other = await _gateway.AccessTokenAsync("other@rival.test");
             var refused = await _gateway.SendAsync(HttpMethod.Post, "api/RemoteControl/connect-to-machine", other, new { PhysicalAddress = "2a2b3c4d5e6f", MonitorHandler = "65537" });
             Assert.Equal(400, refused.Status);
-            var (stranger, strangerHub) = await ConnectAsync(other);
+            var (stranger, strangerHub) = await _gateway.ConnectAsync(other);
             using (stranger)
                 await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("AddRemoteControlGroup", "2a2b3c4d5e6f"));
         }

@@ -13,7 +13,6 @@ namespace Maw.Tests.Gateway
     /// <summary>api/Machine as the agent and the web client call it, with an agent linked to the hub.</summary>
     public class GatewayMachineTests : IClassFixture<GatewayFixture>
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private readonly GatewayFixture _gateway;
 
         public GatewayMachineTests(GatewayFixture gateway)
@@ -21,26 +20,12 @@ namespace Maw.Tests.Gateway
             _gateway = gateway;
         }
 
-        private async Task<(HubConnection Connection, IHubProxy Proxy)> ConnectAsync(string token)
-        {
-            var connection = new HubConnection($"http://127.0.0.1:{_gateway.Port}/", new Dictionary<string, string> { ["access_token"] = token });
-            var proxy = connection.CreateHubProxy("GatewayHub");
-            await connection.Start();
-            return (connection, proxy);
-        }
-
-        private static async Task<T> Received<T>(TaskCompletionSource<T> call, string name)
-        {
-            Assert.True(await Task.WhenAny(call.Task, Task.Delay(Wait)) == call.Task, name + " not received");
-            return call.Task.Result;
-        }
-
         [Fact]
         public async Task MachineRegisteredByTheAgentIsListedAndReportsReachTheViewer()
         {
             string token = await _gateway.AccessTokenAsync("admin@acme.test");
-            var (desktop, desktopHub) = await ConnectAsync(token);
-            var (web, webHub) = await ConnectAsync(token);
+            var (desktop, desktopHub) = await _gateway.ConnectAsync(token);
+            var (web, webHub) = await _gateway.ConnectAsync(token);
             using (desktop)
             using (web)
             {
@@ -66,11 +51,11 @@ namespace Maw.Tests.Gateway
                 var launchers = new TaskCompletionSource<JArray>();
                 webHub.On<JArray>("LocalDataFetched", list => launchers.TrySetResult(list));
                 await webHub.Invoke("TriggerFetchingLocalData", "3a2b3c4d5e6f");
-                string viewer = await Received(fetch, "FetchLocalData");
+                string viewer = await GatewayFixture.Received(fetch, "FetchLocalData");
                 var posted = await _gateway.SendAsync(HttpMethod.Post, "api/Machine/PostLocalData/" + viewer, token,
                     new { PhysicalAddress = "3a2b3c4d5e6f", LastUpdated = DateTime.Now, LocalLaunchers = new[] { new { Id = 7, LauncherTitle = "Player" } } });
                 Assert.Equal(200, posted.Status);
-                Assert.Equal("Player", (string)(await Received(launchers, "LocalDataFetched")).Single()["LauncherTitle"]);
+                Assert.Equal("Player", (string)(await GatewayFixture.Received(launchers, "LocalDataFetched")).Single()["LauncherTitle"]);
 
                 // The user's location is kept.
                 await _gateway.SendAsync(HttpMethod.Post, "api/Machine/SetUserLocation", token, new { LocationName = "Hall" });
@@ -81,7 +66,7 @@ namespace Maw.Tests.Gateway
                 webHub.On<JObject>("MonitorErrorOnDesktop", e => error.TrySetResult(e));
                 await _gateway.SendAsync(HttpMethod.Post, "api/Machine/ReportMachineError", token,
                     new { PhysicalAddress = "3a2b3c4d5e6f", MonitorHandler = "65537", ErrorType = 1, Message = "Playback failed" });
-                Assert.Equal("Playback failed", (string)(await Received(error, "MonitorErrorOnDesktop"))["Message"]);
+                Assert.Equal("Playback failed", (string)(await GatewayFixture.Received(error, "MonitorErrorOnDesktop"))["Message"]);
             }
         }
     }

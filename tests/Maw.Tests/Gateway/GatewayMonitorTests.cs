@@ -13,26 +13,11 @@ namespace Maw.Tests.Gateway
     /// <summary>api/Monitor and api/Application as the agent and the web client call them, with an agent linked to the hub.</summary>
     public class GatewayMonitorTests : IClassFixture<GatewayFixture>
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private readonly GatewayFixture _gateway;
 
         public GatewayMonitorTests(GatewayFixture gateway)
         {
             _gateway = gateway;
-        }
-
-        private async Task<(HubConnection Connection, IHubProxy Proxy)> ConnectAsync(string token)
-        {
-            var connection = new HubConnection($"http://127.0.0.1:{_gateway.Port}/", new Dictionary<string, string> { ["access_token"] = token });
-            var proxy = connection.CreateHubProxy("GatewayHub");
-            await connection.Start();
-            return (connection, proxy);
-        }
-
-        private static async Task<T> Received<T>(TaskCompletionSource<T> call, string name)
-        {
-            Assert.True(await Task.WhenAny(call.Task, Task.Delay(Wait)) == call.Task, name + " not received");
-            return call.Task.Result;
         }
 
         [Fact]
@@ -64,8 +49,8 @@ namespace Maw.Tests.Gateway
         public async Task ScreenCommandsReachTheAgentAndItsMessageTheUser()
         {
             string token = await _gateway.AccessTokenAsync("admin@acme.test");
-            var (desktop, desktopHub) = await ConnectAsync(token);
-            var (web, webHub) = await ConnectAsync(token);
+            var (desktop, desktopHub) = await _gateway.ConnectAsync(token);
+            var (web, webHub) = await _gateway.ConnectAsync(token);
             using (desktop)
             using (web)
             {
@@ -84,15 +69,15 @@ namespace Maw.Tests.Gateway
                 webHub.On<string, int>("NotifyUserWithMessage", (text, type) => message.TrySetResult(text + " " + type));
 
                 await _gateway.SendAsync(HttpMethod.Post, "api/Monitor/enable-identify-screens", token, new[] { new { MachinePhysicalAddress = "5a2b3c4d5e6f", MonitorHandler = "65537" } });
-                Assert.Equal(new[] { "65537" }, await Received(identify, "EnableIdentifyScreens"));
+                Assert.Equal(new[] { "65537" }, await GatewayFixture.Received(identify, "EnableIdentifyScreens"));
                 await _gateway.SendAsync(HttpMethod.Put, "api/Monitor/change-image-resolution?isToDecreaseResolutionForScreensExceptFullScreen=false", token,
                     new { MachinePhysicalAddress = "5a2b3c4d5e6f", ScreenId = "65537", ImageResolutionWidth = 640, ImageResolutionHeight = 360 });
-                Assert.Equal("65537 640 False", await Received(resolution, "ChangeScreenImageResolution"));
+                Assert.Equal("65537 640 False", await GatewayFixture.Received(resolution, "ChangeScreenImageResolution"));
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Application/relaunch-aldelix", token, new[] { "5a2b3c4d5e6f" })).Status);
-                await Received(relaunch, "RelaunchAldeLix");
+                await GatewayFixture.Received(relaunch, "RelaunchAldeLix");
 
                 await _gateway.SendAsync(HttpMethod.Post, "api/Application/notify-user-with-message?message=Updated&type=1", token);
-                Assert.Equal("Updated 1", await Received(message, "NotifyUserWithMessage"));
+                Assert.Equal("Updated 1", await GatewayFixture.Received(message, "NotifyUserWithMessage"));
             }
         }
     }
