@@ -75,6 +75,16 @@ CREATE TABLE IF NOT EXISTS "Monitors" (
     PRIMARY KEY ("MachinePhysicalAddress", "MonitorHandler")
 );
 
+-- The monitors that a user's agent last found connected, and their place on its desktop (api/Monitor/add-actual-monitors).
+CREATE TABLE IF NOT EXISTS "ActualMonitors" (
+    "UserId" varchar(128) NOT NULL REFERENCES "AspNetUsers" ("Id") ON DELETE CASCADE,
+    "MonitorUniqueKey" text NOT NULL,
+    "BoundX" text,
+    "BoundY" text,
+    "Updated" timestamp NOT NULL DEFAULT now(),
+    PRIMARY KEY ("UserId", "MonitorUniqueKey")
+);
+
 -- The schedule (on/off times) a machine was last given, as JSON.
 CREATE TABLE IF NOT EXISTS "MachineSchedules" (
     "PhysicalAddress" varchar(12) PRIMARY KEY REFERENCES "Machines" ("PhysicalAddress") ON DELETE CASCADE,

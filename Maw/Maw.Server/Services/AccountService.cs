@@ -62,6 +62,24 @@ namespace Maw.Services
             return await DisplayAsync(user);
         }
 
+        /// <summary>
+        /// An account that its user registers: in the default company (0, as the installer's user), with no role
+        /// until an administrator gives one, and the code to confirm the e-mail address sent.
+        /// </summary>
+        public async Task RegisterAsync(RegisterViewModel model)
+        {
+            if (model?.Password != model?.ConfirmPassword) throw new ArgumentException("The password and its confirmation differ.");
+            var now = DateTime.Now;
+            var user = new ApplicationUser
+            {
+                UserName = model.Email, Email = model.Email, CompanyId = 0, DateRegistered = now,
+                LastReloginAffectingUpdate = now, IsActive = true, AccountStatus = AccountStatus.Active,
+            };
+            Check(await _userManager.CreateAsync(user, model.Password));
+            string code = await _userManager.GenerateEmailConfirmationTokenAsync(user.Id);
+            await _userManager.SendEmailAsync(user.Id, "Confirm your e-mail address", $"Your user id: {user.Id}\nThe code to confirm your e-mail address: {code}");
+        }
+
         public async Task<object> UpdateUserAsync(UpdateAccountViewModel model)
         {
             var user = await FindUserAsync(model.Id);

@@ -10,6 +10,7 @@ using Maw.Domain.Core.Entities;
 using Maw.Domain.Core.ViewModels.MonitorViewModels;
 using Maw.Infrastructure.Interfaces.RealTimeInteraction;
 using Maw.Infrastructure.Interfaces.Repositories;
+using Maw.Infrastructure.Repositories;
 using Maw.Services.Helpers;
 using Maw.Services.Interfaces;
 using Maw.Web.Data;
@@ -51,7 +52,31 @@ namespace Maw.Services
                     await db.Database.Connection.ExecuteAsync(
                         "UPDATE \"Monitors\" SET \"IdAssignedPlaylist\" = @PlaylistId WHERE \"MachinePhysicalAddress\" = @MachinePhysicalAddress AND \"MonitorHandler\" = @MonitorHandler",
                         new { assignments.PlaylistId, key.MachinePhysicalAddress, key.MonitorHandler });
+            foreach (var key in assignments.Keys)
+                await SendScreenProfileAsync(key.MachinePhysicalAddress, key.MonitorHandler);
         }
+
+        /// <summary>The screen's profile (title, start option, assigned playlist) as it now stands, to its agent.</summary>
+        private async Task SendScreenProfileAsync(string machinePhysicalAddress, string monitorHandler)
+        {
+            using (var db = new ApplicationDbContext())
+            {
+                var screen = await db.Database.Connection.QueryFirstOrDefaultAsync<Monitor>(
+                    "SELECT * FROM \"Monitors\" WHERE \"MachinePhysicalAddress\" = @machinePhysicalAddress AND \"MonitorHandler\" = @monitorHandler",
+                    new { machinePhysicalAddress, monitorHandler });
+                if (screen == null) return;
+                if (screen.IdAssignedPlaylist != null)
+                    screen.AssignedPlaylist = await PlaylistRepository.LoadOneAsync(db.Database.Connection, screen.IdAssignedPlaylist.Value);
+                await _sender.SendToGroupsAsync(new[] { machinePhysicalAddress }, SignalRApiConstants.ChangeScreen,
+                    new { ScreenId = monitorHandler, Screen = screen, NotifyIconTitle = screen.MonitorTitle, NotifyIconText = "The screen's settings changed" });
+            }
+        }
+
+        /// <summary>The monitors that the caller's agent finds connected, with their place on its desktop.</summary>
+        public Task AddActualMonitorsAsync(IEnumerable<AddActualMonitorsInput> monitors) =>
+            ExecuteAsync("INSERT INTO \"ActualMonitors\" (\"UserId\", \"MonitorUniqueKey\", \"BoundX\", \"BoundY\") VALUES (@UserId, @MonitorUniqueKey, @BoundX, @BoundY) " +
+                "ON CONFLICT (\"UserId\", \"MonitorUniqueKey\") DO UPDATE SET \"BoundX\" = EXCLUDED.\"BoundX\", \"BoundY\" = EXCLUDED.\"BoundY\", \"Updated\" = now()",
+                monitors.Select(m => new { UserId = _currentUser.UserId.Value, m.MonitorUniqueKey, m.BoundX, m.BoundY }).ToList());
 
         public async Task AssignPlaylistToMonitorsAndPlayAsync(PluralAssignment assignments)
         {
@@ -67,12 +92,18 @@ namespace Maw.Services
                 await _monitors.RefreshAsync(machine, monitor);
         }
 
-        public Task UpdateMonitorTitleAsync(UpdateMonitorTitleViewModel model) =>
-            ExecuteAsync("UPDATE \"Monitors\" SET \"MonitorTitle\" = @MonitorTitle WHERE \"MachinePhysicalAddress\" = @MachinePhysicalAddress AND \"MonitorHandler\" = @MonitorHandler", model);
+        public async Task UpdateMonitorTitleAsync(UpdateMonitorTitleViewModel model)
+        {
+            await ExecuteAsync("UPDATE \"Monitors\" SET \"MonitorTitle\" = @MonitorTitle WHERE \"MachinePhysicalAddress\" = @MachinePhysicalAddress AND \"MonitorHandler\" = @MonitorHandler", model);
+            await SendScreenProfileAsync(model.MachinePhysicalAddress, model.MonitorHandler);
+        }
 
-        public Task UpdateMonitorStartOptionsAsync(UpdateMonitorStartOptionsViewModel model) =>
-            ExecuteAsync("UPDATE \"Monitors\" SET \"StartOptions\" = @StartOptions WHERE \"MachinePhysicalAddress\" = @MachinePhysicalAddress AND \"MonitorHandler\" = @MonitorHandler",
+        public async Task UpdateMonitorStartOptionsAsync(UpdateMonitorStartOptionsViewModel model)
+        {
+            await ExecuteAsync("UPDATE \"Monitors\" SET \"StartOptions\" = @StartOptions WHERE \"MachinePhysicalAddress\" = @MachinePhysicalAddress AND \"MonitorHandler\" = @MonitorHandler",
                 new { StartOptions = (int)model.StartOptions, model.MachinePhysicalAddress, model.MonitorHandler });
+            await SendScreenProfileAsync(model.MachinePhysicalAddress, model.MonitorHandler);
+        }
 
         public async Task EnableIdentifyScreensAsync(MonitorKey[] keys)
         {

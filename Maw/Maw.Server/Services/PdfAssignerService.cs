@@ -147,7 +147,7 @@ namespace Maw.Services
                     continue;
                 }
                 await _sender.SendToGroupsAsync(new[] { key.MachinePhysicalAddress }, SignalRApiConstants.HandlePlaylist,
-                    new { ScreenId = key.MonitorHandler, Playlist = playlist, PlayerHandlingType = PlayerHandlingType.Start });
+                    new { ScreenId = key.MonitorHandler, Playlist = playlist, PlayerHandlingType = PlayerHandlingType.Start, NotifyIconTitle = playlist.Title, NotifyIconText = "Player: Start" });
             }
             return missed;
         }

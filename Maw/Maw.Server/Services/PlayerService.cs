@@ -125,6 +125,6 @@ namespace Maw.Services
         }
 
         private Task SendAsync(MonitorKey key, PlayerHandlingType action, Playlist playlist) => _sender.SendToGroupsAsync(new[] { key.MachinePhysicalAddress },
-            SignalRApiConstants.HandlePlaylist, new { ScreenId = key.MonitorHandler, Playlist = playlist, PlayerHandlingType = action });
+            SignalRApiConstants.HandlePlaylist, new { ScreenId = key.MonitorHandler, Playlist = playlist, PlayerHandlingType = action, NotifyIconTitle = playlist?.Title ?? "Player", NotifyIconText = "Player: " + action });
     }
 }

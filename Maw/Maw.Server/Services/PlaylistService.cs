@@ -87,7 +87,7 @@ namespace Maw.Services
                     "SELECT \"MachinePhysicalAddress\", \"MonitorHandler\" FROM \"Monitors\" WHERE \"IdAssignedPlaylist\" = @Id", new { model.Id });
                 foreach (var screen in screens)
                     await _sender.SendToGroupsAsync(new[] { screen.MachinePhysicalAddress }, SignalRApiConstants.PlaylistChanged,
-                        new { ScreenId = screen.MonitorHandler, Playlist = playlist });
+                        new { ScreenId = screen.MonitorHandler, Playlist = playlist, NotifyIconTitle = playlist.Title, NotifyIconText = "The playlist changed" });
             }
             return playlist;
         }

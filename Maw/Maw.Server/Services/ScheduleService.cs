@@ -217,7 +217,7 @@ namespace Maw.Services
         }
 
         private Task NotifyAsync(Schedule schedule, ScheduleActionType action) => _sender.SendToGroupsAsync(new[] { schedule.MachinePhysicalAddress },
-            SignalRApiConstants.ScheduleUpdated, new { ScreenId = schedule.MonitorHandler, Schedule = schedule, ScheduleActionType = action });
+            SignalRApiConstants.ScheduleUpdated, new { ScreenId = schedule.MonitorHandler, Schedule = schedule, ScheduleActionType = action, NotifyIconTitle = schedule.Title, NotifyIconText = "Schedule: " + action });
 
         public class ScheduleRow : Schedule
         {

@@ -28,6 +28,7 @@ namespace Maw.Tests.AldeLix
             type.GetField("ConfigFilename", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.Combine(folder, "configs.json"));
             type.GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SettingsService.Instance, null);
             File.WriteAllText(Path.Combine(folder, "configs.json"), settingsJson);
+            typeof(global::AldeLix.DraroLio.SystemManagement.SystemManager).GetField("ClientConfigFile").SetValue(null, Path.Combine(folder, "configs.json"));
             BaseRepository.FilePath = Path.Combine(folder, "data.json");
             Directory.SetCurrentDirectory(folder);
             return folder;

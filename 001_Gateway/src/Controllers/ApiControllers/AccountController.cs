@@ -51,6 +51,15 @@ namespace Gateway.Controllers.ApiControllers
             return Ok();
         }
 
+        [HttpPost]
+        [Route("Register")]
+        public async Task<IHttpActionResult> Register(RegisterViewModel model)
+        {
+            await _accountService.RegisterAsync(model);
+
+            return Ok();
+        }
+
         [HttpGet]
         [CustomAuthorize]
         [Route("GetCaller")] // GET: api/Account/GetCaller

@@ -60,6 +60,14 @@ namespace Gateway.Controllers.ApiControllers
         }
 
         [HttpPost]
+        [Route("add-actual-monitors")]
+        public async Task<IHttpActionResult> AddActualMonitorsAsync(IEnumerable<Maw.Common.Domain.Models.MonitorModels.AddActualMonitorsInput> monitors)
+        {
+            await _monitorService.AddActualMonitorsAsync(monitors);
+            return Ok();
+        }
+
+        [HttpPost]
         [Route("RegisterMonitors")]
         public async Task<IHttpActionResult> RegisterMonitorsAsync(Machine machine)
         {

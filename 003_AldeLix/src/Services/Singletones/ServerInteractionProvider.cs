@@ -47,7 +47,7 @@ namespace AldeLix.Services.Singletones
         public static void FetchFileFromServer(PlaylistItem item)
         {
             //connecting with server
-            var requestUrl = $"{ServerUrl}/api/File/GetFile/{item.Id}";
+            var requestUrl = $"{ServerUrl}/api/File/GetFile/{item.FileId}";
 
             var playlistDirPath = DirectoryHelper.GetPlaylistDataFilesPath();
             DirectoryHelper.EnsurePath(playlistDirPath);

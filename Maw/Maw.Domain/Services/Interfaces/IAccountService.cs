@@ -10,6 +10,7 @@ namespace Maw.Services.Interfaces
     {
         Task<object> GetUserDisplayModelByIdAsync(string id);
         Task<object> RegisterUserAsync(RegisterAccountViewModel model);
+        Task RegisterAsync(RegisterViewModel model);
         Task<object> UpdateUserAsync(UpdateAccountViewModel model);
         Task<object> ChangeStatus(ChangeAccountStatusViewModel model);
         Task DeleteAccountAsync(string id);

@@ -13,6 +13,7 @@ namespace Maw.Services.Interfaces
         Task AssignPlaylistToMonitorsAsync(PluralAssignment assignments);
         Task AssignPlaylistToMonitorsAndPlayAsync(PluralAssignment assignments);
         Task RegisterNewMonitorsAsync(Machine machine);
+        Task AddActualMonitorsAsync(IEnumerable<Maw.Common.Domain.Models.MonitorModels.AddActualMonitorsInput> monitors);
         Task UpdateMonitorTitleAsync(UpdateMonitorTitleViewModel model);
         Task UpdateMonitorStartOptionsAsync(UpdateMonitorStartOptionsViewModel model);
         Task EnableIdentifyScreensAsync(MonitorKey[] keys);

@@ -14,6 +14,14 @@ namespace Maw.Domain.Core.ViewModels.AccountViewModels
         public bool IsMainDashboardAllowed { get; set; }
     }
 
+    /// <summary>An account registered by its user (the desktop agent's login box).</summary>
+    public class RegisterViewModel
+    {
+        public string Email { get; set; }
+        public string Password { get; set; }
+        public string ConfirmPassword { get; set; }
+    }
+
     public class UpdateAccountViewModel
     {
         public string Id { get; set; }
