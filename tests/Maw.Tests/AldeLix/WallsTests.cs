@@ -73,6 +73,12 @@ namespace Maw.Tests.AldeLix
                 Assert.Equal(40, Value("monitor2", "Brightness"));
                 Assert.Equal(40, PresetReaderWriter.ReadLastPreset().GetMonitorByMonitorHandler("monitor2").Brightness);
 
+                // Reset from a worker thread, as the hub calls it: the wall is calibrated first (no wallpaper call here:
+                // an error report and a tray notice), then its monitors are extended.
+                Assert.True(System.Threading.Tasks.Task.Run(() => WallsSignalRInteractionManager.ResetAsync("u1")).Wait(20000));
+                Assert.StartsWith("POST /api/Machine/ReportMachineError ", Next());
+                Assert.StartsWith("POST /api/Machine/notify-user-with-info ", Next());
+                Assert.Null(Value("monitor1", "WallIndex"));
             }
             finally
             {

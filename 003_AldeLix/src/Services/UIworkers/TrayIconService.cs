@@ -22,6 +22,9 @@ namespace AldeLix.Services.UIworkers
         private static readonly object padlock = new object();
         readonly ContextMenus contextMenu = new ContextMenus();
         private DateTime m_showUntil = DateTime.MinValue;
+        // A window on the icon's thread. Mono's WinForms makes a balloon as a window of the thread that shows it:
+        // on a worker that thread keeps a WinForms context, and its awaits wait for a message loop that never runs.
+        private readonly Control iconThread = WindowOfThisThread();
                
         private TrayIconService()
         {
@@ -91,6 +94,11 @@ namespace AldeLix.Services.UIworkers
         public void ShowNotification(string title, string text, int seconds = 1, 
             ToolTipIcon icon = ToolTipIcon.Info)
         {
+            if (iconThread.InvokeRequired)
+            {
+                iconThread.BeginInvoke(new Action(() => ShowNotification(title, text, seconds, icon)));
+                return;
+            }
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
             notifyIcon.BalloonTipIcon = icon;
@@ -98,6 +106,14 @@ namespace AldeLix.Services.UIworkers
             // The deadline is set after showing, and ShowBalloonTip takes milliseconds. For
             // example, seconds = 5 gives a 5000 ms tip and a deadline five seconds from now.
             m_showUntil = DateTime.Now.AddSeconds(seconds);
+        }
+
+        private static Control WindowOfThisThread()
+        {
+            var window = new Control();
+            window.CreateControl();
+            var handle = window.Handle;
+            return window;
         }
 
         public void HideNotification()
