@@ -70,6 +70,17 @@ namespace Maw.Tests.AldeLix
                 ((System.Collections.Hashtable)handler.GetField(table, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
+        /// <summary>A program of that name first on PATH that adds the arguments it is started with as a line of the returned file.</summary>
+        public static string RecordingProgram(string name)
+        {
+            var bin = TestSupport.NewTempFolder();
+            var record = Path.Combine(bin, "started");
+            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho \"$@\" >> '{record}'\n");
+            TestSupport.Run("chmod", "+x " + Path.Combine(bin, name));
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            return record;
+        }
+
         /// <summary>Waits up to the timeout for the condition; true when it came.</summary>
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 30000)
         {

@@ -3,17 +3,24 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Net.Http;
+using System.Text;
 using AldeLix.DraroLio.SystemManagement;
+using AldeLix.Services.ClientControl;
+using AldeLix.Services.Singletones;
 using AldeLix.Services.Singletones.SettingsService;
 using AldeLix.Walls.Managers;
 using Maw.Common.Domain.Enums;
 using Maw.Domain.Core.Constants.Desktop;
+using Maw.Domain.Core.Entities;
+using Maw.Domain.Core.ViewModels.ScheduleViewModels;
+using Newtonsoft.Json;
 using Microsoft.Win32;
 using Xunit;
 
 namespace Maw.Tests.AldeLix
 {
-    /// <summary>The machine operations the gateway sends: rename, update, the OSBASE licence keys.</summary>
+    /// <summary>The machine operations the gateway sends: rename, update, shut-down and restart, the power schedule, the OSBASE licence keys.</summary>
     public class MachineTests
     {
         private static string Next(BlockingCollection<string> requests)
@@ -47,12 +54,7 @@ namespace Maw.Tests.AldeLix
         {
             var requests = new BlockingCollection<string>();
             var gateway = AgentSandbox.EnterWithGateway(requests);
-            // The installer program of this host's stand-in: records how it was started.
-            var bin = TestSupport.NewTempFolder();
-            var record = Path.Combine(bin, "started");
-            File.WriteAllText(Path.Combine(bin, "msiexec"), $"#!/bin/sh\necho \"$@\" > '{record}'\n");
-            TestSupport.Run("chmod", "+x " + Path.Combine(bin, "msiexec"));
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            var record = AgentSandbox.RecordingProgram("msiexec");
             File.Delete(DesktopConstants.UpdateClientInstallerPath);
             try
             {
@@ -69,6 +71,43 @@ namespace Maw.Tests.AldeLix
             }
             finally
             {
+                gateway.Close();
+            }
+        }
+
+        [Fact]
+        public void Shut_down_and_restart_run_the_system_shutdown_program()
+        {
+            AgentSandbox.Enter();
+            var record = AgentSandbox.RecordingProgram("shutdown");
+            ClientService.ShutDown();
+            Assert.True(AgentSandbox.WaitFor(() => File.Exists(record)));
+            ClientService.Restart();
+            Assert.True(AgentSandbox.WaitFor(() => File.ReadAllLines(record).Length == 2));
+            Assert.Equal(new[] { "-h now", "-r now" }, File.ReadAllLines(record));
+        }
+
+        [Fact]
+        public void Power_schedule_is_kept_in_MachineSchedules_xml_and_reported_to_the_viewer()
+        {
+            var requests = new BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            File.Delete(ClientService.MachineSchedulesPath);
+            // The hub's payload, and the JSON document that the GetScheduleData handler unwraps and posts.
+            ClientService.SetMachineSchedule(JsonConvert.DeserializeObject<MachineSchedule>("{\"Days\":[{\"Day\":1,\"TurnOn\":\"08:00\",\"TurnOff\":\"20:30\"}]}"));
+            Assert.Contains("<TurnOff>20:30</TurnOff>", File.ReadAllText(ClientService.MachineSchedulesPath));
+            var body = JsonConvert.DeserializeObject<string>(ClientService.GetSchedule());
+            try
+            {
+                ServerInteractionProvider.GetScheduleData(new StringContent(body, Encoding.UTF8, "application/json"), "ctx1").Wait();
+                var sent = Next(requests);
+                Assert.StartsWith("POST /api/Client/ClientService/GetScheduleData/ctx1 ", sent);
+                var day = JsonConvert.DeserializeObject<ScheduleData>(sent.Substring(sent.IndexOf('{'))).Days.Single();
+                Assert.Equal((DayOfWeek.Monday, "08:00", "20:30"), (day.Day, day.TurnOn, day.TurnOff));
+            }
+            finally
+            {
+                File.Delete(ClientService.MachineSchedulesPath);
                 gateway.Close();
             }
         }

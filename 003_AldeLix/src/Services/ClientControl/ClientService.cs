@@ -60,11 +60,10 @@ namespace AldeLix.Services.ClientControl
             return JsonConvert.SerializeObject(JsonConvert.SerializeObject(data));
         }
 
-        /// <summary>The stored power schedule as a JSON string literal holding the JSON document; null when none is stored.</summary>
+        /// <summary>The stored power schedule (an empty one when none is stored) as a JSON string literal holding the JSON document.</summary>
         public static string GetSchedule()
         {
-            var schedule = ReadMachineSchedule();
-            return schedule == null ? null : JsonConvert.SerializeObject(JsonConvert.SerializeObject(schedule));
+            return JsonConvert.SerializeObject(JsonConvert.SerializeObject(ReadMachineSchedule() ?? new MachineSchedule()));
         }
 
         public static MachineSchedule ReadMachineSchedule()

@@ -39,7 +39,19 @@ namespace Maw.Domain.Core.Entities
         public int PlaylistId { get; set; }
     }
 
+    /// <summary>When the machine is switched on and off, day by day: the web sets it, the agent keeps it in MachineSchedules.xml.</summary>
     public class MachineSchedule
     {
+        public System.Collections.Generic.List<MachineScheduleDay> Days { get; set; }
+    }
+
+    /// <summary>A week day's switch-on and switch-off times, "HH:mm"; empty: not switched that day.</summary>
+    public class MachineScheduleDay
+    {
+        public System.DayOfWeek Day { get; set; }
+
+        public string TurnOn { get; set; }
+
+        public string TurnOff { get; set; }
     }
 }

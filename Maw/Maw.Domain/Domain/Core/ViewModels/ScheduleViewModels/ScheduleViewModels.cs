@@ -50,7 +50,8 @@ namespace Maw.Domain.Core.ViewModels.ScheduleViewModels
         public int Id { get; set; }
     }
 
-    public class ScheduleData
+    /// <summary>The power schedule a machine reports as kept, for the viewer who asked.</summary>
+    public class ScheduleData : Entities.MachineSchedule
     {
     }
 }
