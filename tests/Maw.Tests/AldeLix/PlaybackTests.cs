@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using AldeLix.CommandPackageEntities;
 using AldeLix.DraroLio.Data_management;
 using AldeLix.DraroLio.ScreenManager;
+using AldeLix.DraroLio.Util;
 using Maw.Domain.Core.Entities;
 using Maw.Domain.Core.Enumerations;
 using Maw.Domain.Core.RealtimeInteraction.Enumerations;
@@ -58,6 +60,33 @@ namespace Maw.Tests.AldeLix
             Assert.True(AgentSandbox.Running(pid));
             ScreenManager.StopAllAppsOnScreen(screen.ScreenID);
             Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(pid)));
+        }
+
+        [Fact]
+        public void A_video_item_plays_through_the_configured_player_and_refresh_starts_it_anew()
+        {
+            var player = Path.Combine(TestSupport.NewTempFolder(), "player");
+            File.WriteAllText(player, "#!/bin/sh\nsleep 30\n");
+            TestSupport.Run("chmod", "+x " + player);
+            AgentSandbox.Enter($"{{\"PotPlayerPath\":\"{player}\"}}");
+            ScreenManager.Init();
+            var screen = ScreenManager.ScreenInfoList[0];
+            var video = new Playlist { Id = 8, PlaylistItems = new List<PlaylistItem> { new PlaylistItem { Id = 81, File = new MediaFile { FileName = "clip.mp4" }, TimeDuration = TimeSpan.FromMinutes(1) } } };
+            int Started(int? old)
+            {
+                Assert.True(AgentSandbox.WaitFor(() => screen.ContentManager.CurrentApp?.PID is int pid && pid != old));
+                return screen.ContentManager.CurrentApp.PID.Value;
+            }
+
+            new PlayerActionsCommandPackage { ScreenId = screen.ScreenID, PlayerHandlingType = PlayerHandlingType.Start, Playlist = video }.Action();
+            var first = Started(null);
+            Assert.EndsWith($"{player} {Path.Combine(DirectoryHelper.GetPlaylistDataFilesPath(), "clip.mp4")} ", AgentSandbox.CommandLine(first));
+
+            new PlayerActionsCommandPackage { ScreenId = screen.ScreenID, PlayerHandlingType = PlayerHandlingType.Refresh, Playlist = video }.Action();
+            var second = Started(first);
+            Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(first)));
+            ScreenManager.StopAllAppsOnScreen(screen.ScreenID);
+            Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(second)));
         }
     }
 }
