@@ -81,6 +81,15 @@ namespace Maw.Tests.AldeLix
             return record;
         }
 
+        /// <summary>
+        /// Runs a command's handler as the hub connection does, on a pool thread, and waits for it to end. A tray notice shown
+        /// on the tray icon's thread (this one) would make its window here, and the handler's awaits would wait for this thread.
+        /// </summary>
+        public static void AsHub(Func<Task> handler)
+        {
+            if (!Task.Run(handler).Wait(30000)) throw new TimeoutException("The handler did not end");
+        }
+
         /// <summary>Waits up to the timeout for the condition; true when it came.</summary>
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 30000)
         {

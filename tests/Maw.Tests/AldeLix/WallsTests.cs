@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Managers;
 using AldeLix.Walls.Services.SpaceWallServices;
+using AldeLix.Walls.Services.UsbWallServices;
 using Maw.Common.Domain.Models.WallsModels;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -12,7 +14,7 @@ using Xunit;
 
 namespace Maw.Tests.AldeLix
 {
-    /// <summary>A spacedesk wall's presets on Mono's registry, through the handlers of the gateway's wall commands.</summary>
+    /// <summary>Wall presets (spacedesk, OSBASE USB) on Mono's registry, through the handlers of the gateway's wall commands.</summary>
     public class WallsTests
     {
         private const string Settings = @"SOFTWARE\datronicsoft\spacedesk\";
@@ -73,12 +75,52 @@ namespace Maw.Tests.AldeLix
                 Assert.Equal(40, Value("monitor2", "Brightness"));
                 Assert.Equal(40, PresetReaderWriter.ReadLastPreset().GetMonitorByMonitorHandler("monitor2").Brightness);
 
-                // Reset from a worker thread, as the hub calls it: the wall is calibrated first (no wallpaper call here:
-                // an error report and a tray notice), then its monitors are extended.
-                Assert.True(System.Threading.Tasks.Task.Run(() => WallsSignalRInteractionManager.ResetAsync("u1")).Wait(20000));
+                // The wall is calibrated first (no wallpaper call here: an error report and a tray notice), then its monitors are extended.
+                AgentSandbox.AsHub(() => WallsSignalRInteractionManager.ResetAsync("u1"));
                 Assert.StartsWith("POST /api/Machine/ReportMachineError ", Next());
                 Assert.StartsWith("POST /api/Machine/notify-user-with-info ", Next());
                 Assert.Null(Value("monitor1", "WallIndex"));
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
+
+        [Fact]
+        public void Usb_wall_screens_listed_by_the_driver_are_read_applied_as_a_wall_and_read_back()
+        {
+            var requests = new BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            AgentSandbox.PrivateMachineRegistry();
+            foreach (var key in new[] { "MDISPLAY", "WDISPLAY" }) Registry.LocalMachine.CreateSubKey(@"SOFTWARE\OSBASE\" + key).Close();
+            // The driver's tool lists its screens: "number name" a line.
+            var tool = Path.Combine(Path.GetDirectoryName(AgentSandbox.RecordingProgram("GetDeviceList.exe")), "GetDeviceList.exe");
+            File.AppendAllText(tool, "printf '1 OSB001\\n2 OSB002\\n'\n");
+            PresetReaderWriter.SetPresetFilePath(TestSupport.NewTempFolder());
+            var registry = new USBWallRegistryService();
+            typeof(WallsSettingsManager).GetField("_presetService", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new UsbWallPresetService(registry));
+            Preset Read()
+            {
+                WallsSignalRInteractionManager.StartPresetPackageCreationAsync("u1").Wait();
+                Assert.True(requests.TryTake(out var sent, 20000));
+                return JsonConvert.DeserializeObject<Preset>(sent.Substring(sent.IndexOf('{')));
+            }
+            try
+            {
+                var preset = Read();
+                var monitors = preset.ExtendedGroup.Monitors;
+                Assert.Equal(new[] { "OSB001", "OSB002" }, monitors.Select(m => m.ScreenName));
+                monitors.ForEach(m => { m.GroupId = 0; m.Row = 0; m.Column = monitors.IndexOf(m); });
+                preset.Walls.Add(new Wall { GroupId = 0, Columns = 2, Rows = 1, IsAligned = true, Width = 3840, Height = 1080, Monitors = monitors.ToList() });
+                monitors.Clear();
+                AgentSandbox.AsHub(() => WallsSignalRInteractionManager.ApplyPresetAsync(JsonConvert.SerializeObject(preset), "u1", 0));
+                Assert.True(requests.TryTake(out var applied, 20000));
+                Assert.StartsWith("POST /api/Machine/notify-user-with-info ", applied);
+                // The driver's layout: "8000", rotation, two digits of the place on the wall, the wall's group.
+                using (var map = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OSBASE\iDisplay\DeviceMap"))
+                    Assert.Equal(unchecked((int)0x80000010), map.GetValue("OSB002"));
+                Assert.Equal(new[] { "OSB001", "OSB002" }, Read().Walls.Single().Monitors.Select(m => m.ScreenName));
             }
             finally
             {
