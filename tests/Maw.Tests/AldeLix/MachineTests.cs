@@ -123,14 +123,27 @@ namespace Maw.Tests.AldeLix
                 entry.SetValue("DisplayName", "OSBASE");
                 entry.SetValue("DisplayVersion", "3.5.0");
             }
+            System.Diagnostics.Process driver = null;
             try
             {
                 WallsSignalRInteractionManager.GenerateOSBaseLicenseValues("AA-BB", "u1");
                 Assert.StartsWith("GET /api/walls/wall-drivers/notify-user-osbase-state/u1?isRunning=False", Next(requests));
                 Assert.False(requests.TryTake(out _, 2000));
+
+                // The driver's host process runs: the driver's tool lists the device keys, sent for a licence file.
+                var tool = Path.Combine(Path.GetDirectoryName(AgentSandbox.RecordingProgram("GetDeviceList.exe")), "GetDeviceList.exe");
+                File.AppendAllText(tool, "printf 'K-1\\nK-2\\n'\n");
+                File.Copy("/bin/sleep", Path.Combine(Path.GetDirectoryName(tool), "WUDFHost"));
+                driver = System.Diagnostics.Process.Start(Path.Combine(Path.GetDirectoryName(tool), "WUDFHost"), "60");
+                WallsSignalRInteractionManager.GenerateOSBaseLicenseValues("AA-BB", "u1");
+                Assert.StartsWith("GET /api/walls/wall-drivers/notify-user-osbase-state/u1?isRunning=True", Next(requests));
+                var sent = Next(requests);
+                Assert.StartsWith("POST /api/licenses/generate-osbase-license-keys-file ", sent);
+                Assert.Contains("\"Keys\":[\"K-1\",\"K-2\"]", sent);
             }
             finally
             {
+                driver?.Kill();
                 gateway.Close();
             }
         }
