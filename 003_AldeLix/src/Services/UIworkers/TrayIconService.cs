@@ -22,8 +22,9 @@ namespace AldeLix.Services.UIworkers
         private static readonly object padlock = new object();
         readonly ContextMenus contextMenu = new ContextMenus();
         private DateTime m_showUntil = DateTime.MinValue;
-        // A window on the icon's thread. Mono's WinForms makes a balloon as a window of the thread that shows it:
-        // on a worker that thread keeps a WinForms context, and its awaits wait for a message loop that never runs.
+        // A window on the icon's thread, where notices are shown. Mono's WinForms makes a balloon a window of the thread
+        // that shows it: on a worker no loop serves it, and the worker keeps a WinForms context whose awaits then wait
+        // for the thread of the process's first window.
         private readonly Control iconThread = WindowOfThisThread();
                
         private TrayIconService()
