@@ -111,7 +111,7 @@ namespace Maw.Tests.AldeLix
                 var preset = Read();
                 var monitors = preset.ExtendedGroup.Monitors;
                 Assert.Equal(new[] { "OSB001", "OSB002" }, monitors.Select(m => m.ScreenName));
-                monitors.ForEach(m => { m.GroupId = 0; m.Row = 0; m.Column = monitors.IndexOf(m); });
+                monitors.ForEach(m => { m.GroupId = 0; m.Row = 0; m.Column = monitors.IndexOf(m); m.IsRotated = m.Column == 1; });
                 preset.Walls.Add(new Wall { GroupId = 0, Columns = 2, Rows = 1, IsAligned = true, Width = 3840, Height = 1080, Monitors = monitors.ToList() });
                 monitors.Clear();
                 AgentSandbox.AsHub(() => WallsSignalRInteractionManager.ApplyPresetAsync(JsonConvert.SerializeObject(preset), "u1", 0));
@@ -119,8 +119,9 @@ namespace Maw.Tests.AldeLix
                 Assert.StartsWith("POST /api/Machine/notify-user-with-info ", applied);
                 // The driver's layout: "8000", rotation, two digits of the place on the wall, the wall's group.
                 using (var map = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OSBASE\iDisplay\DeviceMap"))
-                    Assert.Equal(unchecked((int)0x80000010), map.GetValue("OSB002"));
-                Assert.Equal(new[] { "OSB001", "OSB002" }, Read().Walls.Single().Monitors.Select(m => m.ScreenName));
+                    Assert.Equal(unchecked((int)0x80002010), map.GetValue("OSB002"));
+                var wall = registry.GetPresetFromRegistry().Walls.Single();
+                Assert.Equal(new[] { ("OSB001", false), ("OSB002", true) }, wall.Monitors.Select(m => (m.ScreenName, m.IsRotated)));
             }
             finally
             {

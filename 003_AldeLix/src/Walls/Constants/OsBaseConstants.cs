@@ -60,7 +60,7 @@ namespace AldeLix.Walls.Constants
         public static readonly uint BaseGroupId = 1073741824;
         public static readonly int QualityDefaultValue = 90;
         public static readonly int MonitorsInGroupCount = 26;
-        public static readonly int RotationCharacterIndex = 0;
+        public static readonly int RotationCharacterIndex = 4;
         public static readonly int NotExistingIndex = -1;
         public static readonly int ZeroType = 0;
         public static readonly int StartCharLetter = 0;
