@@ -71,6 +71,26 @@ namespace Maw.Tests.AldeLix
                 ((System.Collections.Hashtable)handler.GetField(table, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
+        /// <summary>A program of that name first on PATH that adds the arguments it is started with as a line of the returned file.</summary>
+        public static string RecordingProgram(string name)
+        {
+            var bin = TestSupport.NewTempFolder();
+            var record = Path.Combine(bin, "started");
+            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho \"$@\" >> '{record}'\n");
+            TestSupport.Run("chmod", "+x " + Path.Combine(bin, name));
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            return record;
+        }
+
+        /// <summary>
+        /// Runs a command's handler as the hub connection does, on a pool thread, and waits for it to end. A tray notice shown
+        /// on the tray icon's thread (this one) would make its window here, and the handler's awaits would wait for this thread.
+        /// </summary>
+        public static void AsHub(Func<Task> handler)
+        {
+            if (!Task.Run(handler).Wait(30000)) throw new TimeoutException("The handler did not end");
+        }
+
         /// <summary>Waits up to the timeout for the condition; true when it came.</summary>
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 30000)
         {

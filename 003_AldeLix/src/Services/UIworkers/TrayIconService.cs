@@ -22,6 +22,10 @@ namespace AldeLix.Services.UIworkers
         private static readonly object padlock = new object();
         readonly ContextMenus contextMenu = new ContextMenus();
         private DateTime m_showUntil = DateTime.MinValue;
+        // A window on the icon's thread, where notices are shown. Mono's WinForms makes a balloon a window of the thread
+        // that shows it: on a worker no loop serves it, and the worker keeps a WinForms context whose awaits then wait
+        // for the thread of the process's first window.
+        private readonly Control iconThread = WindowOfThisThread();
                
         private TrayIconService()
         {
@@ -91,6 +95,11 @@ namespace AldeLix.Services.UIworkers
         public void ShowNotification(string title, string text, int seconds = 1, 
             ToolTipIcon icon = ToolTipIcon.Info)
         {
+            if (iconThread.InvokeRequired)
+            {
+                iconThread.BeginInvoke(new Action(() => ShowNotification(title, text, seconds, icon)));
+                return;
+            }
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
             notifyIcon.BalloonTipIcon = icon;
@@ -98,6 +107,14 @@ namespace AldeLix.Services.UIworkers
             // The deadline is set after showing, and ShowBalloonTip takes milliseconds. For
             // example, seconds = 5 gives a 5000 ms tip and a deadline five seconds from now.
             m_showUntil = DateTime.Now.AddSeconds(seconds);
+        }
+
+        private static Control WindowOfThisThread()
+        {
+            var window = new Control();
+            window.CreateControl();
+            var handle = window.Handle;
+            return window;
         }
 
         public void HideNotification()
