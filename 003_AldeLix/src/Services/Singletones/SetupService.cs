@@ -108,16 +108,12 @@ namespace AldeLix.Services.Singletones
         /// <summary>
         /// Shows a tray notice in place of the one shown. The running notice's deadline is cleared
         /// first: closing its balloon would otherwise show it again.
-        /// Commands arrive on SignalR's threads: the balloon, a window, is shown on the UI thread.
         /// </summary>
         public static void Notify(string title, string text, int seconds = 1, ToolTipIcon icon = ToolTipIcon.Info)
         {
-            Instance.RunOnUiThread(() =>
-            {
-                TrayIconService.Instance.HideNotification();
-                // Mono's balloon window throws on a null title or text; a package may carry neither.
-                TrayIconService.Instance.ShowNotification(title ?? string.Empty, text ?? string.Empty, seconds, icon);
-            });
+            TrayIconService.Instance.HideNotification();
+            // Mono's balloon window throws on a null title or text; a package may carry neither.
+            TrayIconService.Instance.ShowNotification(title ?? string.Empty, text ?? string.Empty, seconds, icon);
         }
 
         private void AttachHandlers()
