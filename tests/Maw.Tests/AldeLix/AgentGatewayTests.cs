@@ -40,6 +40,8 @@ namespace Maw.Tests.AldeLix
             Assert.Equal(Errors.InvalidUsernameOrPassword, (await AuthenticationManager.Login("nobody@acme.test", "x")).Error);
             _gateway.CreateUser("off@acme.test", "Administrator", AccountStatus.Disabled);
             Assert.Equal(Errors.AccountWasDisabled, (await AuthenticationManager.Login("off@acme.test", GatewayFixture.Password)).Error);
+            _gateway.Execute("UPDATE \"AspNetUsers\" SET \"IsActive\" = false WHERE \"Id\" = @id", new { id = _gateway.CreateUser("gone@acme.test", "Administrator") });
+            Assert.Equal(Errors.AccountWasDeleted, (await AuthenticationManager.Login("gone@acme.test", GatewayFixture.Password)).Error);
 
             // a registered account has no role yet: the desktop endpoint, for administrators, refuses it
             Assert.True((await AuthenticationManager.Register("new@acme.test", "Secret3!", "Secret3!")).Success);

@@ -100,6 +100,9 @@ namespace AldeLix.Services.UIworkers
                 iconThread.BeginInvoke(new Action(() => ShowNotification(title, text, seconds, icon)));
                 return;
             }
+            // Mono closes the shown balloon first and raises BalloonTipClosed at once: with the old deadline still
+            // running, the handler would show it again, which closes it again, until the stack overflows.
+            m_showUntil = DateTime.MinValue;
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
             notifyIcon.BalloonTipIcon = icon;
