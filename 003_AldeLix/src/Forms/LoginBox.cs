@@ -139,7 +139,7 @@ namespace AldeLix.Forms
             try
             {
                 var result = await AuthenticationManager.Register(txtEmail.Text.Trim(), txtPassword.Text, txtPassword.Text);
-                lblError.Text = result.Success ? "The account is registered; log in once it is confirmed." : result.Error;
+                lblError.Text = result.Success ? "The account is registered: log in once an administrator has given it a role." : result.Error;
             }
             catch (Exception ex)
             {
