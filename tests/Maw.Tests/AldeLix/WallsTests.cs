@@ -96,7 +96,7 @@ namespace Maw.Tests.AldeLix
             foreach (var key in new[] { "MDISPLAY", "WDISPLAY" }) Registry.LocalMachine.CreateSubKey(@"SOFTWARE\OSBASE\" + key).Close();
             // The driver's tool lists its screens: "number name" a line.
             var tool = Path.Combine(Path.GetDirectoryName(AgentSandbox.RecordingProgram("GetDeviceList.exe")), "GetDeviceList.exe");
-            File.AppendAllText(tool, "printf '1 OSB001\\n2 OSB002\\n'\n");
+            File.AppendAllText(tool, "printf '1 OSB001\\n2 OSB002\\n3 OSB003\\n4 OSB004\\n'\n");
             PresetReaderWriter.SetPresetFilePath(TestSupport.NewTempFolder());
             var registry = new USBWallRegistryService();
             typeof(WallsSettingsManager).GetField("_presetService", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new UsbWallPresetService(registry));
@@ -110,7 +110,11 @@ namespace Maw.Tests.AldeLix
             {
                 var preset = Read();
                 var monitors = preset.ExtendedGroup.Monitors;
-                Assert.Equal(new[] { "OSB001", "OSB002" }, monitors.Select(m => m.ScreenName));
+                Assert.Equal(new[] { "OSB001", "OSB002", "OSB003", "OSB004" }, monitors.Select(m => m.ScreenName));
+                // The last two mirror each other, in a group numbered past 9.
+                preset.MirrorGroups.Add(new MirrorGroup { GroupId = 10, Monitors = monitors.GetRange(2, 2) });
+                monitors.RemoveRange(2, 2);
+                preset.MirrorGroups[0].Monitors.ForEach(m => m.GroupId = 10);
                 monitors.ForEach(m => { m.GroupId = 0; m.Row = 0; m.Column = monitors.IndexOf(m); m.IsRotated = m.Column == 1; });
                 preset.Walls.Add(new Wall { GroupId = 0, Columns = 2, Rows = 1, IsAligned = true, Width = 3840, Height = 1080, Monitors = monitors.ToList() });
                 monitors.Clear();
@@ -118,10 +122,16 @@ namespace Maw.Tests.AldeLix
                 Assert.True(requests.TryTake(out var applied, 20000));
                 Assert.StartsWith("POST /api/Machine/notify-user-with-info ", applied);
                 // The driver's layout: "8000", rotation, two digits of the place on the wall, the wall's group.
+                // A mirror monitor's: 0x40000000 plus its group.
                 using (var map = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OSBASE\iDisplay\DeviceMap"))
+                {
                     Assert.Equal(unchecked((int)0x80002010), map.GetValue("OSB002"));
-                var wall = registry.GetPresetFromRegistry().Walls.Single();
-                Assert.Equal(new[] { ("OSB001", false), ("OSB002", true) }, wall.Monitors.Select(m => (m.ScreenName, m.IsRotated)));
+                    Assert.Equal(0x4000000A, map.GetValue("OSB004"));
+                }
+                var back = registry.GetPresetFromRegistry();
+                Assert.Equal(new[] { ("OSB001", false), ("OSB002", true) }, back.Walls.Single().Monitors.Select(m => (m.ScreenName, m.IsRotated)));
+                var mirror = back.MirrorGroups.Single();
+                Assert.Equal(new[] { (10, "OSB003"), (10, "OSB004") }, mirror.Monitors.Select(m => (mirror.GroupId, m.ScreenName)));
             }
             finally
             {

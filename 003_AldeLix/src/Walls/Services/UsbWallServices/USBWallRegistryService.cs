@@ -310,7 +310,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             // remaining digits as the group number. An unparsable remainder yields zero, and zero
             // maps to the ZeroType group.
             monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.StartCharLetter, OsBaseConstants.EndCharLetter);
-            int.TryParse(monitorTypeIdentifier, out var intVal);
+            int.TryParse(monitorTypeIdentifier, NumberStyles.HexNumber, null, out var intVal);
             if (intVal == OsBaseConstants.ZeroType)
             {
                 monitorTypeIdentifier = OsBaseConstants.ZeroType.ToString();
@@ -328,7 +328,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 }
             }
 
-            return Convert.ToInt32(monitorTypeIdentifier);
+            return Convert.ToInt32(monitorTypeIdentifier, 16);
         }
 
         /// <summary>
