@@ -112,8 +112,7 @@ namespace AldeLix.Services.Singletones
         public static void Notify(string title, string text, int seconds = 1, ToolTipIcon icon = ToolTipIcon.Info)
         {
             TrayIconService.Instance.HideNotification();
-            // Mono's balloon window throws on a null title or text; a package may carry neither.
-            TrayIconService.Instance.ShowNotification(title ?? string.Empty, text ?? string.Empty, seconds, icon);
+            TrayIconService.Instance.ShowNotification(title, text, seconds, icon);
         }
 
         private void AttachHandlers()

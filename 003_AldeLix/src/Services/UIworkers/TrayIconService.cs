@@ -103,6 +103,9 @@ namespace AldeLix.Services.UIworkers
             // Mono closes the shown balloon first and raises BalloonTipClosed at once: with the old deadline still
             // running, the handler would show it again, which closes it again, until the stack overflows.
             m_showUntil = DateTime.MinValue;
+            // Mono's balloon window also throws on a null title or text, which a caller (a command package) may pass.
+            title = title ?? string.Empty;
+            text = text ?? string.Empty;
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
             notifyIcon.BalloonTipIcon = icon;
