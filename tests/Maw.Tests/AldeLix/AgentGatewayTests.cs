@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using AldeLix.DraroLio.ScreenManager;
 using AldeLix.DraroLio.Util;
@@ -60,13 +58,7 @@ namespace Maw.Tests.AldeLix
             new TokenManager().RefreshToken(login.Token);
             string web = await _gateway.AccessTokenAsync("admin@acme.test");
 
-            var form = new MultipartFormDataContent();
-            var upload = new ByteArrayContent(Encoding.UTF8.GetBytes("frames"));
-            upload.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"file\"", FileName = "\"intro.mp4\"" };
-            form.Add(upload);
-            var request = new HttpRequestMessage(HttpMethod.Post, "api/File/UploadFile") { Content = form };
-            request.Headers.Add("Authorization", "Bearer " + web);
-            var file = JObject.Parse(await (await _gateway.Client.SendAsync(request)).Content.ReadAsStringAsync());
+            var file = await _gateway.UploadAsync(web, "intro.mp4", "frames");
             var item = new { PlaylistItemType = 1, FileId = (string)file["Id"], Title = "clip", FullPath = "/bin/sh", Parameters = "-c \"sleep 60\"", TimeDuration = "00:10:00" };
             int playlistId = (int)(await _gateway.SendAsync(HttpMethod.Post, "api/Playlist", web, new { Title = "Lobby loop", IsRepeated = true, PlaylistItems = new[] { item } })).Body["Id"];
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Net.Http;
 using System.Text;
 using AldeLix.DraroLio.SystemManagement;
@@ -35,7 +34,6 @@ namespace Maw.Tests.AldeLix
             var requests = new BlockingCollection<string>();
             var gateway = AgentSandbox.EnterWithGateway(requests);
             var file = Path.Combine(Directory.GetCurrentDirectory(), "configs.json");
-            typeof(SystemManager).GetField("ClientConfigFile", BindingFlags.Public | BindingFlags.Static).SetValue(null, file);
             try
             {
                 SystemManager.RenameLocationAsync("Hall B").Wait();

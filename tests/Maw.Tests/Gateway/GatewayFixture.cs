@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -125,6 +126,20 @@ namespace Maw.Tests.Gateway
             var response = await Client.SendAsync(request);
             string text = await response.Content.ReadAsStringAsync();
             return ((int)response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
+        /// <summary>Uploads a file as the web client does (multipart, with an audio duration); the Gateway's answer.</summary>
+        public async Task<JObject> UploadAsync(string token, string name, string text, string path = "api/File/UploadFile")
+        {
+            var form = new MultipartFormDataContent { { new StringContent("00:00:07"), "AudioFileDuration" } };
+            var file = new ByteArrayContent(Encoding.UTF8.GetBytes(text));
+            file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"file\"", FileName = "\"" + name + "\"" };
+            form.Add(file);
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = form };
+            request.Headers.Add("Authorization", "Bearer " + token);
+            var response = await Client.SendAsync(request);
+            Assert.Equal(200, (int)response.StatusCode);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
         /// <summary>The text of the newest e-mail the Gateway wrote into its mail folder.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Maw.Domain.Core.Entities;
@@ -60,24 +59,11 @@ namespace Maw.Tests.Gateway
                 Start = start, End = end, Recurrence = recurrence, RecurrenceEnd = recurrenceEnd,
             });
 
-        private async Task<JObject> UploadAsync(string token, string name, string text, string path = "api/File/UploadFile")
-        {
-            var form = new MultipartFormDataContent { { new StringContent("00:00:07"), "AudioFileDuration" } };
-            var file = new ByteArrayContent(Encoding.UTF8.GetBytes(text));
-            file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"file\"", FileName = "\"" + name + "\"" };
-            form.Add(file);
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = form };
-            request.Headers.Add("Authorization", "Bearer " + token);
-            var response = await _gateway.Client.SendAsync(request);
-            Assert.Equal(200, (int)response.StatusCode);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
-
         [Fact]
         public async Task AnUploadedFileIsListedAndDownloadedByItsId()
         {
             string token = await _gateway.AccessTokenAsync("admin@acme.test");
-            var file = await UploadAsync(token, "clip.mp4", "not really a video");
+            var file = await _gateway.UploadAsync(token, "clip.mp4", "not really a video");
             string id = (string)file["Id"];
             Assert.Equal($"clip___{id}.mp4", (string)file["FileName"]);
             Assert.Equal("clip.mp4", (string)file["Title"]);
@@ -108,7 +94,7 @@ namespace Maw.Tests.Gateway
                 var handlePlaylist = new TaskCompletionSource<JToken>();
                 hub.On<JToken>("HandlePlaylist", p => handlePlaylist.TrySetResult(p));
 
-                string fileId = (string)(await UploadAsync(token, "intro.mp4", "frames"))["Id"];
+                string fileId = (string)(await _gateway.UploadAsync(token, "intro.mp4", "frames"))["Id"];
                 int playlistId = await CreatePlaylistAsync(token, "Lobby loop", fileId);
                 var playlist = await _gateway.SendAsync(HttpMethod.Get, "api/Playlist/" + playlistId, token);
                 Assert.Equal($"intro___{fileId}.mp4", (string)playlist.Body["PlaylistItems"][0]["File"]["FileName"]);
@@ -255,7 +241,7 @@ namespace Maw.Tests.Gateway
             {
                 var handlePlaylist = new TaskCompletionSource<JToken>();
                 hub.On<JToken>("HandlePlaylist", p => handlePlaylist.TrySetResult(p));
-                var uploaded = await UploadAsync(token, "manual.pdf", "%PDF-1.4 manual", "api/pdf-assigner/upload-file");
+                var uploaded = await _gateway.UploadAsync(token, "manual.pdf", "%PDF-1.4 manual", "api/pdf-assigner/upload-file");
                 Assert.Equal("manual.pdf", (string)(await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/file-title/" + (string)uploaded["Id"], token)).Body);
 
                 string sapFolder = System.IO.Path.Combine(_gateway.RunFolder, "root", "App_Data", "Sap");
