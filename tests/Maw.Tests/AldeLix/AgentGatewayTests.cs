@@ -60,7 +60,8 @@ namespace Maw.Tests.AldeLix
 
             var file = await _gateway.UploadAsync(web, "intro.mp4", "frames");
             var item = new { PlaylistItemType = 1, FileId = (string)file["Id"], Title = "clip", FullPath = "/bin/sh", Parameters = "-c \"sleep 60\"", TimeDuration = "00:10:00" };
-            int playlistId = (int)(await _gateway.SendAsync(HttpMethod.Post, "api/Playlist", web, new { Title = "Lobby loop", IsRepeated = true, PlaylistItems = new[] { item } })).Body["Id"];
+            var playlist = (await _gateway.SendAsync(HttpMethod.Post, "api/Playlist", web, new { Title = "Lobby loop", IsRepeated = true, PlaylistItems = new[] { item } })).Body;
+            int playlistId = (int)playlist["Id"];
 
             SetupService.Instance.Init(false);
             // Init's control gave this thread a WinForms context that no loop pumps here (see AgentSandbox.Enter)
@@ -72,28 +73,37 @@ namespace Maw.Tests.AldeLix
                 var machine = (await _gateway.SendAsync(HttpMethod.Get, "api/Machine", web)).Body.Single();
                 string address = (string)machine["PhysicalAddress"];
                 Assert.Equal(screen.ScreenID, (string)machine["Monitors"].Single()["MonitorHandler"]);
+                // the screen is named with its number, as Mono gives it ("Display 0"), so each screen has its own identity
+                Assert.Equal(System.Windows.Forms.Screen.AllScreens[0].DeviceName, (string)machine["Monitors"].Single()["MonitorTitle"]);
                 var key = new { MachinePhysicalAddress = address, MonitorHandler = screen.ScreenID };
-
-                // a player start: the file that the item names is fetched, then its program runs on the screen
-                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Player/StartPlaylistOnMonitor", web, new { key.MachinePhysicalAddress, key.MonitorHandler, PlaylistId = playlistId })).Status);
-                Assert.True(AgentSandbox.WaitFor(() => screen.ContentManager?.CurrentApp?.PID != null));
-                Assert.Equal("frames", File.ReadAllText(Path.Combine(DirectoryHelper.GetPlaylistDataFilesPath(), (string)file["FileName"])));
-                int pid = screen.ContentManager.CurrentApp.PID.Value;
-                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Player/StopPlaylistOnMonitor", web, key)).Status);
-                Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(pid)));
-
-                // the screen's profile, the location's name, the snapshots and the local launchers
-                await _gateway.SendAsync(HttpMethod.Post, "api/Monitor/UpdateMonitorTitle", web, new { key.MachinePhysicalAddress, key.MonitorHandler, MonitorTitle = "Front window" });
-                Assert.True(AgentSandbox.WaitFor(() => screen.Name == "Front window"));
-                await _gateway.SendAsync(HttpMethod.Post, $"api/Client/ClientService/rename-location?machineAddress={address}&newLocationName=Hall", web);
-                Assert.True(AgentSandbox.WaitFor(() => SettingsService.Instance.Config.LocationName == "Hall"
-                    && (string)_gateway.SendAsync(HttpMethod.Get, "api/Machine", web).Result.Body.Single()["Title"] == "Hall"));
-                var snapshot = await _gateway.Client.GetAsync($"ImageCache/Get?key={address}_{screen.ScreenID}");
-                Assert.StartsWith("image/", snapshot.Content.Headers.ContentType?.MediaType);
 
                 var (connection, hub) = await _gateway.ConnectAsync(web);
                 using (connection)
                 {
+                    // a player start: the file that the item names is fetched, then its program runs on the screen
+                    var frame = new TaskCompletionSource<JObject>();
+                    hub.On<JObject>("GetServerUpdate", f => { if ((int?)f["PlaylistId"] == playlistId) frame.TrySetResult(f); });
+                    await hub.Invoke("RegisterToWebMonitorGroup", screen.ScreenID, address);
+                    Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Player/StartPlaylistOnMonitor", web, new { key.MachinePhysicalAddress, key.MonitorHandler, PlaylistId = playlistId })).Status);
+                    Assert.True(AgentSandbox.WaitFor(() => screen.ContentManager?.CurrentApp?.PID != null));
+                    Assert.Equal("frames", File.ReadAllText(Path.Combine(DirectoryHelper.GetPlaylistDataFilesPath(), (string)file["FileName"])));
+                    // the web's frames of the screen name the playlist and the item that plays
+                    var shown = await GatewayFixture.Received(frame, "GetServerUpdate");
+                    Assert.Equal(("Lobby loop", "clip", (int)playlist["PlaylistItems"][0]["Id"]),
+                        ((string)shown["PlaylistTitle"], (string)shown["ApplicationTitle"], (int)shown["ApplicationId"]));
+                    int pid = screen.ContentManager.CurrentApp.PID.Value;
+                    Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Player/StopPlaylistOnMonitor", web, key)).Status);
+                    Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(pid)));
+
+                    // the screen's profile, the location's name, the snapshots and the local launchers
+                    await _gateway.SendAsync(HttpMethod.Post, "api/Monitor/UpdateMonitorTitle", web, new { key.MachinePhysicalAddress, key.MonitorHandler, MonitorTitle = "Front window" });
+                    Assert.True(AgentSandbox.WaitFor(() => screen.Name == "Front window"));
+                    await _gateway.SendAsync(HttpMethod.Post, $"api/Client/ClientService/rename-location?machineAddress={address}&newLocationName=Hall", web);
+                    Assert.True(AgentSandbox.WaitFor(() => SettingsService.Instance.Config.LocationName == "Hall"
+                        && (string)_gateway.SendAsync(HttpMethod.Get, "api/Machine", web).Result.Body.Single()["Title"] == "Hall"));
+                    var snapshot = await _gateway.Client.GetAsync($"ImageCache/Get?key={address}_{screen.ScreenID}");
+                    Assert.StartsWith("image/", snapshot.Content.Headers.ContentType?.MediaType);
+
                     var launchers = new TaskCompletionSource<JToken>();
                     hub.On<JToken>("LocalDataFetched", l => launchers.TrySetResult(l));
                     await hub.Invoke("TriggerFetchingLocalData", address);

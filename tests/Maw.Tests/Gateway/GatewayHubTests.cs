@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Dapper;
+using Maw.Common.Domain.Enums;
 using Maw.Domain.Core.Entities;
 using Maw.Web.Data;
 using Microsoft.AspNet.SignalR.Client;
@@ -140,6 +141,11 @@ namespace Maw.Tests.Gateway
 
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/restart", token, new[] { "1a2b3c4d5e6f" })).Status);
                 await GatewayFixture.Received(restart, "Restart");
+                // An update with no link given comes from the Gateway's own installer.
+                var update = new TaskCompletionSource<ClientInstallerSources>();
+                desktopHub.On<string, ClientInstallerSources, string>("UpdateClient", (version, source, link) => update.TrySetResult(source));
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/update-clients", token, new[] { "1a2b3c4d5e6f" })).Status);
+                Assert.Equal(ClientInstallerSources.Gateway, await GatewayFixture.Received(update, "UpdateClient"));
                 var renamed = await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/rename-location?machineAddress=1a2b3c4d5e6f&newLocationName=Hall", token);
                 Assert.Equal(200, renamed.Status);
                 Assert.Equal("Hall", await GatewayFixture.Received(rename, "RenameLocation"));

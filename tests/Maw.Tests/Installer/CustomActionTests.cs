@@ -97,10 +97,11 @@ namespace Maw.Tests.Installer
             File.Delete(Path.Combine(Bravavan, "configs.json"));
             Run(true, "EditDesktopClientConfig", "DesktopPort=8090", "DesktopDomain=127.0.0.5", "LocationName=Lobby", "GatewaySSLPort=8443",
                 "DomainName=.example.test", "IsHttpsConnection=true", "IsInstallOSBaseChecked=false");
-            string json = File.ReadAllText(Path.Combine(Bravavan, "configs.json"));
-            Assert.Equal("{\"GatewayIp\":\"127-0-0-5.example.test\",\"GatewayPort\":\"8443\",\"SignalRPath\":\"/signalr\",\"HubName\":\"MachineHub\"," +
-                         "\"SnapshotInterval\":\"60\",\"ReconnectInterval\":\"10\",\"SplashTimeoutInSeconds\":\"10\",\"UseHttpsConnection\":\"true\"," +
-                         "\"StartPlayingDelay\":\"0\",\"LocationName\":\"Lobby\"}", json);
+            // The installed config is the agent's own (run.sh copies 003's AldeLix.exe.config), so its hub and path are kept.
+            var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Bravavan, "configs.json")));
+            Assert.Equal(("127-0-0-5.example.test", "8443", "true", "Lobby", "GatewayHub", ""),
+                ((string)json["GatewayIp"], (string)json["GatewayPort"], (string)json["UseHttpsConnection"], (string)json["LocationName"],
+                 (string)json["HubName"], (string)json["SignalRPath"]));
         }
 
         [Fact]

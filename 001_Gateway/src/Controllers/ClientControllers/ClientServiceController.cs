@@ -129,7 +129,7 @@ namespace Gateway.Controllers.ClientControllers
         /// </summary>
         [HttpPost]
         [Route("update-clients")]
-        public async Task<IHttpActionResult> UpdateClientAsync([MachineAddressList] IList<string> machineAddresses, string source)
+        public async Task<IHttpActionResult> UpdateClientAsync([MachineAddressList] IList<string> machineAddresses, string source = null)
         {
             await _clientService.UpdateClientsAsync(machineAddresses, source);
 

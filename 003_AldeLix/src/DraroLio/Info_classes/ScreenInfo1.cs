@@ -318,7 +318,7 @@ namespace AldeLix.DraroLio.Info_classes
         }
 
         /// <summary>
-        /// For each screen, the device name is cut at the first space or NUL and compared with
+        /// For each screen, the device name is cut at the first NUL and compared with
         /// deviceName. A match is either deviceName containing that name with a '\' at index 12, or
         /// equal leading characters (at least 13). E.g. "\\.\DISPLAY1\Monitor0" matches
         /// "\\.\DISPLAY1". "\\.\DISPLAY10\Monitor0" has '0' at index 12, so it does not. deviceName
@@ -333,7 +333,6 @@ namespace AldeLix.DraroLio.Info_classes
                     // Get system name of monitor.
                     var idxWhiteSpace = 0;
                     for (; idxWhiteSpace < Screen.AllScreens[index].DeviceName.Length &&
-                           Screen.AllScreens[index].DeviceName[idxWhiteSpace] != ' ' &&
                            Screen.AllScreens[index].DeviceName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
                     {
                         // Empty loop.
@@ -399,9 +398,9 @@ namespace AldeLix.DraroLio.Info_classes
 
             // Get system name of monitor.
             var idxWhiteSpace = 0;
-            // Anything after a space or NUL in the device name is dropped; only the leading part
-            // is used as WindowsName and for the unique-ID lookup.
-            for (; idxWhiteSpace < scr.DeviceName.Length && scr.DeviceName[idxWhiteSpace] != ' ' && scr.DeviceName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
+            // Anything after a NUL in the device name is dropped; only the leading part is used as
+            // WindowsName and for the unique-ID lookup. Mono's names ("Display 1") keep their number.
+            for (; idxWhiteSpace < scr.DeviceName.Length && scr.DeviceName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
             {
                 // Empty loop.
             }
@@ -442,7 +441,7 @@ namespace AldeLix.DraroLio.Info_classes
 
             // Get system name of monitor.
             var idxWhiteSpace = 0;
-            for (; idxWhiteSpace < screenName.Length && screenName[idxWhiteSpace] != ' ' && screenName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
+            for (; idxWhiteSpace < screenName.Length && screenName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
             {
                 // Empty loop.
             }

@@ -347,6 +347,7 @@ namespace AldeLix.Services.Singletones
                 {
                     var content = screen.ContentManager;
                     var playlist = content?.Playlist;
+                    var app = content?.IsContentRunning == true ? content.CurrentApp : null;
                     return new ScreenFrameData
                     {
                         Image = Capture(screen.ScreenBounds, screen.ImageResolutionWidth, screen.ImageResolutionHeight),
@@ -358,6 +359,9 @@ namespace AldeLix.Services.Singletones
                         IsPrimary = screen.IsPrimaryScreen,
                         IsSplashEnabled = screen.SplashIsOpen,
                         PlaylistId = playlist?.Id,
+                        PlaylistTitle = playlist?.Title,
+                        ApplicationTitle = app?.Title,
+                        ApplicationId = app?.ID,
                         AppPercentProgress = content?.IsContentRunning == true ? content.PerecentProgress : 0,
                         AppTimeLeft = content?.IsContentRunning == true ? content.TimeLeft : (System.TimeSpan?)null
                     };
