@@ -15,26 +15,18 @@ namespace Maw.Tests.AldeLix
     /// <summary>Points the agent's settings, local store and working directory at a fresh folder.</summary>
     public static class AgentSandbox
     {
-        private static Thread UiThread;
-
         public static string Enter(string settingsJson = "{\"LocationName\":\"Lobby\"}")
         {
-            // The tray icon is made first, as the agent makes it on its UI thread before anything runs, and that thread
-            // runs a message loop, which shows and then closes the notices. Made later on a pool thread, its window
-            // would leave that thread a context whose queue nobody pumps, and the agent's awaits there would never go
-            // on; a notice left open there would be closed by the icon's finalizer at exit, after the display is gone.
-            if (UiThread == null)
-            {
-                var made = new ManualResetEventSlim();
-                UiThread = new Thread(() =>
-                {
-                    typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService").GetMethod("Init").Invoke(null, null);
-                    made.Set();
-                    System.Windows.Forms.Application.Run();
-                }) { IsBackground = true };
-                UiThread.Start();
-                made.Wait();
-            }
+            // The tray icon is made on this thread, as the agent makes it on its UI thread before anything runs;
+            // made later on a pool thread, its window would leave that thread a context whose queue nobody
+            // pumps, and the agent's awaits there would never go on. This thread keeps no such context.
+            var tray = typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService");
+            tray.GetMethod("Init").Invoke(null, null);
+            SynchronizationContext.SetSynchronizationContext(null);
+            // The agent disposes its icon when it ends; here the process ends with it, and Mono's finalizer of an icon that
+            // has shown a notice posts to the display's connection, already closed then, and fails the run.
+            var icon = tray.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            GC.SuppressFinalize(tray.GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon));
             var folder = TestSupport.NewTempFolder();
             var type = typeof(SettingsService);
             type.GetField("AppFolderPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
