@@ -72,9 +72,10 @@ namespace Maw.Tests.AldeLix
                 var screen = ScreenManager.ScreenInfoList[0];
                 var machine = (await _gateway.SendAsync(HttpMethod.Get, "api/Machine", web)).Body.Single();
                 string address = (string)machine["PhysicalAddress"];
-                Assert.Equal(screen.ScreenID, (string)machine["Monitors"].Single()["MonitorHandler"]);
+                var monitor = machine["Monitors"].Single();
+                Assert.Equal(screen.ScreenID, (string)monitor["MonitorHandler"]);
                 // the screen is named with its number, as Mono gives it ("Display 0"), so each screen has its own identity
-                Assert.Equal(System.Windows.Forms.Screen.AllScreens[0].DeviceName, (string)machine["Monitors"].Single()["MonitorTitle"]);
+                Assert.Equal(System.Windows.Forms.Screen.AllScreens[0].DeviceName, (string)monitor["MonitorTitle"]);
                 var key = new { MachinePhysicalAddress = address, MonitorHandler = screen.ScreenID };
 
                 var (connection, hub) = await _gateway.ConnectAsync(web);

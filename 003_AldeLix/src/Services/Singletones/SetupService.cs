@@ -347,7 +347,8 @@ namespace AldeLix.Services.Singletones
                 {
                     var content = screen.ContentManager;
                     var playlist = content?.Playlist;
-                    var app = content?.IsContentRunning == true ? content.CurrentApp : null;
+                    var running = content?.IsContentRunning == true;
+                    var app = running ? content.CurrentApp : null;
                     return new ScreenFrameData
                     {
                         Image = Capture(screen.ScreenBounds, screen.ImageResolutionWidth, screen.ImageResolutionHeight),
@@ -355,15 +356,15 @@ namespace AldeLix.Services.Singletones
                         ScreenIndex = index + 1,
                         ToDecreaseSnapshot = screen.ImageResolutionWidth < 220,
                         ScreenContentMode = content?.ContentMode ?? default(Maw.Domain.Core.Enumerations.ScreenContentMode),
-                        ScreenContentStatus = content != null && content.IsContentRunning ? "Running" : "Stopped",
+                        ScreenContentStatus = running ? "Running" : "Stopped",
                         IsPrimary = screen.IsPrimaryScreen,
                         IsSplashEnabled = screen.SplashIsOpen,
                         PlaylistId = playlist?.Id,
                         PlaylistTitle = playlist?.Title,
                         ApplicationTitle = app?.Title,
                         ApplicationId = app?.ID,
-                        AppPercentProgress = content?.IsContentRunning == true ? content.PerecentProgress : 0,
-                        AppTimeLeft = content?.IsContentRunning == true ? content.TimeLeft : (System.TimeSpan?)null
+                        AppPercentProgress = running ? content.PerecentProgress : 0,
+                        AppTimeLeft = running ? content.TimeLeft : (System.TimeSpan?)null
                     };
                 }).Where(frame => frame.Image != null).ToList()
             };
