@@ -101,10 +101,11 @@ namespace Maw.Services
             await _sender.SendToGroupsAsync(machineAddresses, SignalRApiConstants.ReloginDesktop, "Disconnected by the Gateway");
         }
 
-        /// <summary>Asks the agents to update themselves: from the Gateway's installer, or from the link given as source.</summary>
+        /// <summary>Asks the agents to update themselves: from the Gateway's installer, or from the link given as source
+        /// (sent as Store, the one source whose address the agent fetches).</summary>
         public Task UpdateClientsAsync(IList<string> machineAddresses, string source)
         {
-            var sourceType = string.IsNullOrEmpty(source) ? ClientInstallerSources.Gateway : ClientInstallerSources.InternetLink;
+            var sourceType = string.IsNullOrEmpty(source) ? ClientInstallerSources.Gateway : ClientInstallerSources.Store;
             return _sender.SendToGroupsAsync(machineAddresses, SignalRApiConstants.UpdateClient, GetServerVersion(), sourceType, source);
         }
 

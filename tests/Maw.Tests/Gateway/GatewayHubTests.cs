@@ -141,11 +141,14 @@ namespace Maw.Tests.Gateway
 
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/restart", token, new[] { "1a2b3c4d5e6f" })).Status);
                 await GatewayFixture.Received(restart, "Restart");
-                // An update with no link given comes from the Gateway's own installer.
-                var update = new TaskCompletionSource<ClientInstallerSources>();
-                desktopHub.On<string, ClientInstallerSources, string>("UpdateClient", (version, source, link) => update.TrySetResult(source));
+                // An update with no link given comes from the Gateway's own installer; a link reaches the agent as Store, whose address it fetches.
+                var update = new TaskCompletionSource<string>();
+                desktopHub.On<string, ClientInstallerSources, string>("UpdateClient", (version, source, link) => update.TrySetResult(source + " " + link));
                 Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/update-clients", token, new[] { "1a2b3c4d5e6f" })).Status);
-                Assert.Equal(ClientInstallerSources.Gateway, await GatewayFixture.Received(update, "UpdateClient"));
+                Assert.Equal(ClientInstallerSources.Gateway + " ", await GatewayFixture.Received(update, "UpdateClient"));
+                update = new TaskCompletionSource<string>();
+                Assert.Equal(200, (await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/update-clients?source=http://127.0.0.1/AldeLixSetup.msi", token, new[] { "1a2b3c4d5e6f" })).Status);
+                Assert.Equal(ClientInstallerSources.Store + " http://127.0.0.1/AldeLixSetup.msi", await GatewayFixture.Received(update, "UpdateClient"));
                 var renamed = await _gateway.SendAsync(HttpMethod.Post, "api/Client/ClientService/rename-location?machineAddress=1a2b3c4d5e6f&newLocationName=Hall", token);
                 Assert.Equal(200, renamed.Status);
                 Assert.Equal("Hall", await GatewayFixture.Received(rename, "RenameLocation"));
