@@ -15,14 +15,30 @@ namespace Maw.Tests.AldeLix
     /// <summary>Points the agent's settings, local store and working directory at a fresh folder.</summary>
     public static class AgentSandbox
     {
+        private static Thread IconThread;
+
         public static string Enter(string settingsJson = "{\"LocationName\":\"Lobby\"}")
         {
-            // The tray icon is made on this thread, as the agent makes it on its UI thread before anything runs;
-            // made later on a pool thread, its window would leave that thread a context whose queue nobody
-            // pumps, and the agent's awaits there would never go on. This thread keeps no such context.
+            // The tray icon is made first, as the agent makes it on its UI thread before anything runs, on a thread of its
+            // own that runs nothing else: notices are posted there and never shown. Made on a test's thread, which may be a
+            // pool thread, a handler run there later would show the notice itself, and that window would leave the thread a
+            // context whose queue nobody pumps, so the agent's awaits there would never go on.
             var tray = typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService");
-            tray.GetMethod("Init").Invoke(null, null);
-            SynchronizationContext.SetSynchronizationContext(null);
+            if (IconThread == null)
+            {
+                var made = new ManualResetEventSlim();
+                Exception failed = null;
+                IconThread = new Thread(() =>
+                {
+                    try { tray.GetMethod("Init").Invoke(null, null); }
+                    catch (Exception e) { failed = e; }
+                    made.Set();
+                    Thread.Sleep(Timeout.Infinite);
+                }) { IsBackground = true };
+                IconThread.Start();
+                made.Wait();
+                if (failed != null) throw failed;
+            }
             // The agent disposes its icon when it ends; here the process ends with it, and Mono's finalizer of an icon that
             // has shown a notice posts to the display's connection, already closed then, and fails the run.
             var icon = tray.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -87,10 +103,7 @@ namespace Maw.Tests.AldeLix
             return record;
         }
 
-        /// <summary>
-        /// Runs a command's handler as the hub connection does, on a pool thread, and waits for it to end. A tray notice shown
-        /// on the tray icon's thread (this one) would make its window here, and the handler's awaits would wait for this thread.
-        /// </summary>
+        /// <summary>Runs a command's handler as the hub connection does, on a pool thread, and waits for it to end.</summary>
         public static void AsHub(Func<Task> handler)
         {
             if (!Task.Run(handler).Wait(30000)) throw new TimeoutException("The handler did not end");
