@@ -38,11 +38,11 @@ namespace Maw.Tests.AldeLix
                 IconThread.Start();
                 made.Wait();
                 if (failed != null) throw failed;
+                // The agent disposes its icon when it ends; here the process ends with it, and Mono's finalizer of an icon
+                // that has shown a notice posts to the display's connection, already closed then, and fails the run.
+                var icon = tray.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                GC.SuppressFinalize(tray.GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon));
             }
-            // The agent disposes its icon when it ends; here the process ends with it, and Mono's finalizer of an icon that
-            // has shown a notice posts to the display's connection, already closed then, and fails the run.
-            var icon = tray.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            GC.SuppressFinalize(tray.GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon));
             var folder = TestSupport.NewTempFolder();
             var type = typeof(SettingsService);
             type.GetField("AppFolderPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
