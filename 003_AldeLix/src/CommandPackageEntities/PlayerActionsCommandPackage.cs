@@ -26,6 +26,7 @@ namespace AldeLix.CommandPackageEntities
     public class PlayerActionsCommandPackage : AbstractCommandPackage, IPlayerActionsCommandPackage
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly object pendingLock = new object();
 
         public Playlist Playlist { get; set; }
 
@@ -124,13 +125,22 @@ namespace AldeLix.CommandPackageEntities
             {
                 ValidateScreenIsNotNull(screenInfo);
                 
-                // Every screen is flagged pending while files sync, not only the target. If
-                // SynchFiles throws, the reset below is skipped and the flags remain true.
-                ScreenManager.ScreenInfoList.ForEach(screen => screen.IsPending = true);
-                // Files are synced before StartContent so the playlist's items are fetched before
-                // it is started.
-                SynchService.SynchFiles(Playlist.PlaylistItems);
-                ScreenManager.ScreenInfoList.ForEach(screen => screen.IsPending = false);
+                // Every screen is flagged pending while files sync, not only the target. One start
+                // syncs at a time, and the flags are cleared even when SynchFiles throws.
+                lock (pendingLock)
+                {
+                    ScreenManager.ScreenInfoList.ForEach(screen => screen.IsPending = true);
+                    // Files are synced before StartContent so the playlist's items are fetched
+                    // before it is started.
+                    try
+                    {
+                        SynchService.SynchFiles(Playlist.PlaylistItems);
+                    }
+                    finally
+                    {
+                        ScreenManager.ScreenInfoList.ForEach(screen => screen.IsPending = false);
+                    }
+                }
 
                 log.Info($"\n{DateTime.Now} - Old playlist stopped on screen {ScreenId}.");
 
@@ -150,11 +160,21 @@ namespace AldeLix.CommandPackageEntities
         private void onStop()
         {
             var screenInfo = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
-            ValidateScreenIsNotNull(screenInfo);
 
-            if(screenInfo != null)
+            try
             {
-                screenInfo.ContentManager.StopContent();
+                ValidateScreenIsNotNull(screenInfo);
+
+                if(screenInfo != null)
+                {
+                    screenInfo.ContentManager.StopContent();
+                }
+            }
+            catch (Exception exp)
+            {
+                log.Error($"\n{DateTime.Now} - Exception at StartSchedulerCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
+                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
+                ServerInteractionProvider.ReportErrorAsync(exp.Message, screenInfo, exp, ErrorType.SystemError);
             }
         }
 

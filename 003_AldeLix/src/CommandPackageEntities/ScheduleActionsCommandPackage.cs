@@ -2,6 +2,7 @@ using log4net;
 using Maw.Common.Entities;
 using Maw.Domain.Core.Constants.Desktop;
 using Maw.Domain.Core.Entities;
+using Maw.Domain.Core.Enumerations;
 using Maw.Domain.Core.RealtimeInteraction.Enumerations;
 using Maw.Infrastructure.Interfaces.RealTimeInteraction;
 using AldeLix.Services.Singletones;
@@ -10,7 +11,9 @@ using AldeLix.DraroLio.Info_classes;
 using AldeLix.DraroLio.ScreenManager;
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace AldeLix.CommandPackageEntities
 {
@@ -20,6 +23,8 @@ namespace AldeLix.CommandPackageEntities
     /// </summary>
     public class ScheduleActionsCommandPackage : AbstractCommandPackage
     {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         public Schedule Schedule { get; set; }
         public ScheduleActionType ScheduleActionType { get; set; }
 
@@ -52,60 +57,96 @@ namespace AldeLix.CommandPackageEntities
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            // A missing screen throws before any file sync starts, so no files are fetched for an
-            // unknown screen.
-            if (screen == null)
+            try
             {
-                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-            }
+                // A missing screen throws before any file sync starts, so no files are fetched for
+                // an unknown screen.
+                if (screen == null)
+                {
+                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+                }
 
-            // Files are synced before the schedule is handed to the content manager, so its
-            // playlist items are fetched first. Created, edited and restored schedules all follow
-            // this order.
-            SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
-            screen.ContentManager.CreateSchedule(Schedule);
+                // Files are synced before the schedule is handed to the content manager, so its
+                // playlist items are fetched first. Created, edited and restored schedules all
+                // follow this order.
+                SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
+                screen.ContentManager.CreateSchedule(Schedule);
+            }
+            catch (Exception exp)
+            {
+                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
+                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
+                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
+            }
         }
 
         public void onScheduleUpdated()
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            if (screen == null)
+            try
             {
-                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-            }
+                if (screen == null)
+                {
+                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+                }
 
-            SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
-            screen.ContentManager.UpdateSchedule(Schedule);
+                SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
+                screen.ContentManager.UpdateSchedule(Schedule);
+            }
+            catch (Exception exp)
+            {
+                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
+                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
+                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
+            }
         }
 
         public void onScheduleTurnedOn()
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            if (screen == null)
+            try
             {
-                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-            }
+                if (screen == null)
+                {
+                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+                }
 
-            SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
-            screen.ContentManager.TurnOnSchedule(Schedule);
+                SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
+                screen.ContentManager.TurnOnSchedule(Schedule);
+            }
+            catch (Exception exp)
+            {
+                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
+                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
+                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
+            }
         }
 
         public void onScheduleTurnedOff()
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            if (screen == null)
+            try
             {
-                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+                if (screen == null)
+                {
+                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+                }
+                // Turning a schedule off is the only action that syncs no files.
+                screen.ContentManager.TurnOffSchedule(Schedule);
             }
-            // Turning a schedule off is the only action that syncs no files.
-            screen.ContentManager.TurnOffSchedule(Schedule);
+            catch (Exception exp)
+            {
+                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
+                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
+                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
+            }
         }
     }
 }

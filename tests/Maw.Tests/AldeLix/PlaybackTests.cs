@@ -88,5 +88,29 @@ namespace Maw.Tests.AldeLix
             ScreenManager.StopAllAppsOnScreen(screen.ScreenID);
             Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(second)));
         }
+
+        [Fact]
+        public void A_stop_or_a_schedule_for_a_screen_not_here_is_reported_to_the_gateway()
+        {
+            AgentSandbox.Enter();
+            ScreenManager.Init();
+            var requests = new System.Collections.Concurrent.BlockingCollection<string>();
+            var gateway = AgentSandbox.EnterWithGateway(requests);
+            try
+            {
+                new PlayerActionsCommandPackage { ScreenId = "gone", PlayerHandlingType = PlayerHandlingType.Stop }.Action();
+                new ScheduleActionsCommandPackage { ScreenId = "gone", ScheduleActionType = ScheduleActionType.ScheduleCreated, Schedule = new Schedule() }.Action();
+                for (var i = 0; i < 2; i++)
+                {
+                    Assert.True(requests.TryTake(out var report, 20000));
+                    Assert.StartsWith("POST /api/Machine/ReportMachineError", report);
+                    Assert.Contains("screen gone was not found", report);
+                }
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
     }
 }
