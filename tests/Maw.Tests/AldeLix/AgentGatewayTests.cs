@@ -57,6 +57,9 @@ namespace Maw.Tests.AldeLix
             var login = await AuthenticationManager.Login("admin@acme.test", GatewayFixture.Password);
             new TokenManager().RefreshToken(login.Token);
             string web = await _gateway.AccessTokenAsync("admin@acme.test");
+            // a file that the gateway does not have (404) fails its download
+            Assert.Throws<System.Net.WebException>(() => ServerInteractionProvider.FetchFileFromServer(
+                new Maw.Domain.Core.Entities.PlaylistItem { FileId = Guid.NewGuid().ToString(), File = new Maw.Domain.Core.Entities.MediaFile { FileName = "gone.mp4" } }));
 
             var file = await _gateway.UploadAsync(web, "intro.mp4", "frames");
             var item = new { PlaylistItemType = 1, FileId = (string)file["Id"], Title = "clip", FullPath = "/bin/sh", Parameters = "-c \"sleep 60\"", TimeDuration = "00:10:00" };

@@ -78,9 +78,10 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                // If WebLoggerError does not throw, this method returns as though it had
-                // succeeded, and the file may be missing or partial.
+                // Any other failed download is rethrown too, so no caller takes a missing file
+                // for a downloaded one.
                 WebLoggerError(webEx);
+                throw;
             }
             catch (Exception ex)
             {
