@@ -79,6 +79,19 @@ namespace Maw.Tests.AldeLix
 
             File.WriteAllText(file, "not json");
             Assert.Equal(60, SettingsService.Instance.Config.ReconnectInterval);
+            Assert.Equal("not json", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void Settings_read_while_another_thread_saves_them_are_the_saved_ones()
+        {
+            var file = PointSettingsAt(TestSupport.NewTempFolder());
+            File.WriteAllText(file, "{\"GatewayIp\":\"127.0.0.1\",\"LocationName\":\"Lobby\"}");
+            var saved = SettingsService.Instance.Config;
+            var saving = Task.Run(() => { for (var i = 0; i < 500; i++) SettingsService.ReWriteConfigAsync(saved); });
+            while (!saving.IsCompleted)
+                Assert.Equal("Lobby", SettingsService.Instance.Config.LocationName);
+            saving.Wait();
         }
 
         [Fact]

@@ -91,9 +91,13 @@ namespace AldeLix.Services.Singletones.SettingsService
 
             var jsonConfig = JsonConvert.SerializeObject(config);
             // The file is written before the in-memory copy is replaced, so an exception here
-            // leaves the old settings in effect.
-            File.WriteAllText(ConfigFilename, jsonConfig);
-            Instance._config = config;
+            // leaves the old settings in effect. Both happen under the readers' lock, so no reader
+            // meets a half-written file.
+            lock (padlock)
+            {
+                File.WriteAllText(ConfigFilename, jsonConfig);
+                Instance._config = config;
+            }
 
             // The other service's port file is kept in step on every save, even when the port has
             // not changed; the method below exits early when the port already matches.
@@ -155,7 +159,7 @@ namespace AldeLix.Services.Singletones.SettingsService
                             FileName = DesktopConstants.PowerShellFilePath,
                             Verb = "runas",
                             Arguments = "$pathToJson = '" + applicationSettingsFilePath.Replace("'", "''") + "'; $a = Get-Content $pathToJson | ConvertFrom-Json; " +
-                                        $"$a.serverPort = \"{gatewayPort}\"; $a | ConvertTo-Json | set-content $pathToJson"
+                                        $"$a.serverPort = {gatewayPort}; $a | ConvertTo-Json -Depth 100 | set-content $pathToJson"
                         }
                     };
 
@@ -340,10 +344,14 @@ namespace AldeLix.Services.Singletones.SettingsService
                     Instance._config = new AppSettings();
                 }
 
-                // The defaults are saved at once, so the next read finds the file. Because this
-                // runs when no config is loaded, the write is treated as needing a restart and the
-                // snapshot interval is not pushed.
-                ReWriteConfigAsync(Instance._config);
+                // The defaults are saved at once when there is no file, so the next read finds it;
+                // a file that could not be read is kept for the next read. Because this runs when
+                // no config is loaded, the write is treated as needing a restart and the snapshot
+                // interval is not pushed.
+                if (!File.Exists(ConfigFilename))
+                {
+                    ReWriteConfigAsync(Instance._config);
+                }
             }
         }
     }
