@@ -8,6 +8,7 @@ using HttpListenerContext = System.Net.HttpListenerContext;
 using System.Text;
 using System.Threading.Tasks;
 using System.Reflection;
+using System.Windows.Forms;
 using AldeLix.DraroLio.Content_manager.ScheduleFactory;
 using AldeLix.DraroLio.Data_management;
 using AldeLix.DraroLio.Data_management.Base;
@@ -92,6 +93,44 @@ namespace Maw.Tests.AldeLix
             while (!saving.IsCompleted)
                 Assert.Equal("Lobby", SettingsService.Instance.Config.LocationName);
             saving.Wait();
+        }
+
+        [Fact]
+        public void Left_click_on_the_tray_icon_while_the_gateway_is_out_closes_the_open_windows_and_offers_to_reconnect()
+        {
+            AgentSandbox.Enter();
+            var tray = typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService");
+            typeof(global::AldeLix.Services.Singletones.SetupService).GetProperty("IsServerEnable").SetValue(null, false);
+            Exception failed = null;
+            var offered = false;
+            var open = new Form[2];
+            var ui = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    for (var i = 0; i < open.Length; i++) (open[i] = new Form()).Show();
+                    // the reconnect dialog, once it shows, is answered "wait"
+                    var answer = new Timer { Interval = 200 };
+                    answer.Tick += (s, e) =>
+                    {
+                        foreach (var dialog in Application.OpenForms.OfType<global::AldeLix.Forms.Forms.ReconnectionTimerForm>().ToList())
+                        {
+                            offered = true;
+                            dialog.DialogResult = DialogResult.No;
+                        }
+                    };
+                    answer.Start();
+                    tray.GetMethod("ni_MouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(tray.GetProperty("Instance").GetValue(null), new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+                    answer.Dispose();
+                }
+                catch (Exception e) { failed = e; }
+            });
+            ui.Start();
+            Assert.True(ui.Join(30000));
+            Assert.Null(failed);
+            Assert.True(offered);
+            Assert.All(open, form => Assert.True(form.IsDisposed));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using Maw.Domain.Core.Constants.Desktop;
 using AldeLix.Forms.Forms;
@@ -135,8 +136,8 @@ namespace AldeLix.Services.UIworkers
             if (e.Button == MouseButtons.Left && !SetupService.IsServerEnable)
             {
                 // Hide is called before Close so the window disappears from view right away,
-                // before closing finishes.
-                foreach (Form openForm in Application.OpenForms)
+                // before closing finishes. A closed form leaves OpenForms, so a copy is walked.
+                foreach (Form openForm in Application.OpenForms.Cast<Form>().ToList())
                 {
                     openForm.Hide();
                     openForm.Close();
