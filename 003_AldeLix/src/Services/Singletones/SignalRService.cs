@@ -175,13 +175,13 @@ namespace AldeLix.Services.Singletones
             };
 
             // Registration is awaited synchronously before the handlers are subscribed. A fault is
-            // caught by the continuation and is not rethrown, so registration failures do not stop
+            // logged by the continuation and is not rethrown, so registration failures do not stop
             // the setup.
             proxy.Invoke(SignalRApiConstants.RegisterToDesktopMachineGroup, new object[] { machine }).ContinueWith(task =>
             {
                 if (task.IsFaulted)
                 {
-                    var err = task.Exception;
+                    _logger.Error($"Machine registration failed: {task.Exception}");
                 }
             }).Wait();
 
