@@ -186,8 +186,8 @@ namespace SelraRen
 
         private void GenerateBrowserLayout(string[] data)
         {
-            // Replaces the list without disposing the old browsers, so the caller must remove the
-            // old controls first, as RefreshBrowser does with Controls.Clear.
+            // Replaces the list without disposing the old browsers, so the caller must remove and
+            // dispose the old controls first, as RefreshBrowser does.
             browsersList = new List<ChromiumWebBrowser>();
             currentScreen = Screen.FromControl(this);
             Size browserSize = GetBrowserSize(data.Length, currentScreen.Bounds.Size);
@@ -209,15 +209,14 @@ namespace SelraRen
                 webBrowser.BrowserSettings.Javascript = CefState.Enabled;
 
                 // Non-web entries such as local images, videos and PDFs get a script that sizes
-                // the media element to the pane after every frame load.
-                if (!Helper.IsValidWebURL(d))
+                // the media element to the pane after every frame load. Tag holds the script of
+                // the pane's current entry (empty for web pages), as RefreshBrowser replaces it.
+                webBrowser.Tag = Helper.IsValidWebURL(d) ? string.Empty : Helper.GenerateJavaScript(d, browserSize.Width, browserSize.Height);
+                webBrowser.FrameLoadEnd += (object o, FrameLoadEndEventArgs ev) =>
                 {
-                    var js = Helper.GenerateJavaScript(d, browserSize.Width, browserSize.Height);
-                    webBrowser.FrameLoadEnd += (object o, FrameLoadEndEventArgs ev) =>
-                    {
-                        webBrowser.ExecuteScriptAsync(js);
-                    };
-                }
+                    if (((string)webBrowser.Tag).Length > 0)
+                        webBrowser.ExecuteScriptAsync((string)webBrowser.Tag);
+                };
 
                 panel.Controls.Add(webBrowser);
                 browsersList.Add(webBrowser);
@@ -235,6 +234,8 @@ namespace SelraRen
                 if (browsersList.Count != data.Length)
                 {
                     Controls.Clear();
+                    // Disposing the grid releases its browsers too.
+                    panel.Dispose();
                     GenerateBrowserLayout(data);
                 }
                 else
@@ -246,14 +247,9 @@ namespace SelraRen
                         if (d == browser.Address)
                             continue;
                         //For Image,Mp4 GenerateJavaScript Method Returns JavaScript Which Will be executed at the time of rendering
-                        if (!Helper.IsValidWebURL(d))
-                        {
-                            // The size is taken from the existing browser, so the script matches
-                            // the current layout.
-                            var js = Helper.GenerateJavaScript(d, browser.Size.Width, browser.Size.Height);
-                            if (js.Length > 0)
-                                browser.ExecuteScriptAsync(js);
-                        }
+                        // The size is taken from the existing browser, so the script matches the
+                        // current layout; the pane's FrameLoadEnd handler runs it once the new page loads.
+                        browser.Tag = Helper.IsValidWebURL(d) ? string.Empty : Helper.GenerateJavaScript(d, browser.Size.Width, browser.Size.Height);
                         var url = Helper.FixUrl(d);
                         browser.Load(url);
                     }

@@ -119,18 +119,24 @@ namespace Maw.Tests.SelraRen
             }
         }
 
-        [Fact]
-        public void ContentFileWrittenWithNewlineSwitchesThePanes()
+        /// <summary>A new content file's name and path, and a writer dating each write seconds ahead, so the next tick takes it.</summary>
+        static (string name, string path, Action<string, int> write) ContentFile()
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Bravavan Technologies", "ChromeLauncherFiles");
             string name = "test-" + Guid.NewGuid().ToString("N"), path = Path.Combine(folder, name);
             Directory.CreateDirectory(folder);
-            void Write(string text, int seconds)
+            return (name, path, (text, seconds) =>
             {
                 File.WriteAllText(path, text);
                 File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(seconds));
-            }
+            });
+        }
+
+        [Fact]
+        public void ContentFileWrittenWithNewlineSwitchesThePanes()
+        {
+            var (name, path, Write) = ContentFile();
             IEnumerable<Func<bool>> Script(Form form)
             {
                 var first = Panes(form)[0];
@@ -144,6 +150,7 @@ namespace Maw.Tests.SelraRen
                 Write("www.d.test,https://e.test,https://f.test\n", 2);
                 yield return () => Panes(form).Count == 3;
                 Assert.Equal(new[] { "https://www.d.test", "https://e.test", "https://f.test" }, Panes(form).Select(p => p.Address));
+                Assert.True(first.IsDisposed, "the replaced panes are released");
             }
             try { RunProgram("https://a.test,https://b.test", name, Script); }
             finally { File.Delete(path); }
