@@ -49,11 +49,12 @@ namespace SelraRen
                 chromiumWebBrowser1.BrowserSettings.Javascript = CefState.Enabled;
 
                 //For Image,Mp4 GenerateJavaScript Method Returns JavaScript Which Will be executed at the time of rendering
-                if (Helper.IsValidWebURL(url))
+                // The script is built for the address shown, so it follows a reload from the content file.
+                if (!Helper.IsValidWebURL(url))
                 {
                     chromiumWebBrowser1.FrameLoadEnd += (object o, FrameLoadEndEventArgs ev) =>
                             {
-                                chromiumWebBrowser1.ExecuteScriptAsync(Helper.GenerateJavaScript(mediaType, 0, 0));
+                                chromiumWebBrowser1.ExecuteScriptAsync(Helper.GenerateJavaScript(chromiumWebBrowser1.Address, chromiumWebBrowser1.Width, chromiumWebBrowser1.Height));
                             };
                 }
 
@@ -89,6 +90,7 @@ namespace SelraRen
             {
                 InitializeComponent();
                 this.del = del;
+                this.file = file;
                 Screen currentScreen = Screen.FromControl(this);
                 int i = 1;
                 int left = 0;
@@ -120,11 +122,14 @@ namespace SelraRen
                     {
                         chromiumWebBrowser1.FrameLoadEnd += (object o, FrameLoadEndEventArgs ev) =>
                             {
-                                chromiumWebBrowser1.ExecuteScriptAsync(Helper.GenerateJavaScript(mediaType, browserXSize, browserYSize));
+                                chromiumWebBrowser1.ExecuteScriptAsync(Helper.GenerateJavaScript(chromiumWebBrowser1.Address, browserXSize, browserYSize));
                             };
                     }
 
                     this.Controls.Add(chromiumWebBrowser1);
+                    // The tick reloads the content file's entries into the last pane, whose type
+                    // mediaType holds after the loop.
+                    this.chromiumWebBrowser1 = chromiumWebBrowser1;
                     // Advances the position after each browser. On 1920x1080 the panes land at
                     // (0,0), (960,0), (0,540) and (960,540).
                     if (i == 2)

@@ -157,6 +157,24 @@ namespace Maw.Tests.SelraRen
         }
 
         [Fact]
+        public void OldSplitFormFollowsTheContentFileAndHandsItsFileBackOnClose()
+        {
+            var (name, path, Write) = ContentFile();
+            string closed = null;
+            IEnumerable<Func<bool>> Script(Form form)
+            {
+                var old = new Launcher.BrowserForm_Old(new[] { "https://a.test", "https://b.test" }, name, file => closed = file);
+                old.Show();
+                Write("https://c.test", 1);
+                yield return () => old.Controls.OfType<ChromiumWebBrowser>().Any(p => p.Address == "https://c.test");
+                old.Close();
+                Assert.Equal(name, closed);
+            }
+            try { RunProgram("https://a.test", "", Script); }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
         public void CtrlPlusAndMinusZoomThePane()
         {
             IEnumerable<Func<bool>> Script(Form form)
