@@ -10,8 +10,8 @@ namespace SelraRen
     internal class KeyboardHandler : IKeyboardHandler
     {
         /// <summary>
-        /// Acts only on a raw key-down with Control as the sole modifier, so Ctrl+Shift or Ctrl+Alt
-        /// combinations go on to the page unchanged.
+        /// Acts only on a raw key-down with Control as the sole modifier key, so Ctrl+Shift or Ctrl+Alt
+        /// combinations go on to the page unchanged. Other flags (lock keys, keypad) are not modifier keys.
         /// </summary>
         bool handle(IBrowser browser, KeyType type, int windowsKeyCode, CefEventFlags modifiers)
         {
@@ -19,7 +19,8 @@ namespace SelraRen
             // which match the cef source in "libcef/browser/browser_host_impl.cc"
             // KEYEVENT_CHAR = WM_CHAR
 
-            if (type == KeyType.RawKeyDown && modifiers == CefEventFlags.ControlDown)
+            if (type == KeyType.RawKeyDown
+                && (modifiers & (CefEventFlags.ShiftDown | CefEventFlags.ControlDown | CefEventFlags.AltDown)) == CefEventFlags.ControlDown)
             {
                 Keys key = (Keys)windowsKeyCode;
 

@@ -192,8 +192,9 @@ namespace Maw.Tests.SelraRen
                 Assert.Equal(1, ZoomAfter(Keys.Add, CefEventFlags.ControlDown));
                 Assert.Equal(2, ZoomAfter(Keys.Oemplus, CefEventFlags.ControlDown));
                 Assert.Equal(1, ZoomAfter(Keys.Subtract, CefEventFlags.ControlDown));
-                // Only Control alone zooms.
+                // Only Control alone zooms, whichever lock keys are on (CapsLockOn 1, NumLockOn 256).
                 Assert.Equal(1, ZoomAfter(Keys.Add, CefEventFlags.ControlDown | CefEventFlags.ShiftDown));
+                Assert.Equal(2, ZoomAfter(Keys.Add, CefEventFlags.ControlDown | (CefEventFlags)257));
             }
             RunProgram("https://a.test", "", Script);
         }
