@@ -21,7 +21,8 @@ namespace SelraRen
             {
                 url += "#toolbar=0&statusbar=0&view=fitH,100&scrollbar=0";
             }
-            else if (url.StartsWith("www.ynet.co.il"))
+            // A PDF address starting with "www" gets the scheme too.
+            if (url.StartsWith("www.ynet.co.il"))
             {
                 url = "https://" + url;
             }
@@ -124,7 +125,7 @@ namespace SelraRen
             StringBuilder sb = new StringBuilder();
             sb.Append("<html>");
             sb.Append($@"<head>
-                            <meta http-equiv='Content-Type' content='text/html;charset=windows-1252'>
+                            <meta http-equiv='Content-Type' content='text/html;charset=utf-8'>
                             <meta name = 'robots' content = 'noindex, follow' >
                         </head> ");
             sb.Append("<body style='width:100%;padding:0;margin:0;'>");

@@ -224,6 +224,7 @@ namespace Maw.Tests.SelraRen
         [InlineData("www.example.com", "https://www.example.com")]
         [InlineData("https://example.com/a.pdf", "https://example.com/a.pdf")]
         [InlineData("/media/a.pdf", "/media/a.pdf#toolbar=0&statusbar=0&view=fitH,100&scrollbar=0")]
+        [InlineData("www.example.com/a.pdf", "https://www.example.com/a.pdf#toolbar=0&statusbar=0&view=fitH,100&scrollbar=0")]
         [InlineData("/media/a.png", "/media/a.png")]
         public void FixUrlAddsTheSchemeOrPdfViewerOptions(string entry, string url)
         {
