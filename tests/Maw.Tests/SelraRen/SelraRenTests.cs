@@ -119,18 +119,24 @@ namespace Maw.Tests.SelraRen
             }
         }
 
-        [Fact]
-        public void ContentFileWrittenWithNewlineSwitchesThePanes()
+        /// <summary>A new content file's name and path, and a writer dating each write seconds ahead, so the next tick takes it.</summary>
+        static (string name, string path, Action<string, int> write) ContentFile()
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Bravavan Technologies", "ChromeLauncherFiles");
             string name = "test-" + Guid.NewGuid().ToString("N"), path = Path.Combine(folder, name);
             Directory.CreateDirectory(folder);
-            void Write(string text, int seconds)
+            return (name, path, (text, seconds) =>
             {
                 File.WriteAllText(path, text);
                 File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(seconds));
-            }
+            });
+        }
+
+        [Fact]
+        public void ContentFileWrittenWithNewlineSwitchesThePanes()
+        {
+            var (name, path, Write) = ContentFile();
             IEnumerable<Func<bool>> Script(Form form)
             {
                 var first = Panes(form)[0];
@@ -144,8 +150,27 @@ namespace Maw.Tests.SelraRen
                 Write("www.d.test,https://e.test,https://f.test\n", 2);
                 yield return () => Panes(form).Count == 3;
                 Assert.Equal(new[] { "https://www.d.test", "https://e.test", "https://f.test" }, Panes(form).Select(p => p.Address));
+                Assert.True(first.IsDisposed, "the replaced panes are released");
             }
             try { RunProgram("https://a.test,https://b.test", name, Script); }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void OldSplitFormFollowsTheContentFileAndHandsItsFileBackOnClose()
+        {
+            var (name, path, Write) = ContentFile();
+            string closed = null;
+            IEnumerable<Func<bool>> Script(Form form)
+            {
+                var old = new Launcher.BrowserForm_Old(new[] { "https://a.test", "https://b.test" }, name, file => closed = file);
+                old.Show();
+                Write("https://c.test", 1);
+                yield return () => old.Controls.OfType<ChromiumWebBrowser>().Any(p => p.Address == "https://c.test");
+                old.Close();
+                Assert.Equal(name, closed);
+            }
+            try { RunProgram("https://a.test", "", Script); }
             finally { File.Delete(path); }
         }
 
@@ -167,8 +192,9 @@ namespace Maw.Tests.SelraRen
                 Assert.Equal(1, ZoomAfter(Keys.Add, CefEventFlags.ControlDown));
                 Assert.Equal(2, ZoomAfter(Keys.Oemplus, CefEventFlags.ControlDown));
                 Assert.Equal(1, ZoomAfter(Keys.Subtract, CefEventFlags.ControlDown));
-                // Only Control alone zooms.
+                // Only Control alone zooms, whichever lock keys are on (CapsLockOn 1, NumLockOn 256).
                 Assert.Equal(1, ZoomAfter(Keys.Add, CefEventFlags.ControlDown | CefEventFlags.ShiftDown));
+                Assert.Equal(2, ZoomAfter(Keys.Add, CefEventFlags.ControlDown | (CefEventFlags)257));
             }
             RunProgram("https://a.test", "", Script);
         }
@@ -198,6 +224,7 @@ namespace Maw.Tests.SelraRen
         [InlineData("www.example.com", "https://www.example.com")]
         [InlineData("https://example.com/a.pdf", "https://example.com/a.pdf")]
         [InlineData("/media/a.pdf", "/media/a.pdf#toolbar=0&statusbar=0&view=fitH,100&scrollbar=0")]
+        [InlineData("www.example.com/a.pdf", "https://www.example.com/a.pdf#toolbar=0&statusbar=0&view=fitH,100&scrollbar=0")]
         [InlineData("/media/a.png", "/media/a.png")]
         public void FixUrlAddsTheSchemeOrPdfViewerOptions(string entry, string url)
         {
