@@ -327,7 +327,9 @@ namespace MAWWEB.CustomAction.CustomActions
                 var sql_autentication_connection_string = windows_autentication_connection_string.Replace(DatabaseConstants.IntegratedSecurityPart, DatabaseConstants.SqlUserPart);
 
                 //Publish database
-                PublishDatabase(session, sql_autentication_connection_string);
+                // The publish result is kept so that a failed deploy still fails the action, even when
+                // the steps after it succeed.
+                var publishResult = PublishDatabase(session, sql_autentication_connection_string);
 
                 // Entity Framework and the seed scripts use the full connection string, the remote
                 // one if it was given.
@@ -403,11 +405,17 @@ namespace MAWWEB.CustomAction.CustomActions
                     AllowOnlyAlphanumericUserNames = false,
                     RequireUniqueEmail = true
                 };
-                // The empty continuation swallows any fault, so a rejected user or password is not
-                // reported and AddToRoleAsync still runs.
-                manager.CreateAsync(customUser, password).ContinueWith(result => { }).Wait();
-                manager.AddToRoleAsync(customUser.Id, "Administrator").ContinueWith(result => { }).Wait();
+                // A fault, or a rejected user, password or role, fails the action, as the administrator
+                // would be missing.
+                var created = manager.CreateAsync(customUser, password).GetAwaiter().GetResult();
+                if (!created.Succeeded)
+                    throw new InvalidOperationException(string.Join(" ", created.Errors));
+                var added = manager.AddToRoleAsync(customUser.Id, "Administrator").GetAwaiter().GetResult();
+                if (!added.Succeeded)
+                    throw new InvalidOperationException(string.Join(" ", added.Errors));
 
+                if (publishResult != ActionResult.Success)
+                    return publishResult;
             }
             catch (Exception ex)
             {

@@ -234,17 +234,19 @@ namespace Maw.Tests.Installer
         {
             using (var database = new GatewayDatabase(machine))
             {
-                // SQL Server is not here: its steps fail and are logged; the last one goes to the Gateway's database.
+                // SQL Server is not here: its steps fail and are logged, and as the schema is not deployed the action fails;
+                // the last step, the user, still goes to the Gateway's database.
                 string connectionString = "Server=" + database.Socket + ";Database=maw;User Id=postgres;Password=unused;Timeout=2";
                 Run(true, "CreateApplicationHostConfig");
                 string config = MachinePath("home", "IISExpress", "config", "applicationHost.config");
                 for (int i = 0; i < 100 && !File.Exists(config); i++)
                     Thread.Sleep(100);
 
-                Run(true, "RegisterUser", "UserFirstName=Ada", "UserLastName=Admin", "UserEmail=ada@example.test", "UserCompany=Acme",
-                    "UserPassword=Secret1!", "CreateDatabase=" + TestSupport.PathOf("005_MAWWEBCustomAction"), "ConnectionString=" + connectionString,
-                    "AppPoolDomain=server.local", "ServerPort=8080", "ServerSSLPort=8443", "SqlInstanceName=", "RemoteConnectionString=",
-                    "DomainName=.example.test", "IsHttpsServerConnection=false");
+                string Register(string email, string connection) => Run(false, "RegisterUser", "UserFirstName=Ada", "UserLastName=Admin",
+                    "UserEmail=" + email, "UserCompany=Acme", "UserPassword=Secret1!", "CreateDatabase=" + TestSupport.PathOf("005_MAWWEBCustomAction"),
+                    "ConnectionString=" + connection, "AppPoolDomain=server.local", "ServerPort=8080", "ServerSSLPort=8443", "SqlInstanceName=",
+                    "RemoteConnectionString=", "DomainName=.example.test", "IsHttpsServerConnection=false");
+                Register("ada@example.test", connectionString);
 
                 Assert.Equal("ada@example.test|Ada|Admin|1|Administrator", database.Query(
                     "SELECT u.\"UserName\", u.\"FirstName\", u.\"LastName\", u.\"AccountStatus\", r.\"Name\" FROM \"AspNetUsers\" u " +
@@ -252,6 +254,9 @@ namespace Maw.Tests.Installer
                 Assert.Contains("<binding protocol=\"http\" bindingInformation=\"*:8080:server.local\" />", File.ReadAllText(config));
                 Assert.Contains("connectionString=\"" + connectionString.Replace(";", ";;") + "\"",
                     File.ReadAllText(Path.Combine(Install, "WEB.Server", "bin", "Maw.Web.Data.dll.config")));
+
+                // A user that cannot be made (its database is missing) is reported.
+                Assert.Contains("database \"none\" does not exist", Register("bo@example.test", connectionString.Replace("Database=maw", "Database=none")));
             }
         }
     }
