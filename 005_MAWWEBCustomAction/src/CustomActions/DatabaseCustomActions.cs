@@ -440,6 +440,8 @@ namespace MAWWEB.CustomAction.CustomActions
                 {
                     instanceName = reader[0].ToString();
                 }
+                reader.Close();
+                con.Close();
                 // SMO connects to the name the server reports for itself, not to the data source
                 // in the string.
                 var server = new Server(instanceName);
