@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Deployment.WindowsInstaller;
@@ -20,9 +22,11 @@ namespace MAWWEB.CustomAction.CustomActions
     /// </summary>
     public static class ConfigCustomActions
     {
-        // Used to save user credentials, in order to start the app_pool service:
+        // Used to save user credentials, in order to start the app_pool service. Each custom action
+        // runs in a host process of its own, so they are also parked, protected, in this file:
         public static string UserName { get; private set; }
         public static string UserPassword { get; private set; }
+        private static readonly string UserCredentialsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "apppool-credentials.dat");
         [CustomAction]
         public static ActionResult EditClientConfig(Session session)
         {
@@ -227,9 +231,10 @@ namespace MAWWEB.CustomAction.CustomActions
                 var messageShow = process.StandardOutput.ReadToEnd().Replace(Environment.NewLine, string.Empty);
                 string[] deliStrings = { "_delimeter" };
                 // If the delimiter is missing, both properties get the whole output. The values
-                // are read later by SetAppPoolIdentityCurrentUserUpdate.
+                // are read later, from the file, by SetAppPoolIdentityCurrentUserUpdate.
                 UserName = messageShow.Split(deliStrings, StringSplitOptions.None).FirstOrDefault();
                 UserPassword = messageShow.Split(deliStrings, StringSplitOptions.None).LastOrDefault();
+                File.WriteAllBytes(UserCredentialsPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(UserName + "\n" + UserPassword), null, DataProtectionScope.LocalMachine));
             }
             catch (IOException e)
             {
@@ -306,6 +311,13 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             try
             {
+                if (File.Exists(UserCredentialsPath))
+                {
+                    var saved = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(UserCredentialsPath), null, DataProtectionScope.LocalMachine)).Split('\n');
+                    File.Delete(UserCredentialsPath);
+                    UserName = saved[0];
+                    UserPassword = saved[1];
+                }
                 File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaRo", "log.txt"), UserName);
 
                 // An empty name means no credentials were read, so the pool identity is left as it

@@ -111,8 +111,11 @@ namespace Maw.Tests.Installer
             Assert.Contains("<processModel identityType=\"SpecificUser\" userName=\"MACHINE\\installer\" password=\"p&amp;ss;1\" />", IisConfig);
 
             File.Delete(Path.Combine(MellaRo, "log.txt"));
-            // The credentials are handed from one action to the next in the same process, as on an upgrade.
-            Run(true, "GetUserCredentialsUpdate", "SetAppPoolIdentityCurrentUserUpdate");
+            // An upgrade reads the credentials, puts the pool back with another identity, then sets them again, each action
+            // in a host process of its own.
+            Run(true, "GetUserCredentialsUpdate");
+            Run(true, "SetAppPoolIdentityCurrentUser", "UserName=", "Password=");
+            Run(true, "SetAppPoolIdentityCurrentUserUpdate");
             Assert.Equal("MACHINE\\installer", File.ReadAllText(Path.Combine(MellaRo, "log.txt")));
             Assert.Contains("userName=\"MACHINE\\installer\" password=\"p&amp;ss;1\"", IisConfig);
         }
