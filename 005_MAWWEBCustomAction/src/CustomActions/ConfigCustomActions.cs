@@ -299,9 +299,9 @@ namespace MAWWEB.CustomAction.CustomActions
             }
             catch (Exception e)
             {
-                // Any other failure is shown in a message box, and the install continues.
-                MessageBox.Show(e.Message);
-                return ActionResult.Success;
+                // Any other failure (access denied, say) also leaves the data unrestored, so it fails
+                // the action too.
+                return session.LogAndSetErrorMessage(e);
             }
             return ActionResult.Success;
         }

@@ -134,6 +134,13 @@ namespace Maw.Tests.Installer
             // A config without a start delay gets one before it is moved away.
             Assert.Equal("{\"LocationName\":\"Lobby\",\"StartPlayingDelay\":\"0\"}", File.ReadAllText(MachinePath("home", "AppData", "Local", "configs.json")));
 
+            // A parked file that cannot be moved back (the one left in its place is locked) fails the action.
+            string locked = "\"" + Path.Combine(Bravavan, "synch.json") + "\"";
+            File.WriteAllText(Path.Combine(Bravavan, "synch.json"), "{}");
+            TestSupport.Run("chattr", "+i " + locked);
+            try { Assert.Contains("Error: Access to the path", Run(false, "RewriteDesktopClientData")); }
+            finally { TestSupport.Run("chattr", "-i " + locked); }
+
             Run(true, "RewriteDesktopClientData");
             Assert.Equal("{\"synch\":1}", File.ReadAllText(Path.Combine(Bravavan, "synch.json")));
             Assert.Empty(Directory.GetFiles(MachinePath("home", "AppData", "Local")));
