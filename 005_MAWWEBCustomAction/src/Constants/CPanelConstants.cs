@@ -8,9 +8,9 @@ namespace MAWWEB.CustomAction.Constants
         public static readonly string ProgramFilesPath = Is64BitOperatingSystem ? ExpandEnvironmentVariables("%ProgramFiles(x86)%") : GetFolderPath(SpecialFolder.ProgramFilesX86);
         /// <summary>
         /// A 32-bit process on 64-bit Windows is redirected from system32, so sysnative is used on
-        /// the other branch to reach native PowerShell.
+        /// the other branch to reach native PowerShell; elsewhere system32 is the native one.
         /// </summary>
-        public static readonly string PowerShellFile = Is64BitOperatingSystem ? Path.Combine(ExpandEnvironmentVariables("%windir%"), "system32", "Windowspowershell\\v1.0\\powershell.exe") : Path.Combine(ExpandEnvironmentVariables("%windir%"), "sysnative", "Windowspowershell\\v1.0\\powershell.exe");
+        public static readonly string PowerShellFile = Is64BitProcess || !Is64BitOperatingSystem ? Path.Combine(ExpandEnvironmentVariables("%windir%"), "system32", "Windowspowershell\\v1.0\\powershell.exe") : Path.Combine(ExpandEnvironmentVariables("%windir%"), "sysnative", "Windowspowershell\\v1.0\\powershell.exe");
 
         /// <summary>
         /// Arguments for cmd.exe; the outer quotes wrap the whole command so the quoted tool path
