@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using AldeLix.CommandPackageEntities;
 using AldeLix.DraroLio.Data_management;
+using AldeLix.DraroLio.Info_classes;
 using AldeLix.DraroLio.ScreenManager;
 using AldeLix.DraroLio.Util;
 using Maw.Domain.Core.Entities;
@@ -87,6 +89,24 @@ namespace Maw.Tests.AldeLix
             Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(first)));
             ScreenManager.StopAllAppsOnScreen(screen.ScreenID);
             Assert.True(AgentSandbox.WaitFor(() => !AgentSandbox.Running(second)));
+        }
+
+        [Fact]
+        public void A_second_instance_of_a_bound_saved_application_leaves_the_bound_row_its_window()
+        {
+            // The scan's result on screen s1: the bound instance and a second one with the same path and title (gone by
+            // the time its row would be made, as Mono's WMI, which gives a new row its path, is missing here).
+            var bound = System.Diagnostics.Process.GetCurrentProcess().Id;
+            var second = System.Diagnostics.Process.Start("true");
+            second.WaitForExit();
+            typeof(ScreenManager).GetField("processesData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new List<ProcessInfo>
+            {
+                new ProcessInfo(bound, "mono", "t", "/bin/app", "Left", "s1", 0, (IntPtr)1),
+                new ProcessInfo(second.Id, "mono", "t", "/bin/app", "Left", "s1", 0, (IntPtr)2),
+            });
+            var apps = new List<ApplicationInfo> { new ApplicationInfo { ID = 1, FullPath = "/bin/app", Title = "t", PID = bound }, new ApplicationInfo() };
+            ScreenManager.AddScreenAppRunning(ref apps, "s1");
+            Assert.Equal((IntPtr?)1, apps[0].Hwnd);
         }
     }
 }

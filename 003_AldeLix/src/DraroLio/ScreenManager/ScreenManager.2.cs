@@ -364,10 +364,10 @@ namespace AldeLix.DraroLio.ScreenManager
                         foreach (ApplicationInfo appInfo in appInfoList)
                         {
                             bool bFoundFileName = false;                           
-                            // Only saved apps (with an ID) can match by path and title. Unsaved
-                            // rows only match by PID, so a second instance with the same path
-                            // becomes its own row.
-                            if (appInfo.ID != null)
+                            // Only saved apps (with an ID) not yet bound to a process can match
+                            // by path and title. Other rows only match by PID, so a second
+                            // instance with the same path and title becomes its own row.
+                            if (appInfo.ID != null && appInfo.PID == null)
                                 bFoundFileName = (proc.PName == appInfo.FullPath || proc.FullPath == appInfo.FullPath) && proc.PTitle == appInfo.Title;
 
                             if ((appInfo.PID != null && proc.PID == appInfo.PID) || bFoundFileName)
