@@ -243,9 +243,16 @@ namespace AldeLix.DraroLio.ScreenManager
                         if (ProcessExists(appInfo.PID.Value) &&
                             BelongToScreen(appInfo.PID.Value, appInfo.ScreenID, null, "ClearNotRunningApps"))
                         {
-                            var proc = Process.GetProcessById(appInfo.PID.Value);
-                            // The window title is refreshed from the live process on each pass.
-                            appInfo.Title = proc.MainWindowTitle;
+                            try
+                            {
+                                var proc = Process.GetProcessById(appInfo.PID.Value);
+                                // The window title is refreshed from the live process on each pass.
+                                appInfo.Title = proc.MainWindowTitle;
+                            }
+                            catch (ArgumentException)
+                            {
+                                // The process exited after the check; the next refresh clears it.
+                            }
                         }
                         else if (appInfo.ID == null)
                         {
