@@ -32,6 +32,7 @@ namespace AldeLix.DraroLio.ScreenManager
             if (monitorHandler == null)
             {
                 ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.MonitorHandlerIsNull, null, null, Maw.Domain.Core.Enumerations.ErrorType.Error);
+                return;
             }
 
             // Application and process data are refreshed before the screen's list is read, so the
@@ -43,6 +44,8 @@ namespace AldeLix.DraroLio.ScreenManager
             
             RefreshProcesses();
             List<ApplicationInfo> applicationsInfo = ScreenManager.GetApplicationsData(monitorHandler);
+            // A screen with no application data has no applications to stop.
+            if (applicationsInfo == null) return;
 
             ShellWindows shellWindows = new ShellWindows();
 
@@ -56,8 +59,16 @@ namespace AldeLix.DraroLio.ScreenManager
                     if (applicationInfo.PID != null)
                     {
                         // GetProcessById throws if the process has already exited since the last
-                        // refresh.
-                        Process p = Process.GetProcessById(applicationInfo.PID.Value);
+                        // refresh; it then has no window to close.
+                        Process p;
+                        try
+                        {
+                            p = Process.GetProcessById(applicationInfo.PID.Value);
+                        }
+                        catch (ArgumentException)
+                        {
+                            continue;
+                        }
                         int nah = (int)p.MainWindowHandle;
                         foreach (InternetExplorer window in shellWindows)
                         {
@@ -124,6 +135,7 @@ namespace AldeLix.DraroLio.ScreenManager
             if (monitorHandler == null)
             {
                 ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.MonitorHandlerIsNull, null, null, Maw.Domain.Core.Enumerations.ErrorType.Error);
+                return;
             }
 
             var screenInfo = GetScreenInfoByScreenID(monitorHandler);
