@@ -37,11 +37,11 @@ namespace AldeLix.DraroLio.ScreenManager
                 Guid sendWindowGuid = Guid.NewGuid();
                 log.InfoFormat("SPECIAL LOG {0}: Screen Id is {1}. Screen Index is {2}. Screen name is '{3}'. Screen X = {4}. Screen Y = {5}.", sendWindowGuid, scr.ScreenID, scr.WindowsScreenIndex, scr.Name, scr.ScreenBounds.X, scr.ScreenBounds.Y);
                 
-                // WindowsScreenIndex can go stale when the set of monitors changes. The device
-                // name is then used to find the screen again. If no screen matches that name, the
-                // indexed screen is still used.
-                var scrForWindow = Screen.AllScreens[scr.WindowsScreenIndex];
-                if (scrForWindow.DeviceName != scr.WindowsName)
+                // WindowsScreenIndex can go stale when the set of monitors changes, or point past
+                // the last screen. The device name is then used to find the screen again. If no
+                // screen matches that name, the indexed screen is still used when there is one.
+                var scrForWindow = scr.WindowsScreenIndex < Screen.AllScreens.Length ? Screen.AllScreens[scr.WindowsScreenIndex] : null;
+                if (scrForWindow?.DeviceName != scr.WindowsName)
                 {
                     var changedScreen = Screen.AllScreens.FirstOrDefault(x => x.DeviceName == scr.WindowsName);
                     if(changedScreen != null)
@@ -481,7 +481,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 // The window is claimed before any caller uses it, so the next screen asking for
                 // the same title gets the next unclaimed window with that title.
                 windowHandle = kvps.FirstOrDefault(h => !UsedChromeProcessesForSeveralScreens.Keys.Contains(h));
-                UsedChromeProcessesForSeveralScreens.Add(windowHandle, titleFromWeb);
+                UsedChromeProcessesForSeveralScreens[windowHandle] = titleFromWeb;
             }
             return windowHandle;
         }
