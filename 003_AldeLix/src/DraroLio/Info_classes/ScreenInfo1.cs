@@ -229,12 +229,14 @@ namespace AldeLix.DraroLio.Info_classes
 
         /// <summary>
         /// Each call starts a new thread that hosts the splash as a modal dialog, so the thread
-        /// lives until the form closes. SplashIsOpen is set before the range check, so it stays
-        /// true even when no splash is shown.
+        /// lives until the form closes. While that thread is still alive its splash stays and no
+        /// new thread starts. SplashIsOpen is set before the range check, so it stays true even
+        /// when no splash is shown.
         /// </summary>
         public void ShowSplashNameId(int index)
         {
             SplashIsOpen = true;
+            if (SplashThread != null && SplashThread.IsAlive) return;
             SplashThread = new Thread(() =>
            {
                // A screen index past the current monitor count shows nothing.
@@ -265,7 +267,8 @@ namespace AldeLix.DraroLio.Info_classes
         /// True when no live splash thread exists, or when disposal succeeded and the thread was
         /// joined. False when disposal failed or anything threw. Disposing the form ends
         /// ShowDialog, which lets the thread finish so Join returns. SplashIsOpen is cleared unless
-        /// an exception escapes.
+        /// disposal failed (the splash may still appear, so a later call can close it) or an
+        /// exception escapes.
         /// </summary>
         public bool KillSplashNameId()
         {
@@ -283,7 +286,7 @@ namespace AldeLix.DraroLio.Info_classes
                         preserveSplash = false;
                     }
                 }
-                SplashIsOpen = false;
+                SplashIsOpen = !preserveSplash;
                 return preserveSplash;
             }
             catch (Exception e)
