@@ -21,15 +21,16 @@ namespace Maw.Tests.Gateway
         }
 
         private async Task<(int Status, byte[] Body, HttpResponseMessage Response)> SendFileAsync(
-            HttpMethod method, string path, string token, byte[] file = null, string fileName = null, string launcherId = null)
+            HttpMethod method, string path, string token, byte[] file = null, string fileName = null, string launcherId = null, string password = null)
         {
             var request = new HttpRequestMessage(method, path);
             if (token != null) request.Headers.Add("Authorization", "Bearer " + token);
-            if (file != null)
+            if (file != null || password != null)
             {
                 var form = new MultipartFormDataContent();
-                form.Add(new ByteArrayContent(file), "file", fileName);
+                if (file != null) form.Add(new ByteArrayContent(file), "file", fileName);
                 if (launcherId != null) form.Add(new StringContent(launcherId), "launcherId");
+                if (password != null) form.Add(new StringContent(password), "password");
                 request.Content = form;
             }
             var response = await _gateway.Client.SendAsync(request);
@@ -84,7 +85,7 @@ namespace Maw.Tests.Gateway
             var upload = await SendFileAsync(HttpMethod.Post, "api/Admin/Launchers/UploadLauncherImage", admin, new byte[] { 9, 8, 7 }, "kept.png", kept.ToString());
             string image = JToken.Parse(System.Text.Encoding.UTF8.GetString(upload.Body)).ToString();
 
-            var export = await SendFileAsync(HttpMethod.Get, "api/Admin/backups?isMediaIncluded=true&password=S3cret", admin);
+            var export = await SendFileAsync(HttpMethod.Post, "api/Admin/backups?isMediaIncluded=true", admin, password: "S3cret");
             Assert.Equal(200, export.Status);
             Assert.Equal("attachment", export.Response.Content.Headers.ContentDisposition.DispositionType);
             using (var zip = ZipFile.Read(new MemoryStream(export.Body)))
@@ -98,11 +99,11 @@ namespace Maw.Tests.Gateway
             await _gateway.SendAsync(HttpMethod.Delete, $"api/Admin/Launchers/DeleteLauncher/{kept}", admin);
             await _gateway.SendAsync(HttpMethod.Post, "api/Admin/Launchers/SetLauncher", admin, new { LauncherTitle = "Later" });
 
-            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup?password=wrong", admin, export.Body, "b.zip")).Status);
+            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup", admin, export.Body, "b.zip", password: "wrong")).Status);
             Assert.Contains(await LaunchersAsync(admin), l => (string)l["LauncherTitle"] == "Later");
-            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup?password=S3cret", admin)).Status);
+            Assert.Equal(400, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup", admin, password: "S3cret")).Status);
 
-            Assert.Equal(200, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup?password=S3cret", admin, export.Body, "b.zip")).Status);
+            Assert.Equal(200, (await SendFileAsync(HttpMethod.Post, "api/Admin/backups/import-backup", admin, export.Body, "b.zip", password: "S3cret")).Status);
             var launchers = await LaunchersAsync(admin);
             Assert.Contains(launchers, l => (int)l["Id"] == kept && (string)l["ImageFileName"] == image);
             Assert.DoesNotContain(launchers, l => (string)l["LauncherTitle"] == "Later");

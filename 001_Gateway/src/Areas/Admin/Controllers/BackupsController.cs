@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Http;
 using Gateway.Filters;
 using log4net;
@@ -25,13 +26,14 @@ namespace Gateway.Areas.Admin.Controllers
             _log = log;
         }
 
-        [HttpGet]
+        /// <summary>The archive's password comes in the posted form, never in the address.</summary>
+        [HttpPost]
         [Route]
-        public async Task<HttpResponseMessage> GetBackupFileAsync([FromUri]bool isMediaIncluded, [FromUri] string password)
+        public async Task<HttpResponseMessage> GetBackupFileAsync([FromUri]bool isMediaIncluded)
         {
             try
             {
-                string fileName = await _backupService.CreateDataArchiveAsync(isMediaIncluded, password);
+                string fileName = await _backupService.CreateDataArchiveAsync(isMediaIncluded, HttpContext.Current.Request.Form["password"]);
 
                 // The stream is not disposed here; StreamContent owns it and closes it when the
                 // response is disposed after it is sent.
@@ -68,9 +70,9 @@ namespace Gateway.Areas.Admin.Controllers
 
         [HttpPost]
         [Route("import-backup")]
-        public async Task<IHttpActionResult> ImportDataFromBackupFile(string password)
+        public async Task<IHttpActionResult> ImportDataFromBackupFile()
         {
-            await _backupService.ImportDataFromBackupFile(password);
+            await _backupService.ImportDataFromBackupFile(HttpContext.Current.Request.Form["password"]);
 
             return Ok();
         }
