@@ -33,7 +33,7 @@ namespace Gateway.Filters
             else if (context.Exception is AccessForbiddenException)
                 statusCode = HttpStatusCode.Forbidden;
 
-            context.Response = context.Request.CreateResponse(statusCode, new { context.Exception, context.Exception.Message });
+            context.Response = context.Request.CreateResponse(statusCode, new { context.Exception.Message });
         }
     }
 }

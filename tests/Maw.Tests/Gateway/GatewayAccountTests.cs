@@ -123,6 +123,7 @@ namespace Maw.Tests.Gateway
                 new { Email = "weak@acme.test", Password = "abc", RoleId = "2" });
             Assert.Equal(400, weak.Status);
             Assert.Contains("6 characters", (string)weak.Body["Message"]);
+            Assert.Null(weak.Body["Exception"]);
             var taken = await _gateway.SendAsync(HttpMethod.Post, "api/Admin/AccountManagement/RegisterUser", admin,
                 new { Email = "admin@acme.test", Password = "Other1!", RoleId = "2" });
             Assert.Equal(400, taken.Status);

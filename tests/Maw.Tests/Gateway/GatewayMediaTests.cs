@@ -252,7 +252,10 @@ namespace Maw.Tests.Gateway
                 var fetched = await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/call-sap-api?material=M100&cell=C1&physicalAddress=3a3b3c3d3e3f", token);
                 Assert.True(fetched.Status == 200, fetched.Body.ToString());
                 Assert.Equal("%PDF-1.4 M100", System.IO.File.ReadAllText((string)fetched.Body));
-                Assert.Equal(400, (await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/call-sap-api?material=M404&cell=C1&physicalAddress=3a3b3c3d3e3f", token)).Status);
+                var missing = await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/call-sap-api?material=M404&cell=C1&physicalAddress=3a3b3c3d3e3f", token);
+                Assert.Equal(400, missing.Status);
+                Assert.Null(missing.Body["Exception"]);
+                Assert.NotNull((string)missing.Body["Message"]);
                 var recent = (await _gateway.SendAsync(HttpMethod.Get, "api/pdf-assigner/recent-pdf", token)).Body;
                 Assert.Equal(new[] { "M100.pdf", "manual.pdf" }, recent.Select(f => (string)f["Title"]).ToArray());
 

@@ -101,11 +101,9 @@ namespace Gateway.Controllers.ApiControllers
             }
             catch (System.Exception e)
             {
-                // The whole exception object is serialized into the response along with its
-                // message.
+                // Only the message is sent, not the exception with its stack trace.
                 return Content(HttpStatusCode.BadRequest, new
                 {
-                    Exception = e,
                     Message = e.Message
                 });
             }
