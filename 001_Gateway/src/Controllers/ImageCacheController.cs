@@ -57,6 +57,7 @@ namespace Gateway.Controllers
         [HttpPost]
         public ActionResult Post(ScreenFramesContainer data)
         {
+            var isDecodeFailed = false;
             try
             {
 
@@ -67,18 +68,23 @@ namespace Gateway.Controllers
                     return new HttpStatusCodeResult(200);
                 }
 
-                // The cache is updated with the whole batch before any image is decoded, so a bad
-                // image later in the loop leaves the cache already updated.
+                // The cache is updated with the whole batch before any image is decoded; a screen
+                // whose image does not decode is skipped, the others are still kept.
                 _monitorCache.SetAll(data.Screens, data.MachinePhysicalAddress);
 
                 foreach (var screen in data.Screens)
                 {
                     Bitmap bitmap = null;
-                    // The stream is disposed right after the constructor; GDI+ may need it alive
-                    // for the bitmap's lifetime, so any later issue shows up on save in Get.
-                    using (var ms = new MemoryStream(Convert.FromBase64String(screen.Image)))
+                    // The stream is not disposed: GDI+ needs it alive for the bitmap's lifetime.
+                    try
                     {
-                        bitmap = new Bitmap(ms);
+                        bitmap = new Bitmap(new MemoryStream(Convert.FromBase64String(screen.Image)));
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error($"ImageCache screen {screen.ScreenId} not decoded", ex);
+                        isDecodeFailed = true;
+                        continue;
                     }
 
                     var imageKey = ImageCacheService.Instance.SetImage(data.MachinePhysicalAddress,
@@ -123,9 +129,8 @@ namespace Gateway.Controllers
 
             }
 
-            // Decoding or broadcast errors are swallowed, so the client always gets 200 and one
-            // failing screen stops the remaining screens in the batch.
-            return new HttpStatusCodeResult(200);
+            // Other errors are swallowed; a screen that did not decode makes the answer 400.
+            return new HttpStatusCodeResult(isDecodeFailed ? 400 : 200);
         }
 
         /// <summary>

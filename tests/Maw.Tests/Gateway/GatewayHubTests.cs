@@ -107,6 +107,13 @@ namespace Maw.Tests.Gateway
                 using (var served = new Bitmap(await response.Content.ReadAsStreamAsync()))
                     Assert.Equal(new Size(4, 3), served.Size);
                 Assert.Empty(await _gateway.Client.GetByteArrayAsync("ImageCache/Get?key=unknown"));
+                // a screen that does not decode is refused, and the batch's other screens are still kept
+                var bad = await _gateway.SendAsync(HttpMethod.Post, "ImageCache/Post", token, new
+                {
+                    MachinePhysicalAddress = "0a0b0c0d0e0f", Screens = new[] { new { Image = "not base64", ScreenId = "65539" }, new { Image = image, ScreenId = "65537" } },
+                });
+                Assert.Equal(400, bad.Status);
+                Assert.NotEmpty(await _gateway.Client.GetByteArrayAsync("ImageCache/Get?key=0a0b0c0d0e0f_65537"));
 
                 // The machine has posted lately, so it counts as active: the web trigger reaches it.
                 await webHub.Invoke("TriggerFetchingMachineData");
