@@ -76,6 +76,13 @@ namespace Gateway.Hubs
 
         public async Task RemoteControlStreaming(string sigBase64, string physicalAddress)
         {
+            var userId = ((ClaimsIdentity)Context.User?.Identity)?.FindFirst("UserId")?.Value;
+            if (userId == null || string.IsNullOrEmpty(physicalAddress))
+                return;
+
+            if (!await unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(userId, physicalAddress))
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+
             await
                 Clients
                 .Group(physicalAddress)
@@ -84,6 +91,13 @@ namespace Gateway.Hubs
 
         public async Task SendRemoteControlScaling(float scaling, string physicalAddress)
         {
+            var userId = ((ClaimsIdentity)Context.User?.Identity)?.FindFirst("UserId")?.Value;
+            if (userId == null || string.IsNullOrEmpty(physicalAddress))
+                return;
+
+            if (!await unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(userId, physicalAddress))
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+
             await
                 Clients
                 .Group(physicalAddress)
@@ -92,11 +106,15 @@ namespace Gateway.Hubs
 
         public async Task RegisterToDesktopMachineGroup(Machine target)
         {
+            target.UserId = (Context.User.Identity as ClaimsIdentity)?.FindFirst("UserId").Value;
+            var machine = await unitOfWork.MachinesRepository.GetOneAsync(target.PhysicalAddress);
+            // A machine already known is taken only by its owner or a user of the owner's company.
+            if (machine != null && !await unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(target.UserId, target.PhysicalAddress))
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+
             connectedMachinePhysicalAddress = target.PhysicalAddress;
             await Groups.Add(Context.ConnectionId, target.PhysicalAddress);
             await Groups.Add(Context.ConnectionId, "Desktop");
-            target.UserId = (Context.User.Identity as ClaimsIdentity)?.FindFirst("UserId").Value;
-            var machine = await unitOfWork.MachinesRepository.GetOneAsync(target.PhysicalAddress);
             foreach (var monitor in target.Monitors)
             {
                 await unitOfWork.MonitorsRepository.RefreshAsync(target, monitor);

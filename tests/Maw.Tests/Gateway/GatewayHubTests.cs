@@ -244,7 +244,14 @@ namespace Maw.Tests.Gateway
             Assert.Equal(400, refused.Status);
             var (stranger, strangerHub) = await _gateway.ConnectAsync(other);
             using (stranger)
+            {
                 await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("AddRemoteControlGroup", "2a2b3c4d5e6f"));
+                // nor send into its group, nor register as its desktop and take it over
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("RemoteControlStreaming", "forged", "2a2b3c4d5e6f"));
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("SendRemoteControlScaling", 2f, "2a2b3c4d5e6f"));
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("RegisterToDesktopMachineGroup", NewMachine("2a2b3c4d5e6f")));
+                Assert.Equal(_gateway.AdminId, _gateway.Scalar<string>("SELECT \"UserId\" FROM \"Machines\" WHERE \"PhysicalAddress\" = '2a2b3c4d5e6f'", null));
+            }
         }
     }
 }
