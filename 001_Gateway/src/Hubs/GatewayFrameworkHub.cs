@@ -55,28 +55,67 @@ namespace Gateway.Hubs
 
         public void RegisterToWebMonitorGroup(string handler, string physicalAddress)
         {
+            var userId = (Context.User?.Identity as System.Security.Claims.ClaimsIdentity)?.FindFirst("UserId")?.Value;
+            if (userId == null || String.IsNullOrEmpty(physicalAddress))
+            {
+                return;
+            }
+
+            bool hasAuthorization = unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(userId, physicalAddress).GetAwaiter().GetResult();
+            if (!hasAuthorization)
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+            }
             string group = MonitorKey.CreateFormattedString(physicalAddress, handler);
             Groups.AddToGroupAsync(Context.ConnectionId, group);
         }
 
         public async Task RemoteControlStreaming(string sigBase64, string physicalAddress)
         {
-            await Clients.Groups(new List<string>() { "Web", physicalAddress }).SendAsync("ReceiveRemoteControlStream", sigBase64);
+            var userId = (Context.User?.Identity as System.Security.Claims.ClaimsIdentity)?.FindFirst("UserId")?.Value;
+            if (userId == null || String.IsNullOrEmpty(physicalAddress))
+            {
+                return;
+            }
+
+            bool hasAuthorization = await unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(userId, physicalAddress);
+            if (!hasAuthorization)
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+            }
+            await Clients.Group(physicalAddress).SendAsync("ReceiveRemoteControlStream", sigBase64);
         }
 
         public async Task SendRemoteControlScaling(float scaling, string physicalAddress)
         {
-            await Clients.Groups(new List<string>() { "Web", physicalAddress }).SendAsync("ReceiveRemoteControlScaling", scaling);
+            var userId = (Context.User?.Identity as System.Security.Claims.ClaimsIdentity)?.FindFirst("UserId")?.Value;
+            if (userId == null || String.IsNullOrEmpty(physicalAddress))
+            {
+                return;
+            }
+
+            bool hasAuthorization = await unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(userId, physicalAddress);
+            if (!hasAuthorization)
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+            }
+            await Clients.Group(physicalAddress).SendAsync("ReceiveRemoteControlScaling", scaling);
         }
 
         public async Task RegisterToDesktopMachineGroup(Machine target)
         {
-            connectedMachinePhysicalAddress = target.PhysicalAddress;
-            await this.Groups.AddToGroupAsync(Context.ConnectionId, target.PhysicalAddress);
-            await this.Groups.AddToGroupAsync(Context.ConnectionId, "Desktop");
             target.UserId = (Context.User.Identity as System.Security.Claims.ClaimsIdentity)?.FindFirst("UserId").Value;
 
             Machine machineOldInstance = await unitOfWork.MachinesRepository.GetOneAsync(target.PhysicalAddress);
+            // A machine already known is taken only by its owner or a user of the owner's company.
+            if (machineOldInstance != null && !await unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(target.UserId, target.PhysicalAddress))
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+            }
+
+            connectedMachinePhysicalAddress = target.PhysicalAddress;
+            await this.Groups.AddToGroupAsync(Context.ConnectionId, target.PhysicalAddress);
+            await this.Groups.AddToGroupAsync(Context.ConnectionId, "Desktop");
             foreach (var monitor in target.Monitors)
             {
                 await unitOfWork.MonitorsRepository.RefreshAsync(target, monitor);
