@@ -107,6 +107,13 @@ namespace Maw.Tests.Gateway
                 using (var served = new Bitmap(await response.Content.ReadAsStreamAsync()))
                     Assert.Equal(new Size(4, 3), served.Size);
                 Assert.Empty(await _gateway.Client.GetByteArrayAsync("ImageCache/Get?key=unknown"));
+                // a screen that does not decode is refused, and the batch's other screens are still kept
+                var bad = await _gateway.SendAsync(HttpMethod.Post, "ImageCache/Post", token, new
+                {
+                    MachinePhysicalAddress = "0a0b0c0d0e0f", Screens = new[] { new { Image = "not base64", ScreenId = "65539" }, new { Image = image, ScreenId = "65537" } },
+                });
+                Assert.Equal(400, bad.Status);
+                Assert.NotEmpty(await _gateway.Client.GetByteArrayAsync("ImageCache/Get?key=0a0b0c0d0e0f_65537"));
 
                 // The machine has posted lately, so it counts as active: the web trigger reaches it.
                 await webHub.Invoke("TriggerFetchingMachineData");
@@ -237,7 +244,14 @@ namespace Maw.Tests.Gateway
             Assert.Equal(400, refused.Status);
             var (stranger, strangerHub) = await _gateway.ConnectAsync(other);
             using (stranger)
+            {
                 await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("AddRemoteControlGroup", "2a2b3c4d5e6f"));
+                // nor send into its group, nor register as its desktop and take it over
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("RemoteControlStreaming", "forged", "2a2b3c4d5e6f"));
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("SendRemoteControlScaling", 2f, "2a2b3c4d5e6f"));
+                await Assert.ThrowsAnyAsync<Exception>(() => strangerHub.Invoke("RegisterToDesktopMachineGroup", NewMachine("2a2b3c4d5e6f")));
+                Assert.Equal(_gateway.AdminId, _gateway.Scalar<string>("SELECT \"UserId\" FROM \"Machines\" WHERE \"PhysicalAddress\" = '2a2b3c4d5e6f'", null));
+            }
         }
     }
 }
