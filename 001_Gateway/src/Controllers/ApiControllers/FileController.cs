@@ -126,7 +126,7 @@ namespace Gateway.Controllers.ApiControllers
             catch (Exception ex)
             {
 
-                return Request.CreateErrorResponse(HttpStatusCode.InternalServerError, ex);
+                return Request.CreateErrorResponse(HttpStatusCode.InternalServerError, ex.Message);
             }
         }
     }
