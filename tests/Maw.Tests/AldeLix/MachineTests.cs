@@ -2,8 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using AldeLix.DraroLio.HttpManagement;
 using AldeLix.DraroLio.SystemManagement;
 using AldeLix.Services.ClientControl;
 using AldeLix.Services.Singletones;
@@ -66,6 +70,55 @@ namespace Maw.Tests.AldeLix
                 Assert.True(AgentSandbox.WaitFor(() => File.Exists(record)));
                 Assert.Equal($"/i {DesktopConstants.UpdateClientInstallerPath} /qn", File.ReadAllText(record).Trim());
                 Assert.Equal("true", File.ReadAllText(DesktopConstants.UpdateClientInstallerPath));
+            }
+            finally
+            {
+                gateway.Close();
+            }
+        }
+
+        [Fact]
+        public void A_gateway_that_fails_the_progress_notices_neither_ends_the_agent_nor_keeps_them_or_their_connections_after_the_download()
+        {
+            var port = TestSupport.FreePort();
+            AgentSandbox.Enter($"{{\"GatewayIp\":\"127.0.0.1\",\"GatewayPort\":{port}}}");
+            new global::AldeLix.Services.Auth.TokenManager().RefreshToken(new global::AldeLix.Services.Auth.TokenModel { AccessToken = "tok", ExpiresAt = DateTime.Now.AddMinutes(10) });
+            File.Delete(DesktopConstants.UpdateClientInstallerPath);
+            var notices = 0;
+            var gateway = new HttpListener();
+            gateway.Prefixes.Add($"http://127.0.0.1:{port}/");
+            gateway.Start();
+            // The installer comes in two halves 3 s apart; each progress notice is answered 500.
+            void Answer(HttpListenerContext context)
+            {
+                if (context.Request.Url.AbsolutePath.EndsWith("Download-client"))
+                {
+                    context.Response.KeepAlive = false;
+                    context.Response.ContentLength64 = 2000;
+                    context.Response.OutputStream.Write(new byte[1000], 0, 1000);
+                    context.Response.OutputStream.Flush();
+                    Thread.Sleep(3000);
+                    context.Response.OutputStream.Write(new byte[1000], 0, 1000);
+                }
+                else if (context.Request.Url.AbsolutePath.EndsWith("update-percentage"))
+                {
+                    Interlocked.Increment(ref notices);
+                    context.Response.StatusCode = 500;
+                }
+                context.Response.Close();
+            }
+            Task.Run(() => { while (gateway.IsListening) { try { var context = gateway.GetContext(); Task.Run(() => Answer(context)); } catch (Exception) { } } });
+            try
+            {
+                HttpManager.DownloadClientInstallerAsync(null, ClientInstallerSources.Gateway).Wait();
+                Assert.True(AgentSandbox.WaitFor(() => File.Exists(DesktopConstants.UpdateClientInstallerPath) && new FileInfo(DesktopConstants.UpdateClientInstallerPath).Length == 2000));
+                Thread.Sleep(1500);
+                var seen = notices;
+                Assert.True(seen > 0);
+                Thread.Sleep(2500);
+                Assert.Equal(seen, notices);
+                // Each notice's connection is closed once it is answered.
+                Assert.DoesNotContain(File.ReadAllLines("/proc/net/tcp"), line => line.Contains($":{port:X4} 01 "));
             }
             finally
             {

@@ -77,15 +77,22 @@ namespace AldeLix.DraroLio.HttpManagement
                 new AsyncCompletedEventHandler(
                     (object sender, AsyncCompletedEventArgs e) =>
                     {
-                        if (e.Error == null)
+                        try
                         {
-                            SendNotificationWebClientWithUpdatePercentage(_currentPercentage).Wait();
-                            SendNotificationToWebClient("Client successfully downloaded installer.", ApplicationNotificationTypes.SUCCESS).Wait();
-                            ClientService.UpdateClient();
+                            if (e.Error == null)
+                            {
+                                SendNotificationWebClientWithUpdatePercentage(_currentPercentage).Wait();
+                                SendNotificationToWebClient("Client successfully downloaded installer.", ApplicationNotificationTypes.SUCCESS).Wait();
+                                ClientService.UpdateClient();
+                            }
+                            else
+                            {
+                                SendNotificationToWebClient(e.Error.Message, ApplicationNotificationTypes.DANGER).Wait();
+                            }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            SendNotificationToWebClient(e.Error.Message, ApplicationNotificationTypes.DANGER).Wait();
+                            _logger.Error(ex.Message, ex);
                         }
                         StopTimer();
 
@@ -109,10 +116,10 @@ namespace AldeLix.DraroLio.HttpManagement
         public static async Task SendNotificationToWebClient(string message, ApplicationNotificationTypes type)
         {
             Uri myUri = new Uri($"http://{SettingsService.Instance.Config.GatewayIp}:{SettingsService.Instance.Config.GatewayPort}/api/Application/notify-user-with-message?message={message}&type={(int)type}");
-            HttpClient httpClient = new HttpClient();
-            HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, myUri);
+            using HttpClient httpClient = new HttpClient();
+            using HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, myUri);
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            var stringContent = new FormUrlEncodedContent(dictionary);
+            using var stringContent = new FormUrlEncodedContent(dictionary);
 
             try
             {
@@ -120,7 +127,7 @@ namespace AldeLix.DraroLio.HttpManagement
                 {
                     requestMessage.Content = stringContent1;
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TokenManager.GetTokenOrThrowIfNull());
-                    var _ = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
+                    using var _ = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
                     _.EnsureSuccessStatusCode();
                 }
             }
@@ -134,10 +141,10 @@ namespace AldeLix.DraroLio.HttpManagement
         public static async Task SendNotificationWebClientWithUpdatePercentage(int percentage)
         {
             Uri myUri = new Uri($"http://{SettingsService.Instance.Config.GatewayIp}:{SettingsService.Instance.Config.GatewayPort}/api/Client/ClientService/notify-web-client-with-update-percentage?macAddress={_localPhysicalAddress}&percentage={percentage}");
-            HttpClient httpClient = new HttpClient();
-            HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, myUri);
+            using HttpClient httpClient = new HttpClient();
+            using HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, myUri);
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            var stringContent = new FormUrlEncodedContent(dictionary);
+            using var stringContent = new FormUrlEncodedContent(dictionary);
 
             try
             {
@@ -145,7 +152,7 @@ namespace AldeLix.DraroLio.HttpManagement
                 {
                     requestMessage.Content = stringContent1;
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TokenManager.GetTokenOrThrowIfNull());
-                    var _ = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
+                    using var _ = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
                     _.EnsureSuccessStatusCode();
                 }
             }
@@ -160,7 +167,14 @@ namespace AldeLix.DraroLio.HttpManagement
         {
             if(_currentPercentage > 0)
             {
-                await SendNotificationWebClientWithUpdatePercentage(_currentPercentage);
+                try
+                {
+                    await SendNotificationWebClientWithUpdatePercentage(_currentPercentage);
+                }
+                catch (Exception)
+                {
+                    // Already logged; an exception leaving this async void handler would end the agent.
+                }
             }
         }
 
