@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using AldeLix.CommandPackageEntities;
 using AldeLix.DraroLio.Data_management;
 using AldeLix.DraroLio.ScreenManager;
@@ -28,6 +30,52 @@ namespace Maw.Tests.AldeLix
                 new PlaylistItem { Id = 72, FullPath = SelraRen, Parameters = "\"https://example.com\"", TimeDuration = TimeSpan.FromMinutes(1), PositionInPlaylist = 2 },
             }
         };
+
+        private static Playlist Program(int id, string path, string parameters = null) => new Playlist
+        {
+            Id = id,
+            PlaylistItems = new List<PlaylistItem> { new PlaylistItem { Id = id, FullPath = path, Parameters = parameters, TimeDuration = TimeSpan.FromMinutes(1) } }
+        };
+
+        [Fact]
+        public void Programs_that_exit_at_once_or_cannot_be_ended_and_a_refused_manual_start_leave_the_screen_usable()
+        {
+            AgentSandbox.Enter();
+            ScreenManager.Init();
+            var screen = ScreenManager.ScreenInfoList[0];
+            var content = screen.ContentManager;
+
+            // No process is left of the program, nor one of its name: the item still plays, and stop ends it without waiting.
+            content.StartContent(Program(91, "/bin/true"));
+            Assert.True(AgentSandbox.WaitFor(() => ScreenManager.AppToProcIDMapping.ContainsKey(91)));
+            Thread.Sleep(1000);
+            Assert.True(content.IsContentRunning);
+            var watch = Stopwatch.StartNew();
+            content.StopContent();
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2500);
+
+            // Here ending the first item's program fails (no kernel32): the playlist stops and clears what it played.
+            var two = Program(92, "/bin/sleep", "1");
+            two.PlaylistItems.Add(new PlaylistItem { Id = 93, FullPath = "/bin/sleep", Parameters = "1", TimeDuration = TimeSpan.FromSeconds(1), PositionInPlaylist = 2 });
+            two.PlaylistItems[0].TimeDuration = TimeSpan.FromSeconds(1);
+            content.StartContent(two);
+            Assert.True(AgentSandbox.WaitFor(() => !content.IsContentRunning));
+            Assert.True(AgentSandbox.WaitFor(() => content.Playlist == null && content.CurrentApp == null, 10000));
+
+            // A PowerPoint launcher that left no process is started again by its watchdog.
+            var launcher = AgentSandbox.RecordingProgram("MAWPowerPointlauncher");
+            var ppt = Program(96, Path.Combine(Path.GetDirectoryName(launcher), "MAWPowerPointlauncher"));
+            ppt.PlaylistItems[0].IsAppWatchdogEnabled = true;
+            content.StartContent(ppt);
+            Assert.True(AgentSandbox.WaitFor(() => File.Exists(launcher) && File.ReadAllLines(launcher).Length >= 2));
+            content.StopContent();
+
+            // In manual mode a program that is not running is refused, and the screen takes the next start.
+            screen.AutomaticMode = false;
+            content.StartContent(Program(94, "/nonexistent/idle-app"));
+            content.StartContent(Program(94, "/nonexistent/idle-app"));
+            Assert.Equal(ScreenContentMode.None, content.ContentMode);
+        }
 
         [Fact]
         public void Start_option_plays_the_assigned_playlist_through_SelraRen_and_next_stop_and_clean_act_on_it()

@@ -614,8 +614,8 @@ namespace AldeLix.DraroLio.Content_manager
             lastAppStartedSnapshot = DateTime.Now;
             appInfo.proc = p.Process;
             appInfo.AvoidSendingToScreen = !p.SendToScreen;
-            // If the fallback lookup found no process, proc is null and reading Id throws.
-            appInfo.PID = appInfo.proc.Id;
+            // If the fallback lookup found no process, proc and PID stay null.
+            appInfo.PID = appInfo.proc?.Id;
             if (p.Process != null)
             {
                 if (p.Process.HasExited)
@@ -1043,7 +1043,7 @@ namespace AldeLix.DraroLio.Content_manager
                                 // running instead of being restarted.
                                 Process validateProcess = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(this.app.FullPath))
                                     .FirstOrDefault(p => Screen.FromHandle(p.MainWindowHandle).WorkingArea == screen.ScreenWorkingArea);
-                                if (this.app.FullPath.ToLower().Contains("mawpowerpointlauncher") && this.app.proc.HasExited
+                                if (this.app.FullPath.ToLower().Contains("mawpowerpointlauncher") && (this.app.proc == null || this.app.proc.HasExited)
                                     && validateProcess != null)
                                 {
                                     return;
@@ -1306,6 +1306,7 @@ namespace AldeLix.DraroLio.Content_manager
                 {
                     if (apps.Count == 0)
                     {
+                        this.ContentMode = default(ScreenContentMode);
                         return false;
                     }
                     this.update_scheduler_apps(apps);
@@ -1315,12 +1316,14 @@ namespace AldeLix.DraroLio.Content_manager
                         {
                             TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, TrayIconNotificationConstants.NotAutomaticSchedulerMustHaveAtLeastOneRunningApp, 3, ToolTipIcon.Error);
                             ServerInteractionProvider.ReportErrorAsync(ReportErrorMessages.NotAutomaticSchedulerMustHaveAtLeastOneRunningApp, screen, errorType: ErrorType.Desktop);
+                            this.ContentMode = default(ScreenContentMode);
                             return false;
                         }
                     }
                 }
                 else if (this.Applications.Count == 0)
                 {
+                    this.ContentMode = default(ScreenContentMode);
                     return false;
                 }
                 switch (startOption)
@@ -1356,10 +1359,12 @@ namespace AldeLix.DraroLio.Content_manager
                 log.Info("Stop triggered on " + screen.Name + ".");
                 screen.IsPending = true;
                 ScreenManager.ScreenManager.LockChromeOperations = false;
-                // Join waits at most 3 s for the playback thread. A null threadRef counts as
-                // joined. A thread still alive after that is aborted, which lands in the
-                // ThreadAbortException handlers.
-                bool isNotJoined = !(this.threadRef?.Join(3000) ?? true);
+                // The playback loops end once IsContentRunning is false. Join waits at most 3 s for
+                // the playback thread. A null threadRef, or Stop called on that thread itself,
+                // counts as joined. A thread still alive after that is aborted, which lands in
+                // the ThreadAbortException handlers.
+                IsContentRunning = false;
+                bool isNotJoined = this.threadRef != Thread.CurrentThread && !(this.threadRef?.Join(3000) ?? true);
                 if (isNotJoined)
                 {
                     this.threadRef.Abort();
