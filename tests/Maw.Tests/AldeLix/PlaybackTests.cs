@@ -78,6 +78,29 @@ namespace Maw.Tests.AldeLix
         }
 
         [Fact]
+        public void An_interrupted_schedule_resumes_after_the_interrupting_one_unless_its_own_end_came_first_and_each_stops()
+        {
+            AgentSandbox.Enter();
+            ScreenManager.Init();
+            var screen = ScreenManager.ScreenInfoList[0];
+            var content = screen.ContentManager;
+            var now = DateTime.Now;
+            Schedule At(int id, int from, int to, ScheduleRecurrence recurrence = ScheduleRecurrence.Once) =>
+                new Schedule { Id = id, MonitorHandler = screen.ScreenID, Start = now.AddSeconds(from), End = now.AddSeconds(to), Recurrence = recurrence, Playlist = Program(id, "/bin/true") };
+
+            content.CreateSchedule(At(1, -1, 13));
+            content.CreateSchedule(At(2, 3, 6, ScheduleRecurrence.Daily));
+            content.CreateSchedule(At(3, 4, 9));
+            Assert.True(AgentSandbox.WaitFor(() => content._Schedule?.Id == 1));
+            // A schedule made while the first plays keeps the first one's end.
+            content.CreateSchedule(At(4, 3600, 3660));
+            // 2 interrupts 1, 3 interrupts 2; 2's end comes while 3 plays, then 3 ends and 1 plays on until its end.
+            Assert.True(AgentSandbox.WaitFor(() => content._Schedule?.Id == 3));
+            Assert.True(AgentSandbox.WaitFor(() => content._Schedule?.Id == 1 && content.CurrentApp?.ID == 1 && content.IsContentRunning));
+            Assert.True(AgentSandbox.WaitFor(() => !content.IsContentRunning && content._Schedule == null));
+        }
+
+        [Fact]
         public void Start_option_plays_the_assigned_playlist_through_SelraRen_and_next_stop_and_clean_act_on_it()
         {
             AgentSandbox.Enter();

@@ -75,6 +75,7 @@ namespace AldeLix.DraroLio.Content_manager
         private readonly System.Timers.Timer CalendarTimer = new System.Timers.Timer();
         private Stack<Schedule> InterruptedSchedulesStack = new Stack<Schedule>();
         List<ScheduleTrigger> ScheduleTriggers = new List<ScheduleTrigger>();
+        private readonly object _lockScheduleTriggers = new object();
 
         public ContentManager(ScreenInfo1 screen)
         {
@@ -1612,7 +1613,7 @@ namespace AldeLix.DraroLio.Content_manager
 
         private void onStartScheduledPlaylist(ScheduleTrigger trigger)
         {
-            if (ContentMode == ScreenContentMode.Schedule && currentSchedule != null)
+            if (IsContentRunning && currentSchedule != null)
             {
                 // The running schedule is saved so that onStopScheduledPlaylist can resume it
                 // after the interrupting schedule ends.
@@ -1644,8 +1645,11 @@ namespace AldeLix.DraroLio.Content_manager
                 {
                     ScheduleTrigger stopTrigger = ScheduleTriggers.FirstOrDefault(x => x.TokenEvent == TokenEvent.Stop && x.Schedule.Id == latest.Id);
 
-                    // stopTrigger is null when no Stop trigger exists for the popped schedule, so
-                    // reading TriggerTime throws.
+                    // A popped schedule with no Stop trigger (turned off or over) is not resumed.
+                    if (stopTrigger == null)
+                    {
+                        continue;
+                    }
                     if (stopTrigger.TriggerTime < DateTime.Now)
                     {
                         ScheduleTriggers.RemoveAll(x => x == stopTrigger);
@@ -1658,9 +1662,17 @@ namespace AldeLix.DraroLio.Content_manager
                         {
                             return;
                         }
-                        Start(target, StartContentOption.Playlist, ScreenContentMode.Schedule);
-                        currentPlaylist = latest.Playlist;
-                        currentSchedule = latest;
+                        // While another schedule plays Start is refused: that one stays current, and
+                        // the popped one stays interrupted unless this Stop was its own.
+                        if (Start(target, StartContentOption.Playlist, ScreenContentMode.Schedule))
+                        {
+                            currentPlaylist = latest.Playlist;
+                            currentSchedule = latest;
+                        }
+                        else if (latest.Id != trigger.Schedule.Id)
+                        {
+                            InterruptedSchedulesStack.Push(latest);
+                        }
                         repeat = false;
                     }
                 }
@@ -1673,27 +1685,31 @@ namespace AldeLix.DraroLio.Content_manager
 
         private void CalendarTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (ScheduleTriggers.Count == 0)
+            // A tick that comes while a slow handler runs waits for it, so no trigger fires twice.
+            lock (_lockScheduleTriggers)
             {
-                return;
-            }
-            //will check to see if there are more than 1 trigger
-            var ready = ScheduleTriggers.Where(x => x.TriggerTime <= DateTime.Now).ToList();
-            RemoveNotNeededTriggers(ready);
-
-            for (var i = 0; i < ready.Count; i++)
-            {
-                if (ready[i].TokenEvent == TokenEvent.Start)
+                if (ScheduleTriggers.Count == 0)
                 {
-                    // The trigger is removed before its handler runs. This keeps a slow handler,
-                    // or the next timer tick, from firing it twice.
-                    ScheduleTriggers.RemoveAll(scheduleTrigger => scheduleTrigger == ready[i]);
-                    onStartScheduledPlaylist(ready[i]);
+                    return;
                 }
-                else if (ready[i].TokenEvent == TokenEvent.Stop)
+                //will check to see if there are more than 1 trigger
+                var ready = ScheduleTriggers.Where(x => x.TriggerTime <= DateTime.Now).ToList();
+                RemoveNotNeededTriggers(ready);
+
+                for (var i = 0; i < ready.Count; i++)
                 {
-                    ScheduleTriggers.RemoveAll(scheduleTrigger => scheduleTrigger == ready[i]);
-                    onStopScheduledPlaylist(ready[i]);
+                    if (ready[i].TokenEvent == TokenEvent.Start)
+                    {
+                        // The trigger is removed before its handler runs, so a later tick does not
+                        // fire it again.
+                        ScheduleTriggers.RemoveAll(scheduleTrigger => scheduleTrigger == ready[i]);
+                        onStartScheduledPlaylist(ready[i]);
+                    }
+                    else if (ready[i].TokenEvent == TokenEvent.Stop)
+                    {
+                        ScheduleTriggers.RemoveAll(scheduleTrigger => scheduleTrigger == ready[i]);
+                        onStopScheduledPlaylist(ready[i]);
+                    }
                 }
             }
         }
@@ -1730,15 +1746,18 @@ namespace AldeLix.DraroLio.Content_manager
             {
                 return;
             }
-            List<Schedule> schedules = _unitOfWork.SchedulesRepository.GetByScreen(screen.ScreenID);
-            ScheduleTriggers = new List<ScheduleTrigger>();
-            foreach (Schedule item in schedules)
+            lock (_lockScheduleTriggers)
             {
-                // The schedule currently playing is skipped. Its pending Stop trigger would
-                // otherwise be lost when the list is rebuilt below.
-                if (this.currentSchedule?.Id != item.Id)
+                List<Schedule> schedules = _unitOfWork.SchedulesRepository.GetByScreen(screen.ScreenID);
+                // The schedule currently playing keeps its pending Stop trigger and is skipped
+                // below, so that it is not started again.
+                ScheduleTriggers = ScheduleTriggers.Where(x => x.TokenEvent == TokenEvent.Stop && x.Schedule.Id == this.currentSchedule?.Id).ToList();
+                foreach (Schedule item in schedules)
                 {
-                    setNextScheduleTriggers(item);
+                    if (this.currentSchedule?.Id != item.Id)
+                    {
+                        setNextScheduleTriggers(item);
+                    }
                 }
             }
         }
