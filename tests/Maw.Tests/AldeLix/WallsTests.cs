@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using AldeLix.DraroLio.ScreenManager;
+using AldeLix.Walls.Forms;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Managers;
 using AldeLix.Walls.Services.SpaceWallServices;
@@ -131,12 +134,52 @@ namespace Maw.Tests.AldeLix
                 var back = registry.GetPresetFromRegistry();
                 Assert.Equal(new[] { ("OSB001", false), ("OSB002", true) }, back.Walls.Single().Monitors.Select(m => (m.ScreenName, m.IsRotated)));
                 var mirror = back.MirrorGroups.Single();
-                Assert.Equal(new[] { (10, "OSB003"), (10, "OSB004") }, mirror.Monitors.Select(m => (mirror.GroupId, m.ScreenName)));
+                Assert.Equal(new[] { (10, "OSB003", "M-K1"), (10, "OSB004", "M-K2") }, mirror.Monitors.Select(m => (mirror.GroupId, m.ScreenName, m.DisplayText)));
             }
             finally
             {
                 gateway.Close();
             }
+        }
+
+        /// <summary>A fresh OSBASE registry whose driver lists one screen; Mono gives subkey names back in lower case, so the name is.</summary>
+        private static USBWallRegistryService UsbWallOfOneScreen()
+        {
+            AgentSandbox.PrivateMachineRegistry();
+            var tool = Path.Combine(Path.GetDirectoryName(AgentSandbox.RecordingProgram("GetDeviceList.exe")), "GetDeviceList.exe");
+            File.AppendAllText(tool, "printf '1 osb001\\n'\n");
+            return new USBWallRegistryService();
+        }
+
+        [Fact]
+        public void Usb_wall_aligned_after_placing_by_hand_reads_back_aligned_and_resets_with_no_mirror_layout_saved()
+        {
+            var registry = UsbWallOfOneScreen();
+            var wall = new Wall { Columns = 1, Rows = 1, Monitors = { new WallMonitor { ScreenName = "osb001", GroupId = 0, Width = 1920, Height = 1080, Angle = 0, LeftPosition = 0, TopPosition = 0 } } };
+            var preset = new Preset { Quality = 90, Walls = { wall } };
+            // Placed by hand, then aligned: the monitor's DeviceMap subkey stays without its values.
+            registry.SavePreset(preset);
+            wall.IsAligned = true;
+            registry.SavePreset(preset);
+            Assert.True(registry.GetPresetFromRegistry().Walls.Single().IsAligned);
+            registry.DeleteAllDevicesAndWalls();
+        }
+
+        [Fact]
+        public void Usb_wall_identification_is_turned_off_after_the_user_closed_a_label()
+        {
+            AgentSandbox.Enter();
+            typeof(WallsSettingsManager).GetField("_registryService", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, UsbWallOfOneScreen());
+            ScreenManager.Init();
+            ScreenManager.ScreenInfoList[0].IsPrimaryScreen = false;
+            var service = new UsbWallScreenIdentifierService();
+            service.TurnOnIdentifyScreens();
+            var labels = (List<WallSplashNameId>)typeof(UsbWallScreenIdentifierService).GetField("_wallSplashes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(AgentSandbox.WaitFor(() => labels.Count == 1 && labels[0].Visible));
+            var label = labels[0];
+            label.Invoke(new Action(label.Close));
+            Assert.True(AgentSandbox.WaitFor(() => label.IsDisposed));
+            service.TurnOffIdentifyScreens();
         }
     }
 }

@@ -55,12 +55,19 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                             using (var identityWindow = new WallSplashNameId(currentScreen.ClientIp,
                                 currentScreen.Index.ToString(), screen.Bounds))
                             {
-                                _wallSplashes.Add(identityWindow);
                                 SetFormLocation(screen, identityWindow);
                                 identityWindow.WindowState = FormWindowState.Normal;
                                 identityWindow.BringToFront();
                                 identityWindow.TopLevel = true;
                                 identityWindow.Focus();
+                                // The handle is made before the window is listed, so
+                                // TurnOffIdentifyScreens can always post Close to it. The list is
+                                // shared with TurnOffIdentifyScreens, so it is changed under its lock.
+                                var handle = identityWindow.Handle;
+                                lock (_lockIdentifyOff)
+                                {
+                                    _wallSplashes.Add(identityWindow);
+                                }
                                 identityWindow.ShowDialog();
                             }
                         }).Start();
@@ -80,8 +87,8 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                     {
                         var asyncResult = wallSplashNameId.BeginInvoke(new Action(wallSplashNameId.Close));
                         // EndInvoke waits until the window's own thread has run Close, so labels
-                        // are gone before the list is cleared. If a label thread has not yet
-                        // created its handle, BeginInvoke throws.
+                        // are gone before the list is cleared. A listed window already has its
+                        // handle.
                         wallSplashNameId.EndInvoke(asyncResult);
                     }
 

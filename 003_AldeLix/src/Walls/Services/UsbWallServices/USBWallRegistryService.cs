@@ -146,13 +146,15 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 DeviceMap.DeleteSubKey(name);
             }
 
-            var mirrorNames = MDisplay.GetValueNames().ToList();
+            // MDisplay and WDisplay stay null until a mirror or wall layout is saved; then they
+            // hold nothing to delete.
+            var mirrorNames = MDisplay?.GetValueNames().ToList() ?? new List<string>();
             foreach (var mirrorName in mirrorNames)
             {
                 MDisplay.DeleteValue(mirrorName);
             }
 
-            var wallValueNames = WDisplay.GetValueNames().ToList();
+            var wallValueNames = WDisplay?.GetValueNames().ToList() ?? new List<string>();
 
             foreach (var name in wallValueNames)
             {
@@ -161,7 +163,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
             // Only subkeys whose name contains "Wall" are removed here; any other WDisplay subkeys
             // stay.
-            var subKeyNamesToDelete = WDisplay.GetSubKeyNames().Where(t => t.Contains("Wall")).ToList();
+            var subKeyNamesToDelete = WDisplay?.GetSubKeyNames().Where(t => t.Contains("Wall")).ToList() ?? new List<string>();
             foreach (var subKeyName in subKeyNamesToDelete)
             {
                 WDisplay.DeleteSubKey(subKeyName);
@@ -457,8 +459,9 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="idMappingValue">The identifier mapping value.</param>
         private void AddMonitorToMirrorGroup(Preset preset, int groupId, KeyValuePair<int, string> screen, string idMappingValue)
         {
-            // The dictionary is created fresh on every call.
-            var groupCountPerGroup = new Dictionary<int, int>();
+            // The count starts from the monitors already read into each group, so the monitors of
+            // a group are numbered 1, 2, ... in the order they are read.
+            var groupCountPerGroup = preset.MirrorGroups.ToDictionary(group => group.GroupId, group => group.Monitors.Count);
 
             if (!groupCountPerGroup.ContainsKey(groupId))
             {
@@ -594,7 +597,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
                     foreach (var eachProperty in OsBaseConstants.WallPropertyNames)
                     {
-                        // A missing property is read as 0, because Convert.ToInt64(null) is 0. A
+                        // A missing property is read as 0, because the failed parse leaves 0. A
                         // value that cannot be parsed as hex also becomes 0, so every wall
                         // dictionary holds every property name.
                         int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachWall, eachProperty), NumberStyles.HexNumber, null, out var propertyValue);
@@ -621,8 +624,9 @@ namespace AldeLix.Walls.Services.UsbWallServices
         private static string GetValueFromRegistryByKeyAndSubKeyName(RegistryKey registryKey, string name)
         {
             // Values come back as strings in DwordToStringFormat, and callers parse them as hex. A
-            // missing value converts to 0 rather than null.
-            return Convert.ToInt64(registryKey.GetValue(name)).ToString(OsBaseConstants.DwordToStringFormat);
+            // missing value gives null, which does not parse.
+            var value = registryKey.GetValue(name);
+            return value == null ? null : Convert.ToInt64(value).ToString(OsBaseConstants.DwordToStringFormat);
         }
 
         /// <summary>

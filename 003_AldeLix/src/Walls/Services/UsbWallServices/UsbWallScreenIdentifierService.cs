@@ -52,15 +52,25 @@ namespace AldeLix.Walls.Services.UsbWallServices
                             using (var identityWindow = new WallSplashNameId(screenInfo.Name, screenInfo.IndexByUID.ToString(),
                                 screenInfo.ScreenBounds))
                             {
-                                // The list is shared with TurnOffIdentifyScreens, which takes a
-                                // different lock, so adds here and the clear there are not
-                                // serialised against each other.
-                                _wallSplashes.Add(identityWindow);
                                 identityWindow.WindowState = FormWindowState.Normal;
                                 identityWindow.BringToFront();
                                 identityWindow.TopLevel = true;
                                 identityWindow.Focus();
+                                // The handle is made before the window is listed, so
+                                // TurnOffIdentifyScreens can always post Close to it. The list is
+                                // shared with TurnOffIdentifyScreens, so it is changed under its lock.
+                                var handle = identityWindow.Handle;
+                                lock (_lockIdentifyOff)
+                                {
+                                    _wallSplashes.Add(identityWindow);
+                                }
                                 identityWindow.ShowDialog();
+                                // A closed window, also one the user closed, is disposed next, so
+                                // it leaves the list first.
+                                lock (_lockIdentifyOff)
+                                {
+                                    _wallSplashes.Remove(identityWindow);
+                                }
                             }
                         }).Start();
                     }
