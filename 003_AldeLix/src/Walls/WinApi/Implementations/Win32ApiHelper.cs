@@ -208,9 +208,9 @@ namespace AldeLix.Walls.WinApi.Implementations
                     try
                     {
                         var version = Environment.OSVersion;
-                        // The list is only built on Win32NT 6.x-or-later versions that pass this
-                        // major and minor check. Otherwise it stays empty.
-                        if (version.Platform == PlatformID.Win32NT && version.Version.Major >= 6 && version.Version.Minor >= 1)
+                        // The list is only built on Win32NT from version 6.1 on, 10.0 included.
+                        // Otherwise it stays empty.
+                        if (version.Platform == PlatformID.Win32NT && version.Version >= new Version(6, 1))
                         {
                             DisplayDevInformation.DisplayDevInformation displayInformation = new DisplayDevInformation.DisplayDevInformation();
                             // The first group holds entries whose Device_Name does not end in '0'.
@@ -240,14 +240,13 @@ namespace AldeLix.Walls.WinApi.Implementations
                                 _monitorsInfo = _monitorsInfo.OrderBy(monitor => Convert.ToInt64(monitor.Registry_Key.Substring(monitor.Registry_Key.IndexOf("UID") + 3))).ToList();   
                             }
 
-                            // The entry for DISPLAY1 is moved to index 0, so it becomes Windows
-                            // number 1, and the previous first entry moves to index 1.
+                            // The entry for DISPLAY1, when there is one, is moved to index 0, so it
+                            // becomes Windows number 1, and the previous first entry moves to index 1.
                             var onedisplay1 = _monitorsInfo.FirstOrDefault(m => m.Device_Name.Substring(m.Device_Name.IndexOf("DISPLAY") + "DISPLAY".Length, 2) == "1\\");
-                            if (_monitorsInfo.First().Device_Name != onedisplay1.Device_Name)
+                            if (onedisplay1.Device_Name != null && _monitorsInfo.First().Device_Name != onedisplay1.Device_Name)
                             {
-                                var first = _monitorsInfo.First();
-                                _monitorsInfo[0] = onedisplay1;
-                                _monitorsInfo[1] = first;
+                                _monitorsInfo.Remove(onedisplay1);
+                                _monitorsInfo.Insert(0, onedisplay1);
                             }
                         }
                         else
