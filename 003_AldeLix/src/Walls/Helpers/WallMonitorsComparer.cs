@@ -13,10 +13,10 @@ namespace AldeLix.Walls.Helpers
     {
         public override int Compare(WallMonitor x, WallMonitor y)
         {
-            // A null monitor sorts after any non-null one.
+            // A null monitor sorts after any non-null one; two null monitors are equal.
             if (x is null)
             {
-                return 1;
+                return y is null ? 0 : 1;
             }
 
             if (y is null)

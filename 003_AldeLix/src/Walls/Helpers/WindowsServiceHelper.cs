@@ -51,6 +51,7 @@ namespace AldeLix.Walls.Helpers
             // After a 5 s wait, a service that is neither Running nor StartPending gets one more
             // start. Only a failure of that start throws.
             Thread.Sleep(AldeLix.Walls.Constants.ValueConstants.DelayAfterServiceRestart);
+            service.Refresh();
             if (!service.Status.Equals(ServiceControllerStatus.Running))
             {
                 if (!service.Status.Equals(ServiceControllerStatus.StartPending))

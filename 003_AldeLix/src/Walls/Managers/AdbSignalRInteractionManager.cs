@@ -49,9 +49,7 @@ namespace AldeLix.Walls.Managers
                 }
                 catch (Exception ex)
                 {
-                    // The error notification omits physicalAddress, so it goes out with the
-                    // default empty string while the success path includes it.
-                    await SendNotification(userId, SignalRApiConstants.AdbGetConnectedDevices, null, ex.Message);
+                    await SendNotification(userId, SignalRApiConstants.AdbGetConnectedDevices, null, ex.Message, physicalAddress);
                 }
             });
         }

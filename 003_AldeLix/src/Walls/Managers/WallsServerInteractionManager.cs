@@ -236,16 +236,20 @@ namespace AldeLix.Walls.Managers
                     client.Headers["User-Agent"] = GeneralConstants.UserAgentValue;                    
                     client.Headers["Authorization"] = "Bearer " + TokenManager.GetTokenOrThrowIfNull();
 
-                    lock (_downloadSpacedeskFileLocker)
+                    // The download runs on a pool thread, so the caller's thread is not held.
+                    await Task.Run(() =>
                     {
-                        if (File.Exists(AdbConstants.SpacedeskApkFile))
+                        lock (_downloadSpacedeskFileLocker)
                         {
-                            File.Delete(AdbConstants.SpacedeskApkFile);
-                        }
+                            if (File.Exists(AdbConstants.SpacedeskApkFile))
+                            {
+                                File.Delete(AdbConstants.SpacedeskApkFile);
+                            }
 
-                        client.DownloadFile(downloadApkFileFullUrl,
-                            AdbConstants.SpacedeskApkFile);
-                    }
+                            client.DownloadFile(downloadApkFileFullUrl,
+                                AdbConstants.SpacedeskApkFile);
+                        }
+                    });
                 }
             }
             catch (Exception e)

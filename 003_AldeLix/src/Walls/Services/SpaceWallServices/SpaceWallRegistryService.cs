@@ -192,12 +192,13 @@ namespace AldeLix.Walls.Services.SpaceWallServices
         {
             _logger.Error("triggered SetVideoWallDisconnectDelay CreateMainSubKeys");
 
-            // The key opened here is never disposed. Only the key's presence is checked.
+            // Only the key's presence is checked; the key opened or created here is closed again.
             var key = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.ConnectorsAdapter0Key);
             if (key == null)
             {
-                HKeyLocalMachine.CreateSubKey(SpacedeskConstants.ConnectorsAdapter0Key);
+                HKeyLocalMachine.CreateSubKey(SpacedeskConstants.ConnectorsAdapter0Key).Close();
             }
+            key?.Close();
         }
 
         /// <summary>
@@ -299,6 +300,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             ValidationHelper.ValidateDoesItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "GetVideoWallIdentifiers");
 
             string[] subKeyNames = rk?.GetSubKeyNames();
+            rk?.Close();
 
             if (subKeyNames != null)
             {
@@ -326,6 +328,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
 
                 // Walls without a target ID value are left out of the result.
                 string videoPresentTargetID = rs?.GetValue(SpacedeskConstants.VideoPresentTargetKey)?.ToString();
+                rs?.Close();
 
                 if (videoPresentTargetID != null)
                 {
