@@ -39,6 +39,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 List<IdentityScreenModel> screenIpDeviceNamePairs = (registryService?.GetScreensDetails());
 
                 _wallSplashes = new List<WallSplashNameId>();
+                var wallSplashes = _wallSplashes;
 
                 foreach (Screen screen in Screen.AllScreens)
                 {
@@ -66,6 +67,13 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                                 var handle = identityWindow.Handle;
                                 lock (_lockIdentifyOff)
                                 {
+                                    // Identification was turned off, or on again, before the
+                                    // window was listed: it is not shown.
+                                    if (_wallSplashes != wallSplashes)
+                                    {
+                                        return;
+                                    }
+
                                     _wallSplashes.Add(identityWindow);
                                 }
                                 identityWindow.ShowDialog();
@@ -87,12 +95,12 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                     {
                         var asyncResult = wallSplashNameId.BeginInvoke(new Action(wallSplashNameId.Close));
                         // EndInvoke waits until the window's own thread has run Close, so labels
-                        // are gone before the list is cleared. A listed window already has its
+                        // are gone before the list is dropped. A listed window already has its
                         // handle.
                         wallSplashNameId.EndInvoke(asyncResult);
                     }
 
-                    _wallSplashes.Clear();
+                    _wallSplashes = null;
                 }
             }
         }

@@ -37,6 +37,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 registryService.GetPresetFromRegistry();
 
                 _wallSplashes = new List<WallSplashNameId>();
+                var wallSplashes = _wallSplashes;
 
                 foreach (ScreenInfo1 screenInfo in ScreenManager.ScreenInfoList)
                 {
@@ -62,6 +63,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
                                 var handle = identityWindow.Handle;
                                 lock (_lockIdentifyOff)
                                 {
+                                    // Identification was turned off, or on again, before the
+                                    // window was listed: it is not shown.
+                                    if (_wallSplashes != wallSplashes)
+                                    {
+                                        return;
+                                    }
+
                                     _wallSplashes.Add(identityWindow);
                                 }
                                 identityWindow.ShowDialog();
@@ -69,7 +77,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                                 // it leaves the list first.
                                 lock (_lockIdentifyOff)
                                 {
-                                    _wallSplashes.Remove(identityWindow);
+                                    _wallSplashes?.Remove(identityWindow);
                                 }
                             }
                         }).Start();
@@ -93,7 +101,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                         wallSplashNameId?.BeginInvoke(new Action(wallSplashNameId.Close));
                     }
 
-                    _wallSplashes.Clear();
+                    _wallSplashes = null;
                 }
             }
         }
