@@ -39,6 +39,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 List<IdentityScreenModel> screenIpDeviceNamePairs = (registryService?.GetScreensDetails());
 
                 _wallSplashes = new List<WallSplashNameId>();
+                var wallSplashes = _wallSplashes;
 
                 foreach (Screen screen in Screen.AllScreens)
                 {
@@ -55,12 +56,26 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                             using (var identityWindow = new WallSplashNameId(currentScreen.ClientIp,
                                 currentScreen.Index.ToString(), screen.Bounds))
                             {
-                                _wallSplashes.Add(identityWindow);
                                 SetFormLocation(screen, identityWindow);
                                 identityWindow.WindowState = FormWindowState.Normal;
                                 identityWindow.BringToFront();
                                 identityWindow.TopLevel = true;
                                 identityWindow.Focus();
+                                // The handle is made before the window is listed, so
+                                // TurnOffIdentifyScreens can always post Close to it. The list is
+                                // shared with TurnOffIdentifyScreens, so it is changed under its lock.
+                                var handle = identityWindow.Handle;
+                                lock (_lockIdentifyOff)
+                                {
+                                    // Identification was turned off, or on again, before the
+                                    // window was listed: it is not shown.
+                                    if (_wallSplashes != wallSplashes)
+                                    {
+                                        return;
+                                    }
+
+                                    _wallSplashes.Add(identityWindow);
+                                }
                                 identityWindow.ShowDialog();
                             }
                         }).Start();
@@ -80,12 +95,12 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                     {
                         var asyncResult = wallSplashNameId.BeginInvoke(new Action(wallSplashNameId.Close));
                         // EndInvoke waits until the window's own thread has run Close, so labels
-                        // are gone before the list is cleared. If a label thread has not yet
-                        // created its handle, BeginInvoke throws.
+                        // are gone before the list is dropped. A listed window already has its
+                        // handle.
                         wallSplashNameId.EndInvoke(asyncResult);
                     }
 
-                    _wallSplashes.Clear();
+                    _wallSplashes = null;
                 }
             }
         }

@@ -37,6 +37,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 registryService.GetPresetFromRegistry();
 
                 _wallSplashes = new List<WallSplashNameId>();
+                var wallSplashes = _wallSplashes;
 
                 foreach (ScreenInfo1 screenInfo in ScreenManager.ScreenInfoList)
                 {
@@ -52,15 +53,32 @@ namespace AldeLix.Walls.Services.UsbWallServices
                             using (var identityWindow = new WallSplashNameId(screenInfo.Name, screenInfo.IndexByUID.ToString(),
                                 screenInfo.ScreenBounds))
                             {
-                                // The list is shared with TurnOffIdentifyScreens, which takes a
-                                // different lock, so adds here and the clear there are not
-                                // serialised against each other.
-                                _wallSplashes.Add(identityWindow);
                                 identityWindow.WindowState = FormWindowState.Normal;
                                 identityWindow.BringToFront();
                                 identityWindow.TopLevel = true;
                                 identityWindow.Focus();
+                                // The handle is made before the window is listed, so
+                                // TurnOffIdentifyScreens can always post Close to it. The list is
+                                // shared with TurnOffIdentifyScreens, so it is changed under its lock.
+                                var handle = identityWindow.Handle;
+                                lock (_lockIdentifyOff)
+                                {
+                                    // Identification was turned off, or on again, before the
+                                    // window was listed: it is not shown.
+                                    if (_wallSplashes != wallSplashes)
+                                    {
+                                        return;
+                                    }
+
+                                    _wallSplashes.Add(identityWindow);
+                                }
                                 identityWindow.ShowDialog();
+                                // A closed window, also one the user closed, is disposed next, so
+                                // it leaves the list first.
+                                lock (_lockIdentifyOff)
+                                {
+                                    _wallSplashes?.Remove(identityWindow);
+                                }
                             }
                         }).Start();
                     }
@@ -83,7 +101,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                         wallSplashNameId?.BeginInvoke(new Action(wallSplashNameId.Close));
                     }
 
-                    _wallSplashes.Clear();
+                    _wallSplashes = null;
                 }
             }
         }
