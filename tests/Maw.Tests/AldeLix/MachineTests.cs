@@ -107,7 +107,7 @@ namespace Maw.Tests.AldeLix
                 }
                 context.Response.Close();
             }
-            Task.Run(() => { while (gateway.IsListening) { try { var context = gateway.GetContext(); Task.Run(() => Answer(context)); } catch (Exception) { } } });
+            Task.Run(() => { while (gateway.IsListening) { HttpListenerContext context; try { context = gateway.GetContext(); } catch (Exception) { return; } Task.Run(() => Answer(context)); } });
             try
             {
                 HttpManager.DownloadClientInstallerAsync(null, ClientInstallerSources.Gateway).Wait();
