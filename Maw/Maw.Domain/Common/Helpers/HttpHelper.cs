@@ -13,7 +13,7 @@ namespace Maw.Common.Helpers
         {
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create(InternetProbeUrl);
+                var request = WebRequest.Create(InternetProbeUrl);
                 request.Method = "HEAD";
                 request.Timeout = 5000;
                 using (request.GetResponse())
