@@ -5,7 +5,7 @@ using Maw.Domain.Core.ViewModels.UserViewModels;
 
 namespace Maw.Services.Interfaces
 {
-    // Results typed object are only returned to the web client as JSON.
+    // Results typed as object are only returned to the web client, as JSON.
     public interface IAccountService
     {
         Task<object> GetUserDisplayModelByIdAsync(string id);
