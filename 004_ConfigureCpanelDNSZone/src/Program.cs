@@ -26,26 +26,26 @@ namespace ConfigureCpanelDNSZone
 
                 string fetchZoneUrl = string.Format(cpanelUrl + "/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=get_zone_record&domain={1}&name={2}", userName, hostName, dnsAddress);
 
-                using HttpRequestMessage requestFetchLogin = new HttpRequestMessage(new HttpMethod("GET"), fetchZoneUrl);
+                using HttpRequestMessage fetchZoneRequest = new HttpRequestMessage(HttpMethod.Get, fetchZoneUrl);
                 // Every call authenticates with the "cpanel user:token" header; no session or
                 // login step precedes it.
-                requestFetchLogin.Headers.TryAddWithoutValidation("Authorization", "cpanel " + userName + ":" + apiToken);
-                var result = client.SendAsync(requestFetchLogin).Result;
+                fetchZoneRequest.Headers.TryAddWithoutValidation("Authorization", "cpanel " + userName + ":" + apiToken);
+                var response = client.SendAsync(fetchZoneRequest).Result;
                 // .Result blocks the console thread; the status code is not checked, so only the
                 // body text decides the next step.
-                string content = result.Content.ReadAsStringAsync().Result;
+                string content = response.Content.ReadAsStringAsync().Result;
 
                 //if response contains the name, the entry already exists
                 if (content.Contains(dnsAddress))
                     return;
                 else 
                 {
-                    string setupUrl = string.Format(cpanelUrl + "/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=add_zone_record&domain={1}&name={2}&type=A&address={3}",userName, hostName, dnsAddress, currentIp);
+                    string addRecordUrl = string.Format(cpanelUrl + "/json-api/cpanel?cpanel_jsonapi_user={0}&cpanel_jsonapi_apiversion=2&cpanel_jsonapi_module=ZoneEdit&cpanel_jsonapi_func=add_zone_record&domain={1}&name={2}&type=A&address={3}",userName, hostName, dnsAddress, currentIp);
 
-                    using HttpRequestMessage requestSetupLogin = new HttpRequestMessage(new HttpMethod("GET"), setupUrl);
-                    requestSetupLogin.Headers.TryAddWithoutValidation("Authorization", "cpanel " + userName + ":" + apiToken);
+                    using HttpRequestMessage addRecordRequest = new HttpRequestMessage(HttpMethod.Get, addRecordUrl);
+                    addRecordRequest.Headers.TryAddWithoutValidation("Authorization", "cpanel " + userName + ":" + apiToken);
                     // The add response is not read, so a rejected record still ends silently.
-                    client.SendAsync(requestSetupLogin).Wait();
+                    client.SendAsync(addRecordRequest).Wait();
                 }
             }
         }
