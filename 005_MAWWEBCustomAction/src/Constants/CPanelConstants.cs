@@ -16,7 +16,7 @@ namespace MAWWEB.CustomAction.Constants
         /// Arguments for cmd.exe; the outer quotes wrap the whole command so the quoted tool path
         /// and folder survive cmd parsing.
         /// </summary>
-        public static readonly string ConnectionStringEncryptionScript = "/C \"\"C:\\Windows\\Microsoft.NET\\Framework64\\v4.0.30319\\aspnet_regiis.exe\" -pef appSettings \"" + ProgramFilesPath + @"\Monitors AnyWhere\Common"+"\" -prov DataProtectionConfigurationProvider\"";
+        public static readonly string AppSettingsEncryptionScript = "/C \"\"C:\\Windows\\Microsoft.NET\\Framework64\\v4.0.30319\\aspnet_regiis.exe\" -pef appSettings \"" + ProgramFilesPath + @"\Monitors AnyWhere\Common"+"\" -prov DataProtectionConfigurationProvider\"";
         /// <summary>
         /// Run after encryption so the protected web.config becomes the config read by the DNS zone
         /// tool.

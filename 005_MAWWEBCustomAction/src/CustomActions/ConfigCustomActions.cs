@@ -32,20 +32,20 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             session.Log($"Edit api config for Angular Client");
 
-            string programFiles64BitPath = Environment.Is64BitOperatingSystem ? Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%") : Environment.GetEnvironmentVariable("ProgramW6432");
+            string programFilesPath = Environment.Is64BitOperatingSystem ? Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%") : Environment.GetEnvironmentVariable("ProgramW6432");
 
             session.Log(@"Environment.SpecialFolder.ProgramFilesX86 ==> " + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
-            session.Log(@"Environment.Is64BitOperatingSystem ? Environment.ExpandEnvironmentVariables ==> " + programFiles64BitPath);
+            session.Log(@"Environment.Is64BitOperatingSystem ? Environment.ExpandEnvironmentVariables ==> " + programFilesPath);
             session.Log(@"Environment.ExpandEnvironmentVariables( % ProgramFiles(x86) % ) ==> " + Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%"));
             session.Log(@"Environment.GetEnvironmentVariable(ProgramW6432) ==> " + Environment.GetEnvironmentVariable("ProgramW6432"));
 
             session.Log("installFolderPath ==> " + session.CustomActionData["InstallFolderPath"]);
 
             // Change api endpoint:
-            var locationFilePath = Path.Combine(session.CustomActionData["InstallFolderPath"], "WEB.Client", "assets", "config", "development.json");
+            var apiConfigPath = Path.Combine(session.CustomActionData["InstallFolderPath"], "WEB.Client", "assets", "config", "development.json");
 
-            string clientPort = session.CustomActionData["ServerPort"];
-            string clientPortNumberSSL = session.CustomActionData["ServerSSLPort"];
+            string serverPort = session.CustomActionData["ServerPort"];
+            string serverSslPort = session.CustomActionData["ServerSSLPort"];
             string updateServerHost = session.CustomActionData["UpdateServerHost"];
             var clientApiHost = session.CustomActionData["ApiUrl"];
             string domainName = session.CustomActionData["DomainName"];
@@ -58,7 +58,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 var serverApiUrl = session.CustomActionData["ServerApiUrl"];
             }
 
-            var clientApiHostNew = "https://" + subDomainName + domainName + ":" + clientPortNumberSSL + "/";
+            var clientApiHostNew = "https://" + subDomainName + domainName + ":" + serverSslPort + "/";
 
             // A non-empty update host replaces the built URL entirely, so it must include its own
             // scheme.
@@ -70,7 +70,7 @@ namespace MAWWEB.CustomAction.CustomActions
             try
             {
                 string jsonFileContent;
-                using (StreamReader sr = new StreamReader(locationFilePath))
+                using (StreamReader sr = new StreamReader(apiConfigPath))
                 {
                     jsonFileContent = sr.ReadToEnd();
                     sr.Close();
@@ -82,10 +82,10 @@ namespace MAWWEB.CustomAction.CustomActions
                 // Uses the SSL port for an https-only server install or when the https flag is
                 // true; otherwise it uses the plain port. A FormatException from bool.Parse is not
                 // caught by the IOException handler.
-                jsonObj.serverPort = IsOnlyHttpsServerInstallation(isHttpsServerConnection) ? clientPortNumberSSL : bool.Parse(isHttpsConnection.ToLower()) ? clientPortNumberSSL : clientPort;
+                jsonObj.serverPort = IsOnlyHttpsServerInstallation(isHttpsServerConnection) ? serverSslPort : bool.Parse(isHttpsConnection.ToLower()) ? serverSslPort : serverPort;
                 var output = JsonConvert.SerializeObject(jsonObj, Newtonsoft.Json.Formatting.None);
 
-                using (StreamWriter sw = new StreamWriter(locationFilePath))
+                using (StreamWriter sw = new StreamWriter(apiConfigPath))
                 {
                     sw.Write(output);
                     sw.Flush();
@@ -228,12 +228,12 @@ namespace MAWWEB.CustomAction.CustomActions
                 process.StartInfo.Arguments = "/C powershell -command \"$userCreds =  Get-CimInstance -Namespace root/MicrosoftIISv2 -ClassName IIsApplicationPoolSetting -Property Name, WAMUserName, WAMUserPass | Where Name -eq W3SVC/APPPOOLS/MawWeb.Server | Select WAMUserName, WAMUserPass; $userCreds.WAMUserName; Write _delimeter $userCreds.WAMUserPass\"";
                 process.Start();
                 process.WaitForExit();
-                var messageShow = process.StandardOutput.ReadToEnd().Replace(Environment.NewLine, string.Empty);
-                string[] deliStrings = { "_delimeter" };
+                var credentialsOutput = process.StandardOutput.ReadToEnd().Replace(Environment.NewLine, string.Empty);
+                string[] delimiters = { "_delimeter" };
                 // If the delimiter is missing, both properties get the whole output. The values
                 // are read later, from the file, by SetAppPoolIdentityCurrentUserUpdate.
-                UserName = messageShow.Split(deliStrings, StringSplitOptions.None).FirstOrDefault();
-                UserPassword = messageShow.Split(deliStrings, StringSplitOptions.None).LastOrDefault();
+                UserName = credentialsOutput.Split(delimiters, StringSplitOptions.None).FirstOrDefault();
+                UserPassword = credentialsOutput.Split(delimiters, StringSplitOptions.None).LastOrDefault();
                 File.WriteAllBytes(UserCredentialsPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(UserName + "\n" + UserPassword), null, DataProtectionScope.LocalMachine));
             }
             catch (IOException e)
@@ -526,11 +526,11 @@ namespace MAWWEB.CustomAction.CustomActions
             if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                             "IISExpress", "config", "applicationHost.config")))
             {
-                var applicationHostConfigPath =
+                var applicationHostConfigFolderPath =
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "IISExpress", "config");
 
                 var applicationHostConfig =
-                    File.ReadAllText(Path.Combine(applicationHostConfigPath, "applicationHost.config"));
+                    File.ReadAllText(Path.Combine(applicationHostConfigFolderPath, "applicationHost.config"));
 
                 // If an https binding for this SSL port and host name already exists, the file is
                 // left untouched, so running this step again changes nothing.
@@ -568,14 +568,14 @@ namespace MAWWEB.CustomAction.CustomActions
                     counter++;
                 }
 
-                var locationURL = Path.Combine("Monitors AnyWhere", "WEB.Server");
+                var sitePhysicalPath = Path.Combine("Monitors AnyWhere", "WEB.Server");
                 var hostName = System.Net.Dns.GetHostName();
                 session.Log("Environment.Is64BitOperatingSystem ==> " + Environment.Is64BitOperatingSystem.ToString());
                 session.Log(@"Environment.SpecialFolder.ProgramFiles ==> " + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
                 session.Log(@"Environment.SpecialFolder.ProgramFilesX86 ==> " + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
                 session.Log(@"ProgramFilesPath ==> " + ConfigsConstants.ProgramFilesPath);
 
-                locationURL = Path.Combine(ConfigsConstants.ProgramFilesPath, locationURL);
+                sitePhysicalPath = Path.Combine(ConfigsConstants.ProgramFilesPath, sitePhysicalPath);
 
                 // The site runs under Clr4IntegratedAppPool. It binds http on the server port for
                 // both the app pool domain and this machine's host name, and https on the SSL port
@@ -583,7 +583,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 string siteDescription = Environment.NewLine +
                                          $"\t\t\t<site name=\"{serviceName}\" id=\"{counter}\" serverAutoStart=\"true\">\r\n" +
                                          "                <application path=\"/\" applicationPool=\"Clr4IntegratedAppPool\">\r\n" +
-                                         $"                    <virtualDirectory path=\"/\" physicalPath=\"{locationURL}\" />\r\n" +
+                                         $"                    <virtualDirectory path=\"/\" physicalPath=\"{sitePhysicalPath}\" />\r\n" +
                                          "                </application>\r\n" +
                                          "                <bindings>\r\n" +
                                          $"                <binding protocol=\"http\" bindingInformation=\"*:{websitePortNumberHttp}:{appPoolDomain}\" />\r\n" +
@@ -604,7 +604,7 @@ namespace MAWWEB.CustomAction.CustomActions
                 if (applicationHostConfig.Contains(httpLoggingModuleNodeTraceLessParameters))
                     applicationHostConfig = applicationHostConfig.Replace(httpLoggingModuleNodeTraceLessParameters, "");
 
-                File.WriteAllText(Path.Combine(applicationHostConfigPath, "applicationHost.config"), applicationHostConfig);
+                File.WriteAllText(Path.Combine(applicationHostConfigFolderPath, "applicationHost.config"), applicationHostConfig);
 
             }
 
@@ -641,11 +641,11 @@ namespace MAWWEB.CustomAction.CustomActions
                     var fileContent = sr.ReadToEnd();
                     if (fileContent.Contains(ConfigsConstants.StartPlayingDelayParameter))
                     {
-                        dynamic expConfigs = JsonConvert.DeserializeObject(fileContent);
+                        dynamic configs = JsonConvert.DeserializeObject(fileContent);
 
                         // The key check is a plain text match, but this reads the
                         // StartPlayingDelay property specifically.
-                        return expConfigs.StartPlayingDelay.Value.ToString();
+                        return configs.StartPlayingDelay.Value.ToString();
                     }
                 }
             }

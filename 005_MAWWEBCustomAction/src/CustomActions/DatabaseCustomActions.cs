@@ -29,58 +29,58 @@ namespace MAWWEB.CustomAction.CustomActions
         [CustomAction]
         public static ActionResult UpdateDataBase(Session session)
         {
-            var CreateDatabase = session.CustomActionData["CreateDatabase"];
-            var connection_string = session.CustomActionData[DatabaseConstants.UpdateConnectionStringVariable];
+            var createDatabase = session.CustomActionData["CreateDatabase"];
+            var connectionString = session.CustomActionData[DatabaseConstants.UpdateConnectionStringVariable];
             // The connection string is expected to start with Data Source and have the SQL
             // credential part as its second segment; this cuts out the text from the first ';' up
             // to, but not including, the second one.
-            var index = connection_string.IndexOf(';');
-            var index2 = connection_string.Substring(index + 1).IndexOf(';');
+            var index = connectionString.IndexOf(';');
+            var index2 = connectionString.Substring(index + 1).IndexOf(';');
             // Example: "Data Source=x;User Id=u;Initial Catalog=d" becomes "Data Source=x;Initial
             // Catalog=d". With fewer than two ';' the offsets go wrong and Remove throws.
-            var windows_autentication_connection_string = connection_string.Remove(index, index2 + 1);
+            var windowsAuthenticationConnectionString = connectionString.Remove(index, index2 + 1);
             
             //recreate logins 
-            ChangeSqlServerAuthenticationMode(windows_autentication_connection_string,session);
+            ChangeSqlServerAuthenticationMode(windowsAuthenticationConnectionString,session);
             // A failure to create the login is only logged; the publish that follows then reports
             // any connection failure.
             try
             {
-                RunSqlScript(windows_autentication_connection_string, Path.Combine(CreateDatabase, "DatabaseFiles", "CreateLogin.sql"));
+                RunSqlScript(windowsAuthenticationConnectionString, Path.Combine(createDatabase, "DatabaseFiles", "CreateLogin.sql"));
 
             }
             catch (Exception ex)
             {
-                session.Log("Connection string when creating login: " + HidePassword(windows_autentication_connection_string));
+                session.Log("Connection string when creating login: " + HidePassword(windowsAuthenticationConnectionString));
                 session.Log(ex.Message);
             }
             
               
            // Swaps the integrated security part for the SQL user part so the deploy runs under the
            // login made above.
-           var sql_autentication_connection_string=connection_string.Replace(DatabaseConstants.IntegratedSecurityPart, DatabaseConstants.SqlUserPart);
+           var sqlAuthenticationConnectionString=connectionString.Replace(DatabaseConstants.IntegratedSecurityPart, DatabaseConstants.SqlUserPart);
 
             // The publish result is kept so that a failed deploy still fails the action, even when
             // the steps after it succeed.
-            var actionResult = PublishDatabase(session, sql_autentication_connection_string);
+            var actionResult = PublishDatabase(session, sqlAuthenticationConnectionString);
 
             try
             {
                 //update company defaultLaunchers
-                var companiesIds = GetAllCompaniesIds(connection_string);
+                var companiesIds = GetAllCompaniesIds(connectionString);
 
                 foreach (var companyId in companiesIds)
                 {
                     // Runs once per existing company; when there are no companies nothing is
                     // normalized.
-                    NormalizeDefaultLaunchers(connection_string, companyId);
+                    NormalizeDefaultLaunchers(connectionString, companyId);
                 }
 
-                InsertDatabaseVersionControl(connection_string);
+                InsertDatabaseVersionControl(connectionString);
 
                 // Both config files get the SQL authentication string, not the original one.
-                SetManualAuthenticationConnectionString(ConfigsConstants.WebConfigPath, sql_autentication_connection_string);
-                SetManualAuthenticationConnectionString(ConfigsConstants.MawWebDataConfigPath, sql_autentication_connection_string);
+                SetManualAuthenticationConnectionString(ConfigsConstants.WebConfigPath, sqlAuthenticationConnectionString);
+                SetManualAuthenticationConnectionString(ConfigsConstants.MawWebDataConfigPath, sqlAuthenticationConnectionString);
             }
             catch (Exception ex)
             {
@@ -96,7 +96,7 @@ namespace MAWWEB.CustomAction.CustomActions
             {
                 var dacpac = DacPackage.Load(Path.Combine(session.CustomActionData[DatabaseConstants.CreateDatabaseVariable], "DatabaseFiles", "Maw.Infrastructure.Database.dacpac"));
 
-                var dacserivce = new DacServices(databaseConnectionString);
+                var dacServices = new DacServices(databaseConnectionString);
 
                 var options = new DacDeployOptions
                 {
@@ -104,13 +104,13 @@ namespace MAWWEB.CustomAction.CustomActions
                     BlockOnPossibleDataLoss = false
                 };
 
-                dacserivce.Message += (sender, eventArgs) =>
+                dacServices.Message += (sender, eventArgs) =>
                 {
                     session.Log(eventArgs.Message.Message);
                 };
 
                 // The true argument allows upgrading an existing database with the same name.
-                dacserivce.Deploy(dacpac, DatabaseConstants.DatabaseName, true, options);
+                dacServices.Deploy(dacpac, DatabaseConstants.DatabaseName, true, options);
 
             }
             catch (Exception ex)
@@ -127,7 +127,7 @@ namespace MAWWEB.CustomAction.CustomActions
             try
             {
                 var text = File.ReadAllText(Path.Combine(session.CustomActionData["CreateDatabase"], "DatabaseFiles", "DropDatabase.sql"));
-                var connection_string = session.CustomActionData["ConnectionString"];
+                var connectionString = session.CustomActionData["ConnectionString"];
               
                 // If finding the instance fails, the connection string passed in is used
                 // unchanged.
@@ -153,7 +153,7 @@ namespace MAWWEB.CustomAction.CustomActions
                     result = result.Remove(result.Length-2, 2);
                     // Replaces only the Data Source segment and keeps the rest from the first ';'
                     // on.
-                    connection_string = @"Data Source =" + result + connection_string.Remove(0, connection_string.IndexOf(';'));
+                    connectionString = @"Data Source =" + result + connectionString.Remove(0, connectionString.IndexOf(';'));
                 }
                 catch (Exception ex)
                 { 
@@ -161,18 +161,18 @@ namespace MAWWEB.CustomAction.CustomActions
                 }
               //remove windows login if exists
                 //remove database
-                var splitted = Regex.Split(text, "^\\s*GO\\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                var batches = Regex.Split(text, "^\\s*GO\\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
                 // SQL errors are logged and the action still reports success; only IO errors fail
                 // it.
                 try
                 {
-                    var con = new SqlConnection(connection_string);
+                    var con = new SqlConnection(connectionString);
                     con.Open();
-                    foreach (var t in splitted)
+                    foreach (var batch in batches)
                     {
-                        if (t.Trim() != "")
-                            using (var command = new SqlCommand(t, con))
+                        if (batch.Trim() != "")
+                            using (var command = new SqlCommand(batch, con))
                             {
                               command.ExecuteNonQuery();
                             }
@@ -204,24 +204,24 @@ namespace MAWWEB.CustomAction.CustomActions
                 var email = session.CustomActionData["UserEmail"];
                 var companyName = session.CustomActionData["UserCompany"];
                 var password = session.CustomActionData["UserPassword"];
-                var connection_string = session.CustomActionData["ConnectionString"];
+                var connectionString = session.CustomActionData["ConnectionString"];
                 var createDatabase = session.CustomActionData["CreateDatabase"];
                 var appPoolDomainName = session.CustomActionData["AppPoolDomain"];
                 var serverPort = session.CustomActionData["ServerPort"];
                 var serverSSLPort = session.CustomActionData["ServerSSLPort"];
                 var sqlInstanceName = session.CustomActionData["SqlInstanceName"];
-                var remoteconnectionstring = session.CustomActionData["RemoteConnectionString"];
+                var remoteConnectionString = session.CustomActionData["RemoteConnectionString"];
                 var domainName = session.CustomActionData["DomainName"];
-                var HttpsServerConnection = session.CustomActionData["IsHttpsServerConnection"];
+                var isHttpsServerConnection = session.CustomActionData["IsHttpsServerConnection"];
 
-                session.Log("Connection String <==>\n " + HidePassword(connection_string));
-                session.Log("Remote connection String <==>\n " + HidePassword(remoteconnectionstring));
+                session.Log("Connection String <==>\n " + HidePassword(connectionString));
+                session.Log("Remote connection String <==>\n " + HidePassword(remoteConnectionString));
                 
                 // A non-empty remote connection string takes the place of the local one for every
                 // step below.
-                if (!string.IsNullOrEmpty(remoteconnectionstring))
+                if (!string.IsNullOrEmpty(remoteConnectionString))
                 {
-                    connection_string = remoteconnectionstring;
+                    connectionString = remoteConnectionString;
                 }
                 const string serviceName = "MAWWEB.SERVER";
                 var iisExpressAppHostConfigFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "IISExpress", "config", "applicationHost.config");
@@ -260,7 +260,7 @@ namespace MAWWEB.CustomAction.CustomActions
 
                     var sitePhysicalPath = Path.Combine(ConfigsConstants.ProgramFilesPath, serviceDependencyProjectName);
                     var siteNewTag =
-                        (bool.Parse(HttpsServerConnection.ToLower())
+                        (bool.Parse(isHttpsServerConnection.ToLower())
                             ? Environment.NewLine + $@"			<site name=""{serviceName}"" id=""{id}"" serverAutoStart=""true"">
                 <application path=""/"" applicationPool=""Clr4IntegratedAppPool"">
                     <virtualDirectory path=""/"" physicalPath=""{sitePhysicalPath}"" />
@@ -294,22 +294,22 @@ namespace MAWWEB.CustomAction.CustomActions
                     File.WriteAllText(Path.Combine(iisExpressConfigFolderPath, "applicationHost.config"), appHostConfigContent);
                 }
                 
-                session.Log("<===> After File.Exists()\n " + HidePassword(connection_string));
+                session.Log("<===> After File.Exists()\n " + HidePassword(connectionString));
                 //try to change autentication mode of connection string because sql script uses SqlUser authentication
-                var index = connection_string.IndexOf(';');
-                var index2 = connection_string.Substring(index + 1).IndexOf(';');
-                var windows_autentication_connection_string = connection_string.Remove(index, index2 + 1);
+                var index = connectionString.IndexOf(';');
+                var index2 = connectionString.Substring(index + 1).IndexOf(';');
+                var windowsAuthenticationConnectionString = connectionString.Remove(index, index2 + 1);
 
                 // Same rule as in UpdateDataBase: the second segment of the connection string is
                 // taken out to get a Windows authentication string.
-                ChangeSqlServerAuthenticationMode(windows_autentication_connection_string,session);
+                ChangeSqlServerAuthenticationMode(windowsAuthenticationConnectionString,session);
                 try
                 {
-                    RunSqlScript(windows_autentication_connection_string, Path.Combine(createDatabase, "DatabaseFiles", "CreateLogin.sql"));
+                    RunSqlScript(windowsAuthenticationConnectionString, Path.Combine(createDatabase, "DatabaseFiles", "CreateLogin.sql"));
                 }
                 catch (Exception ex)
                 {
-                    session.Log("Connection string when creating login: " + HidePassword(windows_autentication_connection_string));
+                    session.Log("Connection string when creating login: " + HidePassword(windowsAuthenticationConnectionString));
                     session.Log(ex.Message);
                 }
 
@@ -317,23 +317,23 @@ namespace MAWWEB.CustomAction.CustomActions
                 {
                     // Dropping an existing database makes the publish below create a new one
                     // instead of upgrading it.
-                    RunSqlScript(windows_autentication_connection_string, Path.Combine(createDatabase, "DatabaseFiles", "DropDatabase.sql"));
+                    RunSqlScript(windowsAuthenticationConnectionString, Path.Combine(createDatabase, "DatabaseFiles", "DropDatabase.sql"));
                 }
                 catch (Exception ex)
                 {
-                    session.Log("Connection string when drop db: " + HidePassword(windows_autentication_connection_string));
+                    session.Log("Connection string when drop db: " + HidePassword(windowsAuthenticationConnectionString));
                     session.Log(ex.Message);
                 }
-                var sql_autentication_connection_string = windows_autentication_connection_string.Replace(DatabaseConstants.IntegratedSecurityPart, DatabaseConstants.SqlUserPart);
+                var sqlAuthenticationConnectionString = windowsAuthenticationConnectionString.Replace(DatabaseConstants.IntegratedSecurityPart, DatabaseConstants.SqlUserPart);
 
                 //Publish database
                 // The publish result is kept so that a failed deploy still fails the action, even when
                 // the steps after it succeed.
-                var publishResult = PublishDatabase(session, sql_autentication_connection_string);
+                var publishResult = PublishDatabase(session, sqlAuthenticationConnectionString);
 
                 // Entity Framework and the seed scripts use the full connection string, the remote
                 // one if it was given.
-                var databaseConnectionString = connection_string; //Windows openned connection string for EntityFramework calls
+                var databaseConnectionString = connectionString; //Windows openned connection string for EntityFramework calls
                 session.Log("WebConfigPath ==> " + ConfigsConstants.WebConfigPath);
                 SetManualAuthenticationConnectionString(ConfigsConstants.WebConfigPath, databaseConnectionString);
                 SetManualAuthenticationConnectionString(ConfigsConstants.MawWebDataConfigPath, databaseConnectionString);
@@ -521,7 +521,7 @@ namespace MAWWEB.CustomAction.CustomActions
         /// Doubles each separator character so it can be read back as a literal inside the config
         /// value.
         /// </summary>
-        private static string EscapeConnectionStringSeparators(string connectionString) => connectionString.Replace("" + DatabaseConstants.ConnectionStringSeparator, "" + DatabaseConstants.ConnectionStringSeparator + DatabaseConstants.ConnectionStringSeparator);
+        private static string EscapeConnectionStringSeparators(string connectionString) => connectionString.Replace(DatabaseConstants.ConnectionStringSeparator, DatabaseConstants.ConnectionStringSeparator + DatabaseConstants.ConnectionStringSeparator);
 
         private static int CreateCompany(string connectionString, string companyName)
         {
@@ -647,14 +647,14 @@ namespace MAWWEB.CustomAction.CustomActions
         {
             var text = File.ReadAllText(scriptPath);
             //statements separated with GO command, spliting for new command
-            var splitted = Regex.Split(text, "^\\s*GO\\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase).ToList();
+            var batches = Regex.Split(text, "^\\s*GO\\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase).ToList();
 
             var con = new SqlConnection(connectionString);
             con.Open();
-            foreach (var t in splitted)
+            foreach (var batch in batches)
             {
-                if (t.Trim() != "")
-                    using (var command = new SqlCommand(t, con))
+                if (batch.Trim() != "")
+                    using (var command = new SqlCommand(batch, con))
                     {
                         command.ExecuteNonQuery();
                     }
