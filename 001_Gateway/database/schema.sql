@@ -109,7 +109,7 @@ CREATE TABLE IF NOT EXISTS "Errors" (
     "Date" timestamp NOT NULL DEFAULT now()
 );
 
--- Media files, playlists and their sharing, schedules, monitor tags, the PDF assigner (issue 8). A screen is named by
+-- Media files, playlists and their sharing, schedules, monitor tags, the PDF assigner. A screen is named by
 -- its machine's physical address and its monitor handler, as MonitorKey names it.
 CREATE TABLE IF NOT EXISTS "Files" (
     "Id" varchar(36) PRIMARY KEY,

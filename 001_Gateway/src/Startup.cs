@@ -112,7 +112,7 @@ namespace Gateway
             builder.RegisterType<MonitorTagService>().As<IMonitorTagService>().InstancePerRequest();
             builder.RegisterType<PdfAssignerService>().As<IPdfAssignerService>().InstancePerRequest();
 
-            // backups, launchers, companies, licences, walls, ADB (issue 9)
+            // backups, launchers, companies, licences, walls, ADB
             builder.RegisterType<BackupService>().As<IBackupService>().InstancePerRequest();
             builder.RegisterType<LauncherService>().As<ILauncherService>().InstancePerRequest();
             builder.RegisterType<CompanyService>().As<ICompanyService>().InstancePerRequest();
