@@ -1,6 +1,6 @@
 using System.Web.Mvc;
 
-namespace Gateway.Areas.WallsControllers
+namespace Gateway.Areas.Walls
 {
     public class WallsAreaRegistration : AreaRegistration 
     {
