@@ -70,7 +70,7 @@ namespace Gateway.Hubs
             Groups.AddToGroupAsync(Context.ConnectionId, group);
         }
 
-        public async Task RemoteControlStreaming(string sigBase64, string physicalAddress)
+        public async Task RemoteControlStreaming(string frameBase64, string physicalAddress)
         {
             var userId = (Context.User?.Identity as System.Security.Claims.ClaimsIdentity)?.FindFirst("UserId")?.Value;
             if (userId == null || String.IsNullOrEmpty(physicalAddress))
@@ -83,7 +83,7 @@ namespace Gateway.Hubs
             {
                 throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
             }
-            await Clients.Group(physicalAddress).SendAsync("ReceiveRemoteControlStream", sigBase64);
+            await Clients.Group(physicalAddress).SendAsync("ReceiveRemoteControlStream", frameBase64);
         }
 
         public async Task SendRemoteControlScaling(float scaling, string physicalAddress)

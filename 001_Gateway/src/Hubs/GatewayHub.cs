@@ -74,7 +74,7 @@ namespace Gateway.Hubs
             Groups.Add(Context.ConnectionId, groupName);
         }
 
-        public async Task RemoteControlStreaming(string sigBase64, string physicalAddress)
+        public async Task RemoteControlStreaming(string frameBase64, string physicalAddress)
         {
             var userId = ((ClaimsIdentity)Context.User?.Identity)?.FindFirst("UserId")?.Value;
             if (userId == null || string.IsNullOrEmpty(physicalAddress))
@@ -86,7 +86,7 @@ namespace Gateway.Hubs
             await
                 Clients
                 .Group(physicalAddress)
-                .ReceiveRemoteControlStream(sigBase64);
+                .ReceiveRemoteControlStream(frameBase64);
         }
 
         public async Task SendRemoteControlScaling(float scaling, string physicalAddress)
