@@ -15,12 +15,12 @@ namespace Gateway.Controllers.ApiControllers
     {
         private readonly ICurrentUserDataService _currentUserDataService;
         private readonly IMonitorService _monitorService;
-        private readonly IPlayerService _remoteControlService;
+        private readonly IPlayerService _playerService;
 
-        public MonitorController(IPlayerService remoteControlService, IMonitorService monitorService, ICurrentUserDataService currentUserDataService)
+        public MonitorController(IPlayerService playerService, IMonitorService monitorService, ICurrentUserDataService currentUserDataService)
         {
             _monitorService = monitorService;
-            _remoteControlService = remoteControlService;
+            _playerService = playerService;
             _currentUserDataService = currentUserDataService;
         }
 
