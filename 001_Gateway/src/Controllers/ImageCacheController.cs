@@ -30,7 +30,7 @@ namespace Gateway.Controllers
         /// shared and GDI+ images are not safe for concurrent use.
         /// </summary>
         private static readonly object LockObject = new object();
-        private readonly IHubContext _GatewayFrameworkHubContext;
+        private readonly IHubContext _gatewayHubContext;
         private readonly ILog _log;
         private readonly IMonitorCache _monitorCache;
 
@@ -42,11 +42,11 @@ namespace Gateway.Controllers
         /// Only the hub context is injected; the logger and monitor cache are pulled from the Web
         /// API resolver, so they must be registered there.
         /// </summary>
-        public ImageCacheController(IHubContext gatewayFrameworkHubContext)
+        public ImageCacheController(IHubContext gatewayHubContext)
         {
             var dependencyScope = System.Web.Http.GlobalConfiguration.Configuration.DependencyResolver;
             _log = (ILog)dependencyScope.GetService(typeof(ILog));
-            _GatewayFrameworkHubContext = gatewayFrameworkHubContext;
+            _gatewayHubContext = gatewayHubContext;
             _monitorCache = (IMonitorCache)dependencyScope.GetService(typeof(IMonitorCache));
         }
 
@@ -121,7 +121,7 @@ namespace Gateway.Controllers
 
                     // Only viewers joined to this machine-and-screen group receive the frame; the
                     // send is not awaited, so delivery failures are not observed here.
-                    _GatewayFrameworkHubContext.Clients.Group(monitorKey).GetServerUpdate(screenFrame);
+                    _gatewayHubContext.Clients.Group(monitorKey).GetServerUpdate(screenFrame);
                 }
             }
             catch (Exception)
