@@ -153,19 +153,19 @@ namespace Gateway.Controllers
                             Encoder quality = Encoder.Quality;
                             using (EncoderParameters encoderParameters = new EncoderParameters(1))
                             {
-                                long encoderParameter = 0L;
+                                long jpegQuality = 0L;
                                 // Zoomed views are encoded at full quality 100, others at 60 to
                                 // keep snapshots small.
                                 if (ImageCompressHelper.HasZoomed)
                                 {
-                                    encoderParameter = 100L;
+                                    jpegQuality = 100L;
                                 }
                                 else
                                 {
-                                    encoderParameter = 60L;
+                                    jpegQuality = 60L;
                                 }
-                                EncoderParameter encoderParameter1 = new EncoderParameter(quality, encoderParameter);
-                                encoderParameters.Param[0] = encoderParameter1;
+                                EncoderParameter qualityParameter = new EncoderParameter(quality, jpegQuality);
+                                encoderParameters.Param[0] = qualityParameter;
                                 image.Save(memoryStream, jpgEncoder, encoderParameters);
                                 // The bytes are copied out before the stream is disposed, so the
                                 // result does not depend on the stream.
