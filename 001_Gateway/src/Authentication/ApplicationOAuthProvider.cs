@@ -48,10 +48,10 @@ namespace Gateway.Authentication
                 context.OwinContext.Response.Headers["Access-Control-Allow-Origin"] = "*";
                 context.OwinContext.Response.Headers.Add("Access-Control-Allow-Private-Network", new[] { "*" });
 
-                using (var _userManager = new UserManager<ApplicationUser>(
+                using (var userManager = new UserManager<ApplicationUser>(
                     new UserStore<ApplicationUser>(new ApplicationDbContext())))
                 {
-                    ApplicationUser user = await _userManager.FindAsync(context.UserName, context.Password);
+                    ApplicationUser user = await userManager.FindAsync(context.UserName, context.Password);
 
                     if (user == null)
                     {
@@ -78,7 +78,7 @@ namespace Gateway.Authentication
                         new Claim("LoggedOn", DateTime.Now.ToString()),
                     };
 
-                    var roles = _userManager.GetRoles(user.Id).ToList();
+                    var roles = userManager.GetRoles(user.Id).ToList();
                     roles.ForEach((role) =>
                     {
                         claims.Add(new Claim(ClaimTypes.Role, role));
