@@ -47,8 +47,8 @@ namespace Gateway.Controllers.ApiControllers
         [Route("GetYoutubeVideoDuration")]
         public IHttpActionResult GetYoutubeVideoDuration(string videoUrl)
         {
-            var d = YoutubeHelper.GetYoutubeVideoDuration(videoUrl);
-            return Ok(d);
+            var duration = YoutubeHelper.GetYoutubeVideoDuration(videoUrl);
+            return Ok(duration);
         }
         #endregion
 
