@@ -185,7 +185,6 @@ namespace Gateway.Hubs
             IMachineRepository machineRepository = unitOfWork.MachinesRepository;
             int currentCompany = await userRepository.GetCompanyByUser(userId);
             IEnumerable<Machine> machines = await machineRepository.GetByCompanyAsync(currentCompany);
-            machineRepository = null;
             IEnumerable<Machine> activeMachines = monitorCache.FilterActiveMachines(machines);
             foreach (var machine in activeMachines)
             {
