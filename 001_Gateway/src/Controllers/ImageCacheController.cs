@@ -30,7 +30,7 @@ namespace Gateway.Controllers
         /// shared and GDI+ images are not safe for concurrent use.
         /// </summary>
         private static readonly object LockObject = new object();
-        private readonly IHubContext _GatewayFrameworkHubContext;
+        private readonly IHubContext _gatewayHubContext;
         private readonly ILog _log;
         private readonly IMonitorCache _monitorCache;
 
@@ -42,11 +42,11 @@ namespace Gateway.Controllers
         /// Only the hub context is injected; the logger and monitor cache are pulled from the Web
         /// API resolver, so they must be registered there.
         /// </summary>
-        public ImageCacheController(IHubContext gatewayFrameworkHubContext)
+        public ImageCacheController(IHubContext gatewayHubContext)
         {
             var dependencyScope = System.Web.Http.GlobalConfiguration.Configuration.DependencyResolver;
             _log = (ILog)dependencyScope.GetService(typeof(ILog));
-            _GatewayFrameworkHubContext = gatewayFrameworkHubContext;
+            _gatewayHubContext = gatewayHubContext;
             _monitorCache = (IMonitorCache)dependencyScope.GetService(typeof(IMonitorCache));
         }
 
@@ -121,7 +121,7 @@ namespace Gateway.Controllers
 
                     // Only viewers joined to this machine-and-screen group receive the frame; the
                     // send is not awaited, so delivery failures are not observed here.
-                    _GatewayFrameworkHubContext.Clients.Group(monitorKey).GetServerUpdate(screenFrame);
+                    _gatewayHubContext.Clients.Group(monitorKey).GetServerUpdate(screenFrame);
                 }
             }
             catch (Exception)
@@ -153,19 +153,19 @@ namespace Gateway.Controllers
                             Encoder quality = Encoder.Quality;
                             using (EncoderParameters encoderParameters = new EncoderParameters(1))
                             {
-                                long encoderParameter = 0L;
+                                long jpegQuality = 0L;
                                 // Zoomed views are encoded at full quality 100, others at 60 to
                                 // keep snapshots small.
                                 if (ImageCompressHelper.HasZoomed)
                                 {
-                                    encoderParameter = 100L;
+                                    jpegQuality = 100L;
                                 }
                                 else
                                 {
-                                    encoderParameter = 60L;
+                                    jpegQuality = 60L;
                                 }
-                                EncoderParameter encoderParameter1 = new EncoderParameter(quality, encoderParameter);
-                                encoderParameters.Param[0] = encoderParameter1;
+                                EncoderParameter qualityParameter = new EncoderParameter(quality, jpegQuality);
+                                encoderParameters.Param[0] = qualityParameter;
                                 image.Save(memoryStream, jpgEncoder, encoderParameters);
                                 // The bytes are copied out before the stream is disposed, so the
                                 // result does not depend on the stream.
