@@ -150,14 +150,14 @@ namespace SelraRen
         public static bool IsValidWebURL(string url)
         {
             //append http:// to the url where user forgot to specify protocol
-            int dotNetIndex = url.IndexOf(".");
+            int dotIndex = url.IndexOf(".");
 
-            if (dotNetIndex > -1 && !url.Contains("@"))
+            if (dotIndex > -1 && !url.Contains("@"))
             {
                 int colIndex = url.IndexOf(":");
                 int slashIndex = url.IndexOf("/");
 
-                if ((colIndex == -1 || dotNetIndex < colIndex) && (slashIndex == -1 || dotNetIndex < slashIndex))
+                if ((colIndex == -1 || dotIndex < colIndex) && (slashIndex == -1 || dotIndex < slashIndex))
                 {
                     url = "http://" + url;
                 }
