@@ -21,10 +21,10 @@ namespace SelraRen
 
         /// <summary>
         /// Hidden host form passed to Application.Run. It initialises CEF and opens the visible
-        /// BrowserForm; url is the comma-separated entry list. Errors are rethrown, so startup
+        /// BrowserForm; entries is the comma-separated entry list. Errors are rethrown, so startup
         /// fails instead of running without a browser.
         /// </summary>
-        public Control(string url, string file)
+        public Control(string entries, string file)
         {
             try
             {
@@ -32,7 +32,7 @@ namespace SelraRen
                 // CEF must be initialised before BrowserForm creates its first ChromiumWebBrowser.
                 InitializeCef();
                 
-                new BrowserForm(url.Split(','), file).Show();
+                new BrowserForm(entries.Split(','), file).Show();
               
                 timer1.Enabled = true;
             }
@@ -71,12 +71,12 @@ namespace SelraRen
             {
                 // The cache is under the machine-wide common application data folder, so all users
                 // share it.
-                string chromePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies","ChromeLauncherCache");
+                string cachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies","ChromeLauncherCache");
 
                 CefSharp.BrowserSettings browserSettings = new BrowserSettings(false);
                 CefSharp.WinForms.CefSettings cefSettings = new CefSharp.WinForms.CefSettings()
                 {
-                    CachePath = chromePath
+                    CachePath = cachePath
                 };
                
                 // Cef.Initialize may run only once per process, hence the guard.

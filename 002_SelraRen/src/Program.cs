@@ -26,7 +26,7 @@ namespace SelraRen
                 return;
             }
             // The first argument is the comma-separated list of one to four entries.
-            string url = args[0];
+            string entries = args[0];
             string file = string.Empty;
 
             // An optional second argument "/file:name" names the content file to watch in the
@@ -38,7 +38,7 @@ namespace SelraRen
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Control(url, file));
+            Application.Run(new Control(entries, file));
         }
 
     }
