@@ -139,24 +139,24 @@ namespace SelraRen
         /// Size of one pane. Example on 1920x1080: one entry gives 1920x1080, two give 960x1080,
         /// three give 640x1080, four give 960x540. Any other count leaves Width at 0.
         /// </summary>
-        private Size GetBrowserSize(int count, Size screenBounds)
+        private Size GetBrowserSize(int count, Size area)
         {
-            Size size = new Size() { Height = screenBounds.Height };
+            Size size = new Size() { Height = area.Height };
 
             switch (count)
             {
                 case 1:
-                    size.Width = (screenBounds.Width);
+                    size.Width = (area.Width);
                     break;
                 case 2:
-                    size.Width = (screenBounds.Width / 2);
+                    size.Width = (area.Width / 2);
                     break;
                 case 3:
-                    size.Width = (screenBounds.Width / 3);
+                    size.Width = (area.Width / 3);
                     break;
                 case 4:
-                    size.Width = (screenBounds.Width / 2);
-                    size.Height = (screenBounds.Height / 2);
+                    size.Width = (area.Width / 2);
+                    size.Height = (area.Height / 2);
                     break;
             }
             return size;
