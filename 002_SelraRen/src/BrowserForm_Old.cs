@@ -16,7 +16,7 @@ namespace SelraRen
     {
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private RemoveFormFromDictionary del;
+        private RemoveFormFromDictionary removeForm;
         private string file;
         private string filePath;
         private ChromiumWebBrowser chromiumWebBrowser1;
@@ -24,16 +24,16 @@ namespace SelraRen
         private string mediaType = string.Empty;
 
         /// <summary>
-        /// Single-entry form. del is called with the file name when the form closes.
+        /// Single-entry form. removeForm is called with the file name when the form closes.
         /// </summary>
-        public BrowserForm_Old(string url, string file, RemoveFormFromDictionary del)
+        public BrowserForm_Old(string url, string file, RemoveFormFromDictionary removeForm)
         {
             try
             {
                 InitializeComponent();
                 // Empty for entries starting with "http"; otherwise the file extension.
                 mediaType = Helper.GetMediaType(url);//To Get Either File or WebURL
-                this.del = del;
+                this.removeForm = removeForm;
                 this.file = file;
 
                 //Create new Browser Instance
@@ -84,12 +84,12 @@ namespace SelraRen
         /// Multi-entry form that places browsers at absolute positions instead of using a table
         /// layout.
         /// </summary>
-        public BrowserForm_Old(string[] data, string file, RemoveFormFromDictionary del)
+        public BrowserForm_Old(string[] data, string file, RemoveFormFromDictionary removeForm)
         {
             try
             {
                 InitializeComponent();
-                this.del = del;
+                this.removeForm = removeForm;
                 this.file = file;
                 Screen currentScreen = Screen.FromControl(this);
                 int i = 1;
@@ -170,10 +170,10 @@ namespace SelraRen
             }
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void BrowserForm_Old_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // del may be null, so it is invoked only when present.
-            del?.Invoke(file);
+            // removeForm may be null, so it is invoked only when present.
+            removeForm?.Invoke(file);
         }
 
         private void Timer1_Tick(object sender, EventArgs e)
