@@ -102,10 +102,9 @@ namespace SelraRen
                 int browserYSize = data.Length > 2 ? currentScreen.Bounds.Height / 2 : currentScreen.Bounds.Height;
                 foreach (var datum in data)
                 {
-                    var url = datum;
                     mediaType = Helper.GetMediaType(datum);
                     //Create new Browser Instance
-                    ChromiumWebBrowser chromiumWebBrowser1 = new ChromiumWebBrowser(url)
+                    ChromiumWebBrowser chromiumWebBrowser1 = new ChromiumWebBrowser(datum)
                     {
                         Dock = DockStyle.None,
                         Location = new Point(left, top),
