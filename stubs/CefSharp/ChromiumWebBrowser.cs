@@ -12,11 +12,11 @@ namespace CefSharp.WinForms
 
     public class ChromiumWebBrowser : Control, IWebBrowser
     {
-        readonly Zoom browser;
+        readonly PaneBrowser browser;
 
         public ChromiumWebBrowser(string address)
         {
-            browser = new Zoom(this);
+            browser = new PaneBrowser(this);
             Address = address;
         }
 
@@ -71,10 +71,10 @@ namespace CefSharp.WinForms
         }
 
         /// <summary>The pane's browser: holds its zoom level (each level is 1.2 times the last, as in Chromium).</summary>
-        class Zoom : IBrowser
+        class PaneBrowser : IBrowser
         {
             readonly Control owner;
-            public Zoom(Control owner) { this.owner = owner; }
+            public PaneBrowser(Control owner) { this.owner = owner; }
             public double Level;
             public Task<double> GetZoomLevelAsync() => Task.FromResult(Level);
             public void SetZoomLevel(double zoomLevel) { Level = zoomLevel; owner.Invalidate(); }
