@@ -51,7 +51,7 @@ namespace Gateway
             builder.Register(c => new ApplicationOAuthProvider(LogManager.GetLogger(typeof(ApplicationOAuthProvider)), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>().SingleInstance();
             builder.Register(c => new ApplicationOAuthProvider(LogManager.GetLogger(typeof(ApplicationOAuthProvider)), true))
-                .As<IAuthAuthorizationServerProviderdDesktopEdition>().SingleInstance();
+                .As<IAuthAuthorizationServerProviderDesktopEdition>().SingleInstance();
             IContainer container = builder.Build();
 
             GlobalConfiguration.Configuration.DependencyResolver = new AutofacWebApiDependencyResolver(container);
@@ -59,7 +59,7 @@ namespace Gateway
             GlobalHost.DependencyResolver = new Autofac.Integration.SignalR.AutofacDependencyResolver(container);
 
             app.UseOAuthAuthorizationServer(TokenEndpoint("/token", (ApplicationOAuthProvider)container.Resolve<IAuthAuthorizationServerProviderCommonEdition>()));
-            app.UseOAuthAuthorizationServer(TokenEndpoint("/desktopToken", (ApplicationOAuthProvider)container.Resolve<IAuthAuthorizationServerProviderdDesktopEdition>()));
+            app.UseOAuthAuthorizationServer(TokenEndpoint("/desktopToken", (ApplicationOAuthProvider)container.Resolve<IAuthAuthorizationServerProviderDesktopEdition>()));
             app.UseOAuthBearerAuthentication(new OAuthBearerAuthenticationOptions
             {
                 Provider = new OAuthBearerAuthenticationProvider

@@ -22,7 +22,7 @@ using Gateway.Hubs.Realtime;
 
 namespace Gateway.Authentication
 {
-    public class ApplicationOAuthProvider : OAuthAuthorizationServerProvider, IAuthAuthorizationServerProviderCommonEdition, IAuthAuthorizationServerProviderdDesktopEdition
+    public class ApplicationOAuthProvider : OAuthAuthorizationServerProvider, IAuthAuthorizationServerProviderCommonEdition, IAuthAuthorizationServerProviderDesktopEdition
     {
         private readonly log4net.ILog _log;
 

@@ -6,7 +6,7 @@ namespace Maw.Services.Interfaces.Security
     }
 
     /// <summary>Marks the OAuth server provider of the desktop edition.</summary>
-    public interface IAuthAuthorizationServerProviderdDesktopEdition
+    public interface IAuthAuthorizationServerProviderDesktopEdition
     {
     }
 }
