@@ -118,7 +118,7 @@ namespace Maw.Services
             await InsertAsync(model, model.MachinePhysicalAddress, model.MonitorHandler);
         }
 
-        public async Task AddScheduleForListOfMonitorsAsync(CreateSheduleForListOfMonitorDTO model)
+        public async Task AddScheduleForListOfMonitorsAsync(CreateScheduleForListOfMonitorDTO model)
         {
             if (model.Monitors == null || model.Monitors.Length == 0) throw new ArgumentException("No monitors were given.");
             foreach (var key in model.Monitors)

@@ -102,7 +102,7 @@ namespace Gateway.Controllers.ApiControllers
         /// </summary>
         [HttpPost]
         [Route("AddScheduleForListOfMonitors")]
-        public async Task<IHttpActionResult> AddScheduleForListOfMonitors(CreateSheduleForListOfMonitorDTO model)
+        public async Task<IHttpActionResult> AddScheduleForListOfMonitors(CreateScheduleForListOfMonitorDTO model)
         {
             await _scheduleService.AddScheduleForListOfMonitorsAsync(model);
 

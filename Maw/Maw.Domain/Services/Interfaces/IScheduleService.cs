@@ -12,7 +12,7 @@ namespace Maw.Services.Interfaces
         Task<object> GetAllSchedulesByDateAsync(DateTime? date);
         Task<object> GetScheduleByIdAsync(int id);
         Task AddScheduleAsync(CreateScheduleDTO model);
-        Task AddScheduleForListOfMonitorsAsync(CreateSheduleForListOfMonitorDTO model);
+        Task AddScheduleForListOfMonitorsAsync(CreateScheduleForListOfMonitorDTO model);
         Task TurnOnScheduleAsync(int id);
         Task TurnOffScheduleAsync(int id);
         Task UpdateScheduleAsync(UpdateScheduleDTO model);

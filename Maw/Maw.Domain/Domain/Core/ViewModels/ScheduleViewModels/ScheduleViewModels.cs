@@ -40,7 +40,7 @@ namespace Maw.Domain.Core.ViewModels.ScheduleViewModels
     }
 
     /// <summary>The same schedule on each of the monitors (its own key is not used).</summary>
-    public class CreateSheduleForListOfMonitorDTO : CreateScheduleDTO
+    public class CreateScheduleForListOfMonitorDTO : CreateScheduleDTO
     {
         public Common.MonitorKey.MonitorKey[] Monitors { get; set; }
     }
