@@ -113,7 +113,7 @@ namespace Maw.Tests.AldeLix
                     var answer = new Timer { Interval = 200 };
                     answer.Tick += (s, e) =>
                     {
-                        foreach (var dialog in Application.OpenForms.OfType<global::AldeLix.Forms.Forms.ReconnectionTimerForm>().ToList())
+                        foreach (var dialog in Application.OpenForms.OfType<global::AldeLix.Forms.ReconnectionTimerForm>().ToList())
                         {
                             offered = true;
                             dialog.DialogResult = DialogResult.No;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Maw.Domain.Core.Constants.Desktop;
-using AldeLix.Forms.Forms;
+using AldeLix.Forms;
 using AldeLix.Helpers;
 using AldeLix.Properties;
 using AldeLix.DraroLio.Util;

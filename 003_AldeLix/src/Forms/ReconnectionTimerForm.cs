@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace AldeLix.Forms.Forms
+namespace AldeLix.Forms
 {
     /// <summary>
     /// Shown from the tray while the gateway is unreachable: the time left until the next attempt.
