@@ -29,7 +29,7 @@ namespace AldeLix.Forms
             Step();
         }
 
-        public void AdvancePG(string step)
+        public void AdvanceStep(string step)
         {
             lblStep.Text = step;
             Step();

@@ -14,14 +14,14 @@ namespace AldeLix.Forms
         private readonly Timer timer = new Timer { Interval = 1000 };
         private TimeSpan left;
 
-        public ReconnectionTimerForm(TimeSpan currentTime)
+        public ReconnectionTimerForm(TimeSpan timeLeft)
         {
             Text = "The gateway is not reachable";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MaximizeBox = MinimizeBox = false;
             ClientSize = new Size(360, 120);
-            left = currentTime;
+            left = timeLeft;
             lblTime.SetBounds(10, 10, 340, 50);
             var now = new Button { Text = "Reconnect now", DialogResult = DialogResult.OK };
             var wait = new Button { Text = "Wait", DialogResult = DialogResult.No };
@@ -47,9 +47,9 @@ namespace AldeLix.Forms
             lblTime.Text = $"Next attempt to reach the gateway in {(int)left.TotalMinutes:00}:{left.Seconds:00}";
         }
 
-        public static DialogResult? Show(TimeSpan currentTime)
+        public static DialogResult? Show(TimeSpan timeLeft)
         {
-            using (var form = new ReconnectionTimerForm(currentTime))
+            using (var form = new ReconnectionTimerForm(timeLeft))
             {
                 return form.ShowDialog();
             }

@@ -16,7 +16,7 @@ namespace AldeLix.Helpers
         private static DateTime nextAttempt;
 
         /// <summary>Time left until the next attempt; zero when no countdown runs.</summary>
-        public static TimeSpan CurrentTime
+        public static TimeSpan TimeLeft
         {
             get
             {

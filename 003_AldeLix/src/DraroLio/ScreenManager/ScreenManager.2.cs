@@ -333,7 +333,7 @@ namespace AldeLix.DraroLio.ScreenManager
                     Splash.Tag = "Loading Screens ";
                     Splash.Invoke(new Action(() =>
                     {
-                        Splash.AdvancePG(Splash.Tag.ToString());
+                        Splash.AdvanceStep(Splash.Tag.ToString());
                         
                     })); 
                 }

@@ -49,7 +49,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 Splash.Tag = "Loading From Database ";
                 Splash.Invoke(new Action(() =>
                 {
-                    Splash.AdvancePG(Splash.Tag.ToString());
+                    Splash.AdvanceStep(Splash.Tag.ToString());
                 }));
             }
 
@@ -72,7 +72,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 Splash.Tag = "Loading Info ";
                 Splash.Invoke(new Action(() =>
                 {
-                    Splash.AdvancePG(Splash.Tag.ToString());
+                    Splash.AdvanceStep(Splash.Tag.ToString());
                 }));
             }
 
@@ -85,7 +85,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 Splash.Tag = "Loading Processes";
                 Splash.Invoke(new Action(() =>
                 {
-                    Splash.AdvancePG(Splash.Tag.ToString());
+                    Splash.AdvanceStep(Splash.Tag.ToString());
                 }));
             }
 
@@ -99,7 +99,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 Splash.Tag = "Loading Events ";
                 Splash.Invoke(new Action(() =>
                 {
-                    Splash.AdvancePG(Splash.Tag.ToString());
+                    Splash.AdvanceStep(Splash.Tag.ToString());
                 }));
             }
             // Start options are applied last, after screens, backgrounds and processes are loaded.

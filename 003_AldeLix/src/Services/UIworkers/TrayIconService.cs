@@ -142,7 +142,7 @@ namespace AldeLix.Services.UIworkers
                     openForm.Hide();
                     openForm.Close();
                 }
-                var dialogResult = ReconnectionTimerForm.Show(ReconnectionTimerHelper.CurrentTime);
+                var dialogResult = ReconnectionTimerForm.Show(ReconnectionTimerHelper.TimeLeft);
                 // A null result means the dialog gave no decision, so nothing happens. OK reloads
                 // the client, No keeps the current state, and anything else ends the process.
                 if (!dialogResult.HasValue) return;
