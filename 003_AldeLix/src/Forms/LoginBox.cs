@@ -99,7 +99,7 @@ namespace AldeLix.Forms
             if (config.GatewayIp != current.GatewayIp || config.GatewayPort != current.GatewayPort
                 || config.UseHttpsConnection != current.UseHttpsConnection || config.LocationName != current.LocationName)
             {
-                SettingsService.ReWriteConfigAsync(config);
+                SettingsService.ReWriteConfig(config);
             }
             return true;
         }

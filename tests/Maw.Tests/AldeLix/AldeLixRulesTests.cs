@@ -89,7 +89,7 @@ namespace Maw.Tests.AldeLix
             var file = PointSettingsAt(TestSupport.NewTempFolder());
             File.WriteAllText(file, "{\"GatewayIp\":\"127.0.0.1\",\"LocationName\":\"Lobby\"}");
             var saved = SettingsService.Instance.Config;
-            var saving = Task.Run(() => { for (var i = 0; i < 10; i++) SettingsService.ReWriteConfigAsync(saved); });
+            var saving = Task.Run(() => { for (var i = 0; i < 10; i++) SettingsService.ReWriteConfig(saved); });
             while (!saving.IsCompleted)
                 Assert.Equal("Lobby", SettingsService.Instance.Config.LocationName);
             saving.Wait();

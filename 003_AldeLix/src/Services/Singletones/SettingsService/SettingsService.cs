@@ -71,7 +71,7 @@ namespace AldeLix.Services.Singletones.SettingsService
         }
 
         /// <summary>Change configuration and save it to foldder.</summary>
-        public static void ReWriteConfigAsync(AppSettings config)
+        public static void ReWriteConfig(AppSettings config)
         {
             var currentConfig = Instance._config;
             // A missing current config counts as a change, so the first write after start is
@@ -151,7 +151,7 @@ namespace AldeLix.Services.Singletones.SettingsService
                 // awaited, so the file may still be old when this method returns.
                 if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
                 {
-                    var startInfo = new Process
+                    var process = new Process
                     {
                         StartInfo =
                         {
@@ -163,19 +163,19 @@ namespace AldeLix.Services.Singletones.SettingsService
                         }
                     };
 
-                    startInfo.Start();
+                    process.Start();
                 }
                 else
                 {
                     // With administrator rights the file is rewritten in place on a single line.
                     appSettings.serverPort = gatewayPort;
-                    var st = JsonConvert.SerializeObject(appSettings, Formatting.None);
+                    var json = JsonConvert.SerializeObject(appSettings, Formatting.None);
 
-                    using (var sw = new StreamWriter(applicationSettingsFilePath))
+                    using (var writer = new StreamWriter(applicationSettingsFilePath))
                     {
-                        sw.Write(st);
-                        sw.Flush();
-                        sw.Close();
+                        writer.Write(json);
+                        writer.Flush();
+                        writer.Close();
                     }
                 }
             }
@@ -258,9 +258,9 @@ namespace AldeLix.Services.Singletones.SettingsService
                         "AppsNeeding1SecDelay"];
 
                     if (int.TryParse(ConfigurationManager.AppSettings[
-                        "StartPlayingDelay"], out int playVideoDelay))
+                        "StartPlayingDelay"], out int startPlayingDelay))
                     {
-                        config.StartPlayingDelay = playVideoDelay;
+                        config.StartPlayingDelay = startPlayingDelay;
                     }
                     else
                     {
@@ -350,7 +350,7 @@ namespace AldeLix.Services.Singletones.SettingsService
                 // interval is not pushed.
                 if (!File.Exists(ConfigFilename))
                 {
-                    ReWriteConfigAsync(Instance._config);
+                    ReWriteConfig(Instance._config);
                 }
             }
         }
