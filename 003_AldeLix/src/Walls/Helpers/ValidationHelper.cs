@@ -7,7 +7,7 @@ namespace AldeLix.Walls.Helpers
     /// <summary>Checks on what is read from the registry; a failed one throws with the caller's message.</summary>
     public static class ValidationHelper
     {
-        public static void ValidateDoesItemIsNotNull(object item, string message, string methodName)
+        public static void ValidateItemIsNotNull(object item, string message, string methodName)
         {
             if (item == null)
             {
@@ -15,7 +15,7 @@ namespace AldeLix.Walls.Helpers
             }
         }
 
-        public static void ValidateCollectionFromRegistryIsNullOrEmpty(IEnumerable<string> items, string name, string methodName)
+        public static void ValidateCollectionFromRegistryIsNotNullOrEmpty(IEnumerable<string> items, string name, string methodName)
         {
             if (items == null || !items.Any())
             {

@@ -20,7 +20,7 @@ namespace AldeLix.Walls.Interfaces
     {
         void SaveMonitorGroups(IEnumerable<AdjustedMonitorsGroup> monitorGroups);
         void DeleteMonitorFromWall(string monitorName);
-        RegistryKey GetHLocalRegisteryKey();
+        RegistryKey GetLocalMachineRegistryKey();
         List<IdentityScreenModel> GetScreensDetails();
         void SetDwordToMonitor(string monitorName, string valueName, object value);
         List<WallIdentifier> GetVideoWallIdentifiers();

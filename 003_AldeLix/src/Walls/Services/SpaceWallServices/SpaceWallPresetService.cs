@@ -257,7 +257,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
 
         private void RemoveAllWallsFromRegistry()
         {
-            using (var settingsRegKey = _registryService.GetHLocalRegisteryKey().OpenSubKey(SpacedeskConstants.BaseSettingsKey, true))
+            using (var settingsRegKey = _registryService.GetLocalMachineRegistryKey().OpenSubKey(SpacedeskConstants.BaseSettingsKey, true))
             {
                 if (settingsRegKey != null)
                 {

@@ -38,7 +38,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
 
         private static RegistryKey HKeyLocalMachine { get; set; }
 
-        public RegistryKey GetHLocalRegisteryKey()
+        public RegistryKey GetLocalMachineRegistryKey()
         {
             return HKeyLocalMachine;
         }
@@ -217,7 +217,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 {
                     using (RegistryKey key = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey, true))
                     {
-                        ValidationHelper.ValidateDoesItemIsNotNull(key, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "SaveExtendedGroup");
+                        ValidationHelper.ValidateItemIsNotNull(key, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "SaveExtendedGroup");
                         foreach (var monitor in extendedMonitors)
                         {
                             // Extended monitors keep no rotation or position. With these left
@@ -262,7 +262,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 {
                     using (RegistryKey key = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey, true))
                     {
-                        ValidationHelper.ValidateDoesItemIsNotNull(key, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "SaveMonitorGroups");
+                        ValidationHelper.ValidateItemIsNotNull(key, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "SaveMonitorGroups");
                         
                         foreach (var monitorsGroup in monitorGroups)
                         {
@@ -297,7 +297,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             var regex = new Regex(@"\d+");
 
             RegistryKey rk = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey, false);
-            ValidationHelper.ValidateDoesItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "GetVideoWallIdentifiers");
+            ValidationHelper.ValidateItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "GetVideoWallIdentifiers");
 
             string[] subKeyNames = rk?.GetSubKeyNames();
             rk?.Close();
@@ -324,7 +324,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 // backslash separator used by Windows.
                 string subKey = Path.Combine(SpacedeskConstants.BaseSettingsKey, $"{SpacedeskConstants.WallName}{wallNumber}", SpacedeskConstants.WallInfo);
                 RegistryKey rs = HKeyLocalMachine.OpenSubKey(subKey, false);
-                ValidationHelper.ValidateDoesItemIsNotNull(rs, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey), "GetVideoWallIdentifiers");
+                ValidationHelper.ValidateItemIsNotNull(rs, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey), "GetVideoWallIdentifiers");
 
                 // Walls without a target ID value are left out of the result.
                 string videoPresentTargetID = rs?.GetValue(SpacedeskConstants.VideoPresentTargetKey)?.ToString();
@@ -435,7 +435,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             // validator is given a null key when it is missing.
             using (RegistryKey subKey = settingsKey.OpenSubKey(monitor.ScreenName, true))
             {
-                ValidationHelper.ValidateDoesItemIsNotNull(subKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, monitor.ScreenName), "SaveMonitor");
+                ValidationHelper.ValidateItemIsNotNull(subKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, monitor.ScreenName), "SaveMonitor");
 
 
                 // A null value is replaced by its default, so these values are always written.
@@ -508,11 +508,11 @@ namespace AldeLix.Walls.Services.SpaceWallServices
 
                 using (RegistryKey rk = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey))
                 {
-                    ValidationHelper.ValidateDoesItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "GetMonitorsFromRegistry");
+                    ValidationHelper.ValidateItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "GetMonitorsFromRegistry");
                     // Any subkey whose name contains the wall name is a group key, not a monitor,
                     // and is skipped here.
                     var monitorsNames = rk?.GetSubKeyNames().Where(subKeyName => !subKeyName.Contains(SpacedeskConstants.WallName)).ToList();
-                    ValidationHelper.ValidateCollectionFromRegistryIsNullOrEmpty(monitorsNames, "monitorsNames", "GetMonitorsFromRegistry");
+                    ValidationHelper.ValidateCollectionFromRegistryIsNotNullOrEmpty(monitorsNames, "monitorsNames", "GetMonitorsFromRegistry");
 
                     foreach (var monitorName in monitorsNames)
                     {
@@ -567,7 +567,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
         {
             using (RegistryKey subKey = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey + "\\" + monitorName, true))
             {
-                ValidationHelper.ValidateDoesItemIsNotNull(subKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, monitorName), "DeleteMonitorFromWall");
+                ValidationHelper.ValidateItemIsNotNull(subKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, monitorName), "DeleteMonitorFromWall");
 
                 // Only values that exist are deleted, because DeleteValue throws when the value is
                 // missing.
@@ -608,9 +608,9 @@ namespace AldeLix.Walls.Services.SpaceWallServices
 
             using (RegistryKey rk = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.ConnectorsAdapter0Key))
             {
-                ValidationHelper.ValidateDoesItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.ConnectorsAdapter0Key), "GetMonitorsWithIndexes");
+                ValidationHelper.ValidateItemIsNotNull(rk, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.ConnectorsAdapter0Key), "GetMonitorsWithIndexes");
                 IEnumerable<string> clientDeviceIds = rk?.GetValueNames().Where(vn => vn.Contains("ClientDeviceID"));
-                ValidationHelper.ValidateCollectionFromRegistryIsNullOrEmpty(clientDeviceIds, "clientDeviceIds", "GetMonitorsWithIndexes");
+                ValidationHelper.ValidateCollectionFromRegistryIsNotNullOrEmpty(clientDeviceIds, "clientDeviceIds", "GetMonitorsWithIndexes");
 
                 foreach (string clientDeviceId in clientDeviceIds)
                 {
@@ -639,7 +639,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             {
                 using (RegistryKey key = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey, false))
                 {
-                    ValidationHelper.ValidateDoesItemIsNotNull(key, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "IsVideoWallEnabled");
+                    ValidationHelper.ValidateItemIsNotNull(key, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, SpacedeskConstants.BaseSettingsKey), "IsVideoWallEnabled");
                     // This is true only for a DWORD that equals the indicator. A missing value
                     // reads as false.
                     var isVideoWallEnabled = (int?)key?.GetValue(SpacedeskConstants.VideoWallEnabled) == SpacedeskConstants.VideoWallEnabledIndicator;
@@ -683,7 +683,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             {
                 using (RegistryKey subKey = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.BaseSettingsKey + "\\" + monitorName, true))
                 {
-                    ValidationHelper.ValidateDoesItemIsNotNull(subKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, monitorName), "SetDwordToMonitor");
+                    ValidationHelper.ValidateItemIsNotNull(subKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, monitorName), "SetDwordToMonitor");
                     // The value is stored with whatever registry type SetValue infers from the
                     // object passed in. An int is stored as a DWORD.
                     subKey?.SetValue(valueName, value);

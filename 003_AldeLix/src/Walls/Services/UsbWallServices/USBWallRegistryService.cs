@@ -401,7 +401,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             {
                 var eachScreen = DeviceMap.OpenSubKey(subKey);
                 
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     eachScreen,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey),
                     "SetWallMonitorPropertiesFromRegistry");
@@ -720,7 +720,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 // CreateSubKey opens the existing key when there is one, so earlier wall subkeys
                 // stay and are overwritten by index.
                 WDisplay = OsBaseRegistryKey.CreateSubKey(OsBaseConstants.WDisplayKeyName);
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     WDisplay,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, OsBaseConstants.WDisplayKeyName),
                     "SaveWallMonitors");
@@ -890,7 +890,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 wallSubKey = WDisplay.CreateSubKey(wallSubKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
             }
 
-            ValidationHelper.ValidateDoesItemIsNotNull(
+            ValidationHelper.ValidateItemIsNotNull(
                 wallSubKey,
                 string.Format(ErrorMessageConstants.OpeningRegistryKeyError, wallSubKeyName),
                 "SetWallSubKeyValues");
@@ -995,7 +995,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 // CreateSubKey opens or creates the key, so a mirror layout can be written even
                 // when MDisplay was null at construction.
                 MDisplay = OsBaseRegistryKey.CreateSubKey(OsBaseConstants.MDisplayKeyName);
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     MDisplay,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, OsBaseConstants.MDisplayKeyName),
                     "SaveMirrorMonitors");
@@ -1037,7 +1037,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             if (MDisplay != null)
             {
                 var mDisplay = OsBaseRegistryKey.OpenSubKey(OsBaseConstants.MDisplayKeyName, true);
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     mDisplay,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, OsBaseConstants.MDisplayKeyName),
                     "DeleteNotExistingMirrorGroupsFromRegistry");
