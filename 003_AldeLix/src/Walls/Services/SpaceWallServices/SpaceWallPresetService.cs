@@ -59,17 +59,17 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             var lastPreset = PresetReaderWriter.ReadLastPreset();
             var presetFromRegistry = _registryService.GetPresetFromRegistry();
 
-            var registyMonitors = presetFromRegistry.Walls.SelectMany(wall => wall.Monitors)
+            var registryAdjustedMonitors = presetFromRegistry.Walls.SelectMany(wall => wall.Monitors)
                                     .Concat(presetFromRegistry.MirrorGroups.SelectMany(mirror => mirror.Monitors));
 
-            var latsPresetAdjustedMonitors = lastPreset.Walls.SelectMany(wall => wall.Monitors)
+            var lastPresetAdjustedMonitors = lastPreset.Walls.SelectMany(wall => wall.Monitors)
                                     .Concat(lastPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
 
             // A monitor is phantom when the registry places it in a wall or mirror group but no
             // group of the last saved preset holds the same MonitorHandler; such monitors are
             // returned to the extended desktop.
-            var phantomMonitors = registyMonitors.Where(registryMonitor =>
-                    latsPresetAdjustedMonitors.All(lastPresetMonitor => registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
+            var phantomMonitors = registryAdjustedMonitors.Where(registryMonitor =>
+                    lastPresetAdjustedMonitors.All(lastPresetMonitor => registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
 
             if (phantomMonitors.Count > 0)
             {
@@ -99,8 +99,8 @@ namespace AldeLix.Walls.Services.SpaceWallServices
         {
             // Both checks run; the preset holds adjusted monitors if any wall or mirror group is
             // not empty.
-            bool doesMirrorGroupsShouldRemain = DoesAdjustedMonitorsGroupContainMonitors(preset.MirrorGroups);
-            return DoesAdjustedMonitorsGroupContainMonitors(preset.Walls) || doesMirrorGroupsShouldRemain;
+            bool mirrorGroupsContainMonitors = DoesAdjustedMonitorsGroupContainMonitors(preset.MirrorGroups);
+            return DoesAdjustedMonitorsGroupContainMonitors(preset.Walls) || mirrorGroupsContainMonitors;
         }
 
         private bool DoesAdjustedMonitorsGroupContainMonitors(IEnumerable<AdjustedMonitorsGroup> groups)

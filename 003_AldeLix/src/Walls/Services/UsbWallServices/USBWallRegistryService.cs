@@ -912,12 +912,12 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="screenNameValues">The screen name values.</param>
         private void SetScreenNameValues(IEnumerable<KeyValuePair<string, uint>> screenNameValues)
         {
-            foreach (var dalayedNames in screenNameValues)
+            foreach (var screenNameValue in screenNameValues)
             {
                 // The packed value is a uint, but a DWord value must be passed as int. The cast
                 // keeps the 32 bits, so "80000042" is stored as 0x80000042 and reads back as a
                 // negative int.
-                DeviceMap.SetValue(dalayedNames.Key, (int)dalayedNames.Value, RegistryValueKind.DWord);
+                DeviceMap.SetValue(screenNameValue.Key, (int)screenNameValue.Value, RegistryValueKind.DWord);
             }
         }
 
@@ -927,12 +927,12 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="walls">The walls.</param>
         private static List<List<KeyValuePair<string, uint>>> CreateWallDisplayNames(IEnumerable<Wall> walls)
         {
-            var dalayedNamesAllWall = new List<List<KeyValuePair<string, uint>>>();
+            var screenNameValuesOfAllWalls = new List<List<KeyValuePair<string, uint>>>();
             try
             {
                 foreach (var wall in walls.Where(wall => wall.Monitors != null))
                 {
-                    var dalayedNames = new List<KeyValuePair<string, uint>>();
+                    var screenNameValues = new List<KeyValuePair<string, uint>>();
                     foreach (var monitor in wall.Monitors)
                     {
                         // GroupId.Value throws when a wall monitor has no group id.
@@ -964,13 +964,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
                                     monitorInformation[1].ToString(),
                                     monitorGroupId.ToString("X1")
                             });
-                        dalayedNames.Add(
+                        screenNameValues.Add(
                             new KeyValuePair<string, uint>(
                                 monitor.ScreenName,
                                 Convert.ToUInt32(monitorInformationString, 16)));
                     }
 
-                    dalayedNamesAllWall.Add(dalayedNames);
+                    screenNameValuesOfAllWalls.Add(screenNameValues);
                 }
             }
             catch (Exception exception)
@@ -981,7 +981,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 throw;
             }
 
-            return dalayedNamesAllWall;
+            return screenNameValuesOfAllWalls;
         }
 
         /// <summary>

@@ -309,13 +309,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
             var registryPreset = _registryService.GetPresetFromRegistry();
             var registryAdjustedMonitors = registryPreset.Walls.SelectMany(wall => wall.Monitors).
                 Concat(registryPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
-            var latsPresetAdjustedMonitors = lastSavedPreset.Walls.SelectMany(
+            var lastPresetAdjustedMonitors = lastSavedPreset.Walls.SelectMany(
                     wall => wall.Monitors).Concat(lastSavedPreset.MirrorGroups.SelectMany(
                 mirror => mirror.Monitors));
             // A phantom monitor is one the registry places in a wall or mirror group whose handler
             // appears in no wall or mirror group of the saved preset.
             var phantomMonitors = registryAdjustedMonitors.Where(registryMonitor =>
-                latsPresetAdjustedMonitors.All(lastPresetMonitor =>
+                lastPresetAdjustedMonitors.All(lastPresetMonitor =>
                     registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
 
             if (phantomMonitors.Count > 0)
