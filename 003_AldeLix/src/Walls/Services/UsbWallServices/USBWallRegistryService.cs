@@ -250,8 +250,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             var deviceIdForMonitor = DeviceMap.GetValue(monitor.ScreenName);
             if (deviceIdForMonitor != null)
             {
-                var id = (Convert.ToInt64(deviceIdForMonitor)).ToString();
-                monitor.IdMappingValue = id;
+                monitor.IdMappingValue = Convert.ToInt64(deviceIdForMonitor).ToString();
             }
         }
 
@@ -406,41 +405,41 @@ namespace AldeLix.Walls.Services.UsbWallServices
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey),
                     "SetWallMonitorPropertiesFromRegistry");
 
-                var isAligned = false;
+                var hasOwnPlacement = false;
 
                 // Stored values are formatted by GetValueFromRegistryByKeyAndSubKeyName and parsed
                 // back as hex. A failed parse leaves that property untouched.
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.Width), NumberStyles.HexNumber, null, out var width))
                 {
                     monitor.Width = width;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.Height), NumberStyles.HexNumber, null, out var height))
                 {
                     monitor.Height = height;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.Rotation), NumberStyles.HexNumber, null, out var angle))
                 {
                     monitor.Angle = angle;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.OriginX), NumberStyles.HexNumber, null, out var left))
                 {
                     monitor.LeftPosition = left;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.OriginY), NumberStyles.HexNumber, null, out var top))
                 {
                     monitor.TopPosition = top;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
-                if (isAligned)
+                if (hasOwnPlacement)
                 {
                     wallForTheMonitor.IsAligned = false;
                 }
@@ -461,20 +460,20 @@ namespace AldeLix.Walls.Services.UsbWallServices
         {
             // The count starts from the monitors already read into each group, so the monitors of
             // a group are numbered 1, 2, ... in the order they are read.
-            var groupCountPerGroup = preset.MirrorGroups.ToDictionary(group => group.GroupId, group => group.Monitors.Count);
+            var monitorCountPerGroup = preset.MirrorGroups.ToDictionary(group => group.GroupId, group => group.Monitors.Count);
 
-            if (!groupCountPerGroup.ContainsKey(groupId))
+            if (!monitorCountPerGroup.ContainsKey(groupId))
             {
-                groupCountPerGroup[groupId] = 1;
+                monitorCountPerGroup[groupId] = 1;
             }
             else
             {
-                groupCountPerGroup[groupId]++;
+                monitorCountPerGroup[groupId]++;
             }
 
             // The letter comes from the group id in the same way as the wall labels, using 'M' in
             // place of 'W'.
-            var displayText = string.Format("M-{0}{1}", (char)(65 + (groupId % OsBaseConstants.MonitorsInGroupCount)), groupCountPerGroup[groupId]);
+            var displayText = string.Format("M-{0}{1}", (char)(65 + (groupId % OsBaseConstants.MonitorsInGroupCount)), monitorCountPerGroup[groupId]);
 
             var wallMonitor = new WallMonitor
             {
@@ -804,28 +803,28 @@ namespace AldeLix.Walls.Services.UsbWallServices
         {
             foreach (var monitor in wall.Monitors)
             {
-                var screenName = DeviceMap.OpenSubKey(monitor.ScreenName, true);
+                var monitorKey = DeviceMap.OpenSubKey(monitor.ScreenName, true);
 
                 // A subkey is created only for monitors on a wall that is not aligned. Aligned
                 // walls have their stored size and position values removed instead, so they fall
                 // back to computed placement.
-                if (screenName == null && !wall.IsAligned)
+                if (monitorKey == null && !wall.IsAligned)
                 {
-                    screenName = DeviceMap.CreateSubKey(monitor.ScreenName);
+                    monitorKey = DeviceMap.CreateSubKey(monitor.ScreenName);
                 }
 
-                if (screenName != null)
+                if (monitorKey != null)
                 {
                     if (wall.IsAligned)
                     {
-                        DeleteMonitorValues(screenName);
+                        DeleteMonitorValues(monitorKey);
                     }
                     else
                     {
-                        SetMonitorValues(screenName, monitor);
+                        SetMonitorValues(monitorKey, monitor);
                     }
 
-                    screenName.Close();
+                    monitorKey.Close();
                 }
             }
         }
@@ -1057,7 +1056,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="groupId">The group identifier.</param>
         private uint GetMirrorGroupNumberFormat(int groupId)
         {
-            return (uint)OsBaseConstants.BaseGroupId + (uint)groupId;
+            return OsBaseConstants.BaseGroupId + (uint)groupId;
         }
 
         /// <summary>
