@@ -23,8 +23,8 @@ namespace AldeLix.Walls.Helpers
                 return false;
             }
 
-            ServiceController service1 = new ServiceController(SpacedeskConstants.SpacedeskServiceKeyName);
-            switch (service1.Status)
+            ServiceController spacedeskService = new ServiceController(SpacedeskConstants.SpacedeskServiceKeyName);
+            switch (spacedeskService.Status)
             {
                 case ServiceControllerStatus.Paused:
                     return false;

@@ -21,7 +21,7 @@ namespace AldeLix.Walls.Helpers
         {
             var service = new ServiceController(serviceName);
 
-            int timeout = Environment.TickCount;
+            int stopStartedTicks = Environment.TickCount;
             TimeSpan timeSpan = TimeSpan.FromMilliseconds(ValueConstants.TimeoutMilliseconds);
             if (serviceName == ValueConstants.DdmgrServiceName)
             {
@@ -39,18 +39,18 @@ namespace AldeLix.Walls.Helpers
             {
             }
 
-            int timeout2 = Environment.TickCount;
-            timeSpan = TimeSpan.FromMilliseconds(ValueConstants.TimeoutMilliseconds - (timeout2 - timeout));
+            int startStartedTicks = Environment.TickCount;
+            timeSpan = TimeSpan.FromMilliseconds(ValueConstants.TimeoutMilliseconds - (startStartedTicks - stopStartedTicks));
             if (serviceName == ValueConstants.DdmgrServiceName)
             {
-                timeSpan = TimeSpan.FromMilliseconds(ValueConstants.OSBASETimeoutMilliseconds - (timeout2 - timeout));
+                timeSpan = TimeSpan.FromMilliseconds(ValueConstants.OSBASETimeoutMilliseconds - (startStartedTicks - stopStartedTicks));
             }
             service.Start();
             service.WaitForStatus(ServiceControllerStatus.Running, timeSpan);
 
             // After a 5 s wait, a service that is neither Running nor StartPending gets one more
             // start. Only a failure of that start throws.
-            Thread.Sleep(AldeLix.Walls.Constants.ValueConstants.DelayAfterServiceRestart);
+            Thread.Sleep(ValueConstants.DelayAfterServiceRestart);
             service.Refresh();
             if (!service.Status.Equals(ServiceControllerStatus.Running))
             {

@@ -62,10 +62,9 @@ namespace AldeLix.Walls.Managers
         /// </summary>
         public static bool IsCurrentUserAdmin()
 		{
-			var wp = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-			var b = wp.IsInRole(WindowsBuiltInRole.Administrator);
+			var principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
 
-			return b;
+			return principal.IsInRole(WindowsBuiltInRole.Administrator);
 		}
     }
 }

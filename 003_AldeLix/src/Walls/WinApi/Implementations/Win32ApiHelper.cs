@@ -44,31 +44,31 @@ namespace AldeLix.Walls.WinApi.Implementations
                 {
                     // Both OS calls return a Win32 error code, and ERROR_SUCCESS is 0. Any other
                     // value is thrown as a Win32Exception and logged by the catch below.
-                    var result = (int)0;
+                    var result = 0;
                     uint pathCount = 0;
-                    uint modecount = 0;
-                    result = GetDisplayConfigBufferSizes(QUERY_DEVICE_CONFIG_FLAGS.QDC_ONLY_ACTIVE_PATHS, out pathCount, out modecount);
+                    uint modeCount = 0;
+                    result = GetDisplayConfigBufferSizes(QUERY_DEVICE_CONFIG_FLAGS.QDC_ONLY_ACTIVE_PATHS, out pathCount, out modeCount);
 
                     if (result != ERROR_SUCCESS)
                     {
                         throw new Win32Exception(result);
                     }
 
-                    _logger.InfoFormat("GetPositionsAndWindowsIdsByScreenNumber: PathCount is {0}. ModeCount is {1}.", pathCount, modecount);
+                    _logger.InfoFormat("GetPositionsAndWindowsIdsByScreenNumber: PathCount is {0}. ModeCount is {1}.", pathCount, modeCount);
 
                     var displayPaths = new DISPLAYCONFIG_PATH_INFO[pathCount];
-                    var modes = new DISPLAYCONFIG_MODE_INFO[modecount];
+                    var modes = new DISPLAYCONFIG_MODE_INFO[modeCount];
 
                     // The counts are passed by ref because QueryDisplayConfig may lower them to
                     // the number of entries it actually filled. The log below records both values.
-                    result = QueryDisplayConfig(QUERY_DEVICE_CONFIG_FLAGS.QDC_ONLY_ACTIVE_PATHS, ref pathCount, displayPaths, ref modecount, modes, IntPtr.Zero);
+                    result = QueryDisplayConfig(QUERY_DEVICE_CONFIG_FLAGS.QDC_ONLY_ACTIVE_PATHS, ref pathCount, displayPaths, ref modeCount, modes, IntPtr.Zero);
 
                     if (result != ERROR_SUCCESS)
                     {
                         throw new Win32Exception(result);
                     }
 
-                    _logger.InfoFormat("GetPositionsAndWindowsIdsByScreenNumber, After QueryDisplayConfig: PathCount is {0}. ModeCount is {1}.", pathCount, modecount);
+                    _logger.InfoFormat("GetPositionsAndWindowsIdsByScreenNumber, After QueryDisplayConfig: PathCount is {0}. ModeCount is {1}.", pathCount, modeCount);
 
                     var windowsIdByScreenRectangle = WindowsIdByScreenRectangle();
                     // Only modes whose id equals the source id of an active path are kept, and id
@@ -215,13 +215,13 @@ namespace AldeLix.Walls.WinApi.Implementations
                             DisplayDevInformation.DisplayDevInformation displayInformation = new DisplayDevInformation.DisplayDevInformation();
                             // The first group holds entries whose Device_Name does not end in '0'.
                             // Only the first entry per Registry_Key is kept.
-                            var monitorsNo0 = displayInformation.AllMonitors.Where(m => m.Device_Name.Last() != '0').GroupBy(m=>m.Registry_Key).Select(y => y.First());
+                            var monitorsOtherThanMonitor0 = displayInformation.AllMonitors.Where(m => m.Device_Name.Last() != '0').GroupBy(m=>m.Registry_Key).Select(y => y.First());
                             // Entries whose name ends in '0' are added only if the number after
                             // "UID" in their Registry_Key is not already used by the first group.
                             // They are also deduplicated by Registry_Key.
-                            var restOfMonitors = displayInformation.AllMonitors.Where(m => m.Device_Name.Last() == '0').Where(m=>!monitorsNo0.Select(m0=>Convert.ToInt64(m0.Registry_Key.Substring(m0.Registry_Key.IndexOf("UID") + 3))).Contains(Convert.ToInt64(m.Registry_Key.Substring(m.Registry_Key.IndexOf("UID") + 3)))).GroupBy(m=>m.Registry_Key).Select(y=>y.First());
+                            var restOfMonitors = displayInformation.AllMonitors.Where(m => m.Device_Name.Last() == '0').Where(m=>!monitorsOtherThanMonitor0.Select(m0=>Convert.ToInt64(m0.Registry_Key.Substring(m0.Registry_Key.IndexOf("UID") + 3))).Contains(Convert.ToInt64(m.Registry_Key.Substring(m.Registry_Key.IndexOf("UID") + 3)))).GroupBy(m=>m.Registry_Key).Select(y=>y.First());
                             
-                            _monitorsInfo = monitorsNo0.ToList();
+                            _monitorsInfo = monitorsOtherThanMonitor0.ToList();
                             _monitorsInfo.AddRange(restOfMonitors);
                             
                             // If a Registry_Key still occurs more than once, the list is ordered
@@ -242,11 +242,11 @@ namespace AldeLix.Walls.WinApi.Implementations
 
                             // The entry for DISPLAY1, when there is one, is moved to index 0, so it
                             // becomes Windows number 1, and the previous first entry moves to index 1.
-                            var onedisplay1 = _monitorsInfo.FirstOrDefault(m => m.Device_Name.Substring(m.Device_Name.IndexOf("DISPLAY") + "DISPLAY".Length, 2) == "1\\");
-                            if (onedisplay1.Device_Name != null && _monitorsInfo.First().Device_Name != onedisplay1.Device_Name)
+                            var display1Monitor = _monitorsInfo.FirstOrDefault(m => m.Device_Name.Substring(m.Device_Name.IndexOf("DISPLAY") + "DISPLAY".Length, 2) == "1\\");
+                            if (display1Monitor.Device_Name != null && _monitorsInfo.First().Device_Name != display1Monitor.Device_Name)
                             {
-                                _monitorsInfo.Remove(onedisplay1);
-                                _monitorsInfo.Insert(0, onedisplay1);
+                                _monitorsInfo.Remove(display1Monitor);
+                                _monitorsInfo.Insert(0, display1Monitor);
                             }
                         }
                         else
