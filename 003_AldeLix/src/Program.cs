@@ -66,7 +66,7 @@ namespace AldeLix
                 // Not awaited: startup goes on at once and only the completion is logged, whether
                 // the task succeeded or failed.
                 WallsServerInteractionManager
-                    .SendIsClientWasRestartedAsync(args[1], true)
+                    .SendIsClientRestartedAsync(args[1], true)
                     .ContinueWith(task =>
                     {
                         _logger.Info("Agent restarted with admin rights");

@@ -231,7 +231,7 @@ namespace AldeLix.Services.Adb
         }
 
         /// <summary>This machine's first IPv4 address on a working network card.</summary>
-        public static string GetLocalIpAdress()
+        public static string GetLocalIpAddress()
         {
             return NetworkInterface.GetAllNetworkInterfaces()
                 .Where(nic => nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)

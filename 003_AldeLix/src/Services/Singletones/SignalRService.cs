@@ -194,11 +194,11 @@ namespace AldeLix.Services.Singletones
                     Delay = 5
                 });
             });
-            // Command packages go through startCommand, which drops them when their target screen
+            // Command packages go through StartCommand, which drops them when their target screen
             // is not on this machine.
-            proxy.On<ChangeScreenCommandPackage>(SignalRApiConstants.ChangeScreen, (c) => startCommand(c));
-            proxy.On<UpdatePlaylistCommandPackage>(SignalRApiConstants.PlaylistChanged, (c) => startCommand(c));
-            proxy.On<PlayerActionsCommandPackage>(SignalRApiConstants.HandlePlaylist, (c) => startCommand(c));
+            proxy.On<ChangeScreenCommandPackage>(SignalRApiConstants.ChangeScreen, (c) => StartCommand(c));
+            proxy.On<UpdatePlaylistCommandPackage>(SignalRApiConstants.PlaylistChanged, (c) => StartCommand(c));
+            proxy.On<PlayerActionsCommandPackage>(SignalRApiConstants.HandlePlaylist, (c) => StartCommand(c));
             proxy.On<string>(SignalRApiConstants.StopContent, DraroLio.ScreenManager.ScreenManager.StopContentOnScreen);
             proxy.On<string[]>(SignalRApiConstants.CleanMonitors, CleanAllScreens);
             proxy.On<string>(SignalRApiConstants.CleanMonitor, DraroLio.ScreenManager.ScreenManager.StopAllAppsOnScreen);
@@ -208,7 +208,7 @@ namespace AldeLix.Services.Singletones
             proxy.On<string[]>(SignalRApiConstants.EnableIdentifyScreens, EnableIdentifyScreens);
             proxy.On(SignalRApiConstants.DisableIdentifyScreens, DisableIdentifyScreens);
 
-            proxy.On<ScheduleActionsCommandPackage>(SignalRApiConstants.ScheduleUpdated, (c) => startCommand(c));
+            proxy.On<ScheduleActionsCommandPackage>(SignalRApiConstants.ScheduleUpdated, (c) => StartCommand(c));
 
             proxy.On<string>(SignalRApiConstants.ReloginDesktop, (c) =>
             {
@@ -550,7 +550,7 @@ namespace AldeLix.Services.Singletones
         /// notice, run the action, report a failure, then sync with the server. The sync runs even
         /// when the action fails.
         /// </summary>
-        private bool startCommand(ICommandPackage cmd)
+        private bool StartCommand(ICommandPackage cmd)
         {
             if (!CheckIfCommandShouldBeExecutedOnCurrentClient(cmd))
             {

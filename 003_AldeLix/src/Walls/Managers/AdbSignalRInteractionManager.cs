@@ -451,7 +451,7 @@ namespace AldeLix.Walls.Managers
             {
                 try
                 {
-                    var result = AdbService.GetLocalIpAdress();
+                    var result = AdbService.GetLocalIpAddress();
                     await SendNotification(userId, SignalRApiConstants.AdbGetLocalIpAddress, new { ip = result, physicaladdress = physicalAddress }, null);
                 }
                 catch (Exception ex)
@@ -469,7 +469,7 @@ namespace AldeLix.Walls.Managers
                 {
                     // Uses the same local address lookup as AdbGetLocalIpAddress, paired with the
                     // title the caller passes in.
-                    var result = AdbService.GetLocalIpAdress();
+                    var result = AdbService.GetLocalIpAddress();
                     await SendNotification(userId, SignalRApiConstants.AdbGetClientInfo, new { title = machineTitle, ip = result }, null);
                 }
                 catch (Exception ex)

@@ -38,7 +38,7 @@ namespace AldeLix.Walls.Managers
             await SendGetRequestWithQueryAsync(remoteUrl, query);
         }
 
-        public static async Task SendIsCurrentApplicationIsRunningAsAdminAsync(string userId, bool isAdmin)
+        public static async Task SendIsCurrentApplicationRunningAsAdminAsync(string userId, bool isAdmin)
         {
             var remoteUrl = $"{ServerUrl}/api/walls/wall-management/notify-user-with-client-rights/{userId}";
 
@@ -60,7 +60,7 @@ namespace AldeLix.Walls.Managers
             await SendGetRequestWithQueryAsync(remoteUrl, query);
         }
 
-        public static async Task SendIsClientWasRestartedAsync(string userId, bool isRestarted)
+        public static async Task SendIsClientRestartedAsync(string userId, bool isRestarted)
         {
             var remoteUrl = $"{ServerUrl}/api/walls/wall-management/notify-user-with-restarting-status/{userId}";
 
@@ -89,10 +89,10 @@ namespace AldeLix.Walls.Managers
                 Message = message
             };
 
-            var notifObj = JsonConvert.SerializeObject(notification);
+            var serializedNotification = JsonConvert.SerializeObject(notification);
 
             var remoteUri = $"{ServerUrl}/api/Machine/notify-user-with-info";
-            await SendPackageToServerAsync(notifObj, remoteUri,
+            await SendPackageToServerAsync(serializedNotification, remoteUri,
                 GeneralConstants.PresetPackageName);
         }
 
@@ -212,9 +212,9 @@ namespace AldeLix.Walls.Managers
                 httpClient.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Bearer", 
                         TokenManager.GetTokenOrThrowIfNull());
-                var getCertUrlResponse = await httpClient.PostAsync(remoteUri, requestContent);
+                var response = await httpClient.PostAsync(remoteUri, requestContent);
 
-                var result = getCertUrlResponse.Content.ReadAsStringAsync().Result;
+                var result = response.Content.ReadAsStringAsync().Result;
             }
         }
 
