@@ -60,8 +60,8 @@ namespace AldeLix.Walls.Forms
         private void SetPanelBounds()
         {
             // A 1920-wide panel with the 976-wide table gives Left = 472.
-            tableLayoutPanel1.Left = (int)((panel1.Width - tableLayoutPanel1.Width) / 2);
-            tableLayoutPanel1.Top = (int)((panel1.Height - tableLayoutPanel1.Height) / 2);
+            tableLayoutPanel1.Left = (panel1.Width - tableLayoutPanel1.Width) / 2;
+            tableLayoutPanel1.Top = (panel1.Height - tableLayoutPanel1.Height) / 2;
 
             // The logo sits 60 px from the left and 225 px above the bottom. A 1080-high form
             // gives y = 855.

@@ -37,11 +37,11 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
             if (isLatestPresetFileExists)
             {
-                var lastPresetJson = PresetReaderWriter.ReadLastPreset();
+                var lastPreset = PresetReaderWriter.ReadLastPreset();
                 // Display texts held in the saved file are replaced by the registry's, matched by
                 // screen name, so the file follows the live monitor numbering.
-                FixExtendedMonitorsIndexes(lastPresetJson.ExtendedGroup.Monitors, presetFromRegistry.ExtendedGroup.Monitors);
-                PresetReaderWriter.WriteLastPreset(lastPresetJson);
+                FixExtendedMonitorsIndexes(lastPreset.ExtendedGroup.Monitors, presetFromRegistry.ExtendedGroup.Monitors);
+                PresetReaderWriter.WriteLastPreset(lastPreset);
             }
             else
             {
@@ -147,7 +147,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 {
                     try
                     {
-                        WindowsServiceHelper.RestartService("ddmgr");
+                        WindowsServiceHelper.RestartService(ValueConstants.DdmgrServiceName);
                     }
                     catch (Exception ex)
                     {
@@ -163,13 +163,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
         {
             foreach (var monitor in walls.SelectMany(wall => wall.Monitors).ToList())
             {
-                var group = walls.FindIndex(wall => wall.GroupId == monitor.GroupId);
+                var wallPosition = walls.FindIndex(wall => wall.GroupId == monitor.GroupId);
                 var monitorIndex = Convert.ToInt32(monitor.MonitorHandler);
                 // Label is W-, then a letter from the wall's position in the list modulo
                 // MonitorsInGroupCount, then the handler plus one. For example, the third wall
                 // with handler 0 gives "W-C1". A wall missing from the list gives index -1, and a
                 // non-numeric handler makes Convert throw.
-                monitor.DisplayText = $"W-{(char)(65 + group % OsBaseConstants.MonitorsInGroupCount)}{monitorIndex + 1}";
+                monitor.DisplayText = $"W-{(char)(65 + wallPosition % OsBaseConstants.MonitorsInGroupCount)}{monitorIndex + 1}";
             }
         }
 
@@ -193,7 +193,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
         private void ResetDisplayTextForMonitorsInMirrorGroups(IEnumerable<MirrorGroup> mirrorGroups)
         {
             var monitors = mirrorGroups.SelectMany(mirrorGroup => mirrorGroup.Monitors);
-            var groupAlphabet = new Dictionary<int, int>();
+            var nextNumberInGroup = new Dictionary<int, int>();
 
             // Monitors without a group id keep their old text. Numbering per group starts at 1 in
             // enumeration order, so group 1 yields "M-B1", "M-B2" and so on.
@@ -201,14 +201,14 @@ namespace AldeLix.Walls.Services.UsbWallServices
             {
                 if (monitor.GroupId.HasValue)
                 {
-                    if (!groupAlphabet.ContainsKey(monitor.GroupId.Value))
+                    if (!nextNumberInGroup.ContainsKey(monitor.GroupId.Value))
                     {
-                        groupAlphabet[monitor.GroupId.Value] = 1;
+                        nextNumberInGroup[monitor.GroupId.Value] = 1;
                     }
 
                     monitor.DisplayText = $"M-{(char)(65 + monitor.GroupId.Value % OsBaseConstants.MonitorsInGroupCount)}" +
-                                          $"{groupAlphabet[monitor.GroupId.Value]}";
-                    groupAlphabet[monitor.GroupId.Value]++;
+                                          $"{nextNumberInGroup[monitor.GroupId.Value]}";
+                    nextNumberInGroup[monitor.GroupId.Value]++;
                 }
             }
         }
