@@ -78,12 +78,12 @@ namespace AldeLix.Services.Auth
                     // The error body is parsed by stripping quotes and braces and then splitting
                     // on ':'. Only a single "error":"code" pair gives exactly two parts. Any extra
                     // field or colon in the body leads to the generic unknown-error message.
-                    var arr = body.Replace("\"", "").Replace("{", "").Replace("}", "").Split(':');
-                    if (arr.Length == 2)
+                    var errorParts = body.Replace("\"", "").Replace("{", "").Replace("}", "").Split(':');
+                    if (errorParts.Length == 2)
                     {
-                        if (arr[0] == "error")
+                        if (errorParts[0] == "error")
                         {
-                            var errorMessage = arr[1];
+                            var errorMessage = errorParts[1];
                             switch (errorMessage)
                             {
                                 case "unknown_user":

@@ -19,7 +19,7 @@ namespace AldeLix.Services.Auth
         {
             get
             {
-                var tokenModel = getToken();
+                var tokenModel = ReadToken();
                 if (tokenModel == null) return null;
                 // The comparison is against local time, to match how ExpiresAt is set at login.
                 if (DateTime.Now <= tokenModel.ExpiresAt)
@@ -38,7 +38,7 @@ namespace AldeLix.Services.Auth
         }
 
         // private
-        private TokenModel getToken()
+        private TokenModel ReadToken()
         {
             return ReadInstance();
         }

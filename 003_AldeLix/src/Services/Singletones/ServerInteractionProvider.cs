@@ -80,7 +80,7 @@ namespace AldeLix.Services.Singletones
             {
                 // Any other failed download is rethrown too, so no caller takes a missing file
                 // for a downloaded one.
-                WebLoggerError(webEx);
+                LogWebException(webEx);
                 throw;
             }
             catch (Exception ex)
@@ -133,7 +133,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -178,7 +178,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -252,7 +252,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -312,7 +312,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -372,7 +372,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -440,7 +440,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -485,7 +485,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -569,7 +569,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -582,7 +582,7 @@ namespace AldeLix.Services.Singletones
         /// The machine is identified by its physical address inside the body, not in the URL. The
         /// snapshot value is passed through unchanged.
         /// </summary>
-        public static async Task ReportMachineTitleAsync(string title, int snapshot)
+        public static async Task ReportMachineTitleAsync(string title, int snapshotInterval)
         {
             TokenManager tokenManager = new TokenManager();
             var token = tokenManager.Token;
@@ -593,7 +593,7 @@ namespace AldeLix.Services.Singletones
                 throw new UnauthorizedResponseException(ExceptionMessagesDesktopConstants.MissingToken);
             }
 
-            var model = new MachineTitleReportViewModel(PhysicalAddressHelper.GetLocalPhysicalAddress(), title, snapshot);
+            var model = new MachineTitleReportViewModel(PhysicalAddressHelper.GetLocalPhysicalAddress(), title, snapshotInterval);
 
             var request = new HttpRequestMessage
             {
@@ -632,7 +632,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -709,7 +709,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {
@@ -723,7 +723,7 @@ namespace AldeLix.Services.Singletones
         /// exceptions here. Any other WebException is logged and returns normally, so each caller
         /// then continues as if the call had finished.
         /// </summary>
-        public static void WebLoggerError(WebException webEx)
+        public static void LogWebException(WebException webEx)
         {
             _logger.Error("Some web exception occured while fetching file from server. Exception details: ", webEx);
 
@@ -800,7 +800,7 @@ namespace AldeLix.Services.Singletones
             }
             catch (WebException webEx)
             {
-                WebLoggerError(webEx);
+                LogWebException(webEx);
             }
             catch (Exception ex)
             {

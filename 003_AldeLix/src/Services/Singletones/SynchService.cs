@@ -137,12 +137,12 @@ namespace AldeLix.Services.Singletones
             // of the rest.
             try
             {
-                string[] files1 = Directory.GetFiles(plDataPath);
-                foreach (string file1 in files1)
+                string[] files = Directory.GetFiles(plDataPath);
+                foreach (string file in files)
                 {
-                    if (File.Exists(file1))
+                    if (File.Exists(file))
                     {
-                        File.Delete(file1);
+                        File.Delete(file);
                     }
                 }
             }

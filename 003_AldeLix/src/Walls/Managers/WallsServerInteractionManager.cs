@@ -112,7 +112,7 @@ namespace AldeLix.Walls.Managers
             }
             catch (WebException webEx)
             {
-                ServerInteractionProvider.WebLoggerError(webEx);
+                ServerInteractionProvider.LogWebException(webEx);
                 throw;
             }
             catch (Exception e)
@@ -177,7 +177,7 @@ namespace AldeLix.Walls.Managers
             }
             catch (WebException webEx)
             {
-                ServerInteractionProvider.WebLoggerError(webEx);
+                ServerInteractionProvider.LogWebException(webEx);
             }
             catch (Exception e)
             {
