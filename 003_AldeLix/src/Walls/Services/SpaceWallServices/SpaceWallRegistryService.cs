@@ -181,7 +181,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                               HKeyLocalMachine.CreateSubKey(SpacedeskConstants.BaseSettingsKey, true);
 
             // The delay is always written as -1, and the settings key is created if it is missing.
-            key.SetValue(SpacedeskConstants.VideoWallDisconnectDelay, Convert.ToInt32(-1));
+            key.SetValue(SpacedeskConstants.VideoWallDisconnectDelay, -1);
             key.Close();
         }
 
@@ -323,17 +323,16 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 // The registry path is built with Path.Combine, which joins the parts with the
                 // backslash separator used by Windows.
                 string subKey = Path.Combine(SpacedeskConstants.BaseSettingsKey, $"{SpacedeskConstants.WallName}{wallNumber}", SpacedeskConstants.WallInfo);
-                RegistryKey rs = HKeyLocalMachine.OpenSubKey(subKey, false);
-                ValidationHelper.ValidateItemIsNotNull(rs, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey), "GetVideoWallIdentifiers");
+                RegistryKey wallVolatileKey = HKeyLocalMachine.OpenSubKey(subKey, false);
+                ValidationHelper.ValidateItemIsNotNull(wallVolatileKey, string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey), "GetVideoWallIdentifiers");
 
                 // Walls without a target ID value are left out of the result.
-                string videoPresentTargetID = rs?.GetValue(SpacedeskConstants.VideoPresentTargetKey)?.ToString();
-                rs?.Close();
+                string videoPresentTargetID = wallVolatileKey?.GetValue(SpacedeskConstants.VideoPresentTargetKey)?.ToString();
+                wallVolatileKey?.Close();
 
                 if (videoPresentTargetID != null)
                 {
-                    var l = new WallIdentifier { UID = videoPresentTargetID, WallIndex = wallNumber };
-                    wallIdentifiers.Add(l);
+                    wallIdentifiers.Add(new WallIdentifier { UID = videoPresentTargetID, WallIndex = wallNumber });
                 }
             }
             _logger.Error(string.Format("wallIdentifiers count: {0}", wallIdentifiers.Count));
@@ -417,7 +416,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             // The group key is created as volatile, so it is not kept after a restart. Its name is
             // the wall name followed by the group's index.
             using (var groupKey = settingsKey.CreateSubKey(
-                $"{WallFieldNamesConstants.WallName}{group.WallIndex.ToString()}", true, RegistryOptions.Volatile))
+                $"{WallFieldNamesConstants.WallName}{group.WallIndex}", true, RegistryOptions.Volatile))
             {
                 groupKey.SetValue(WallFieldNamesConstants.Width, group.Width);
                 groupKey.SetValue(WallFieldNamesConstants.Height, group.Height);
