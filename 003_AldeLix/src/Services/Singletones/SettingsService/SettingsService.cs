@@ -1,5 +1,4 @@
 using AldeLix.Services.Auth;
-using AldeLix.Utilities;
 using AldeLix.Walls.Helpers;
 using Maw.Domain.Core.Constants.Desktop;
 using Newtonsoft.Json;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using AldeLix.ETC.Helpers;
 using AldeLix.Walls.Forms;
 using AldeLix.Walls.Interfaces;
 using AldeLix.Walls.Managers;

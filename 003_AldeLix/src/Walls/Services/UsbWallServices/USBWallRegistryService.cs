@@ -12,7 +12,6 @@ using AldeLix.Walls.Constants;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Interfaces;
 using AldeLix.Walls.WinApi.Implementations;
-using AldeLix.Walls.WinApi.Interfaces;
 
 namespace AldeLix.Walls.Services.UsbWallServices
 {

@@ -2,7 +2,6 @@ using log4net;
 using AldeLix.Walls.Constants;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Interfaces;
-using AldeLix.Walls.Services.RegistryServices;
 using Maw.Common.Domain.Enums.Walls;
 using Maw.Common.Domain.Models.WallsModels;
 using System;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using AldeLix.ETC.Helpers;
 using AldeLix.DraroLio.Info_classes;
 using AldeLix.DraroLio.ScreenManager;
 using AldeLix.Walls.Forms;
