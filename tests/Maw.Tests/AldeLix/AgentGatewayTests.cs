@@ -71,7 +71,7 @@ namespace Maw.Tests.AldeLix
             System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             try
             {
-                Assert.True(SetupService.IsServerEnable);
+                Assert.True(SetupService.IsServerAvailable);
                 var screen = ScreenManager.ScreenInfoList[0];
                 var machine = (await _gateway.SendAsync(HttpMethod.Get, "api/Machine", web)).Body.Single();
                 string address = (string)machine["PhysicalAddress"];

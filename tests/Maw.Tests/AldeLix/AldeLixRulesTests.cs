@@ -100,7 +100,7 @@ namespace Maw.Tests.AldeLix
         {
             AgentSandbox.Enter();
             var tray = typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService");
-            typeof(global::AldeLix.Services.Singletones.SetupService).GetProperty("IsServerEnable").SetValue(null, false);
+            typeof(global::AldeLix.Services.Singletones.SetupService).GetProperty("IsServerAvailable").SetValue(null, false);
             Exception failed = null;
             var offered = false;
             var open = new Form[2];

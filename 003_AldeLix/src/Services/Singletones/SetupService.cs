@@ -55,7 +55,7 @@ namespace AldeLix.Services.Singletones
         }
 
         /// <summary>False while the gateway cannot be reached.</summary>
-        public static bool IsServerEnable { get; private set; }
+        public static bool IsServerAvailable { get; private set; }
 
         /// <summary>Runs on the UI thread, before the message loop starts.</summary>
         public void Init(bool withAdmin)
@@ -96,7 +96,7 @@ namespace AldeLix.Services.Singletones
                 }
                 if (!screensLoaded)
                 {
-                    IsServerEnable = false;
+                    IsServerAvailable = false;
                     ReconnectionTimerHelper.StartTimer();
                     return;
                 }
@@ -127,7 +127,7 @@ namespace AldeLix.Services.Singletones
 
             SignalRService.Connection.OnConnectionFalls += (isForceRestart, reLogin) =>
             {
-                IsServerEnable = false;
+                IsServerAvailable = false;
                 StopSnapshotTimer();
                 if (reLogin)
                 {
@@ -149,7 +149,7 @@ namespace AldeLix.Services.Singletones
                     if (SignalRService.Connection.Init())
                     {
                         SignalRService.Connection.RegisterMachine();
-                        IsServerEnable = true;
+                        IsServerAvailable = true;
                         ReconnectionTimerHelper.StopTimer();
                         Notify(DesktopConstants.ConnectedToGateway, SettingsService.SettingsService.Instance.Config.LocationName, 3);
                         ChangeSnapshotInterval(SettingsService.SettingsService.Instance.Config.SnapshotInterval, true);
@@ -160,7 +160,7 @@ namespace AldeLix.Services.Singletones
                 catch (Exception ex) when (Unwrap(ex) is UnauthorizedResponseException)
                 {
                     _logger.Error("The gateway refused the token", ex);
-                    IsServerEnable = false;
+                    IsServerAvailable = false;
                     ReLogin(true);
                     return;
                 }
@@ -169,7 +169,7 @@ namespace AldeLix.Services.Singletones
                     _logger.Error("Connecting to the gateway failed", ex);
                 }
 
-                IsServerEnable = false;
+                IsServerAvailable = false;
                 ReconnectionTimerHelper.StartTimer();
             }
         }
@@ -224,7 +224,7 @@ namespace AldeLix.Services.Singletones
         {
             var setup = Instance;
             setup.StopSnapshotTimer();
-            IsServerEnable = false;
+            IsServerAvailable = false;
             ReconnectionTimerHelper.StopTimer();
             if (clearToken)
             {
@@ -312,7 +312,7 @@ namespace AldeLix.Services.Singletones
         /// <summary>One round of snapshots; a round still running makes the next tick pass.</summary>
         private void SendSnapshots()
         {
-            if (!IsServerEnable || Interlocked.Exchange(ref snapshotRunning, 1) == 1) return;
+            if (!IsServerAvailable || Interlocked.Exchange(ref snapshotRunning, 1) == 1) return;
             try
             {
                 var package = BuildSnapshotPackage();

@@ -360,9 +360,9 @@ namespace AldeLix.Services.Singletones
 
             });
 
-            proxy.On<int, int, bool, string>(SignalRApiConstants.GetCursorPosition, (XMousePos, YMousePos, IsHold, monitorHandler) =>
+            proxy.On<int, int, bool, string>(SignalRApiConstants.GetCursorPosition, (x, y, isHold, monitorHandler) =>
             {
-                RemoteControlService.SetCursorPosition(XMousePos, YMousePos, IsHold, monitorHandler);
+                RemoteControlService.SetCursorPosition(x, y, isHold, monitorHandler);
             });
 
             proxy.On<Maw.Common.Domain.Models.RemoteDesktopModels.ClickType, int, int>(SignalRApiConstants.SetClickEvent, RemoteControlService.SetClickEvent);

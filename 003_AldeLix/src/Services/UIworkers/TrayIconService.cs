@@ -22,7 +22,7 @@ namespace AldeLix.Services.UIworkers
         private readonly NotifyIcon notifyIcon;
         private static readonly object padlock = new object();
         readonly ContextMenus contextMenu = new ContextMenus();
-        private DateTime m_showUntil = DateTime.MinValue;
+        private DateTime showUntil = DateTime.MinValue;
         // A window on the icon's thread, where notices are shown. Mono's WinForms makes a balloon a window of the thread
         // that shows it: on a worker no loop serves it, and the worker keeps a WinForms context whose awaits then wait
         // for the thread of the process's first window.
@@ -87,7 +87,7 @@ namespace AldeLix.Services.UIworkers
             // Windows may close a balloon before the requested time. It is shown again while the
             // requested window is still open, and HideNotification stops the repeat by clearing
             // the deadline.
-            if (m_showUntil > DateTime.Now)
+            if (showUntil > DateTime.Now)
             {
                 notifyIcon.ShowBalloonTip(60000);
             }
@@ -103,7 +103,7 @@ namespace AldeLix.Services.UIworkers
             }
             // Mono closes the shown balloon first and raises BalloonTipClosed at once: with the old deadline still
             // running, the handler would show it again, which closes it again, until the stack overflows.
-            m_showUntil = DateTime.MinValue;
+            showUntil = DateTime.MinValue;
             // Mono's balloon window also throws on a null title or text, which a caller (a command package) may pass.
             title = title ?? string.Empty;
             text = text ?? string.Empty;
@@ -113,7 +113,7 @@ namespace AldeLix.Services.UIworkers
             notifyIcon.ShowBalloonTip(seconds * 1000);
             // The deadline is set after showing, and ShowBalloonTip takes milliseconds. For
             // example, seconds = 5 gives a 5000 ms tip and a deadline five seconds from now.
-            m_showUntil = DateTime.Now.AddSeconds(seconds);
+            showUntil = DateTime.Now.AddSeconds(seconds);
         }
 
         private static Control WindowOfThisThread()
@@ -126,14 +126,14 @@ namespace AldeLix.Services.UIworkers
 
         public void HideNotification()
         {
-            m_showUntil = DateTime.MinValue;
+            showUntil = DateTime.MinValue;
         }
 
         private void ni_MouseClick(object sender, MouseEventArgs e)
         {
             // Only a left click while the server is unavailable opens the reconnect dialog. It
             // closes every other form first.
-            if (e.Button == MouseButtons.Left && !SetupService.IsServerEnable)
+            if (e.Button == MouseButtons.Left && !SetupService.IsServerAvailable)
             {
                 // Hide is called before Close so the window disappears from view right away,
                 // before closing finishes. A closed form leaves OpenForms, so a copy is walked.
