@@ -75,11 +75,11 @@ namespace AldeLix.Walls.Constants
         public static readonly char MirrorTypeCharacter = '4';
         public static readonly char WallTypeCharacter = '8';
         /// <summary>
-        /// Upper-case hex: 0x40000000 formats as "40000000". TRAILING_ZEROS has the same
+        /// Upper-case hex: 0x40000000 formats as "40000000". TrailingZeros has the same
         /// eight-digit length.
         /// </summary>
         public static readonly string DwordToStringFormat = "X";
-        public static readonly string TRAILING_ZEROS = "00000000";
+        public static readonly string TrailingZeros = "00000000";
 
         public static readonly string ScreenListReaderExe = "GetDeviceList.exe";
 

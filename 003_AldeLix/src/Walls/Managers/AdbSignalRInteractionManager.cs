@@ -393,7 +393,7 @@ namespace AldeLix.Walls.Managers
                 {
                     // Results are collected and sent in one notification at the end instead of
                     // once per device.
-                    var retVal = new Dictionary<string, bool>();
+                    var results = new Dictionary<string, bool>();
                     foreach (var device in devices)
                     {
                         var deviceKey = Guid.Empty;
@@ -412,15 +412,15 @@ namespace AldeLix.Walls.Managers
                         {
                             // Dictionary.Add throws on a repeated address, which abandons the
                             // whole batch and sends only the error, not the partial results.
-                            retVal.Add(device.IpAddress, false);
+                            results.Add(device.IpAddress, false);
                         }
                         else
                         {
-                            retVal.Add(device.IpAddress, true);
+                            results.Add(device.IpAddress, true);
                         }
                     }
 
-                    await SendNotification(userId, SignalRApiConstants.AdbUpdateSpacedeskConfigurationForAllDevices, new { result = retVal }, null);
+                    await SendNotification(userId, SignalRApiConstants.AdbUpdateSpacedeskConfigurationForAllDevices, new { result = results }, null);
                 }
                 catch (Exception ex)
                 {

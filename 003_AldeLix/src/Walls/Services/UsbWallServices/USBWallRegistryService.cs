@@ -534,7 +534,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
             if (index == OsBaseConstants.NotExistingIndex)
             {
-                index = deviceNames.IndexOf(screenName + OsBaseConstants.TRAILING_ZEROS);
+                index = deviceNames.IndexOf(screenName + OsBaseConstants.TrailingZeros);
             }
 
             return index;

@@ -40,10 +40,10 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
                 foreach (ScreenInfo1 screenInfo in ScreenManager.ScreenInfoList)
                 {
-                    List<Screen> lstScreens = Screen.AllScreens.ToList();
+                    List<Screen> screens = Screen.AllScreens.ToList();
                     if (!screenInfo.SplashIsOpen && !screenInfo.IsPrimaryScreen)
                     {
-                        Screen screen = lstScreens.FirstOrDefault(s => s.DeviceName == screenInfo.WindowsName);
+                        Screen screen = screens.FirstOrDefault(s => s.DeviceName == screenInfo.WindowsName);
 
                         // ShowDialog blocks until the window closes, so each label needs a
                         // dedicated thread; the window is created and owned by that thread.
