@@ -63,8 +63,8 @@ namespace AldeLix.Walls.Constants
         public static readonly int RotationCharacterIndex = 4;
         public static readonly int NotExistingIndex = -1;
         public static readonly int ZeroType = 0;
-        public static readonly int StartCharLetter = 0;
-        public static readonly int EndCharLetter = 1;
+        public static readonly int FirstCharIndex = 0;
+        public static readonly int FirstCharCount = 1;
         public static readonly int MinWallOrMirrorGroupLength = 2;
         public static readonly int MaxLoopCountForRetrieveScreensProcess = 120;
 

@@ -13,7 +13,7 @@ namespace AldeLix.Walls.Helpers
         /// True when the service is installed and is neither Paused nor Stopped. Pending states
         /// count as running.
         /// </summary>
-        public static bool CheckIsSpaceDeskServiceRunOrExists()
+        public static bool IsSpacedeskServiceRunning()
         {
             // Checking the installed services first returns false for a missing service, where
             // reading Status would throw InvalidOperationException.

@@ -17,10 +17,10 @@ namespace AldeLix.Walls.Managers
 
         public static void SetupWallSettings()
         {
-            var isSpacedeskInstalled = SpacedeskHelper.CheckIsSpaceDeskServiceRunOrExists();
+            var isSpacedeskRunning = SpacedeskHelper.IsSpacedeskServiceRunning();
             var isOSBaseInstalled = OsBaseHelper.CheckIsAppInstalled();
 
-            if (isSpacedeskInstalled)
+            if (isSpacedeskRunning)
             {
                 PresetReaderWriter.SetPresetFilePath(ValueConstants.SpaceWallProfilesFolder);
                 _registryService = new SpaceWallRegistryService();

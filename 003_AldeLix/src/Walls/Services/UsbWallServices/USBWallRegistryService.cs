@@ -309,7 +309,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             // Strips the leading type characters given by the constants and then parses the
             // remaining digits as the group number. An unparsable remainder yields zero, and zero
             // maps to the ZeroType group.
-            monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.StartCharLetter, OsBaseConstants.EndCharLetter);
+            monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.FirstCharIndex, OsBaseConstants.FirstCharCount);
             int.TryParse(monitorTypeIdentifier, NumberStyles.HexNumber, null, out var intVal);
             if (intVal == OsBaseConstants.ZeroType)
             {
@@ -324,7 +324,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                         break;
                     }
 
-                    monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.StartCharLetter, OsBaseConstants.EndCharLetter);
+                    monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.FirstCharIndex, OsBaseConstants.FirstCharCount);
                 }
             }
 
