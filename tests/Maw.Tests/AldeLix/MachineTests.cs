@@ -150,7 +150,7 @@ namespace Maw.Tests.AldeLix
             var body = JsonConvert.DeserializeObject<string>(ClientService.GetSchedule());
             try
             {
-                ServerInteractionProvider.GetScheduleData(new StringContent(body, Encoding.UTF8, "application/json"), "ctx1").Wait();
+                ServerInteractionProvider.SendScheduleDataAsync(new StringContent(body, Encoding.UTF8, "application/json"), "ctx1").Wait();
                 var sent = Next(requests);
                 Assert.StartsWith("POST /api/Client/ClientService/GetScheduleData/ctx1 ", sent);
                 var day = JsonConvert.DeserializeObject<ScheduleData>(sent.Substring(sent.IndexOf('{'))).Days.Single();

@@ -204,7 +204,7 @@ namespace AldeLix.Services.Singletones
         /// The caller supplies the posted content and remains its owner, so the content is not
         /// disposed here. A non-success status other than 401 or 500 is ignored.
         /// </summary>
-        public static async Task GetMachineData(StringContent content, string contextid)
+        public static async Task SendMachineDataAsync(StringContent content, string contextid)
         {
             TokenManager tokenManager = new TokenManager();
             var token = tokenManager.Token;
@@ -262,10 +262,10 @@ namespace AldeLix.Services.Singletones
         }
 
         /// <summary>
-        /// This works like GetMachineData but posts to the schedule endpoint. Only 401 and 500
+        /// This works like SendMachineDataAsync but posts to the schedule endpoint. Only 401 and 500
         /// raise typed errors.
         /// </summary>
-        public static async Task GetScheduleData(StringContent content, string contextId)
+        public static async Task SendScheduleDataAsync(StringContent content, string contextId)
         {
             TokenManager tokenManager = new TokenManager();
             var token = tokenManager.Token;

@@ -240,7 +240,7 @@ namespace AldeLix.Services.Singletones
                 // unwraps it into the raw JSON body that is posted.
                 string result = javaScriptSerializer.Deserialize<string>(machineSchedule);
                 var httpContent = new StringContent(result, Encoding.UTF8, "application/json");
-                await ServerInteractionProvider.GetScheduleData(httpContent, c);
+                await ServerInteractionProvider.SendScheduleDataAsync(httpContent, c);
             });
 
             proxy.On<string, ClientInstallerSources, string>(SignalRApiConstants.UpdateClient, async (serverVersion, sourceType, source) =>
@@ -271,7 +271,7 @@ namespace AldeLix.Services.Singletones
                 try
                 {
                     var httpContent = new StringContent(result, Encoding.UTF8, "application/json");
-                    await ServerInteractionProvider.GetMachineData(httpContent, c);
+                    await ServerInteractionProvider.SendMachineDataAsync(httpContent, c);
                 }
                 catch (ArgumentNullException)
                 {
