@@ -89,7 +89,7 @@ namespace Maw.Tests.AldeLix
             var file = PointSettingsAt(TestSupport.NewTempFolder());
             File.WriteAllText(file, "{\"GatewayIp\":\"127.0.0.1\",\"LocationName\":\"Lobby\"}");
             var saved = SettingsService.Instance.Config;
-            var saving = Task.Run(() => { for (var i = 0; i < 10; i++) SettingsService.ReWriteConfigAsync(saved); });
+            var saving = Task.Run(() => { for (var i = 0; i < 10; i++) SettingsService.ReWriteConfig(saved); });
             while (!saving.IsCompleted)
                 Assert.Equal("Lobby", SettingsService.Instance.Config.LocationName);
             saving.Wait();
@@ -100,7 +100,7 @@ namespace Maw.Tests.AldeLix
         {
             AgentSandbox.Enter();
             var tray = typeof(SettingsService).Assembly.GetType("AldeLix.Services.UIworkers.TrayIconService");
-            typeof(global::AldeLix.Services.Singletones.SetupService).GetProperty("IsServerEnable").SetValue(null, false);
+            typeof(global::AldeLix.Services.Singletones.SetupService).GetProperty("IsServerAvailable").SetValue(null, false);
             Exception failed = null;
             var offered = false;
             var open = new Form[2];
@@ -113,7 +113,7 @@ namespace Maw.Tests.AldeLix
                     var answer = new Timer { Interval = 200 };
                     answer.Tick += (s, e) =>
                     {
-                        foreach (var dialog in Application.OpenForms.OfType<global::AldeLix.Forms.Forms.ReconnectionTimerForm>().ToList())
+                        foreach (var dialog in Application.OpenForms.OfType<global::AldeLix.Forms.ReconnectionTimerForm>().ToList())
                         {
                             offered = true;
                             dialog.DialogResult = DialogResult.No;

@@ -63,8 +63,8 @@ namespace AldeLix.Walls.Constants
         public static readonly int RotationCharacterIndex = 4;
         public static readonly int NotExistingIndex = -1;
         public static readonly int ZeroType = 0;
-        public static readonly int StartCharLetter = 0;
-        public static readonly int EndCharLetter = 1;
+        public static readonly int FirstCharIndex = 0;
+        public static readonly int FirstCharCount = 1;
         public static readonly int MinWallOrMirrorGroupLength = 2;
         public static readonly int MaxLoopCountForRetrieveScreensProcess = 120;
 
@@ -75,11 +75,11 @@ namespace AldeLix.Walls.Constants
         public static readonly char MirrorTypeCharacter = '4';
         public static readonly char WallTypeCharacter = '8';
         /// <summary>
-        /// Upper-case hex: 0x40000000 formats as "40000000". TRAILING_ZEROS has the same
+        /// Upper-case hex: 0x40000000 formats as "40000000". TrailingZeros has the same
         /// eight-digit length.
         /// </summary>
         public static readonly string DwordToStringFormat = "X";
-        public static readonly string TRAILING_ZEROS = "00000000";
+        public static readonly string TrailingZeros = "00000000";
 
         public static readonly string ScreenListReaderExe = "GetDeviceList.exe";
 

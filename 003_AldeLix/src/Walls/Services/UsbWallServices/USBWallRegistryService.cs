@@ -12,7 +12,6 @@ using AldeLix.Walls.Constants;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Interfaces;
 using AldeLix.Walls.WinApi.Implementations;
-using AldeLix.Walls.WinApi.Interfaces;
 
 namespace AldeLix.Walls.Services.UsbWallServices
 {
@@ -250,8 +249,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             var deviceIdForMonitor = DeviceMap.GetValue(monitor.ScreenName);
             if (deviceIdForMonitor != null)
             {
-                var id = (Convert.ToInt64(deviceIdForMonitor)).ToString();
-                monitor.IdMappingValue = id;
+                monitor.IdMappingValue = Convert.ToInt64(deviceIdForMonitor).ToString();
             }
         }
 
@@ -311,7 +309,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             // Strips the leading type characters given by the constants and then parses the
             // remaining digits as the group number. An unparsable remainder yields zero, and zero
             // maps to the ZeroType group.
-            monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.StartCharLetter, OsBaseConstants.EndCharLetter);
+            monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.FirstCharIndex, OsBaseConstants.FirstCharCount);
             int.TryParse(monitorTypeIdentifier, NumberStyles.HexNumber, null, out var intVal);
             if (intVal == OsBaseConstants.ZeroType)
             {
@@ -326,7 +324,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                         break;
                     }
 
-                    monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.StartCharLetter, OsBaseConstants.EndCharLetter);
+                    monitorTypeIdentifier = monitorTypeIdentifier.Remove(OsBaseConstants.FirstCharIndex, OsBaseConstants.FirstCharCount);
                 }
             }
 
@@ -401,46 +399,46 @@ namespace AldeLix.Walls.Services.UsbWallServices
             {
                 var eachScreen = DeviceMap.OpenSubKey(subKey);
                 
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     eachScreen,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, subKey),
                     "SetWallMonitorPropertiesFromRegistry");
 
-                var isAligned = false;
+                var hasOwnPlacement = false;
 
                 // Stored values are formatted by GetValueFromRegistryByKeyAndSubKeyName and parsed
                 // back as hex. A failed parse leaves that property untouched.
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.Width), NumberStyles.HexNumber, null, out var width))
                 {
                     monitor.Width = width;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.Height), NumberStyles.HexNumber, null, out var height))
                 {
                     monitor.Height = height;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.Rotation), NumberStyles.HexNumber, null, out var angle))
                 {
                     monitor.Angle = angle;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.OriginX), NumberStyles.HexNumber, null, out var left))
                 {
                     monitor.LeftPosition = left;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
                 if (int.TryParse(GetValueFromRegistryByKeyAndSubKeyName(eachScreen, OsBaseConstants.OriginY), NumberStyles.HexNumber, null, out var top))
                 {
                     monitor.TopPosition = top;
-                    isAligned = true;
+                    hasOwnPlacement = true;
                 }
 
-                if (isAligned)
+                if (hasOwnPlacement)
                 {
                     wallForTheMonitor.IsAligned = false;
                 }
@@ -461,20 +459,20 @@ namespace AldeLix.Walls.Services.UsbWallServices
         {
             // The count starts from the monitors already read into each group, so the monitors of
             // a group are numbered 1, 2, ... in the order they are read.
-            var groupCountPerGroup = preset.MirrorGroups.ToDictionary(group => group.GroupId, group => group.Monitors.Count);
+            var monitorCountPerGroup = preset.MirrorGroups.ToDictionary(group => group.GroupId, group => group.Monitors.Count);
 
-            if (!groupCountPerGroup.ContainsKey(groupId))
+            if (!monitorCountPerGroup.ContainsKey(groupId))
             {
-                groupCountPerGroup[groupId] = 1;
+                monitorCountPerGroup[groupId] = 1;
             }
             else
             {
-                groupCountPerGroup[groupId]++;
+                monitorCountPerGroup[groupId]++;
             }
 
             // The letter comes from the group id in the same way as the wall labels, using 'M' in
             // place of 'W'.
-            var displayText = string.Format("M-{0}{1}", (char)(65 + (groupId % OsBaseConstants.MonitorsInGroupCount)), groupCountPerGroup[groupId]);
+            var displayText = string.Format("M-{0}{1}", (char)(65 + (groupId % OsBaseConstants.MonitorsInGroupCount)), monitorCountPerGroup[groupId]);
 
             var wallMonitor = new WallMonitor
             {
@@ -536,7 +534,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
             if (index == OsBaseConstants.NotExistingIndex)
             {
-                index = deviceNames.IndexOf(screenName + OsBaseConstants.TRAILING_ZEROS);
+                index = deviceNames.IndexOf(screenName + OsBaseConstants.TrailingZeros);
             }
 
             return index;
@@ -720,7 +718,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 // CreateSubKey opens the existing key when there is one, so earlier wall subkeys
                 // stay and are overwritten by index.
                 WDisplay = OsBaseRegistryKey.CreateSubKey(OsBaseConstants.WDisplayKeyName);
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     WDisplay,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, OsBaseConstants.WDisplayKeyName),
                     "SaveWallMonitors");
@@ -804,28 +802,28 @@ namespace AldeLix.Walls.Services.UsbWallServices
         {
             foreach (var monitor in wall.Monitors)
             {
-                var screenName = DeviceMap.OpenSubKey(monitor.ScreenName, true);
+                var monitorKey = DeviceMap.OpenSubKey(monitor.ScreenName, true);
 
                 // A subkey is created only for monitors on a wall that is not aligned. Aligned
                 // walls have their stored size and position values removed instead, so they fall
                 // back to computed placement.
-                if (screenName == null && !wall.IsAligned)
+                if (monitorKey == null && !wall.IsAligned)
                 {
-                    screenName = DeviceMap.CreateSubKey(monitor.ScreenName);
+                    monitorKey = DeviceMap.CreateSubKey(monitor.ScreenName);
                 }
 
-                if (screenName != null)
+                if (monitorKey != null)
                 {
                     if (wall.IsAligned)
                     {
-                        DeleteMonitorValues(screenName);
+                        DeleteMonitorValues(monitorKey);
                     }
                     else
                     {
-                        SetMonitorValues(screenName, monitor);
+                        SetMonitorValues(monitorKey, monitor);
                     }
 
-                    screenName.Close();
+                    monitorKey.Close();
                 }
             }
         }
@@ -890,7 +888,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 wallSubKey = WDisplay.CreateSubKey(wallSubKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
             }
 
-            ValidationHelper.ValidateDoesItemIsNotNull(
+            ValidationHelper.ValidateItemIsNotNull(
                 wallSubKey,
                 string.Format(ErrorMessageConstants.OpeningRegistryKeyError, wallSubKeyName),
                 "SetWallSubKeyValues");
@@ -912,12 +910,12 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="screenNameValues">The screen name values.</param>
         private void SetScreenNameValues(IEnumerable<KeyValuePair<string, uint>> screenNameValues)
         {
-            foreach (var dalayedNames in screenNameValues)
+            foreach (var screenNameValue in screenNameValues)
             {
                 // The packed value is a uint, but a DWord value must be passed as int. The cast
                 // keeps the 32 bits, so "80000042" is stored as 0x80000042 and reads back as a
                 // negative int.
-                DeviceMap.SetValue(dalayedNames.Key, (int)dalayedNames.Value, RegistryValueKind.DWord);
+                DeviceMap.SetValue(screenNameValue.Key, (int)screenNameValue.Value, RegistryValueKind.DWord);
             }
         }
 
@@ -927,12 +925,12 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="walls">The walls.</param>
         private static List<List<KeyValuePair<string, uint>>> CreateWallDisplayNames(IEnumerable<Wall> walls)
         {
-            var dalayedNamesAllWall = new List<List<KeyValuePair<string, uint>>>();
+            var screenNameValuesOfAllWalls = new List<List<KeyValuePair<string, uint>>>();
             try
             {
                 foreach (var wall in walls.Where(wall => wall.Monitors != null))
                 {
-                    var dalayedNames = new List<KeyValuePair<string, uint>>();
+                    var screenNameValues = new List<KeyValuePair<string, uint>>();
                     foreach (var monitor in wall.Monitors)
                     {
                         // GroupId.Value throws when a wall monitor has no group id.
@@ -964,13 +962,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
                                     monitorInformation[1].ToString(),
                                     monitorGroupId.ToString("X1")
                             });
-                        dalayedNames.Add(
+                        screenNameValues.Add(
                             new KeyValuePair<string, uint>(
                                 monitor.ScreenName,
                                 Convert.ToUInt32(monitorInformationString, 16)));
                     }
 
-                    dalayedNamesAllWall.Add(dalayedNames);
+                    screenNameValuesOfAllWalls.Add(screenNameValues);
                 }
             }
             catch (Exception exception)
@@ -981,7 +979,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 throw;
             }
 
-            return dalayedNamesAllWall;
+            return screenNameValuesOfAllWalls;
         }
 
         /// <summary>
@@ -995,7 +993,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 // CreateSubKey opens or creates the key, so a mirror layout can be written even
                 // when MDisplay was null at construction.
                 MDisplay = OsBaseRegistryKey.CreateSubKey(OsBaseConstants.MDisplayKeyName);
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     MDisplay,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, OsBaseConstants.MDisplayKeyName),
                     "SaveMirrorMonitors");
@@ -1037,7 +1035,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
             if (MDisplay != null)
             {
                 var mDisplay = OsBaseRegistryKey.OpenSubKey(OsBaseConstants.MDisplayKeyName, true);
-                ValidationHelper.ValidateDoesItemIsNotNull(
+                ValidationHelper.ValidateItemIsNotNull(
                     mDisplay,
                     string.Format(ErrorMessageConstants.OpeningRegistryKeyError, OsBaseConstants.MDisplayKeyName),
                     "DeleteNotExistingMirrorGroupsFromRegistry");
@@ -1057,7 +1055,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
         /// <param name="groupId">The group identifier.</param>
         private uint GetMirrorGroupNumberFormat(int groupId)
         {
-            return (uint)OsBaseConstants.BaseGroupId + (uint)groupId;
+            return OsBaseConstants.BaseGroupId + (uint)groupId;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using log4net;
 using AldeLix.Walls.Constants;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Interfaces;
-using AldeLix.Walls.Services.RegistryServices;
 using Maw.Common.Domain.Enums.Walls;
 using Maw.Common.Domain.Models.WallsModels;
 using System;
@@ -37,11 +36,11 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
             if (isLatestPresetFileExists)
             {
-                var lastPresetJson = PresetReaderWriter.ReadLastPreset();
+                var lastPreset = PresetReaderWriter.ReadLastPreset();
                 // Display texts held in the saved file are replaced by the registry's, matched by
                 // screen name, so the file follows the live monitor numbering.
-                FixExtendedMonitorsIndexes(lastPresetJson.ExtendedGroup.Monitors, presetFromRegistry.ExtendedGroup.Monitors);
-                PresetReaderWriter.WriteLastPreset(lastPresetJson);
+                FixExtendedMonitorsIndexes(lastPreset.ExtendedGroup.Monitors, presetFromRegistry.ExtendedGroup.Monitors);
+                PresetReaderWriter.WriteLastPreset(lastPreset);
             }
             else
             {
@@ -147,7 +146,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 {
                     try
                     {
-                        WindowsServiceHelper.RestartService("ddmgr");
+                        WindowsServiceHelper.RestartService(ValueConstants.DdmgrServiceName);
                     }
                     catch (Exception ex)
                     {
@@ -163,13 +162,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
         {
             foreach (var monitor in walls.SelectMany(wall => wall.Monitors).ToList())
             {
-                var group = walls.FindIndex(wall => wall.GroupId == monitor.GroupId);
+                var wallPosition = walls.FindIndex(wall => wall.GroupId == monitor.GroupId);
                 var monitorIndex = Convert.ToInt32(monitor.MonitorHandler);
                 // Label is W-, then a letter from the wall's position in the list modulo
                 // MonitorsInGroupCount, then the handler plus one. For example, the third wall
                 // with handler 0 gives "W-C1". A wall missing from the list gives index -1, and a
                 // non-numeric handler makes Convert throw.
-                monitor.DisplayText = $"W-{(char)(65 + group % OsBaseConstants.MonitorsInGroupCount)}{monitorIndex + 1}";
+                monitor.DisplayText = $"W-{(char)(65 + wallPosition % OsBaseConstants.MonitorsInGroupCount)}{monitorIndex + 1}";
             }
         }
 
@@ -193,7 +192,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
         private void ResetDisplayTextForMonitorsInMirrorGroups(IEnumerable<MirrorGroup> mirrorGroups)
         {
             var monitors = mirrorGroups.SelectMany(mirrorGroup => mirrorGroup.Monitors);
-            var groupAlphabet = new Dictionary<int, int>();
+            var nextNumberInGroup = new Dictionary<int, int>();
 
             // Monitors without a group id keep their old text. Numbering per group starts at 1 in
             // enumeration order, so group 1 yields "M-B1", "M-B2" and so on.
@@ -201,14 +200,14 @@ namespace AldeLix.Walls.Services.UsbWallServices
             {
                 if (monitor.GroupId.HasValue)
                 {
-                    if (!groupAlphabet.ContainsKey(monitor.GroupId.Value))
+                    if (!nextNumberInGroup.ContainsKey(monitor.GroupId.Value))
                     {
-                        groupAlphabet[monitor.GroupId.Value] = 1;
+                        nextNumberInGroup[monitor.GroupId.Value] = 1;
                     }
 
                     monitor.DisplayText = $"M-{(char)(65 + monitor.GroupId.Value % OsBaseConstants.MonitorsInGroupCount)}" +
-                                          $"{groupAlphabet[monitor.GroupId.Value]}";
-                    groupAlphabet[monitor.GroupId.Value]++;
+                                          $"{nextNumberInGroup[monitor.GroupId.Value]}";
+                    nextNumberInGroup[monitor.GroupId.Value]++;
                 }
             }
         }
@@ -309,13 +308,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
             var registryPreset = _registryService.GetPresetFromRegistry();
             var registryAdjustedMonitors = registryPreset.Walls.SelectMany(wall => wall.Monitors).
                 Concat(registryPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
-            var latsPresetAdjustedMonitors = lastSavedPreset.Walls.SelectMany(
+            var lastPresetAdjustedMonitors = lastSavedPreset.Walls.SelectMany(
                     wall => wall.Monitors).Concat(lastSavedPreset.MirrorGroups.SelectMany(
                 mirror => mirror.Monitors));
             // A phantom monitor is one the registry places in a wall or mirror group whose handler
             // appears in no wall or mirror group of the saved preset.
             var phantomMonitors = registryAdjustedMonitors.Where(registryMonitor =>
-                latsPresetAdjustedMonitors.All(lastPresetMonitor =>
+                lastPresetAdjustedMonitors.All(lastPresetMonitor =>
                     registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
 
             if (phantomMonitors.Count > 0)
