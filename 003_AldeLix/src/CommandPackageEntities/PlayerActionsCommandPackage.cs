@@ -183,7 +183,7 @@ namespace AldeLix.CommandPackageEntities
         /// to the server. The message is also logged here, so inside a try a missing screen is
         /// logged twice.
         /// </summary>
-        private void ValidateScreenIsNotNull(ScreenInfo1 screen)
+        private void ValidateScreenIsNotNull(ScreenInfo screen)
         {
             if (screen == null)
             {

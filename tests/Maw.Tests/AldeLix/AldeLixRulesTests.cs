@@ -157,10 +157,10 @@ namespace Maw.Tests.AldeLix
             BaseRepository.FilePath = Path.Combine(TestSupport.NewTempFolder(), "data.json");
             var store = new UnitOfWork();
 
-            var screens = new List<ScreenInfo1>
+            var screens = new List<ScreenInfo>
             {
-                new ScreenInfo1 { ScreenID = "s1", Name = "Left", ScreenUniqueID = "UID1\\m1", StartOptions = StartOptions.ContinueLast },
-                new ScreenInfo1 { ScreenID = "s2", Name = "Right", ScreenUniqueID = "UID2\\m2" }
+                new ScreenInfo { ScreenID = "s1", Name = "Left", ScreenUniqueID = "UID1\\m1", StartOptions = StartOptions.ContinueLast },
+                new ScreenInfo { ScreenID = "s2", Name = "Right", ScreenUniqueID = "UID2\\m2" }
             };
             store.ScreensRepository.InsertAllScreensAtOnce(ref screens);
             store.SchedulesRepository.Update(new Schedule { Id = 1, MonitorHandler = "s1" });
@@ -209,7 +209,7 @@ namespace Maw.Tests.AldeLix
         {
             var file = PointSettingsAt(TestSupport.NewTempFolder());
             File.WriteAllText(file, "{\"GatewayIp\":\"127.0.0.1\",\"LocationName\":\"Lobby\",\"PotPlayerPath\":\"/usr/bin/player\"}");
-            var screen = new ScreenInfo1 { ScreenID = "s1" };
+            var screen = new ScreenInfo { ScreenID = "s1" };
 
             var video = global::AldeLix.DraroLio.Util.NativizeApp.Nativize(new PlaylistItem { Id = 4, File = new MediaFile { FileName = "a.mp4", Duration = TimeSpan.FromSeconds(30) } }, screen);
             Assert.Equal("/usr/bin/player", video.FullPath);

@@ -58,7 +58,7 @@ namespace AldeLix.DraroLio.Content_manager
         private ApplicationInfo app;
         protected List<ApplicationInfo> Applications;
         private ApplicationInfo firstapp;
-        protected ScreenInfo1 screen;
+        protected ScreenInfo screen;
         private static readonly object _lockMawPptStart = new object();
         private static readonly object _lockExcelStart = new object();
         private object _lockVLCobject = new object();
@@ -77,7 +77,7 @@ namespace AldeLix.DraroLio.Content_manager
         List<ScheduleTrigger> ScheduleTriggers = new List<ScheduleTrigger>();
         private readonly object _lockScheduleTriggers = new object();
 
-        public ContentManager(ScreenInfo1 screen)
+        public ContentManager(ScreenInfo screen)
         {
             try
             {

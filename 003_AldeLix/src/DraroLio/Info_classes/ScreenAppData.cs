@@ -7,9 +7,9 @@ namespace AldeLix.DraroLio.Info_classes
     {
         public List<ApplicationInfo> ApplicationsData = new List<ApplicationInfo>();
 
-        public ScreenInfo1 ScreenInfo { get; set; }
+        public ScreenInfo ScreenInfo { get; set; }
 
-        public ScreenAppData(ScreenInfo1 screenInfo)
+        public ScreenAppData(ScreenInfo screenInfo)
         {
             ScreenInfo = screenInfo;
         }

@@ -34,14 +34,14 @@ namespace AldeLix.DraroLio.ScreenManager
 
             if (ScreenInfoList == null) return;
             var openedSplashes = _screenInfoList == null 
-                ? new List<ScreenInfo1>() 
+                ? new List<ScreenInfo>() 
                 : _screenInfoList.Where(s => s.SplashIsOpen);            
             var fromDBScreensList = _unitOfWork.ScreensRepository.GetAllScreensFromDB();
             var serverScreens = SynchService.Instance.SynchronizedScreens;
 
-            var newScreenInfoList = new List<ScreenInfo1>();
+            var newScreenInfoList = new List<ScreenInfo>();
 
-            foreach (ScreenInfo1 actualScreen in ScreenInfoList)
+            foreach (ScreenInfo actualScreen in ScreenInfoList)
             {
                 Maw.Domain.Core.Entities.Monitor serverScreen;
               
@@ -81,7 +81,7 @@ namespace AldeLix.DraroLio.ScreenManager
                     // openedSplashes is a lazy query over _screenInfoList, so it is evaluated
                     // against the list as it is at this point. That is before the new screens are
                     // removed and re-added below.
-                    ScreenInfo1 splash = openedSplashes.FirstOrDefault(s => s.ScreenID == actualScreen.ScreenID);
+                    ScreenInfo splash = openedSplashes.FirstOrDefault(s => s.ScreenID == actualScreen.ScreenID);
                     actualScreen.SplashIsOpen = splash != null;
                     actualScreen.Splash = splash?.Splash;
                     actualScreen.SplashThread = splash?.SplashThread;
@@ -103,9 +103,9 @@ namespace AldeLix.DraroLio.ScreenManager
 
         }
 
-        private static void DeleteObsoleteScreens(IEnumerable<ScreenInfo1> newScreenInfoList)
+        private static void DeleteObsoleteScreens(IEnumerable<ScreenInfo> newScreenInfoList)
         {
-            foreach (ScreenInfo1 screenInfo in newScreenInfoList)
+            foreach (ScreenInfo screenInfo in newScreenInfoList)
             {
                 _screenInfoList.RemoveAll(actualScreen => actualScreen.ScreenID == screenInfo.ScreenID);
             }
@@ -152,7 +152,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static bool BelongToScreen(int pid, string screenID, IntPtr? handle = null, [System.Runtime.CompilerServices.CallerMemberName] string caller = "")
         {
-            int index = ScreenInfo1.GetAllScreenIndex(screenID);
+            int index = ScreenInfo.GetAllScreenIndex(screenID);
             return BelongToScreenByIndex(pid, index, handle, caller);
         }
 
@@ -185,7 +185,7 @@ namespace AldeLix.DraroLio.ScreenManager
         public static int GetScreenInfoIndexByScreenID(string screenID)
         {
             int index = 0;
-            foreach (ScreenInfo1 screenInfo in _screenInfoList)
+            foreach (ScreenInfo screenInfo in _screenInfoList)
             {
                 if (screenInfo.ScreenID == screenID)
                     return index;
@@ -196,7 +196,7 @@ namespace AldeLix.DraroLio.ScreenManager
             throw new Exception(string.Format(ExceptionMessagesDesktopConstants.ScreenIDNotExist, screenID));
         }
 
-        private static ScreenInfo1 GetScreenInfoByScreenID(string screenID)
+        private static ScreenInfo GetScreenInfoByScreenID(string screenID)
         {
             int screenInfoIndex = GetScreenInfoIndexByScreenID(screenID);
             return _screenInfoList[screenInfoIndex];
@@ -308,7 +308,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static void UpdateScreenAppDataList(string screenID)
         {
-            ScreenInfo1 screenInfo = GetScreenInfoByScreenID(screenID);
+            ScreenInfo screenInfo = GetScreenInfoByScreenID(screenID);
             ScreenAppData screenAppData = GetScreenAppData(screenID);
             if (screenAppData != null) screenAppData.ScreenInfo = screenInfo;
         }
@@ -325,7 +325,7 @@ namespace AldeLix.DraroLio.ScreenManager
         public static void FillApplications()
         {
             screenAppDataList = new List<ScreenAppData>();
-            foreach (ScreenInfo1 oScreenInfo in _screenInfoList)
+            foreach (ScreenInfo oScreenInfo in _screenInfoList)
             {
 
                 if (!IsSplashFinished && Splash != null) 
@@ -348,7 +348,7 @@ namespace AldeLix.DraroLio.ScreenManager
         public static bool IsOneScreenHasID()
         {
             bool bRes = false;
-            foreach (ScreenInfo1 oScreenInfo in _screenInfoList)
+            foreach (ScreenInfo oScreenInfo in _screenInfoList)
                 if (oScreenInfo.ScreenID != null)
                 {
                     bRes = true;
@@ -470,7 +470,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static void RemoveApplicationFromDB(int appIndex, int screenIndex, ApplicationInfo appInfo)
         {
-            ScreenInfo1 screenInfo = ScreenInfoList.ElementAt<ScreenInfo1>(screenIndex);
+            ScreenInfo screenInfo = ScreenInfoList.ElementAt<ScreenInfo>(screenIndex);
             _unitOfWork.ApplicationsRepository.DeleteApplicationFromDbByApplicationID(appInfo.ID.Value);
 
             // A running app is only unlinked from its stored record, so it stays in the list. A

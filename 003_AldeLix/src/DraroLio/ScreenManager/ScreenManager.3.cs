@@ -164,9 +164,9 @@ namespace AldeLix.DraroLio.ScreenManager
             return null;
         }
 
-        private static ScreenInfo1 GetScreenInfo(List<ScreenInfo1> dbScreensDataList, string screenUniqueId)
+        private static ScreenInfo GetScreenInfo(List<ScreenInfo> dbScreensDataList, string screenUniqueId)
         {
-            foreach (ScreenInfo1 dbScreenInfo in dbScreensDataList)
+            foreach (ScreenInfo dbScreenInfo in dbScreensDataList)
             {
                 if (dbScreenInfo.ScreenUniqueID.Equals(screenUniqueId))
                 {
@@ -176,14 +176,14 @@ namespace AldeLix.DraroLio.ScreenManager
             return null;
         }
 
-        public static ScreenInfo1 GetScreenInfo(int windowsIndex)
+        public static ScreenInfo GetScreenInfo(int windowsIndex)
         {
 
             var index = FindRelevantIndexInScreenInfoList(windowsIndex);
             return ScreenInfoList.ElementAt(index);
         }
 
-        public static ScreenInfo1 GetScreenInfoByScreenInfoIndex(int screenIndex)
+        public static ScreenInfo GetScreenInfoByScreenInfoIndex(int screenIndex)
         {
             return ScreenInfoList.ElementAt(screenIndex);
         }
@@ -191,7 +191,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         #region screen activity management
 
-        public static void SetBackgroundScreen(ref ScreenInfo1 screenInfo)
+        public static void SetBackgroundScreen(ref ScreenInfo screenInfo)
         {
             _unitOfWork.ScreensRepository.UpdateScreenBackgoundImagePath(screenInfo);
 
@@ -264,7 +264,7 @@ namespace AldeLix.DraroLio.ScreenManager
         {
             if (_screenInfoList != null)
             {
-                foreach (ScreenInfo1 screenInfo in _screenInfoList)
+                foreach (ScreenInfo screenInfo in _screenInfoList)
                 {
                     if (screenInfo.ScreenID != null)
                     {
@@ -292,10 +292,10 @@ namespace AldeLix.DraroLio.ScreenManager
             // The lazy Where keeps a reference to the old list, so it still enumerates the old
             // screens even after the field is reassigned.
             var screenSplashsInfoList = _screenInfoList == null
-                ? new List<ScreenInfo1>()
+                ? new List<ScreenInfo>()
                 : _screenInfoList.Where(s => s.SplashIsOpen);
             var dbScreensDataList = _unitOfWork.ScreensRepository.GetAllScreensFromDB();
-            _screenInfoList = new List<ScreenInfo1>();
+            _screenInfoList = new List<ScreenInfo>();
             var SynchronizedScreens = SynchService.Instance.SynchronizedScreens;
             SetUpScreenInfoList(_myRegisteredScreens, dbScreensDataList, SynchronizedScreens, screenSplashsInfoList);
             _unitOfWork.ScreensRepository.InsertAllScreensAtOnce(ref _screenInfoList);
@@ -322,7 +322,7 @@ namespace AldeLix.DraroLio.ScreenManager
             SynchService.SynchWithServer();
         }
 
-        private static List<ScreenInfo1> GetActualScreens()
+        private static List<ScreenInfo> GetActualScreens()
         {
             // Both lists are sorted by device name so the Windows screens and the registry
             // monitors can be compared count for count.
@@ -349,7 +349,7 @@ namespace AldeLix.DraroLio.ScreenManager
             // The counter advances in device-name order, not in Screen.AllScreens order, so
             // WindowsScreenIndex 0 is the first screen by name. ToList runs the Select once, which
             // keeps the numbering from 0 to n-1.
-            var screenInfos = screens.Select(display => new ScreenInfo1(display.DeviceName, Screen.PrimaryScreen.BitsPerPixel, Screen.PrimaryScreen.DeviceName == display.DeviceName, display.Bounds, display.WorkingArea, windowsScreenIndex++)).ToList();
+            var screenInfos = screens.Select(display => new ScreenInfo(display.DeviceName, Screen.PrimaryScreen.BitsPerPixel, Screen.PrimaryScreen.DeviceName == display.DeviceName, display.Bounds, display.WorkingArea, windowsScreenIndex++)).ToList();
 
             // This call is not awaited, so reporting the monitors to the server runs alongside the
             // rest of the detection and does not block it.
@@ -389,9 +389,9 @@ namespace AldeLix.DraroLio.ScreenManager
             return duplicatedDisplayNames;
         }
 
-        private static void RemoveChangedOrDisconnectedMonitors(List<ScreenInfo1> actualScreens)
+        private static void RemoveChangedOrDisconnectedMonitors(List<ScreenInfo> actualScreens)
         {
-            var changedOrDisconnectedScreens = new List<ScreenInfo1>();
+            var changedOrDisconnectedScreens = new List<ScreenInfo>();
 
             foreach (var oldScreen in _screenInfoList)
             {
@@ -418,7 +418,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         }
 
-        private static void SetDuplicatedScreenDeviceId(List<string> duplicatedDisplayNames, IEnumerable<ScreenInfo1> actualScreens)
+        private static void SetDuplicatedScreenDeviceId(List<string> duplicatedDisplayNames, IEnumerable<ScreenInfo> actualScreens)
         {
             if (!duplicatedDisplayNames.Any())
             {
@@ -448,8 +448,8 @@ namespace AldeLix.DraroLio.ScreenManager
         /// A screen counts as changed if any of its unique ID, Windows name, bounds, working area
         /// or duplicate device ID differs. It is then removed and registered again as a new screen.
         /// </summary>
-        private static bool IsMonitorChangedOrDisconnected(ScreenInfo1 oldScreen,
-            IEnumerable<ScreenInfo1> actualScreens)
+        private static bool IsMonitorChangedOrDisconnected(ScreenInfo oldScreen,
+            IEnumerable<ScreenInfo> actualScreens)
         {
             var sameScreenFromTheActualScreens =
                 actualScreens.FirstOrDefault(actualScreen => actualScreen.ScreenUniqueID == oldScreen.ScreenUniqueID);

@@ -30,7 +30,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// that current app was already found using GetApplicationsOnRunDictionary, otherwise it 
         /// won't show the window on a screen.
         /// </summary>
-        public static void SendWindowToScreen(int pid, ScreenInfo1 scr, bool hideIconInTaskbar, bool WindowStateMaximized = true, IntPtr? windowHandle = null)
+        public static void SendWindowToScreen(int pid, ScreenInfo scr, bool hideIconInTaskbar, bool WindowStateMaximized = true, IntPtr? windowHandle = null)
         {
             try
             {
@@ -582,7 +582,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static void ChangeScreenImageResolution(UpdateMonitorImageResolution updateMonitorImageResolution, bool isToDecreaseResolutionForScreensExceptFullScreen = true)
         {
-            ScreenInfo1 myScreenInfo;
+            ScreenInfo myScreenInfo;
             try
             {
                 // SingleOrDefault throws when two entries share a ScreenID. The list is then

@@ -16,7 +16,7 @@ namespace AldeLix.DraroLio.Util
         private static readonly ILog log = LogManager.GetLogger(typeof(NativizeApp));
 
         /// <summary>Null when the item cannot be run here: no program and no media file, or a media file and no player.</summary>
-        public static ApplicationInfo Nativize(PlaylistItem item, ScreenInfo1 screen)
+        public static ApplicationInfo Nativize(PlaylistItem item, ScreenInfo screen)
         {
             if (item == null) return null;
             var program = item.FullPath;

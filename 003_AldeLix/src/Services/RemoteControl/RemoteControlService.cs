@@ -25,7 +25,7 @@ namespace AldeLix.Services.RemoteControl
         private const int FrameIntervalMilliseconds = 200;
 
         private static CancellationTokenSource streaming;
-        private static ScreenInfo1 screen;
+        private static ScreenInfo screen;
         private static float scaling = 1f;
 
         public static IHubProxy Proxy { private get; set; }

@@ -25,7 +25,7 @@ using Maw.Domain.Core.RealtimeInteraction.Notifications;
 using Maw.Domain.Core.RealtimeInteraction.ReceivedDataModels;
 using Maw.Domain.Core.ViewModels.MachineViewModels;
 using Newtonsoft.Json;
-using ScreenInfo = AldeLix.DraroLio.Info_classes.ScreenInfo1;
+using ScreenInfo = AldeLix.DraroLio.Info_classes.ScreenInfo;
 using IOPath = System.IO.Path;
 
 namespace AldeLix.Services.Singletones

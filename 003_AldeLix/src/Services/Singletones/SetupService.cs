@@ -337,7 +337,7 @@ namespace AldeLix.Services.Singletones
 
         private static ScreenFramesContainer BuildSnapshotPackage()
         {
-            var screens = ScreenManagerClass.ScreenInfoList ?? new List<DraroLio.Info_classes.ScreenInfo1>();
+            var screens = ScreenManagerClass.ScreenInfoList ?? new List<DraroLio.Info_classes.ScreenInfo>();
             return new ScreenFramesContainer
             {
                 MachinePhysicalAddress = PhysicalAddressHelper.GetLocalPhysicalAddress(),

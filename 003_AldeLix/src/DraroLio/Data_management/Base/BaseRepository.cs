@@ -15,7 +15,7 @@ namespace AldeLix.DraroLio.Data_management.Base
 
         public List<Schedule> SchedulesCollection { get; set; } = new List<Schedule>();
 
-        public List<ScreenInfo1> ScreenInfoCollection { get; set; } = new List<ScreenInfo1>();
+        public List<ScreenInfo> ScreenInfoCollection { get; set; } = new List<ScreenInfo>();
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ namespace AldeLix.DraroLio.Data_management.Base
                 dataSet = dataSet ?? new DataSet();
                 dataSet.ApplicationInfoCollection = dataSet.ApplicationInfoCollection ?? new List<ApplicationInfo>();
                 dataSet.SchedulesCollection = dataSet.SchedulesCollection ?? new List<Schedule>();
-                dataSet.ScreenInfoCollection = dataSet.ScreenInfoCollection ?? new List<ScreenInfo1>();
+                dataSet.ScreenInfoCollection = dataSet.ScreenInfoCollection ?? new List<ScreenInfo>();
                 return dataSet;
             }
         }

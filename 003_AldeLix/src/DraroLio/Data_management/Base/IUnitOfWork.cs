@@ -37,19 +37,19 @@ namespace AldeLix.DraroLio.Data_management.Base
 
     public interface IScreensRepository
     {
-        List<ScreenInfo1> GetAllScreensFromDB();
-        string InsertScreenToDb(ref ScreenInfo1 screenInfo);
-        void InsertAllScreensAtOnce(ref List<ScreenInfo1> screenInfos);
+        List<ScreenInfo> GetAllScreensFromDB();
+        string InsertScreenToDb(ref ScreenInfo screenInfo);
+        void InsertAllScreensAtOnce(ref List<ScreenInfo> screenInfos);
         string GetIDByScreenUniqueID(string screenUniqueID);
         string GetScreenUniqueIDByID(string id);
         string GetScreenNamebyID(string id);
         double GetTimePeriod(string screenID);
         bool IsAutomaticMode(string screenID);
-        void UpdateScreenBackgoundImagePath(ScreenInfo1 info);
-        void UpdateScreenProfile(ScreenInfo1 info);
-        void UpdateScreenSchedulerTimePeriod(ScreenInfo1 screenInfo);
+        void UpdateScreenBackgoundImagePath(ScreenInfo info);
+        void UpdateScreenProfile(ScreenInfo info);
+        void UpdateScreenSchedulerTimePeriod(ScreenInfo screenInfo);
         void UpdateAutomaticMode(string screenID, bool isAutomaticMode);
         void ClearScreensData();
-        void UpdateScreenName(ScreenInfo1 info);
+        void UpdateScreenName(ScreenInfo info);
     }
 }

@@ -11,19 +11,19 @@ namespace AldeLix.DraroLio.Data_management.Repositories
     {
         #region Public methods
 
-        public List<ScreenInfo1> GetAllScreensFromDB()
+        public List<ScreenInfo> GetAllScreensFromDB()
         {
             return ReadInstance().ScreenInfoCollection;
         }
 
-        public string InsertScreenToDb(ref ScreenInfo1 screenInfo)
+        public string InsertScreenToDb(ref ScreenInfo screenInfo)
         {
             screenInfo.ScreenID = Guid.NewGuid().ToString();
 
             DataSet dataSet = ReadInstance();
 
             dataSet.ScreenInfoCollection.Add(
-                new ScreenInfo1() 
+                new ScreenInfo() 
                 { 
                     ScreenID = screenInfo.ScreenID, 
                     Name = screenInfo.Name, 
@@ -40,16 +40,16 @@ namespace AldeLix.DraroLio.Data_management.Repositories
             return screenInfo.ScreenID;
         }
 
-        public void InsertAllScreensAtOnce(ref List<ScreenInfo1> screenInfos)
+        public void InsertAllScreensAtOnce(ref List<ScreenInfo> screenInfos)
         {
             var dataSet = ReadInstance();
 
             // Clear current screens in db.
-            dataSet.ScreenInfoCollection = new List<ScreenInfo1>();
+            dataSet.ScreenInfoCollection = new List<ScreenInfo>();
 
             foreach (var screenInfo in screenInfos)
             {
-                var newScreenInfo = new ScreenInfo1()
+                var newScreenInfo = new ScreenInfo()
                 {
                     ScreenID = screenInfo.ScreenID,
                     Name = screenInfo.Name,
@@ -108,7 +108,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
 
         #region Update methods
         
-        public void UpdateScreenBackgoundImagePath(ScreenInfo1 info)
+        public void UpdateScreenBackgoundImagePath(ScreenInfo info)
         {
             var dataSet = ReadInstance();
 
@@ -132,7 +132,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
             }
         }
 
-        public void UpdateScreenProfile(ScreenInfo1 info)
+        public void UpdateScreenProfile(ScreenInfo info)
         {
             var dataSet = ReadInstance();
 
@@ -148,7 +148,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
             }
         }
 
-        public void UpdateScreenSchedulerTimePeriod(ScreenInfo1 screenInfo)
+        public void UpdateScreenSchedulerTimePeriod(ScreenInfo screenInfo)
         {
             var timePeriod = (screenInfo.TimePeriod == 0) ? 60000 : screenInfo.TimePeriod;
             var dataSet = ReadInstance();
@@ -185,7 +185,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         }
 
         [Obsolete]
-        public void UpdateScreenName(ScreenInfo1 info)
+        public void UpdateScreenName(ScreenInfo info)
         {
             if (info.Name == "")
             {

@@ -39,7 +39,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 _wallSplashes = new List<WallSplashNameId>();
                 var wallSplashes = _wallSplashes;
 
-                foreach (ScreenInfo1 screenInfo in ScreenManager.ScreenInfoList)
+                foreach (ScreenInfo screenInfo in ScreenManager.ScreenInfoList)
                 {
                     List<Screen> lstScreens = Screen.AllScreens.ToList();
                     if (!screenInfo.SplashIsOpen && !screenInfo.IsPrimaryScreen)

@@ -20,7 +20,7 @@ namespace AldeLix.DraroLio.Info_classes
     /// Per-monitor state: Windows device name, bounds, unique ID, content manager and the name/ID
     /// splash overlay. Members marked JsonIgnore are left out when serialized.
     /// </summary>
-    public class ScreenInfo1
+    public class ScreenInfo
     {
         public BackgroundImageForm BckgImageFrm;
         private Point containerLocation;
@@ -317,7 +317,7 @@ namespace AldeLix.DraroLio.Info_classes
         /// </summary>
         public static int GetAllScreenIndex(string screenID)
         {
-            return new ScreenInfo1(screenID).WindowsScreenIndex;
+            return new ScreenInfo(screenID).WindowsScreenIndex;
         }
 
         /// <summary>
@@ -376,12 +376,12 @@ namespace AldeLix.DraroLio.Info_classes
         }
 
         //--------- Constructors --------
-        public ScreenInfo1() { }
+        public ScreenInfo() { }
 
         /// <summary>
         /// Fills only ScreenUniqueID and WindowsScreenIndex; everything else keeps its default.
         /// </summary>
-        public ScreenInfo1(string id)
+        public ScreenInfo(string id)
         {
             ScreenUniqueID = unitOfWork.ScreensRepository.GetScreenUniqueIDByID(id);
             SetAllScreensIndexByScreenUniqueId();
@@ -391,7 +391,7 @@ namespace AldeLix.DraroLio.Info_classes
         /// ScreenID and Name stay null until assigned. The -999999 values mark the container layout
         /// as not yet set. WindowsScreenOneIndex is the index plus one, e.g. 0 gives 1.
         /// </summary>
-        public ScreenInfo1(Screen scr, int windowsScreenIndex)
+        public ScreenInfo(Screen scr, int windowsScreenIndex)
         {
             ScreenID = null;
             Name = null;
@@ -434,7 +434,7 @@ namespace AldeLix.DraroLio.Info_classes
         /// <summary>
         /// Same steps as the Screen overload, taking the values directly.
         /// </summary>
-        public ScreenInfo1(string screenName, int bitsPerPixel, bool isPrimary, Rectangle bounds, Rectangle workingArea, int windowsScreenIndex)
+        public ScreenInfo(string screenName, int bitsPerPixel, bool isPrimary, Rectangle bounds, Rectangle workingArea, int windowsScreenIndex)
         {
             ScreenID = null;
             Name = null;
@@ -477,9 +477,9 @@ namespace AldeLix.DraroLio.Info_classes
         /// members, IsPending, ScalingFactor, ScaledBounds, AssignedPlaylist and
         /// DuplicatedScreenDeviceId are not copied.
         /// </summary>
-        public static ScreenInfo1 Clone(ScreenInfo1 scr)
+        public static ScreenInfo Clone(ScreenInfo scr)
         {
-            return new ScreenInfo1
+            return new ScreenInfo
             {
                 ScreenID = scr.ScreenID,
                 Name = scr.Name,
