@@ -531,9 +531,9 @@ namespace AldeLix.DraroLio.ScreenManager
                     }
         }
 
-        private static void RemoveAppInScreenIdByAppIndex(int ScreenId, int appIndex)
+        private static void RemoveAppInScreenIdByAppIndex(int screenIndex, int appIndex)
         {
-            screenAppDataList[ScreenId].ApplicationsData.RemoveAt(appIndex);
+            screenAppDataList[screenIndex].ApplicationsData.RemoveAt(appIndex);
         }
 
         #endregion methods

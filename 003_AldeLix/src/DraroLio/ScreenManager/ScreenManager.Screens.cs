@@ -69,10 +69,10 @@ namespace AldeLix.DraroLio.ScreenManager
                         {
                             continue;
                         }
-                        int nah = (int)p.MainWindowHandle;
+                        int mainWindowHandle = (int)p.MainWindowHandle;
                         foreach (InternetExplorer window in shellWindows)
                         {
-                            if (nah == window.HWND)
+                            if (mainWindowHandle == window.HWND)
                             {
                                 window.Quit();
                             }
@@ -245,15 +245,15 @@ namespace AldeLix.DraroLio.ScreenManager
             int pos = GetAllScreensIndexByScreenId(screenID);
             if (pos < 0)
             {
-                throw new Exception("Plugged monitors has changed");
+                throw new Exception(ExceptionMessagesDesktopConstants.PluggedMonitorsHasChanged);
             }
 
             Screen scr = Screen.AllScreens[pos];
             // Moves and sizes the form to cover the whole target monitor's bounds. 0x0044 is the
-            // Win32 SWP_NOZORDER | SWP_SHOWWINDOW pair, and 3 passed to ShowWindowAsync is
-            // SW_MAXIMIZE, so the form ends up maximized on that monitor.
+            // Win32 SWP_NOZORDER | SWP_SHOWWINDOW pair, and ShowWindowAsync with SW_MAXIMIZE
+            // leaves the form maximized on that monitor.
             SetWindowPos(handle, 0, scr.Bounds.X, scr.Bounds.Y, scr.Bounds.Width, scr.Bounds.Height, 0x0044);
-            ShowWindowAsync(handle, 3);
+            ShowWindowAsync(handle, DesktopConstants.SW_MAXIMIZE);
         }
 
         /// <summary>

@@ -280,9 +280,9 @@ namespace AldeLix.DraroLio.ScreenManager
                 // deviceName must be at least 13 characters long, or Substring throws. The match
                 // accepts either a name containing the screen's device name with '\' at index 12,
                 // or a first 13 characters equal to it. Returns -1 when no screen matches.
-                var deviceNamePositioin = deviceName.Substring(0, 13);
+                var deviceNamePrefix = deviceName.Substring(0, 13);
                 log.InfoFormat("allScreensDeviceName: {0} deviceName: {1}", allScreensDeviceName, deviceName);
-                if ((deviceName.Contains(allScreensDeviceName) && deviceName[12] == '\\') || deviceNamePositioin == allScreensDeviceName)
+                if ((deviceName.Contains(allScreensDeviceName) && deviceName[12] == '\\') || deviceNamePrefix == allScreensDeviceName)
                 {
                     log.InfoFormat("GetAllScreensIndexByScreenId(screenID = {0}) : WindowsScreenIndex = {1}", screenID, i);
                     return i;
@@ -404,12 +404,12 @@ namespace AldeLix.DraroLio.ScreenManager
                         //-If found, stop.
                         if (match.Success)
                         {
-                            title = match.Groups[1].Value.ToString();
+                            title = match.Groups[1].Value;
                             break;
                         }
                         if (match2.Success)
                         {
-                            title = match2.Groups[1].Value.ToString();
+                            title = match2.Groups[1].Value;
                             break;
                         }
                         //-Stop conditions.
@@ -460,9 +460,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 // whose title equals the main window title are candidates.
                 if (string.IsNullOrEmpty(titleFromWeb) || titleFromWeb.Contains(GeneralConstants.UntitleWindowTitle))
                 {
-                    var newKvps = windows.Keys.Where(h => windows[h] != GeneralConstants.RestorePagesWindowTitle).ToList();
-
-                    kvps = newKvps;
+                    kvps = windows.Keys.Where(h => windows[h] != GeneralConstants.RestorePagesWindowTitle).ToList();
                 }
                 else
                 {
