@@ -93,13 +93,13 @@ namespace Maw.Tests.AldeLix
             content.CreateSchedule(At(1, -1, 13));
             content.CreateSchedule(At(2, 3, 6, ScheduleRecurrence.Daily));
             content.CreateSchedule(At(3, 4, 9));
-            Assert.True(AgentSandbox.WaitFor(() => content._Schedule?.Id == 1));
+            Assert.True(AgentSandbox.WaitFor(() => content.CurrentSchedule?.Id == 1));
             // A schedule made while the first plays keeps the first one's end.
             content.CreateSchedule(At(4, 3600, 3660));
             // 2 interrupts 1, 3 interrupts 2; 2's end comes while 3 plays, then 3 ends and 1 plays on until its end.
-            Assert.True(AgentSandbox.WaitFor(() => content._Schedule?.Id == 3));
-            Assert.True(AgentSandbox.WaitFor(() => content._Schedule?.Id == 1 && content.CurrentApp?.ID == 1 && content.IsContentRunning));
-            Assert.True(AgentSandbox.WaitFor(() => !content.IsContentRunning && content._Schedule == null));
+            Assert.True(AgentSandbox.WaitFor(() => content.CurrentSchedule?.Id == 3));
+            Assert.True(AgentSandbox.WaitFor(() => content.CurrentSchedule?.Id == 1 && content.CurrentApp?.ID == 1 && content.IsContentRunning));
+            Assert.True(AgentSandbox.WaitFor(() => !content.IsContentRunning && content.CurrentSchedule == null));
         }
 
         [Fact]

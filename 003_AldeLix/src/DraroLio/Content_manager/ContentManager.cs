@@ -175,10 +175,8 @@ namespace AldeLix.DraroLio.Content_manager
                     }
                 } while ((currentPlaylist != null) && (currentPlaylist.IsRepeated && IsContentRunning));
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
-                var message = ex.Message;
-                var trace = ex.StackTrace;
             }
             catch (Exception external)
             {
@@ -287,7 +285,7 @@ namespace AldeLix.DraroLio.Content_manager
                                         if (app.Hwnd != null && app.Hwnd != IntPtr.Zero)
                                         {
                                             // ShowWindow with 0 hides the Chrome window instead of
-                                            // closing it. The watchdog later shows it again with 5
+                                            // closing it. The watchdog later shows it again with SW_SHOW
                                             // when restartAnyway is set.
                                             ScreenManager.ScreenManager.ShowWindow(app.Hwnd.Value, 0);
                                         }
@@ -320,10 +318,8 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 ScreenManager.ScreenManager.RefreshProcesses();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                var message = ex.Message;
-                                var trace = ex.StackTrace;
                             }
                         }
                         else
@@ -332,10 +328,10 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 if (nextApplicationInfo.proc != null)
                                 {
-                                    // 3 asks the window to maximize. Failures are ignored, and the
+                                    // SW_MAXIMIZE asks the window to maximize. Failures are ignored, and the
                                     // later steps still try to place the window.
                                     ScreenManager.ScreenManager.ShowWindowAsync(nextApplicationInfo.proc.MainWindowHandle,
-                                        3);
+                                        DesktopConstants.SW_MAXIMIZE);
 
                                 }
                             }
@@ -364,9 +360,9 @@ namespace AldeLix.DraroLio.Content_manager
                                 // In manual mode every other process whose main window is on this
                                 // screen is minimized with ShowWindowAsync 6. Processes named
                                 // "GOM" are excluded.
-                                IEnumerable<Process> procesesWOthis =
+                                IEnumerable<Process> otherProcessesOnScreen =
                                Process.GetProcesses().Where(p => Screen.FromHandle(p.MainWindowHandle).WorkingArea == screen.ScreenWorkingArea).Where(p => p.Id != nextApplicationInfo.PID.Value && p.ProcessName != "GOM");
-                                foreach (Process procToMinimize in procesesWOthis)
+                                foreach (Process procToMinimize in otherProcessesOnScreen)
                                 {
                                     try
                                     {
@@ -388,9 +384,8 @@ namespace AldeLix.DraroLio.Content_manager
                                         ScreenManager.ScreenManager.ForceForegroundWindow(nextApplicationInfo.Hwnd.Value); // Bring to front
                                         foregroundSucceeded = true;
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
-                                        var message = ex.Message;
                                         log.WarnFormat("Unable to maximize window handle {0} of proccess {1} ({2})" +
                                             ". App's window handle set to Null.", nextApplicationInfo.Hwnd.Value, nextApplicationInfo.PID.Value, nextApplicationInfo.PName);
                                         nextApplicationInfo.Hwnd = null;
@@ -415,10 +410,8 @@ namespace AldeLix.DraroLio.Content_manager
                     Thread.Sleep(1);
                 }
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
-                var message = ex.Message;
-                var trace = ex.StackTrace;
             }
             catch (Exception external)
             {
@@ -670,7 +663,7 @@ namespace AldeLix.DraroLio.Content_manager
                         {
                             if (myapp.Hwnd != IntPtr.Zero)
                             {
-                                var status = ScreenManager.ScreenManager.PostMessage(myapp.Hwnd.Value, ScreenManager.ScreenManager.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                                ScreenManager.ScreenManager.PostMessage(myapp.Hwnd.Value, ScreenManager.ScreenManager.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                                 if (!myapp.proc.HasExited)
                                 {
                                     myapp.proc.Kill();
@@ -853,9 +846,8 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 myapp.proc = processesByName.First();
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
-                                var error = e.Message;
                             }
                         }
                     }
@@ -957,8 +949,7 @@ namespace AldeLix.DraroLio.Content_manager
                 }
                 catch (Exception ex)
                 {
-                    var msg = ex.Message;
-                    log.ErrorFormat("Exception has been thrown in make_sure_app_on_screen function while handling App {0}. Exception detailes: {1}", myapp.PName, msg);
+                    log.ErrorFormat("Exception has been thrown in make_sure_app_on_screen function while handling App {0}. Exception detailes: {1}", myapp.PName, ex.Message);
                     hasFoundApplicationOnScreen = false;
                     break;
                 }
@@ -1035,7 +1026,7 @@ namespace AldeLix.DraroLio.Content_manager
                         {
                             if (restart_anyway && this.app.Hwnd != null && this.app.IsChrome())
                             {
-                                ScreenManager.ScreenManager.ShowWindow(this.app.Hwnd.Value, 5);
+                                ScreenManager.ScreenManager.ShowWindow(this.app.Hwnd.Value, DesktopConstants.SW_SHOW);
                             }
                             else
                             {
@@ -1056,9 +1047,8 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 ScreenManager.ScreenManager.RefreshProcesses();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                var message = ex.Message;
                             }
                         }
                     }
@@ -1234,9 +1224,8 @@ namespace AldeLix.DraroLio.Content_manager
                                 }
                     ).ToDictionary(x => x.PID, x => x.Hwnd);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var message = ex.Message;
             }
             if (pid_hwnd_map.Any())
             {
@@ -1274,19 +1263,18 @@ namespace AldeLix.DraroLio.Content_manager
                     {
                         if (this.app.FullPath.ToLower().Contains("mawpowerpointlauncher") || this.app.PName.Contains("iexplore"))
                         {
-                            IEnumerable<Process> procesesWOthis =
+                            IEnumerable<Process> launcherProcessesOnScreen =
                             Process.GetProcessesByName("MAWPowerPointlauncher")
                                 .Where(p => Screen.FromHandle(p.MainWindowHandle).WorkingArea == screen.ScreenWorkingArea && !p.HasExited);
 
-                            if (this.app.proc.HasExited && procesesWOthis.Count() > 0)
+                            if (this.app.proc.HasExited && launcherProcessesOnScreen.Count() > 0)
                             {
                                 try
                                 {
-                                    this.app.proc = procesesWOthis.First();
+                                    this.app.proc = launcherProcessesOnScreen.First();
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    var message = ex.Message;
                                 }
                             }
                             this.app.proc.CloseMainWindow();
@@ -1821,7 +1809,7 @@ namespace AldeLix.DraroLio.Content_manager
             }
         }
 
-        public int PerecentProgress
+        public int PercentProgress
         {
             get
             {
@@ -1843,7 +1831,7 @@ namespace AldeLix.DraroLio.Content_manager
 
         public ApplicationInfo CurrentApp => app ?? firstapp;
 
-        public Schedule _Schedule => currentSchedule; 
+        public Schedule CurrentSchedule => currentSchedule; 
 
     }
 }

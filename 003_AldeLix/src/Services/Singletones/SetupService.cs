@@ -363,7 +363,7 @@ namespace AldeLix.Services.Singletones
                         PlaylistTitle = playlist?.Title,
                         ApplicationTitle = app?.Title,
                         ApplicationId = app?.ID,
-                        AppPercentProgress = running ? content.PerecentProgress : 0,
+                        AppPercentProgress = running ? content.PercentProgress : 0,
                         AppTimeLeft = running ? content.TimeLeft : (System.TimeSpan?)null
                     };
                 }).Where(frame => frame.Image != null).ToList()
