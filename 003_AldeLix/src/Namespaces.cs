@@ -7,4 +7,3 @@ namespace AldeLix.DraroLio.ShareProcess { }
 namespace AldeLix.DraroLio.Error_handling { }
 namespace AldeLix.Walls.WinApi.Interfaces { }
 namespace AldeLix.Walls.Services.RegistryServices { }
-namespace MaterialSkin { }

@@ -5,7 +5,6 @@ using AldeLix.Services.Singletones;
 using AldeLix.Services.UIworkers;
 using AldeLix.DraroLio.Info_classes;
 using AldeLix.DraroLio.ScreenManager;
-using MaterialSkin;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
