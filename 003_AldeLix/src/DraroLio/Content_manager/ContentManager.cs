@@ -1464,9 +1464,9 @@ namespace AldeLix.DraroLio.Content_manager
                 }
                 // A playlist with exactly one resolvable app runs as a single app. Any other count
                 // runs as a rotating playlist.
-                StartContentOption startOption2 = (appsToStart.Count == 1) ? StartContentOption.SingleApp : StartContentOption.Playlist;
+                StartContentOption contentOption = (appsToStart.Count == 1) ? StartContentOption.SingleApp : StartContentOption.Playlist;
                 ScreenContentMode typeToRun = (appsToStart.Count == 1) ? ScreenContentMode.SingleApp : ScreenContentMode.Playlist;
-                this.Start(appsToStart, startOption2, typeToRun, startOption);
+                this.Start(appsToStart, contentOption, typeToRun, startOption);
                 return;
             }
             // This throws only if StopContent left ContentMode set. That happens when content was
@@ -1755,19 +1755,19 @@ namespace AldeLix.DraroLio.Content_manager
             // The factory returns a pair: a next Start trigger and a next Stop trigger, and either
             // may be null. A null pair means the schedule has no future occurrence, so it is
             // deleted from local storage.
-            Tuple<ScheduleTrigger, ScheduleTrigger> @new = ScheduleFactory.ScheduleFactory.Create(item).CreateNextTriggers(item);
-            if (@new == null)
+            Tuple<ScheduleTrigger, ScheduleTrigger> nextTriggers = ScheduleFactory.ScheduleFactory.Create(item).CreateNextTriggers(item);
+            if (nextTriggers == null)
             {
                 _unitOfWork.SchedulesRepository.Remove(item);
                 return;
             }
-            if (@new.Item1 != null)
+            if (nextTriggers.Item1 != null)
             {
-                this.ScheduleTriggers.Add(@new.Item1);
+                this.ScheduleTriggers.Add(nextTriggers.Item1);
             }
-            if (@new.Item2 != null)
+            if (nextTriggers.Item2 != null)
             {
-                this.ScheduleTriggers.Add(@new.Item2);
+                this.ScheduleTriggers.Add(nextTriggers.Item2);
             }
         }
 

@@ -49,7 +49,7 @@ namespace AldeLix.DraroLio.HttpManagement
                     using (WebClient webClient = new WebClient())
                     {
                         webClient.Headers["User-Agent"] = GeneralConstants.UserAgentValue;
-                        webClient.Headers["Authorization"] = "Bearer " + TokenManager.GetTokenOrThrowIfNull();
+                        webClient.Headers[GeneralConstants.AuthorizationHeaderName] = GeneralConstants.BearerPrefix + TokenManager.GetTokenOrThrowIfNull();
                         webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadFileCompleted());
                         webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadFileProgressChangedHandler());
                         SendNotificationToWebClient("Client starts download installer.", ApplicationNotificationTypes.WARNING).Wait();
@@ -127,8 +127,8 @@ namespace AldeLix.DraroLio.HttpManagement
                 {
                     requestMessage.Content = stringContent1;
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TokenManager.GetTokenOrThrowIfNull());
-                    using var _ = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
-                    _.EnsureSuccessStatusCode();
+                    using var response = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
+                    response.EnsureSuccessStatusCode();
                 }
             }
             catch (Exception ex)
@@ -152,8 +152,8 @@ namespace AldeLix.DraroLio.HttpManagement
                 {
                     requestMessage.Content = stringContent1;
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TokenManager.GetTokenOrThrowIfNull());
-                    using var _ = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
-                    _.EnsureSuccessStatusCode();
+                    using var response = await httpClient.PostAsync(myUri, stringContent).ConfigureAwait(false);
+                    response.EnsureSuccessStatusCode();
                 }
             }
             catch(Exception ex)

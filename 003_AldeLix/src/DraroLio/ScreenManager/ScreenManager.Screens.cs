@@ -193,7 +193,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static void SetBackgroundScreen(ref ScreenInfo screenInfo)
         {
-            _unitOfWork.ScreensRepository.UpdateScreenBackgoundImagePath(screenInfo);
+            _unitOfWork.ScreensRepository.UpdateScreenBackgroundImagePath(screenInfo);
 
             if (screenInfo.BckgImageFrm != null)
             {

@@ -77,7 +77,7 @@ namespace AldeLix.DraroLio.ScreenManager
             }
 
             FillScreensInfoList();
-            SendBackgoundToScreens();
+            SendBackgroundToScreens();
             #endregion
             #region Loading database file
             if (IsSplashFinished != true && Splash != null)

@@ -45,7 +45,7 @@ namespace AldeLix.DraroLio.Data_management.Base
         string GetScreenNamebyID(string id);
         double GetTimePeriod(string screenID);
         bool IsAutomaticMode(string screenID);
-        void UpdateScreenBackgoundImagePath(ScreenInfo info);
+        void UpdateScreenBackgroundImagePath(ScreenInfo info);
         void UpdateScreenProfile(ScreenInfo info);
         void UpdateScreenSchedulerTimePeriod(ScreenInfo screenInfo);
         void UpdateAutomaticMode(string screenID, bool isAutomaticMode);

@@ -33,7 +33,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
             WriteInstance(dataSet);
 
             // Update additional informations.
-            UpdateScreenBackgoundImagePath(screenInfo);
+            UpdateScreenBackgroundImagePath(screenInfo);
             UpdateScreenSchedulerTimePeriod(screenInfo);
             UpdateAutomaticMode(screenInfo.ScreenID, screenInfo.AutomaticMode);
 
@@ -98,17 +98,15 @@ namespace AldeLix.DraroLio.Data_management.Repositories
 
         public bool IsAutomaticMode(string screenID)
         {
-            var isAutomaticMode = true;
-
             return ReadInstance().ScreenInfoCollection
-                .FirstOrDefault(x => x.ScreenID == screenID)?.AutomaticMode ?? isAutomaticMode;
+                .FirstOrDefault(x => x.ScreenID == screenID)?.AutomaticMode ?? true;
         }
 
         #endregion
 
         #region Update methods
         
-        public void UpdateScreenBackgoundImagePath(ScreenInfo info)
+        public void UpdateScreenBackgroundImagePath(ScreenInfo info)
         {
             var dataSet = ReadInstance();
 
