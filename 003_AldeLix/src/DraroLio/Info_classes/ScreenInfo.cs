@@ -277,7 +277,7 @@ namespace AldeLix.DraroLio.Info_classes
             {
                 if (SplashThread != null && SplashThread.IsAlive)
                 {
-                    if (killSplashNameId())
+                    if (DisposeSplashNameId())
                     {
                         SplashThread.Join();
                     }
@@ -296,7 +296,7 @@ namespace AldeLix.DraroLio.Info_classes
             }
         }
 
-        private bool killSplashNameId()
+        private bool DisposeSplashNameId()
         {
             try
             {
@@ -334,23 +334,23 @@ namespace AldeLix.DraroLio.Info_classes
                 for (var index = 0; index < Screen.AllScreens.Length; index++)
                 {
                     // Get system name of monitor.
-                    var idxWhiteSpace = 0;
-                    for (; idxWhiteSpace < Screen.AllScreens[index].DeviceName.Length &&
-                           Screen.AllScreens[index].DeviceName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
+                    var nameLength = 0;
+                    for (; nameLength < Screen.AllScreens[index].DeviceName.Length &&
+                           Screen.AllScreens[index].DeviceName[nameLength] != '\0'; nameLength++)
                     {
                         // Empty loop.
                     }
 
-                    var systemNameOfMonitor = Screen.AllScreens[index].DeviceName.Substring(0, idxWhiteSpace);
+                    var systemNameOfMonitor = Screen.AllScreens[index].DeviceName.Substring(0, nameLength);
 
-                    int lenghtOfStringToCompare = 13;
-                    if (idxWhiteSpace > 13)
-                        lenghtOfStringToCompare = idxWhiteSpace;
+                    int prefixLength = 13;
+                    if (nameLength > 13)
+                        prefixLength = nameLength;
 
-                    string newStringToCompare = deviceName.Substring(0, lenghtOfStringToCompare);
+                    string deviceNamePrefix = deviceName.Substring(0, prefixLength);
 
                     // For Wndows8(Windows server edition) see string \\.\DISPLAY4
-                    if ((deviceName.Contains(systemNameOfMonitor) && deviceName[12] == '\\') || newStringToCompare == systemNameOfMonitor)
+                    if ((deviceName.Contains(systemNameOfMonitor) && deviceName[12] == '\\') || deviceNamePrefix == systemNameOfMonitor)
                     {
                         WindowsScreenIndex = index;
                         return;
@@ -400,15 +400,15 @@ namespace AldeLix.DraroLio.Info_classes
             IsPrimaryScreen = scr.Primary;
 
             // Get system name of monitor.
-            var idxWhiteSpace = 0;
+            var nameLength = 0;
             // Anything after a NUL in the device name is dropped; only the leading part is used as
             // WindowsName and for the unique-ID lookup. Mono's names ("Display 1") keep their number.
-            for (; idxWhiteSpace < scr.DeviceName.Length && scr.DeviceName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
+            for (; nameLength < scr.DeviceName.Length && scr.DeviceName[nameLength] != '\0'; nameLength++)
             {
                 // Empty loop.
             }
 
-            var systemNameOfMonitor = scr.DeviceName.Substring(0, idxWhiteSpace);
+            var systemNameOfMonitor = scr.DeviceName.Substring(0, nameLength);
             log.InfoFormat("System name of screen: {0}", systemNameOfMonitor);
             WindowsName = systemNameOfMonitor;
 
@@ -443,13 +443,13 @@ namespace AldeLix.DraroLio.Info_classes
             IsPrimaryScreen = isPrimary;
 
             // Get system name of monitor.
-            var idxWhiteSpace = 0;
-            for (; idxWhiteSpace < screenName.Length && screenName[idxWhiteSpace] != '\0'; idxWhiteSpace++)
+            var nameLength = 0;
+            for (; nameLength < screenName.Length && screenName[nameLength] != '\0'; nameLength++)
             {
                 // Empty loop.
             }
 
-            var systemNameOfMonitor = screenName.Substring(0, idxWhiteSpace);
+            var systemNameOfMonitor = screenName.Substring(0, nameLength);
             log.InfoFormat("System name of screen: {0}", systemNameOfMonitor);
             WindowsName = systemNameOfMonitor;
 

@@ -436,7 +436,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         /// <summary>
         /// Picks one window of myapp's chrome process that no other screen has claimed yet, and
-        /// records the claim in UsedChromeProcessesForSeveralScreens. If every candidate is already
+        /// records the claim in ClaimedChromeWindows. If every candidate is already
         /// claimed, or there are none, IntPtr.Zero is returned and recorded.
         /// </summary>
         private static IntPtr GetChromeWindowHandle(ApplicationInfo myapp, string screenId, Dictionary<IntPtr, string> windows, out string titleFromWebRet)
@@ -469,17 +469,17 @@ namespace AldeLix.DraroLio.ScreenManager
                 // The claim set is cleared when the remembered title differs from the current one,
                 // or when none of the claimed handles belong to this process. This way claims from
                 // an earlier chrome session do not block the new windows.
-                if (UsedChromeProcessesForSeveralScreens.Any())
+                if (ClaimedChromeWindows.Any())
                 {
-                    bool titleNotFitsAlreadyUsedTitle = !UsedChromeProcessesForSeveralScreens.FirstOrDefault().Value.Contains(titleFromWeb);
-                    bool windowsHaveNoIntersecWithAlreadyUsedWindows = !UsedChromeProcessesForSeveralScreens.Keys.Intersect(windows.Keys).Any();
+                    bool titleNotFitsAlreadyUsedTitle = !ClaimedChromeWindows.FirstOrDefault().Value.Contains(titleFromWeb);
+                    bool windowsHaveNoIntersecWithAlreadyUsedWindows = !ClaimedChromeWindows.Keys.Intersect(windows.Keys).Any();
                     if (titleNotFitsAlreadyUsedTitle || windowsHaveNoIntersecWithAlreadyUsedWindows)
-                        UsedChromeProcessesForSeveralScreens = new Dictionary<IntPtr, string>();
+                        ClaimedChromeWindows = new Dictionary<IntPtr, string>();
                 }
                 // The window is claimed before any caller uses it, so the next screen asking for
                 // the same title gets the next unclaimed window with that title.
-                windowHandle = kvps.FirstOrDefault(h => !UsedChromeProcessesForSeveralScreens.Keys.Contains(h));
-                UsedChromeProcessesForSeveralScreens[windowHandle] = titleFromWeb;
+                windowHandle = kvps.FirstOrDefault(h => !ClaimedChromeWindows.Keys.Contains(h));
+                ClaimedChromeWindows[windowHandle] = titleFromWeb;
             }
             return windowHandle;
         }
