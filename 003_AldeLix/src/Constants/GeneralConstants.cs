@@ -26,14 +26,14 @@ namespace AldeLix.Constants
         public const char EqualitySymbol = '=';
 
         /// <summary>Text of the blank row at the end of each screen's application list.</summary>
-        public const string FUL_PATH_DEFAULT_TEXT = "Click to add an application";
+        public const string FullPathDefaultText = "Click to add an application";
 
         /// <summary>The display part of a monitor's device name, with its trailing backslash: "\\.\DISPLAY1\" of "\\.\DISPLAY1\Monitor0".</summary>
         public const string PatternForGettingClearDisplayName = @"^(\\\\\.\\)?[^\\]+\\";
 
         public const int DefaultTaskPanelHeight = 40;
 
-        public const string UntitleWindowTitle = "Untitled";
+        public const string UntitledWindowTitle = "Untitled";
 
         public const string RestorePagesWindowTitle = "Restore pages";
     }

@@ -7,12 +7,12 @@ namespace AldeLix.DraroLio.Info_classes
     public class ApplicationInfo
     {
         public int? ID { get; set; }
-        private string fullPath = GeneralConstants.FUL_PATH_DEFAULT_TEXT;
+        private string fullPath = GeneralConstants.FullPathDefaultText;
         /// <summary>
         /// A null or empty value is replaced by the default text, so FullPath is never null or
         /// empty.
         /// </summary>
-        public string FullPath { get => fullPath; set => fullPath = string.IsNullOrEmpty(value) ? GeneralConstants.FUL_PATH_DEFAULT_TEXT : value; }
+        public string FullPath { get => fullPath; set => fullPath = string.IsNullOrEmpty(value) ? GeneralConstants.FullPathDefaultText : value; }
         public string Parameters { get; set; }
         public bool WindowStateMaximized { get; set; } = true;
         public bool IsAppWatchdogEnabled { get; set; } = true;

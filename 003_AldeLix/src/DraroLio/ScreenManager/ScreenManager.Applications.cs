@@ -275,7 +275,7 @@ namespace AldeLix.DraroLio.ScreenManager
                                 appInfoListToRemove.Add(appInfo);
                             else
                             {
-                                appInfo.FullPath = GeneralConstants.FUL_PATH_DEFAULT_TEXT;
+                                appInfo.FullPath = GeneralConstants.FullPathDefaultText;
                                 appInfo.Parameters = null;
                             }
                         }

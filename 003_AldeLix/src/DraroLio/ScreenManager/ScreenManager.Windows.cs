@@ -458,7 +458,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 // An empty or untitled main window title gives no page to match, so every window
                 // except the restore-pages prompt becomes a candidate. Otherwise only windows
                 // whose title equals the main window title are candidates.
-                if (string.IsNullOrEmpty(titleFromWeb) || titleFromWeb.Contains(GeneralConstants.UntitleWindowTitle))
+                if (string.IsNullOrEmpty(titleFromWeb) || titleFromWeb.Contains(GeneralConstants.UntitledWindowTitle))
                 {
                     kvps = windows.Keys.Where(h => windows[h] != GeneralConstants.RestorePagesWindowTitle).ToList();
                 }
@@ -538,7 +538,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 }
                 // Windows still showing the untitled title are polled every 100 ms until chrome
                 // sets the page title. This wait has no upper bound.
-                while (windows.Values.Contains(GeneralConstants.UntitleWindowTitle))
+                while (windows.Values.Contains(GeneralConstants.UntitledWindowTitle))
                 {
                     //-Hack to get title (still need to find a way to trigger window title update event).
                     Thread.Sleep(100);
