@@ -1360,13 +1360,13 @@ namespace AldeLix.DraroLio.Content_manager
                 }
                 this.threadRef = null;
 
-                var firstApp = this.app ?? this.firstapp;
+                var currentApp = this.app ?? this.firstapp;
                 
-                if (firstApp != null)
+                if (currentApp != null)
                 {
                     try
                     {
-                        TerminateApp(ref firstApp, false, true);
+                        TerminateApp(ref currentApp, false, true);
                     }
                     catch (Exception ex)
                     {
@@ -1376,13 +1376,13 @@ namespace AldeLix.DraroLio.Content_manager
                 
                 // If the next Start call sees this flag, it first closes the last app. The flag is
                 // set for schedule mode, or when every app in the list is the same app.
-                kill_app_on_start = firstApp != null && (this.ContentMode == ScreenContentMode.Schedule || Applications.All(k => k.ID == firstApp.ID));
+                kill_app_on_start = currentApp != null && (this.ContentMode == ScreenContentMode.Schedule || Applications.All(k => k.ID == currentApp.ID));
 
-                if (firstApp != null)
+                if (currentApp != null)
                 {
                     // Only the PID and Hwnd are copied into a new object. The background kill
                     // therefore does not depend on the fields cleared just below.
-                    var applicationToBeStoppedInfo = new ApplicationInfo() { PID = firstApp.PID, Hwnd = firstApp.Hwnd };
+                    var applicationToBeStoppedInfo = new ApplicationInfo() { PID = currentApp.PID, Hwnd = currentApp.Hwnd };
                     var stopAppThread = new Thread(() =>
                     {
                         ScreenManager.ScreenManager.killProcess(applicationToBeStoppedInfo);

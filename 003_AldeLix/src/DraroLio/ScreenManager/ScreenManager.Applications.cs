@@ -522,7 +522,7 @@ namespace AldeLix.DraroLio.ScreenManager
                         var app = screenAppDataList[i].ApplicationsData[j];
                         if (app.PID != null && app.PID == givenPID)
                             if (app.ID == null)
-                                RemoveAppInScreenIdByAppIndex(i, j);
+                                RemoveAppByScreenAndAppIndex(i, j);
                             else
                             {
                                 app.PID = null;
@@ -531,7 +531,7 @@ namespace AldeLix.DraroLio.ScreenManager
                     }
         }
 
-        private static void RemoveAppInScreenIdByAppIndex(int screenIndex, int appIndex)
+        private static void RemoveAppByScreenAndAppIndex(int screenIndex, int appIndex)
         {
             screenAppDataList[screenIndex].ApplicationsData.RemoveAt(appIndex);
         }
