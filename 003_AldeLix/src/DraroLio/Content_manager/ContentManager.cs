@@ -58,7 +58,7 @@ namespace AldeLix.DraroLio.Content_manager
         private ApplicationInfo app;
         protected List<ApplicationInfo> Applications;
         private ApplicationInfo firstapp;
-        protected ScreenInfo1 screen;
+        protected ScreenInfo screen;
         private static readonly object _lockMawPptStart = new object();
         private static readonly object _lockExcelStart = new object();
         private object _lockVLCobject = new object();
@@ -77,7 +77,7 @@ namespace AldeLix.DraroLio.Content_manager
         List<ScheduleTrigger> ScheduleTriggers = new List<ScheduleTrigger>();
         private readonly object _lockScheduleTriggers = new object();
 
-        public ContentManager(ScreenInfo1 screen)
+        public ContentManager(ScreenInfo screen)
         {
             try
             {
@@ -175,10 +175,8 @@ namespace AldeLix.DraroLio.Content_manager
                     }
                 } while ((currentPlaylist != null) && (currentPlaylist.IsRepeated && IsContentRunning));
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
-                var message = ex.Message;
-                var trace = ex.StackTrace;
             }
             catch (Exception external)
             {
@@ -287,7 +285,7 @@ namespace AldeLix.DraroLio.Content_manager
                                         if (app.Hwnd != null && app.Hwnd != IntPtr.Zero)
                                         {
                                             // ShowWindow with 0 hides the Chrome window instead of
-                                            // closing it. The watchdog later shows it again with 5
+                                            // closing it. The watchdog later shows it again with SW_SHOW
                                             // when restartAnyway is set.
                                             ScreenManager.ScreenManager.ShowWindow(app.Hwnd.Value, 0);
                                         }
@@ -320,10 +318,8 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 ScreenManager.ScreenManager.RefreshProcesses();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                var message = ex.Message;
-                                var trace = ex.StackTrace;
                             }
                         }
                         else
@@ -332,10 +328,10 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 if (nextApplicationInfo.proc != null)
                                 {
-                                    // 3 asks the window to maximize. Failures are ignored, and the
+                                    // SW_MAXIMIZE asks the window to maximize. Failures are ignored, and the
                                     // later steps still try to place the window.
                                     ScreenManager.ScreenManager.ShowWindowAsync(nextApplicationInfo.proc.MainWindowHandle,
-                                        3);
+                                        DesktopConstants.SW_MAXIMIZE);
 
                                 }
                             }
@@ -364,9 +360,9 @@ namespace AldeLix.DraroLio.Content_manager
                                 // In manual mode every other process whose main window is on this
                                 // screen is minimized with ShowWindowAsync 6. Processes named
                                 // "GOM" are excluded.
-                                IEnumerable<Process> procesesWOthis =
+                                IEnumerable<Process> otherProcessesOnScreen =
                                Process.GetProcesses().Where(p => Screen.FromHandle(p.MainWindowHandle).WorkingArea == screen.ScreenWorkingArea).Where(p => p.Id != nextApplicationInfo.PID.Value && p.ProcessName != "GOM");
-                                foreach (Process procToMinimize in procesesWOthis)
+                                foreach (Process procToMinimize in otherProcessesOnScreen)
                                 {
                                     try
                                     {
@@ -388,9 +384,8 @@ namespace AldeLix.DraroLio.Content_manager
                                         ScreenManager.ScreenManager.ForceForegroundWindow(nextApplicationInfo.Hwnd.Value); // Bring to front
                                         foregroundSucceeded = true;
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
-                                        var message = ex.Message;
                                         log.WarnFormat("Unable to maximize window handle {0} of proccess {1} ({2})" +
                                             ". App's window handle set to Null.", nextApplicationInfo.Hwnd.Value, nextApplicationInfo.PID.Value, nextApplicationInfo.PName);
                                         nextApplicationInfo.Hwnd = null;
@@ -415,10 +410,8 @@ namespace AldeLix.DraroLio.Content_manager
                     Thread.Sleep(1);
                 }
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
-                var message = ex.Message;
-                var trace = ex.StackTrace;
             }
             catch (Exception external)
             {
@@ -670,7 +663,7 @@ namespace AldeLix.DraroLio.Content_manager
                         {
                             if (myapp.Hwnd != IntPtr.Zero)
                             {
-                                var status = ScreenManager.ScreenManager.PostMessage(myapp.Hwnd.Value, ScreenManager.ScreenManager.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                                ScreenManager.ScreenManager.PostMessage(myapp.Hwnd.Value, ScreenManager.ScreenManager.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                                 if (!myapp.proc.HasExited)
                                 {
                                     myapp.proc.Kill();
@@ -853,9 +846,8 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 myapp.proc = processesByName.First();
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
-                                var error = e.Message;
                             }
                         }
                     }
@@ -957,8 +949,7 @@ namespace AldeLix.DraroLio.Content_manager
                 }
                 catch (Exception ex)
                 {
-                    var msg = ex.Message;
-                    log.ErrorFormat("Exception has been thrown in make_sure_app_on_screen function while handling App {0}. Exception detailes: {1}", myapp.PName, msg);
+                    log.ErrorFormat("Exception has been thrown in make_sure_app_on_screen function while handling App {0}. Exception detailes: {1}", myapp.PName, ex.Message);
                     hasFoundApplicationOnScreen = false;
                     break;
                 }
@@ -1035,7 +1026,7 @@ namespace AldeLix.DraroLio.Content_manager
                         {
                             if (restart_anyway && this.app.Hwnd != null && this.app.IsChrome())
                             {
-                                ScreenManager.ScreenManager.ShowWindow(this.app.Hwnd.Value, 5);
+                                ScreenManager.ScreenManager.ShowWindow(this.app.Hwnd.Value, DesktopConstants.SW_SHOW);
                             }
                             else
                             {
@@ -1056,9 +1047,8 @@ namespace AldeLix.DraroLio.Content_manager
                             {
                                 ScreenManager.ScreenManager.RefreshProcesses();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                var message = ex.Message;
                             }
                         }
                     }
@@ -1234,9 +1224,8 @@ namespace AldeLix.DraroLio.Content_manager
                                 }
                     ).ToDictionary(x => x.PID, x => x.Hwnd);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var message = ex.Message;
             }
             if (pid_hwnd_map.Any())
             {
@@ -1274,19 +1263,18 @@ namespace AldeLix.DraroLio.Content_manager
                     {
                         if (this.app.FullPath.ToLower().Contains("mawpowerpointlauncher") || this.app.PName.Contains("iexplore"))
                         {
-                            IEnumerable<Process> procesesWOthis =
+                            IEnumerable<Process> launcherProcessesOnScreen =
                             Process.GetProcessesByName("MAWPowerPointlauncher")
                                 .Where(p => Screen.FromHandle(p.MainWindowHandle).WorkingArea == screen.ScreenWorkingArea && !p.HasExited);
 
-                            if (this.app.proc.HasExited && procesesWOthis.Count() > 0)
+                            if (this.app.proc.HasExited && launcherProcessesOnScreen.Count() > 0)
                             {
                                 try
                                 {
-                                    this.app.proc = procesesWOthis.First();
+                                    this.app.proc = launcherProcessesOnScreen.First();
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    var message = ex.Message;
                                 }
                             }
                             this.app.proc.CloseMainWindow();
@@ -1372,13 +1360,13 @@ namespace AldeLix.DraroLio.Content_manager
                 }
                 this.threadRef = null;
 
-                var firstApp = this.app ?? this.firstapp;
+                var currentApp = this.app ?? this.firstapp;
                 
-                if (firstApp != null)
+                if (currentApp != null)
                 {
                     try
                     {
-                        TerminateApp(ref firstApp, false, true);
+                        TerminateApp(ref currentApp, false, true);
                     }
                     catch (Exception ex)
                     {
@@ -1388,13 +1376,13 @@ namespace AldeLix.DraroLio.Content_manager
                 
                 // If the next Start call sees this flag, it first closes the last app. The flag is
                 // set for schedule mode, or when every app in the list is the same app.
-                kill_app_on_start = firstApp != null && (this.ContentMode == ScreenContentMode.Schedule || Applications.All(k => k.ID == firstApp.ID));
+                kill_app_on_start = currentApp != null && (this.ContentMode == ScreenContentMode.Schedule || Applications.All(k => k.ID == currentApp.ID));
 
-                if (firstApp != null)
+                if (currentApp != null)
                 {
                     // Only the PID and Hwnd are copied into a new object. The background kill
                     // therefore does not depend on the fields cleared just below.
-                    var applicationToBeStoppedInfo = new ApplicationInfo() { PID = firstApp.PID, Hwnd = firstApp.Hwnd };
+                    var applicationToBeStoppedInfo = new ApplicationInfo() { PID = currentApp.PID, Hwnd = currentApp.Hwnd };
                     var stopAppThread = new Thread(() =>
                     {
                         ScreenManager.ScreenManager.killProcess(applicationToBeStoppedInfo);
@@ -1476,9 +1464,9 @@ namespace AldeLix.DraroLio.Content_manager
                 }
                 // A playlist with exactly one resolvable app runs as a single app. Any other count
                 // runs as a rotating playlist.
-                StartContentOption startOption2 = (appsToStart.Count == 1) ? StartContentOption.SingleApp : StartContentOption.Playlist;
+                StartContentOption contentOption = (appsToStart.Count == 1) ? StartContentOption.SingleApp : StartContentOption.Playlist;
                 ScreenContentMode typeToRun = (appsToStart.Count == 1) ? ScreenContentMode.SingleApp : ScreenContentMode.Playlist;
-                this.Start(appsToStart, startOption2, typeToRun, startOption);
+                this.Start(appsToStart, contentOption, typeToRun, startOption);
                 return;
             }
             // This throws only if StopContent left ContentMode set. That happens when content was
@@ -1767,19 +1755,19 @@ namespace AldeLix.DraroLio.Content_manager
             // The factory returns a pair: a next Start trigger and a next Stop trigger, and either
             // may be null. A null pair means the schedule has no future occurrence, so it is
             // deleted from local storage.
-            Tuple<ScheduleTrigger, ScheduleTrigger> @new = ScheduleFactory.ScheduleFactory.Create(item).CreateNextTriggers(item);
-            if (@new == null)
+            Tuple<ScheduleTrigger, ScheduleTrigger> nextTriggers = ScheduleFactory.ScheduleFactory.Create(item).CreateNextTriggers(item);
+            if (nextTriggers == null)
             {
                 _unitOfWork.SchedulesRepository.Remove(item);
                 return;
             }
-            if (@new.Item1 != null)
+            if (nextTriggers.Item1 != null)
             {
-                this.ScheduleTriggers.Add(@new.Item1);
+                this.ScheduleTriggers.Add(nextTriggers.Item1);
             }
-            if (@new.Item2 != null)
+            if (nextTriggers.Item2 != null)
             {
-                this.ScheduleTriggers.Add(@new.Item2);
+                this.ScheduleTriggers.Add(nextTriggers.Item2);
             }
         }
 
@@ -1821,7 +1809,7 @@ namespace AldeLix.DraroLio.Content_manager
             }
         }
 
-        public int PerecentProgress
+        public int PercentProgress
         {
             get
             {
@@ -1843,7 +1831,7 @@ namespace AldeLix.DraroLio.Content_manager
 
         public ApplicationInfo CurrentApp => app ?? firstapp;
 
-        public Schedule _Schedule => currentSchedule; 
+        public Schedule CurrentSchedule => currentSchedule; 
 
     }
 }

@@ -337,7 +337,7 @@ namespace AldeLix.Services.Singletones
 
         private static ScreenFramesContainer BuildSnapshotPackage()
         {
-            var screens = ScreenManagerClass.ScreenInfoList ?? new List<DraroLio.Info_classes.ScreenInfo1>();
+            var screens = ScreenManagerClass.ScreenInfoList ?? new List<DraroLio.Info_classes.ScreenInfo>();
             return new ScreenFramesContainer
             {
                 MachinePhysicalAddress = PhysicalAddressHelper.GetLocalPhysicalAddress(),
@@ -363,7 +363,7 @@ namespace AldeLix.Services.Singletones
                         PlaylistTitle = playlist?.Title,
                         ApplicationTitle = app?.Title,
                         ApplicationId = app?.ID,
-                        AppPercentProgress = running ? content.PerecentProgress : 0,
+                        AppPercentProgress = running ? content.PercentProgress : 0,
                         AppTimeLeft = running ? content.TimeLeft : (System.TimeSpan?)null
                     };
                 }).Where(frame => frame.Image != null).ToList()

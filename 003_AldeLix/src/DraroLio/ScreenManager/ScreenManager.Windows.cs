@@ -30,7 +30,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// that current app was already found using GetApplicationsOnRunDictionary, otherwise it 
         /// won't show the window on a screen.
         /// </summary>
-        public static void SendWindowToScreen(int pid, ScreenInfo1 scr, bool hideIconInTaskbar, bool WindowStateMaximized = true, IntPtr? windowHandle = null)
+        public static void SendWindowToScreen(int pid, ScreenInfo scr, bool hideIconInTaskbar, bool WindowStateMaximized = true, IntPtr? windowHandle = null)
         {
             try
             {
@@ -280,9 +280,9 @@ namespace AldeLix.DraroLio.ScreenManager
                 // deviceName must be at least 13 characters long, or Substring throws. The match
                 // accepts either a name containing the screen's device name with '\' at index 12,
                 // or a first 13 characters equal to it. Returns -1 when no screen matches.
-                var deviceNamePositioin = deviceName.Substring(0, 13);
+                var deviceNamePrefix = deviceName.Substring(0, 13);
                 log.InfoFormat("allScreensDeviceName: {0} deviceName: {1}", allScreensDeviceName, deviceName);
-                if ((deviceName.Contains(allScreensDeviceName) && deviceName[12] == '\\') || deviceNamePositioin == allScreensDeviceName)
+                if ((deviceName.Contains(allScreensDeviceName) && deviceName[12] == '\\') || deviceNamePrefix == allScreensDeviceName)
                 {
                     log.InfoFormat("GetAllScreensIndexByScreenId(screenID = {0}) : WindowsScreenIndex = {1}", screenID, i);
                     return i;
@@ -404,12 +404,12 @@ namespace AldeLix.DraroLio.ScreenManager
                         //-If found, stop.
                         if (match.Success)
                         {
-                            title = match.Groups[1].Value.ToString();
+                            title = match.Groups[1].Value;
                             break;
                         }
                         if (match2.Success)
                         {
-                            title = match2.Groups[1].Value.ToString();
+                            title = match2.Groups[1].Value;
                             break;
                         }
                         //-Stop conditions.
@@ -436,7 +436,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         /// <summary>
         /// Picks one window of myapp's chrome process that no other screen has claimed yet, and
-        /// records the claim in UsedChromeProcessesForSeveralScreens. If every candidate is already
+        /// records the claim in ClaimedChromeWindows. If every candidate is already
         /// claimed, or there are none, IntPtr.Zero is returned and recorded.
         /// </summary>
         private static IntPtr GetChromeWindowHandle(ApplicationInfo myapp, string screenId, Dictionary<IntPtr, string> windows, out string titleFromWebRet)
@@ -458,11 +458,9 @@ namespace AldeLix.DraroLio.ScreenManager
                 // An empty or untitled main window title gives no page to match, so every window
                 // except the restore-pages prompt becomes a candidate. Otherwise only windows
                 // whose title equals the main window title are candidates.
-                if (string.IsNullOrEmpty(titleFromWeb) || titleFromWeb.Contains(GeneralConstants.UntitleWindowTitle))
+                if (string.IsNullOrEmpty(titleFromWeb) || titleFromWeb.Contains(GeneralConstants.UntitledWindowTitle))
                 {
-                    var newKvps = windows.Keys.Where(h => windows[h] != GeneralConstants.RestorePagesWindowTitle).ToList();
-
-                    kvps = newKvps;
+                    kvps = windows.Keys.Where(h => windows[h] != GeneralConstants.RestorePagesWindowTitle).ToList();
                 }
                 else
                 {
@@ -471,17 +469,17 @@ namespace AldeLix.DraroLio.ScreenManager
                 // The claim set is cleared when the remembered title differs from the current one,
                 // or when none of the claimed handles belong to this process. This way claims from
                 // an earlier chrome session do not block the new windows.
-                if (UsedChromeProcessesForSeveralScreens.Any())
+                if (ClaimedChromeWindows.Any())
                 {
-                    bool titleNotFitsAlreadyUsedTitle = !UsedChromeProcessesForSeveralScreens.FirstOrDefault().Value.Contains(titleFromWeb);
-                    bool windowsHaveNoIntersecWithAlreadyUsedWindows = !UsedChromeProcessesForSeveralScreens.Keys.Intersect(windows.Keys).Any();
+                    bool titleNotFitsAlreadyUsedTitle = !ClaimedChromeWindows.FirstOrDefault().Value.Contains(titleFromWeb);
+                    bool windowsHaveNoIntersecWithAlreadyUsedWindows = !ClaimedChromeWindows.Keys.Intersect(windows.Keys).Any();
                     if (titleNotFitsAlreadyUsedTitle || windowsHaveNoIntersecWithAlreadyUsedWindows)
-                        UsedChromeProcessesForSeveralScreens = new Dictionary<IntPtr, string>();
+                        ClaimedChromeWindows = new Dictionary<IntPtr, string>();
                 }
                 // The window is claimed before any caller uses it, so the next screen asking for
                 // the same title gets the next unclaimed window with that title.
-                windowHandle = kvps.FirstOrDefault(h => !UsedChromeProcessesForSeveralScreens.Keys.Contains(h));
-                UsedChromeProcessesForSeveralScreens[windowHandle] = titleFromWeb;
+                windowHandle = kvps.FirstOrDefault(h => !ClaimedChromeWindows.Keys.Contains(h));
+                ClaimedChromeWindows[windowHandle] = titleFromWeb;
             }
             return windowHandle;
         }
@@ -540,7 +538,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 }
                 // Windows still showing the untitled title are polled every 100 ms until chrome
                 // sets the page title. This wait has no upper bound.
-                while (windows.Values.Contains(GeneralConstants.UntitleWindowTitle))
+                while (windows.Values.Contains(GeneralConstants.UntitledWindowTitle))
                 {
                     //-Hack to get title (still need to find a way to trigger window title update event).
                     Thread.Sleep(100);
@@ -582,7 +580,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static void ChangeScreenImageResolution(UpdateMonitorImageResolution updateMonitorImageResolution, bool isToDecreaseResolutionForScreensExceptFullScreen = true)
         {
-            ScreenInfo1 myScreenInfo;
+            ScreenInfo myScreenInfo;
             try
             {
                 // SingleOrDefault throws when two entries share a ScreenID. The list is then
