@@ -4,8 +4,6 @@ using Maw.Infrastructure;
 using Maw.Services.Services.Implementation;
 using AldeLix.Services.Singletones;
 using AldeLix.Services.Singletones.SettingsService;
-using AldeLix.DraroLio.MAWProcessManager;
-using AldeLix.DraroLio.ShareProcess;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -3,7 +3,6 @@ using Maw.Common.Extensions;
 using Maw.Domain.Core.Constants.Desktop;
 using AldeLix.Constants;
 using AldeLix.DraroLio.Data_management;
-using AldeLix.DraroLio.Error_handling;
 using AldeLix.DraroLio.Info_classes;
 using AldeLix.DraroLio.Util;
 using System;
