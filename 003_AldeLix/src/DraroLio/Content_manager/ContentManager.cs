@@ -521,7 +521,7 @@ namespace AldeLix.DraroLio.Content_manager
                     {
                         // Wait for the app to land on the screen.
                     } while (!make_sure_app_on_screen(ref appInfo));
-                    Thread.Sleep(DesktopConstants.FreezeBetweenStartingBigExel);
+                    Thread.Sleep(DesktopConstants.FreezeBetweenStartingBigExcel);
                 }
             }
             else if (appInfo.FullPath.ToLower().Contains("vlc".ToLower()))
@@ -1471,14 +1471,14 @@ namespace AldeLix.DraroLio.Content_manager
             }
             // This throws only if StopContent left ContentMode set. That happens when content was
             // flagged as not running, so Stop never ran.
-            throw new ContentRuntimeInterruptionExceptiion(ExceptionMessagesDesktopConstants.CanNotStartRequestWhileOtherPlaylistRunning);
+            throw new ContentRuntimeInterruptionException(ExceptionMessagesDesktopConstants.CanNotStartRequestWhileOtherPlaylistRunning);
         }
 
         public void RefreshContent(Playlist target)
         {
             if (this.ContentMode != ScreenContentMode.SingleApp)
             {
-                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Warning, TrayIconNotificationConstants.RefreshOnclyCanOnPlaylistWithSingleApp, 3, ToolTipIcon.Warning);
+                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Warning, TrayIconNotificationConstants.RefreshOnlyOnPlaylistWithSingleApp, 3, ToolTipIcon.Warning);
                 return;
             }
             // StopContent clears currentPlaylist, so it is saved first and put back before

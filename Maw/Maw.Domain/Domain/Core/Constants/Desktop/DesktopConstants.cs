@@ -52,7 +52,7 @@ namespace Maw.Domain.Core.Constants.Desktop
         public const int FreezeThreadTimeToRunPowerPoint = 3000;
         public const int FreezeBetweenStartingBigPpt = 1000;
         public const int FreezeThreadTimeToRunExcel = 3000;
-        public const int FreezeBetweenStartingBigExel = 1000;
+        public const int FreezeBetweenStartingBigExcel = 1000;
         public const int FreezeThreadTimeToRunVLC = 2000;
         public const int FreezeBetweenStartingBigVLC = 1000;
         public const int FreezeThreadTimeToRunRealVNC = 3000;

@@ -12,7 +12,7 @@ namespace Maw.Domain.Core.Constants.Desktop
         public const string AdjustingMonitorError = "Adjusting monitor error";
         public const string ApplyingPresetError = "Applying preset error";
         public const string BackwardError = "Backward error";
-        public const string CheckingDesktopClientIsReadyToUseageError = "Checking client readiness error";
+        public const string CheckingDesktopClientIsReadyToUseError = "Checking client readiness error";
         public const string CheckingDesktopClientRightsError = "Checking client rights error";
         public const string ForwardOperationError = "Forward error";
         public const string GettingCurrentPresetError = "Getting preset error";
@@ -29,7 +29,7 @@ namespace Maw.Domain.Core.Constants.Desktop
         public const string WallCalibrationError = "Wall calibration error";
         public const string CannotInitializeScheduler = "Cannot initialize the scheduler: ";
         public const string PlaylistWillStop = "The playlist will stop.";
-        public const string RefreshOnclyCanOnPlaylistWithSingleApp = "Refresh works only on a playlist with a single application.";
+        public const string RefreshOnlyOnPlaylistWithSingleApp = "Refresh works only on a playlist with a single application.";
         public const string AttemptDeleteAppOnScreen = "The application running on the screen cannot be deleted.";
         public const string NotAutomaticSchedulerMustHaveAtLeastOneRunningApp = "A non-automatic scheduler must have at least one running application.";
     }
