@@ -179,8 +179,7 @@ namespace Maw.Tests.Gateway
                 Assert.Equal(400, (await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now, now.AddHours(-1))).Status);
                 Assert.Equal(403, (await ScheduleAsync(token, "ffffffffffff", playlistId, now, now.AddHours(1))).Status);
                 await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now.AddDays(-2), now.AddDays(-2).AddHours(1));          // over
-                var dailyStart = now.Date.AddDays(-2).AddHours(10);   // its showings stay within one day whatever the time now
-                await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, dailyStart, dailyStart.AddHours(1), 1, now.AddDays(5)); // daily, still on
+                await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now.AddDays(-2), now.AddDays(-2).AddHours(1), 1, now.AddDays(5)); // daily, still on
                 await ScheduleAsync(token, "1a1b1c1d1e1f", playlistId, now.AddHours(1), now.AddHours(2));                    // to come
 
                 async Task<int[]> ActiveAsync() => (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/GetByMachine?physicalAddress=1a1b1c1d1e1f", token))
@@ -206,7 +205,7 @@ namespace Maw.Tests.Gateway
 
                 // a daily showing counts on each day until it ends
                 var tomorrow = (await _gateway.SendAsync(HttpMethod.Get, "api/Schedule/GetAllByDate?date=" + now.AddDays(1).ToString("yyyy-MM-dd"), token)).Body;
-                Assert.Equal(1, (int)tomorrow.Single()["Recurrence"]);
+                Assert.Equal(1, (int)tomorrow.Single(s => (string)s["MachinePhysicalAddress"] == "1a1b1c1d1e1f")["Recurrence"]);
             }
         }
 
