@@ -33,16 +33,16 @@ namespace AldeLix.CommandPackageEntities
             switch(ScheduleActionType)
             {
                 case ScheduleActionType.ScheduleCreated:
-                    new Thread(new ThreadStart(this.onScheduleCreated)).Start();
+                    new Thread(Reported(this.onScheduleCreated)).Start();
                     break;
                 case ScheduleActionType.ScheduleEdited:
-                    new Thread(new ThreadStart(this.onScheduleUpdated)).Start();
+                    new Thread(Reported(this.onScheduleUpdated)).Start();
                     break;
                 case ScheduleActionType.ScheduleDisabled:
-                    new Thread(new ThreadStart(this.onScheduleTurnedOff)).Start();
+                    new Thread(Reported(this.onScheduleTurnedOff)).Start();
                     break;
                 case ScheduleActionType.ScheduleRestored:
-                    new Thread(new ThreadStart(this.onScheduleTurnedOn)).Start();
+                    new Thread(Reported(this.onScheduleTurnedOn)).Start();
                     break;
                 default:
                     // An unknown action type throws on the caller's thread, before any worker
@@ -53,100 +53,83 @@ namespace AldeLix.CommandPackageEntities
             return true;
         }
 
-        public void onScheduleCreated()
+        /// <summary>
+        /// A handler for its worker thread: a failure is logged, shown and reported to the gateway
+        /// instead of ending the agent.
+        /// </summary>
+        private ThreadStart Reported(ThreadStart handler) => () =>
         {
-            var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
-
             try
             {
-                // A missing screen throws before any file sync starts, so no files are fetched for
-                // an unknown screen.
-                if (screen == null)
-                {
-                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-                }
-
-                // Files are synced before the schedule is handed to the content manager, so its
-                // playlist items are fetched first. Created, edited and restored schedules all
-                // follow this order.
-                SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
-                screen.ContentManager.CreateSchedule(Schedule);
+                handler();
             }
             catch (Exception exp)
             {
+                var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
                 log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
                 TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
                 ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
             }
+        };
+
+        public void onScheduleCreated()
+        {
+            var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
+
+            // A missing screen throws before any file sync starts, so no files are fetched for an
+            // unknown screen.
+            if (screen == null)
+            {
+                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+            }
+
+            // Files are synced before the schedule is handed to the content manager, so its
+            // playlist items are fetched first. Created, edited and restored schedules all follow
+            // this order.
+            SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
+            screen.ContentManager.CreateSchedule(Schedule);
         }
 
         public void onScheduleUpdated()
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            try
+            if (screen == null)
             {
-                if (screen == null)
-                {
-                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-                }
+                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+            }
 
-                SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
-                screen.ContentManager.UpdateSchedule(Schedule);
-            }
-            catch (Exception exp)
-            {
-                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
-                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
-                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
-            }
+            SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
+            screen.ContentManager.UpdateSchedule(Schedule);
         }
 
         public void onScheduleTurnedOn()
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            try
+            if (screen == null)
             {
-                if (screen == null)
-                {
-                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-                }
+                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
+            }
 
-                SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
-                screen.ContentManager.TurnOnSchedule(Schedule);
-            }
-            catch (Exception exp)
-            {
-                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
-                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
-                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
-            }
+            SynchService.SynchFiles(Schedule.Playlist.PlaylistItems);
+            screen.ContentManager.TurnOnSchedule(Schedule);
         }
 
         public void onScheduleTurnedOff()
         {
             var screen = ScreenManager.ScreenInfoList.FirstOrDefault(s => s.ScreenID == ScreenId);
 
-            try
+            if (screen == null)
             {
-                if (screen == null)
-                {
-                    throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
-                                        String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
-                }
-                // Turning a schedule off is the only action that syncs no files.
-                screen.ContentManager.TurnOffSchedule(Schedule);
+                throw new Exception(ExceptionMessagesDesktopConstants.StartSchedulerCommandPackage +
+                                    String.Format(ExceptionMessagesDesktopConstants.ScreenNotFound, ScreenId));
             }
-            catch (Exception exp)
-            {
-                log.Error($"\n{DateTime.Now} - Exception at ScheduleActionsCommandPackage. Message: {exp.Message}. Trace: {exp.StackTrace}.");
-                TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.Error, exp.Message, 5, ToolTipIcon.Error);
-                ServerInteractionProvider.ReportErrorAsync(exp.Message, screen, exp, ErrorType.SystemError);
-            }
+            // Turning a schedule off is the only action that syncs no files.
+            screen.ContentManager.TurnOffSchedule(Schedule);
         }
     }
 }
