@@ -11,6 +11,22 @@ namespace Maw.Tests
     {
         public static readonly string RepositoryRoot = FindRoot();
 
+        /// <summary>The agent's settings folder, machine-wide application data (/usr/share under Mono).</summary>
+        public static readonly string AgentSettingsFolder = "/usr/share/Bravavan Technologies/maw-client";
+
+        static readonly Lazy<string> AgentSettingsAtStart = new Lazy<string>(() =>
+        {
+            string copy = Keep(AgentSettingsFolder);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => PutBack(AgentSettingsFolder, copy);
+            return copy;
+        });
+
+        /// <summary>
+        /// The agent's code run here and the Gateway's process write into the agent's settings folder (the Gateway saves
+        /// a configs.json without the agent's keys, the agent its playlist files): the run leaves it as it found it.
+        /// </summary>
+        public static void KeepAgentSettingsUntilTheRunEnds() => _ = AgentSettingsAtStart.Value;
+
         static string FindRoot()
         {
             var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TestSupport).Assembly.Location));
@@ -62,6 +78,24 @@ namespace Maw.Tests
                 }
                 return (process.ExitCode, stdout + stderr.Result);
             }
+        }
+
+        /// <summary>A copy of a shared folder that a run writes into (null when there is none), for <see cref="PutBack"/>.</summary>
+        public static string Keep(string folder)
+        {
+            if (!Directory.Exists(folder)) return null;
+            string copy = NewTempFolder();
+            CopyFolder(folder, copy);
+            return copy;
+        }
+
+        /// <summary>Leaves the folder as <see cref="Keep"/> found it: gone when it was missing, else the kept copy.</summary>
+        public static void PutBack(string folder, string copy)
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            if (copy == null) return;
+            CopyFolder(copy, folder);
+            Directory.Delete(copy, true);
         }
 
         public static void CopyFolder(string from, string to)

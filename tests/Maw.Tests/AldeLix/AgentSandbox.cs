@@ -19,6 +19,7 @@ namespace Maw.Tests.AldeLix
 
         public static string Enter(string settingsJson = "{\"LocationName\":\"Lobby\"}")
         {
+            TestSupport.KeepAgentSettingsUntilTheRunEnds();
             // The tray icon is made first, as the agent makes it on its UI thread before anything runs, on a thread of its
             // own that runs nothing else: notices are posted there and never shown. Made on a test's thread, which may be a
             // pool thread, a handler run there later would show the notice itself, and that window would leave the thread a

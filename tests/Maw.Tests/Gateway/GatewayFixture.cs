@@ -33,6 +33,7 @@ namespace Maw.Tests.Gateway
 
         public GatewayFixture()
         {
+            TestSupport.KeepAgentSettingsUntilTheRunEnds();
             Port = TestSupport.FreePort();
             Database = "maw_test_" + Guid.NewGuid().ToString("N").Substring(0, 12);
             ConnectionString = $"Host=127.0.0.1;Port=5432;Database={Database};Username=maw;Password=maw";

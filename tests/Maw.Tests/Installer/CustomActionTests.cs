@@ -16,40 +16,20 @@ namespace Maw.Tests.Installer
     /// </summary>
     public class CustomActionTests : IDisposable
     {
-        static readonly string Bravavan = "/usr/share/Bravavan Technologies/maw-client";
+        static readonly string Bravavan = TestSupport.AgentSettingsFolder;
         static readonly string MellaRo = "/usr/share/MellaRo";
         static readonly string Licensing = "/usr/share/Bravavan Technologies/Licensing";
         readonly string machine = TestSupport.NewTempFolder();
-        readonly string saved = TestSupport.NewTempFolder();
-
-        public CustomActionTests()
-        {
-            Keep(Bravavan, "bravavan");
-            Keep(MellaRo, "mellaro");
-            Keep(Licensing, "licensing");
-        }
+        readonly string savedBravavan = TestSupport.Keep(Bravavan);
+        readonly string savedMellaRo = TestSupport.Keep(MellaRo);
+        readonly string savedLicensing = TestSupport.Keep(Licensing);
 
         public void Dispose()
         {
-            Restore(Bravavan, "bravavan");
-            Restore(MellaRo, "mellaro");
-            Restore(Licensing, "licensing");
+            TestSupport.PutBack(Bravavan, savedBravavan);
+            TestSupport.PutBack(MellaRo, savedMellaRo);
+            TestSupport.PutBack(Licensing, savedLicensing);
             Directory.Delete(machine, true);
-            Directory.Delete(saved, true);
-        }
-
-        void Keep(string folder, string name)
-        {
-            if (Directory.Exists(folder))
-                TestSupport.CopyFolder(folder, Path.Combine(saved, name));
-        }
-
-        void Restore(string folder, string name)
-        {
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
-            if (Directory.Exists(Path.Combine(saved, name)))
-                TestSupport.CopyFolder(Path.Combine(saved, name), folder);
         }
 
         string MachinePath(params string[] parts) => Path.Combine(machine, Path.Combine(parts));
